@@ -1,30 +1,10 @@
 namespace SYVADEX;
 
-/// <summary>
-/// None is the zero value, so a default field reports no change.
-/// </summary>
-internal enum HelmetBreathChange
-{
-    None,
-    Started,
-    Finished
-}
-
 internal enum HelmetBreathEvent
 {
     None,
     Exhale,
     Inhale
-}
-
-/// <summary>
-/// In a default cue, Kind is None, StartAt is 0 and Level is 0.
-/// </summary>
-internal struct HelmetBreathCue
-{
-    internal HelmetBreathEvent Kind;
-    internal double StartAt;
-    internal float Level;
 }
 
 /// <summary>

@@ -6,13 +6,6 @@ using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX
 {
-    internal enum PromptCursorState
-    {
-        Hidden = 0,
-        Active = 1,
-        Disabled = 2
-    }
-
     /// <summary>
     /// Hides the player's cursor icon and the hold meter through CanvasGroups suppressed under two
     /// holder keys. On release it destroys only the groups it added.
