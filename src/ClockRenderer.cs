@@ -495,7 +495,7 @@ internal static class ClockFormatRewriter
         ClockFormat format = ClockFormatSettings.Effective;
         // Even under Vanilla, the text still passes through the rewrite while Rewrite reports
         // Pending.
-        if (format == ClockFormat.Vanilla && !Rewrite.Pending)
+        if (format == ClockFormat.TwelveHour && !Rewrite.Pending)
         {
             return;
         }

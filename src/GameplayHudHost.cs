@@ -880,7 +880,7 @@ namespace SYVADEX
         [HarmonyPostfix]
         private static void PostHideHUD()
         {
-            GameplayUiVisibility.PublishCurrentState(controlTipsHidden: false);
+            GameplayUiVisibility.PublishCurrentState(force: false);
         }
 
         [HarmonyPatch(typeof(StartOfRound), "OnShipLandedMiscEvents")]
@@ -899,7 +899,7 @@ namespace SYVADEX
             DirectionalDamageHud.DestroyInstance();
             HelmetRig.ResetRound();
             HudFlicker.Clear();
-            HudDropout.Reset();
+            HudDropout.Reset(true);
             DeathScreenHud.StopCue();
         }
 
@@ -909,7 +909,7 @@ namespace SYVADEX
         {
             HelmetRig.ResetRound();
             HudFlicker.Clear();
-            HudDropout.Reset();
+            HudDropout.Reset(true);
         }
 
         internal static void ResetSessionState()
@@ -924,7 +924,7 @@ namespace SYVADEX
             TryReset("hud motion", GameplayHudMotion.ResetForSession);
             TryReset("hud hit flicker", HudHitFlicker.Clear);
             TryReset("hud flicker", HudFlicker.Clear);
-            TryReset("hud dropout", () => HudDropout.Reset(clearUnstable: false));
+            TryReset("hud dropout", () => HudDropout.Reset(publish: false));
             TryReset("hud hide holds", HudHideHolds.ResetForSession);
             TryReset("visor rows", VisorDriver.ResetForSession);
             TryReset("danger vignette", PlayerDangerHud.DestroyInstance);

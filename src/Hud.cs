@@ -59,7 +59,7 @@ internal static class WeightUnitReadout
         PlayerHudSettings.WeightUnitEntry.SettingChanged -= OnUnitChanged;
         _cache = default;
         // With Off the game text is already showing, so no repaint is needed.
-        if (PlayerHudSettings.WeightUnitEntry.Value != WeightUnit.Off) RefreshWeight();
+        if (PlayerHudSettings.WeightUnitEntry.Value != WeightUnit.Auto) RefreshWeight();
         // This is reset after RefreshWeight has recorded the pair, so a later Install refreshes
         // once again.
         _readyRefresh = default;
@@ -69,7 +69,7 @@ internal static class WeightUnitReadout
     {
         if (!_installed) return;
         var unit = PlayerHudSettings.WeightUnitEntry.Value;
-        if (unit == WeightUnit.Off) return;   // the game's own text, nothing to refresh
+        if (unit == WeightUnit.Auto) return;   // the game's own text, nothing to refresh
         if (!TryGetReadyHud(out var hud, out var player))
         {
             // Clearing the record here means a HUD or player that comes back counts as new and is
@@ -111,7 +111,7 @@ internal static class WeightUnitReadout
     {
         if (!_installed) return true;
         var unit = PlayerHudSettings.WeightUnitEntry.Value;
-        if (unit == WeightUnit.Off) return true;
+        if (unit == WeightUnit.Auto) return true;
         var controller = GameNetworkManager.Instance;
         if (controller == null || controller.localPlayerController == null
             || __instance == null || __instance.weightCounter == null)
@@ -169,7 +169,7 @@ internal static class WeightUnitReadout
 
         internal bool ShouldRefresh(WeightUnit unit, object hud, object player)
         {
-            if (unit == WeightUnit.Off || hud == null || player == null)
+            if (unit == WeightUnit.Auto || hud == null || player == null)
             {
                 _hud = null;
                 _player = null;

@@ -56,7 +56,7 @@ internal static class LocalHitFeedback {
 
             // The flicker is tried even when the kick was skipped and is told which happened.
             HudHitStart flicker = HudHitFlicker.Trigger(peak, kick);
-            if (flicker != HudHitStart.Busy) {
+            if (flicker != HudHitStart.Refused) {
                 if (VisorPostFxHost.PilotLines) {
                     VisorPostFxHost.Info(string.Format(CultureInfo.InvariantCulture,
                         "helmet hit damage={0} strength={1:F2}"

@@ -158,7 +158,7 @@ namespace SYVADEX
             // and Keep leave everything as it is.
             switch (VitalsHostRebind.Decide(hud, HUDManager.Instance, host, current, current != null ? current._host : null))
             {
-                case VitalsHostRebind.Step.Ignore:
+                case VitalsHostRebind.Step.Skip:
                 case VitalsHostRebind.Step.Keep:
                     return;
                 case VitalsHostRebind.Step.Replace:

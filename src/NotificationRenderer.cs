@@ -1374,7 +1374,7 @@ internal sealed class NotificationRenderer : MonoBehaviour
         {
             bool singleLine = _body == null;
             string body = singleLine ? entry.Body : null;
-            NotificationTier tierPainted = singleLine ? entry.Tier : NotificationTier.Neutral;
+            NotificationTier tierPainted = singleLine ? entry.Tier : NotificationTier.Info;
             // Strings are compared by reference. A new string with the same text still rebuilds
             // the line. Body and tier enter the change key only for single-line cards.
             if (_dirty || !ReferenceEquals(entry.Header, _lineHeader)

@@ -173,8 +173,8 @@ namespace SYVADEX
             bool heavyLeftBlow = strength >= OwnHeavyStrength;
             into[0] = new VisorBloodMapRequest
             {
-                Map = heavyLeftBlow ? VisorBloodMaps.Two :
-                      (Clamp01(mapRoll) < 0.5f ? VisorBloodMaps.Zero : VisorBloodMaps.One),
+                Map = heavyLeftBlow ? VisorBloodMaps.ImpactHeavy :
+                      (Clamp01(mapRoll) < 0.5f ? VisorBloodMaps.Impact1 : VisorBloodMaps.Impact2),
                 Size = OwnSizeBase + OwnSizePerStrength * k,
                 Rotation = heavyLeftBlow ? Turn(0f, OwnHeavyTurn, turnRoll) : TwoPi * Clamp01(turnRoll),
                 Strength = OwnStrengthBase + OwnStrengthPerStrength * k,
@@ -199,13 +199,13 @@ namespace SYVADEX
             float n = Clamp01(near);
             if (!gib)
             {
-                into[0] = Spray(VisorBloodMaps.Three, SpraySize + SpraySizePerNear * n,
+                into[0] = Spray(VisorBloodMaps.SprayFine, SpraySize + SpraySizePerNear * n,
                     Turn(angle, SprayTurn, rolls.Turn), SprayStrength, SpraySpreadSeconds);
                 return 1;
             }
             if (n > GibNear)
             {
-                var burst = Spray(VisorBloodMaps.Five, GibNearSize + GibNearSizePerNear * n,
+                var burst = Spray(VisorBloodMaps.SprayHeavy, GibNearSize + GibNearSizePerNear * n,
                     Turn(angle, GibNearTurn, rolls.Turn), GibNearStrength, 0.20f);
                 burst.Runs = GibNearRuns;
                 burst.RunStrength = GibNearRunStrength + GibNearRunStrengthPerNear * n;
@@ -214,16 +214,16 @@ namespace SYVADEX
                 into[0] = burst;
                 // The follow-ups sit along the burst angle, the finer one further out (0.80
                 // against 0.42), and they start 0.05 s and 0.10 s later.
-                into[1] = FollowUp(VisorBloodMaps.Four, angle, GibMixedAlong,
+                into[1] = FollowUp(VisorBloodMaps.SprayMixed, angle, GibMixedAlong,
                     GibMixedSize,
                     GibMixedDelaySeconds, rolls.MixedDrift, rolls.MixedTurn);
-                into[2] = FollowUp(VisorBloodMaps.Three, angle, GibFineAlong, GibFineSize,
+                into[2] = FollowUp(VisorBloodMaps.SprayFine, angle, GibFineAlong, GibFineSize,
                     GibFineDelaySeconds, rolls.FineDrift, rolls.FineTurn);
                 return 3;
             }
             if (n > GibMiddle)
             {
-                var burst = Spray(VisorBloodMaps.Four, GibMiddleSize + GibMiddleSizePerNear * n,
+                var burst = Spray(VisorBloodMaps.SprayMixed, GibMiddleSize + GibMiddleSizePerNear * n,
                     Turn(angle, GibMiddleTurn, rolls.Turn), GibMiddleStrength,
                     GibMiddleSpreadSeconds);
                 burst.Runs = GibMiddleRuns;
@@ -233,7 +233,7 @@ namespace SYVADEX
                 into[0] = burst;
                 return 1;
             }
-            into[0] = Spray(VisorBloodMaps.Three, GibFarSize + GibFarSizePerNear * n,
+            into[0] = Spray(VisorBloodMaps.SprayFine, GibFarSize + GibFarSizePerNear * n,
                 Turn(angle, GibFarTurn, rolls.Turn), GibFarStrength, GibFarSpreadSeconds);
             return 1;
         }

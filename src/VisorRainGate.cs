@@ -133,7 +133,7 @@ namespace SYVADEX
                 _coverDecided = true;
                 // Cover is probed only when everything else lets the rain through.
                 if (VisorRainModel.Gate(
-                    true, _alive, _controlled, _insideLighting, _rainWeather, false) == VisorRainGateReason.On)
+                    true, _alive, _controlled, _insideLighting, _rainWeather, false) == VisorRainGateReason.Raining)
                 {
                     GameNetcodeStuff.PlayerControllerB local = VisorPostFxHost.LocalPlayer;
                     if (local != null)

@@ -62,10 +62,10 @@ namespace SYVADEX
             // Example with 3 steps: 0 Camera→Opaque, 1 Opaque→Camera, 2 Camera→Camera. With 2
             // steps: 0 Camera→Opaque, 1 Opaque→Camera.
             bool firstStep = (step & 1) == 0;
-            source = firstStep ? VisorChainBuffer.Camera : VisorChainBuffer.Opaque;
+            source = firstStep ? VisorChainBuffer.Camera : VisorChainBuffer.FrameB;
             destination = step == activeCount - 1
                 ? VisorChainBuffer.Camera
-                : (firstStep ? VisorChainBuffer.Opaque : VisorChainBuffer.Camera);
+                : (firstStep ? VisorChainBuffer.FrameB : VisorChainBuffer.Camera);
         }
     }
 }
