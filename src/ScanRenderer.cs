@@ -97,8 +97,8 @@ namespace SYVADEX
             }
             try
             {
-                ScanUpdateResult result = controller.OnUpdateScanNodes(hud);
-                if (result == ScanUpdateResult.NoLiveWrapper)
+                ScanSurfaceRole result = controller.OnUpdateScanNodes(hud);
+                if (result == ScanSurfaceRole.Stock)
                 {
                     VanillaUiThemePolish.ApplyScanNow(hud);
                 }
