@@ -1,0 +1,40 @@
+// Stand-in for Unity's UnityEngine.SceneManagement: the active scene and the sceneLoaded event. No scene is
+// loaded until the host (playing the game) calls LoadScene, which makes the named scene active and raises
+// sceneLoaded.
+using System;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene
+    {
+        internal Scene(string name, int handle)
+        {
+            this.name = name;
+            this.handle = handle;
+        }
+
+        public string name { get; }
+        public int handle { get; }
+        public bool isLoaded => handle != 0;
+
+        public bool IsValid() => handle != 0;
+    }
+
+    public static class SceneManager
+    {
+        static Scene s_active;
+        static int s_handles;
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+
+        public static Scene GetActiveScene() => s_active;
+
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            s_active = new Scene(sceneName, ++s_handles);
+            sceneLoaded?.Invoke(s_active, mode);
+        }
+    }
+}
