@@ -47,6 +47,8 @@ namespace UnityEngine
     public class AssetBundle : Object
     {
         static readonly HashSet<string> s_open = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The hidden roots the bundles' prefabs live under (they belong to no scene).</summary>
+        internal static readonly HashSet<GameObject> PrefabHolders = new HashSet<GameObject>();
 
         sealed class Entry
         {
@@ -72,7 +74,8 @@ namespace UnityEngine
             {
                 foreach (string raw in File.ReadAllLines(full))
                 {
-                    string line = raw.Trim();
+                    string line = raw.TrimStart();
+                    if (!line.StartsWith("|")) line = line.TrimEnd();
                     if (line.StartsWith("|")) bundle._entries.Last().Text.Append(line.Length > 1 ? line.Substring(line[1] == ' ' ? 2 : 1) : "").Append('\n');
                     else if (line.Length == 0 || line.StartsWith("#")) continue;
                     else if (line.StartsWith("node ") || line.StartsWith("component ")) bundle._entries.Last().Lines.Add(Tokens(line));
@@ -121,6 +124,7 @@ namespace UnityEngine
                 foreach (Entry entry in _entries.Where(e => e.Made != null))
                     foreach (Object made in entry.Made)
                         DestroyImmediate(made is GameObject go && go.transform.parent != null ? go.transform.root.gameObject : made);
+            PrefabHolders.RemoveWhere(holder => holder == null);
             DestroyImmediate(this);
         }
 
@@ -129,14 +133,13 @@ namespace UnityEngine
             if (entry.Made != null) return entry.Made;
             string[] h = entry.Header;
             Object[] made;
-            Texture2D texture;
             switch (h[0])
             {
                 case "texture":
                     made = new Object[] { new Texture2D(Int(h[2]), Int(h[3]), TextureFormat.RGBA32, false) };
                     break;
                 case "sprite":
-                    texture = new Texture2D(Int(h[2]), Int(h[3]), TextureFormat.RGBA32, false) { name = entry.Name };
+                    var texture = new Texture2D(Int(h[2]), Int(h[3]), TextureFormat.RGBA32, false);
                     made = new Object[] { texture, Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f)) };
                     break;
                 case "shader":
@@ -173,7 +176,7 @@ namespace UnityEngine
                 default:
                     throw new FormatException($"unknown bundle entry kind '{h[0]}' at {entry.Address}");
             }
-            if (h[0] != "shader") made[0].name = entry.Name;
+            if (h[0] != "shader") foreach (Object o in made) o.name = entry.Name;
             entry.Made = made;
             int first = h[0] == "texture" || h[0] == "sprite" ? 4 : h[0] == "shader" || h[0] == "material" || h[0] == "asset" ? 3 : 2;
             if (h[0] != "audio" && h[0] != "controller" && h[0] != "shader" && h[0] != "text")
@@ -185,6 +188,7 @@ namespace UnityEngine
         {
             var holder = new GameObject(entry.Address) { hideFlags = HideFlags.HideAndDontSave };
             holder.SetActive(false);
+            PrefabHolders.Add(holder);
             var nodes = new Dictionary<string, GameObject>();
             GameObject Node(string path)
             {

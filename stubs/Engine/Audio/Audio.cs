@@ -2,6 +2,7 @@
 // to play (clip, volume, pitch, playing state and play head follow the clock), AudioLowPassFilter its cutoff,
 // and AudioSettings' DSP clock advances with the frame loop's time. Nothing is heard.
 using System;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -73,7 +74,14 @@ namespace UnityEngine
         public void PlayScheduled(double time) => _startedAt = time;
         public void Stop() => _startedAt = double.NaN;
 
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+        // Not inlined, so that a Harmony patch on either overload is seen from every caller.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlayOneShot(AudioClip clip) => OneShot(clip);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlayOneShot(AudioClip clip, float volumeScale) => OneShot(clip);
+
+        void OneShot(AudioClip clip)
         {
             if (clip != null) _oneShotsUntil = Math.Max(_oneShotsUntil, Now + clip.length / Math.Max(0.01f, Math.Abs(pitch)));
         }

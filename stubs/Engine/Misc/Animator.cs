@@ -39,7 +39,7 @@ namespace UnityEngine
         /// <summary>Seconds every state lasts, for its normalized time.</summary>
         const float StateLength = 1f;
 
-        readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         int _state;
         float _stateStart;
 
@@ -59,7 +59,14 @@ namespace UnityEngine
 
         void OnEnable() => Rebind();
 
-        public void Rebind() => isInitialized = runtimeAnimatorController != null;
+        /// <summary>Starts over: parameters back to their defaults (as on every enable), state at the entry.</summary>
+        public void Rebind()
+        {
+            _bools = new Dictionary<int, bool>();
+            _state = 0;
+            _stateStart = Time.time;
+            isInitialized = runtimeAnimatorController != null;
+        }
 
         public void Update(float deltaTime) => _stateStart -= deltaTime;
 

@@ -31,6 +31,14 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => s_active;
 
+        /// <summary>The scene a game object is in (for GameObject.scene): none for a bundle's prefab, the
+        /// DontDestroyOnLoad scene for one kept across loads, else the active scene.</summary>
+        internal static Scene SceneOf(GameObject go)
+        {
+            GameObject root = go.transform.root.gameObject;
+            return AssetBundle.PrefabHolders.Contains(root) ? default : root.DontDestroy ? new Scene("DontDestroyOnLoad", -1) : s_active;
+        }
+
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             s_active = new Scene(sceneName, ++s_handles);
