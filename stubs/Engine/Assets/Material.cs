@@ -90,6 +90,7 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => Values[nameID] = value;
         public void SetTexture(int nameID, Texture value) => Values[nameID] = value;
+        public Texture GetTexture(int nameID) => Values.TryGetValue(nameID, out object v) ? v as Texture : null;
     }
 
     public sealed class MaterialPropertyBlock

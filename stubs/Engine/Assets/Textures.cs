@@ -8,11 +8,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { Alpha8 = 1, RGBA32 = 4, RGBAFloat = 20 }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB = 2 }
     public enum RenderTextureMemoryless { None = 0 }
     public enum VRTextureUsage { None }
     public enum CubemapFace { Unknown = -1 }
@@ -36,8 +36,6 @@ namespace UnityEngine
         static Texture2D s_black, s_white;
         internal readonly TextureFormat Format;
         internal readonly byte[] Data;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {

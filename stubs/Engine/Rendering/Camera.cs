@@ -54,7 +54,7 @@ namespace UnityEngine
         public static bool IsFormatSupported(GraphicsFormat format, FormatUsage usage) => format != GraphicsFormat.None;
     }
 
-    public enum ComputeBufferType { Default = 0, Structured = 1 }
+    public enum ComputeBufferType { Structured = 1 }
 
     public sealed class ComputeBuffer
     {

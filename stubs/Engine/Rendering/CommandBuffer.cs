@@ -18,7 +18,7 @@ namespace UnityEngine.Rendering
     public enum MSAASamples { None = 1 }
     public enum StencilOp { Zero = 1, Replace = 2 }
     public enum TextureDimension { Tex2D = 2 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1 }
+    public enum VertexAttribute { Position = 0, Color = 3, TexCoord1 = 5 }
 
     /// <summary>Where a command draws: a render texture (or nothing, for the camera target).</summary>
     public struct RenderTargetIdentifier

@@ -16,7 +16,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public abstract class CustomPass
     {
-        public enum TargetBuffer { Camera, Custom, None }
+        public enum TargetBuffer { Camera = 0, None = 2 }
 
         internal bool IsSetUp;
 
