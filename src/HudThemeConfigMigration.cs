@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX
 {

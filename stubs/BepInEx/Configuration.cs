@@ -86,7 +86,7 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
+        internal ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
