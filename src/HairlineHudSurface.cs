@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using ZENRIRIXCompany.Experience.UITheme;
-using SYVADEX.Animation;
 using SYVADEX.Themes.Hairline;
 
 namespace SYVADEX;

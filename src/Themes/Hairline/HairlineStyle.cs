@@ -42,7 +42,7 @@ internal static class HairlineStyle
 	internal const string MeterFill = "meter-fill";
 
 	/// <summary>The bundle's font asset, falling back to the prefab's own live font.</summary>
-	internal static TMP_FontAsset Font(TMP_FontAsset fallback)
+	internal static TMP_FontAsset Font(TMP_FontAsset fallback = null)
 	{
 		// The bundle font is used only when found and still alive in Unity. Otherwise the caller's
 		// fallback is returned, and that may be null.

@@ -394,7 +394,7 @@ namespace SYVADEX.Themes.Immersive
                 case PlayerMenuPart.Rule:
                     // A name with a tier line (anything other than the default) is drawn at 0.4;
                     // other rules are drawn at 0.3.
-                    look.Image = Ink(VisorMenuInkKind.Frame, PlayerMenuParts.TierLineOf(name) == default(PlayerMenuLevelLine) ? RuleLevel : TierRuleLevel);
+                    look.Image = Ink(VisorMenuInkKind.Frame, PlayerMenuParts.TierLineOf(name) == default(PlayerMenuLine) ? RuleLevel : TierRuleLevel);
                     return look;
                 case PlayerMenuPart.Underline:
                     look.Image = Ink(VisorMenuInkKind.Accent, UnderlineLevel);
