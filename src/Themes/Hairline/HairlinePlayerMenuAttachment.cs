@@ -180,7 +180,7 @@ namespace SYVADEX.Themes.Hairline
             if (float.IsNaN(HairlinePlayerMenuLook.Spacing(role))) return;
             var floor = HairlinePlayerMenuLook.FitFloor(name, parentName);
             _ledger.Apply(text, "characterSpacing", () => text.characterSpacing, value => text.characterSpacing = value,
-                _ => HairlinePlayerMenuLook.FitSpacing(role, PlayerMenuTextFit.Measure(text, role, text.fontSize,
+                stock => HairlinePlayerMenuLook.FitSpacing(role, PlayerMenuTextFit.Measure(text, role, text.fontSize,
                     HairlinePlayerMenuLook.Spacing(role), floor, out _, HairlinePlayerMenuLook.FitOverflow)),
                 () => text != null);
         }
