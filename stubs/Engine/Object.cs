@@ -103,15 +103,17 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-        public static T[] FindObjectsOfType<T>() where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             var found = new List<T>();
             foreach (GameObject go in GameObject.All)
             {
-                if (!go.activeInHierarchy) continue;
+                if (!includeInactive && !go.activeInHierarchy) continue;
                 if (go is T self) found.Add(self);
                 foreach (Component c in go.Components)
-                    if (c is T t && (!(c is Behaviour b) || b.enabled)) found.Add(t);
+                    if (c is T t && (includeInactive || !(c is Behaviour b) || b.enabled)) found.Add(t);
             }
             return found.ToArray();
         }

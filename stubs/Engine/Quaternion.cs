@@ -63,6 +63,11 @@ namespace UnityEngine
             return v + t * q.w + Cross(u, t);
         }
 
+        public static bool operator ==(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w > 0.999999f;
+        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public override bool Equals(object obj) => obj is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+
         static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     }
@@ -142,6 +147,11 @@ namespace UnityEngine
                         r[row * 4 + col] += x[row * 4 + k] * y[k * 4 + col];
             return FromArray(r);
         }
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is Matrix4x4 m && ToArray().AsSpan().SequenceEqual(m.ToArray());
+        public override int GetHashCode() => HashCode.Combine(m00, m11, m22, m03, m13, m23);
 
         float[] ToArray() => new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
 
