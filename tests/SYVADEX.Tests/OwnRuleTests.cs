@@ -82,3 +82,28 @@ namespace SYVADEX.Tests
         }
     }
 }
+
+namespace SYVADEX.Tests
+{
+    public class NativeSettingsDirtyLedgerTests
+    {
+        [Fact]
+        public void OwnMarksAreEchoesAndOnlyAnUnmarkedTrackedFlagMayClear()
+        {
+            var ledger = new NativeSettingsDirtyLedger();
+            Assert.False(ledger.MayClear(true));
+            ledger.Track(false);
+            ledger.BeginOwnMark();
+            ledger.OnStockMark(true);
+            ledger.EndOwnMark();
+            Assert.True(ledger.MayClear(true));
+            Assert.False(ledger.MayClear(false));
+            ledger.OnStockMark(true);
+            Assert.False(ledger.MayClear(true));
+            ledger.OnStockMark(false);
+            Assert.True(ledger.MayClear(true));
+            ledger.Track(true);
+            Assert.False(ledger.MayClear(true));
+        }
+    }
+}
