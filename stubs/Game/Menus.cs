@@ -1,0 +1,131 @@
+// Stand-in for the game's network manager (GameNetworkManager), terminal (Terminal), pause menu (QuickMenuManager),
+// main menu (MenuManager), settings (IngamePlayerSettings), signal translator (SignalTranslator) and scan nodes
+// (ScanNodeProperties): the fields the plug-in reads and the methods it patches.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+    public PlayerControllerB localPlayerController;
+
+    void Awake()
+    {
+        Instance = this;
+        DontDestroyOnLoad(gameObject);
+    }
+
+    /// <summary>Leaves the game: the session's local player is gone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disconnect()
+    {
+        localPlayerController = null;
+    }
+}
+
+public class Terminal : NetworkBehaviour
+{
+    public List<int> scannedEnemyIDs = new List<int>();
+
+    /// <summary>The local player sits at the terminal.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginUsingTerminal() => SetInTerminal(true);
+
+    /// <summary>The local player leaves the terminal.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void QuitTerminal() => SetInTerminal(false);
+
+    static void SetInTerminal(bool at)
+    {
+        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local != null) local.inTerminalMenu = at;
+    }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
+    public GameObject menuContainer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() => CloseQuickMenu();
+
+    /// <summary>The pause menu opens (its container is in the HUD canvas, drawn over the HUD).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OpenQuickMenu() => SetOpen(true);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CloseQuickMenu() => SetOpen(false);
+
+    void SetOpen(bool open)
+    {
+        isMenuOpen = open;
+        if (menuContainer != null) menuContainer.SetActive(open);
+    }
+}
+
+public class MenuManager : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() { }
+}
+
+public class IngamePlayerSettings : MonoBehaviour
+{
+    public class Settings
+    {
+        public bool micEnabled = true, pushToTalk;
+    }
+
+    public static IngamePlayerSettings Instance;
+    public Settings settings = new Settings();
+    public bool flipCamera;
+    Settings unsavedSettings = new Settings();
+    bool changesNotApplied;
+
+    void Awake() => Instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveChangedSettings()
+    {
+        settings = new Settings { micEnabled = unsavedSettings.micEnabled, pushToTalk = unsavedSettings.pushToTalk };
+        SetChangesNotAppliedTextVisible(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DiscardChangedSettings()
+    {
+        unsavedSettings = new Settings { micEnabled = settings.micEnabled, pushToTalk = settings.pushToTalk };
+        SetChangesNotAppliedTextVisible(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetSettingsToDefault()
+    {
+        settings = new Settings();
+        unsavedSettings = new Settings();
+        SetChangesNotAppliedTextVisible(false);
+    }
+
+    /// <summary>Shows or hides the "changes not applied" mark of the settings page.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetChangesNotAppliedTextVisible(bool visible = true) => changesNotApplied = visible;
+}
+
+public class SignalTranslator : NetworkBehaviour
+{
+    public AudioClip startTransmissionSFX = AudioClip.Create("StartTransmission", 4410, 1, 44100, false);
+    public AudioClip finishTypingSFX = AudioClip.Create("FinishTyping", 4410, 1, 44100, false);
+    public AudioClip[] typeTextClips = { AudioClip.Create("TypeText1", 4410, 1, 44100, false), AudioClip.Create("TypeText2", 4410, 1, 44100, false) };
+}
+
+public class ScanNodeProperties : MonoBehaviour
+{
+    public string headerText = "Object";
+    public int nodeType;
+    public int scrapValue;
+    public int creatureScanID = -1;
+}
