@@ -82,7 +82,7 @@ public partial class HUDManager : NetworkBehaviour
 
     const float ScanRange = 80f;
 
-    int nextBoxIndex;
+    int nextBoxIndex, bottomBoxIndex;
     bool hudHidden;
     Terminal terminalScript;
     int previousHours;
@@ -329,6 +329,7 @@ public partial class HUDManager : NetworkBehaviour
         box.valueText.text = "Value: $" + item.scrapValue;
         box.UIContainer.gameObject.SetActive(true);
         UIAudio.PlayOneShot(item.scrapValue >= 80 ? displayCollectedScrapSFX : displayCollectedScrapSFXSmall);
+        bottomBoxIndex = nextBoxIndex;
         nextBoxIndex = (nextBoxIndex + 1) % ScrapItemBoxes.Length;
     }
 

@@ -99,6 +99,7 @@ public partial class HUDManager
 
         // Bottom left: the chat.
         Chat = Element(hud, "Chat");
+        Make<Image>(Chat.canvasGroup.transform, "Plate");
         chatText = Text(Chat.canvasGroup.transform, "ChatText", "");
         chatTextField = Make<TMP_InputField>(Chat.canvasGroup.transform, "InputField");
         chatTextField.textComponent = Text(chatTextField.transform, "Text", "");
@@ -168,12 +169,25 @@ public partial class HUDManager
 
         // End of round: quota panels, report, rank, fired screen, desk sale, hold-to-leave.
         reachedProfitQuotaAnimator = Make<Animator>(hud, "ProfitQuotaPanels");
-        profitQuotaDaysLeftText = Text(Make<Image>(reachedProfitQuotaAnimator.transform, "DaysLeft").transform, "Text", "");
-        profitQuotaDaysLeftText2 = Text(profitQuotaDaysLeftText.transform.parent, "Text2", "");
-        reachedProfitQuotaBonusText = Text(Make<Image>(reachedProfitQuotaAnimator.transform, "MetQuota").transform, "MetQuotaText", "");
-        newProfitQuotaText = Text(Make<Image>(reachedProfitQuotaAnimator.transform, "NewQuota").transform, "Text", "");
+        Transform daysMask = Make<RectTransform>(Make<RectTransform>(Make<Image>(reachedProfitQuotaAnimator.transform, "DaysLeft").transform, "Viewport"), "Mask");
+        profitQuotaDaysLeftText = Text(daysMask, "Text", "");
+        profitQuotaDaysLeftText2 = Text(daysMask, "Text2", "");
+        Transform quotaMask = Make<RectTransform>(Make<Image>(reachedProfitQuotaAnimator.transform, "NewQuota").transform, "Mask");
+        newProfitQuotaText = Text(quotaMask, "Text", "");
+        Text(quotaMask, "MetQuotaText", "QUOTA REACHED");
+        Transform met = Make<RectTransform>(reachedProfitQuotaAnimator.transform, "MetQuota");
+        reachedProfitQuotaBonusText = Text(Make<Image>(met, "Image").transform, "BonusText", "");
         endgameStatsAnimator = Make<Animator>(root, "EndgameStats");
-        Transform report = Make<Image>(endgameStatsAnimator.transform, "Text").transform;
+        Transform card = endgameStatsAnimator.transform;
+        Make<Image>(card, "BGBoxes");
+        Make<Image>(card, "Lines");
+        Transform report = Make<Image>(card, "Text").transform;
+        Transform penalty = Make<RectTransform>(card, "Penalty");
+        Make<Image>(penalty, "Image");
+        Text(penalty, "Header", "FINES");
+        Make<Image>(penalty, "DividingLine");
+        Transform totals = Make<RectTransform>(penalty, "PointTotalsContainer");
+        Make<Image>(penalty, "Image (1)");
         statsUIElements = new EndOfGameStatUIElements
         {
             playerNamesText = new TextMeshProUGUI[4],
@@ -182,11 +196,11 @@ public partial class HUDManager
             gradeLetter = Text(report, "GradeLetter", ""),
             quotaNumerator = Text(report, "QuotaNumerator", ""),
             quotaDenominator = Text(report, "QuotaDenominator", ""),
-            penaltyAddition = Text(Make<RectTransform>(report, "Penalty"), "PenaltyAddition", ""),
+            penaltyAddition = Text(totals, "PenaltyAddition", ""),
+            penaltyTotal = Text(totals, "PenaltyTotal", ""),
             challengeCollectedText = Text(report, "ChallengeCollected", ""),
             challengeRankText = Text(report, "ChallengeRank", ""),
         };
-        statsUIElements.penaltyTotal = Text(statsUIElements.penaltyAddition.transform.parent, "PenaltyTotal", "");
         for (int i = 0; i < 4; i++)
         {
             Transform row = Make<RectTransform>(report, "PlayerSlot" + i);
@@ -194,13 +208,17 @@ public partial class HUDManager
             statsUIElements.playerNotesText[i] = Text(row, "Notes", "");
             statsUIElements.playerStates[i] = Make<Image>(row, "State");
         }
+        Text(report, "AllDead", "").enabled = false;
         EndOfRunStatsText = Text(report, "EndOfRunStats", "");
-        playerLevelBoxAnimator = Make<Animator>(endgameStatsAnimator.transform, "LevelUp");
-        Transform levelBox = Make<Image>(playerLevelBoxAnimator.transform, "LevelUpBox").transform;
-        playerLevelMeter = Make<Image>(levelBox, "LevelUpMeter");
+        playerLevelBoxAnimator = Make<Animator>(card, "LevelUp");
+        Transform level = playerLevelBoxAnimator.transform;
+        Make<Image>(level, "Image");
+        Make<Image>(level, "Image (2)");
+        playerLevelMeter = Make<Image>(level, "LevelUpMeter");
         playerLevelMeter.type = Image.Type.Filled;
-        playerLevelText = Text(levelBox, "Header (1)", "");
-        playerLevelXPCounter = Text(levelBox, "Total", "");
+        playerLevelText = Text(level, "Header (1)", "");
+        playerLevelXPCounter = Text(level, "Total", "");
+        Make<Image>(level, "LevelUpBox");
         gameOverAnimator = Make<Animator>(root, "GameOverScreen");
         playersFiredAnimator = Make<Animator>(root, "PlayersFired");
         Make<Image>(playersFiredAnimator.transform, "MaskImage");

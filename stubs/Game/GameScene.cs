@@ -1,0 +1,23 @@
+// Stand-in for the game's gameplay scene as a whole: not a class of the game, but the stand-in's way to load it.
+// Load makes the scene active under the game's scene name and creates the game's objects in the order the scene
+// holds them; each one's Awake sets its instance, as in the game.
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class GameScene
+{
+    public const string Name = "SampleSceneRelay";
+
+    /// <summary>Loads the gameplay scene: network manager, settings, ship and round (with the local player),
+    /// day clock, terminal, then the HUD. Returns the HUD.</summary>
+    public static HUDManager Load()
+    {
+        SceneManager.LoadScene(Name);
+        if (GameNetworkManager.Instance == null) new GameObject("NetworkManager").AddComponent<GameNetworkManager>();
+        new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
+        new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+        new GameObject("Terminal").AddComponent<Terminal>();
+        return new GameObject("Systems").AddComponent<HUDManager>();
+    }
+}
