@@ -1,0 +1,98 @@
+// Stand-in for TextMesh Pro's TMP_FontAsset and TMP_Character, and UnityEngine.TextCore's FaceInfo, Glyph and
+// GlyphMetrics: a font holds its face metrics, material, atlas textures, fallbacks and the characters it has. A
+// dynamic font (from CreateFontAsset) adds any character asked of it, with an advance of half its point size.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.TextCore;
+using UnityEngine.TextCore.LowLevel;
+
+namespace TMPro
+{
+    public enum AtlasPopulationMode { Static, Dynamic }
+
+    public class TMP_FontAsset : Object
+    {
+        public Material material;
+        public Texture2D[] atlasTextures = new Texture2D[1];
+        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
+        internal AtlasPopulationMode PopulationMode;
+
+        public FaceInfo faceInfo { get; set; }
+        public Texture2D atlasTexture => atlasTextures != null && atlasTextures.Length > 0 ? atlasTextures[0] : null;
+        public Dictionary<uint, TMP_Character> characterLookupTable { get; } = new Dictionary<uint, TMP_Character>();
+
+        public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,
+            int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
+        {
+            if (font == null) return null;
+            return new TMP_FontAsset
+            {
+                name = font.name,
+                PopulationMode = atlasPopulationMode,
+                faceInfo = new FaceInfo { pointSize = samplingPointSize, scale = 1f, capLine = samplingPointSize * 0.7f },
+            };
+        }
+
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
+        {
+            if (characterLookupTable.ContainsKey(character)) return true;
+            if (tryAddCharacter && PopulationMode == AtlasPopulationMode.Dynamic)
+            {
+                Add(character);
+                return true;
+            }
+            if (searchFallbacks)
+                foreach (TMP_FontAsset fallback in fallbackFontAssetTable)
+                    if (fallback != null && fallback.HasCharacter(character, true, tryAddCharacter)) return true;
+            return false;
+        }
+
+        public bool TryAddCharacters(string characters, out string missingCharacters)
+        {
+            var missing = new System.Text.StringBuilder();
+            foreach (char c in characters)
+            {
+                if (characterLookupTable.ContainsKey(c)) continue;
+                if (PopulationMode == AtlasPopulationMode.Dynamic) Add(c);
+                else missing.Append(c);
+            }
+            missingCharacters = missing.ToString();
+            return missing.Length == 0;
+        }
+
+        void Add(char c) => characterLookupTable[c] = new TMP_Character
+        {
+            glyph = new Glyph { metrics = new GlyphMetrics { horizontalAdvance = faceInfo.pointSize * 0.5f } },
+        };
+    }
+
+    public class TMP_Character
+    {
+        public Glyph glyph { get; set; }
+    }
+}
+
+namespace UnityEngine.TextCore
+{
+    public struct FaceInfo
+    {
+        public int pointSize { get; set; }
+        public float scale { get; set; }
+        public float capLine { get; set; }
+    }
+
+    public class Glyph
+    {
+        public GlyphMetrics metrics { get; set; }
+    }
+
+    public struct GlyphMetrics
+    {
+        public float horizontalAdvance { get; set; }
+    }
+}
+
+namespace UnityEngine.TextCore.LowLevel
+{
+    public enum GlyphRenderMode { SDFAA = 4169 }
+}
