@@ -25,10 +25,36 @@ namespace TMPro
         Vector4 _margin;
         int _maxVisibleLines = 99999;
         bool _havePropertiesChanged = true;
+        TMP_TextInfo _textInfo = new TMP_TextInfo();
+        int _ownerId;
 
-        public event Action<TMP_TextInfo> OnPreRenderText;
+        protected TMP_Text() { _ownerId = GetInstanceID(); }
 
-        public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
+        Action<TMP_TextInfo> _onPreRenderText;
+
+        public event Action<TMP_TextInfo> OnPreRenderText
+        {
+            add { Own(); _onPreRenderText += value; }
+            remove { Own(); _onPreRenderText -= value; }
+        }
+
+        /// <summary>A copy made by Instantiate starts with text data and subscribers of its own.</summary>
+        void Own()
+        {
+            if (_ownerId == GetInstanceID()) return;
+            _ownerId = GetInstanceID();
+            _textInfo = new TMP_TextInfo();
+            _onPreRenderText = null;
+        }
+
+        public TMP_TextInfo textInfo
+        {
+            get
+            {
+                Own();
+                return _textInfo;
+            }
+        }
         public Bounds textBounds { get; private set; }
 
         public virtual string text
@@ -96,6 +122,13 @@ namespace TMPro
         void Changed() => havePropertiesChanged = true;
 
         public void UpdateMeshPadding() { }
+
+        public override void OnEnable()
+        {
+            Own();
+            _havePropertiesChanged = true;
+            base.OnEnable();
+        }
 
         public override void OnRectTransformDimensionsChange()
         {
@@ -266,7 +299,7 @@ namespace TMPro
             if (lines.Count > _maxVisibleLines) lines.RemoveRange(_maxVisibleLines, lines.Count - _maxVisibleLines);
             if (_overflowMode != TextOverflowModes.Overflow) Cut(lines, size, box);
             Fill(lines, size, box);
-            OnPreRenderText?.Invoke(textInfo);
+            _onPreRenderText?.Invoke(textInfo);
             Upload();
         }
 

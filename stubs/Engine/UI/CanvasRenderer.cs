@@ -10,11 +10,11 @@ namespace UnityEngine
         float _alpha = 1f;
         bool _cull;
         Matrix4x4 _renderedAt;
-        internal readonly List<UIVertex> MeshVertices = new List<UIVertex>();
-        internal readonly List<int> MeshIndices = new List<int>();
+        UIVertex[] _vertices = new UIVertex[0];
+        int[] _indices = new int[0];
 
-        public IReadOnlyList<UIVertex> Vertices => MeshVertices;
-        public IReadOnlyList<int> Indices => MeshIndices;
+        public IReadOnlyList<UIVertex> Vertices => _vertices;
+        public IReadOnlyList<int> Indices => _indices;
         public Rect ClipRect { get; private set; }
 
         public bool cull
@@ -65,16 +65,14 @@ namespace UnityEngine
 
         internal void SetMesh(List<UIVertex> vertices, List<int> indices)
         {
-            MeshVertices.Clear();
-            MeshVertices.AddRange(vertices);
-            MeshIndices.Clear();
-            MeshIndices.AddRange(indices);
+            _vertices = vertices.ToArray();
+            _indices = indices.ToArray();
         }
 
         public void Clear()
         {
-            MeshVertices.Clear();
-            MeshIndices.Clear();
+            _vertices = new UIVertex[0];
+            _indices = new int[0];
         }
     }
 }
