@@ -1,8 +1,8 @@
 // Stand-in for Unity's UnityEngine.Canvas and RenderMode. A root canvas (no enabled canvas above it) that is not in
 // world space is fitted to the Screen: its rect is the screen size over its scale factor. The canvas render step
 // (EngineLoop.RenderSteps key 0) fits the roots, sends OnRectTransformDimensionsChange to components whose rect
-// changed, then raises willRenderCanvases, whose first handler is the CanvasUpdateRegistry (layout, clipping,
-// graphic rebuilds).
+// changed, then raises willRenderCanvases: first the CanvasUpdateRegistry's update (layout, clipping, graphic
+// rebuilds), as Unity's registry is its first subscriber, then the handlers src added.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,8 +26,10 @@ namespace UnityEngine
         static Canvas()
         {
             EngineLoop.RenderSteps.Add(0, Render);
-            _ = CanvasUpdateRegistry.instance;
         }
+
+        /// <summary>Touching Canvas puts its render step into the frame loop (through the static constructor).</summary>
+        internal static void HookRenderStep() { }
 
         public RenderMode renderMode { get; set; }
 
@@ -99,6 +101,7 @@ namespace UnityEngine
 
         static void SendWillRenderCanvases()
         {
+            CanvasUpdateRegistry.instance.PerformUpdate();
             if (willRenderCanvases == null) return;
             foreach (WillRenderCanvases handler in willRenderCanvases.GetInvocationList().Cast<WillRenderCanvases>())
             {

@@ -177,6 +177,16 @@ namespace UnityEngine
             }
         }
 
+        public Vector3 anchoredPosition3D
+        {
+            get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z);
+            set
+            {
+                anchoredPosition = value;
+                localPosition = new Vector3(localPosition.x, localPosition.y, value.z);
+            }
+        }
+
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
 
         /// <summary>The parent-local point the anchors and pivot put the anchored position at.</summary>

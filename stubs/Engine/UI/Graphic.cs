@@ -135,6 +135,12 @@ namespace UnityEngine.UI
             }
         }
 
+        /// <summary>A graphic un-culled while dirty goes back into the rebuild queue.</summary>
+        public virtual void OnCullingChanged()
+        {
+            if (!canvasRenderer.cull && (VerticesDirty || MaterialDirty)) CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
+        }
+
         public virtual void LayoutComplete() { }
         public virtual void GraphicUpdateComplete() { }
         public bool IsDestroyed() => this == null;
@@ -251,10 +257,7 @@ namespace UnityEngine.UI
 
         public static CanvasUpdateRegistry instance => s_Instance ??= new CanvasUpdateRegistry();
 
-        CanvasUpdateRegistry()
-        {
-            Canvas.willRenderCanvases += PerformUpdate;
-        }
+        CanvasUpdateRegistry() => Canvas.HookRenderStep();
 
         public static bool IsRebuildingLayout() => s_Layout;
         public static bool IsRebuildingGraphics() => s_Graphics;
@@ -276,7 +279,8 @@ namespace UnityEngine.UI
             return true;
         }
 
-        void PerformUpdate()
+        /// <summary>Runs first whenever the canvases are about to render (Canvas raises it before willRenderCanvases).</summary>
+        internal void PerformUpdate()
         {
             s_Layout = true;
             ICanvasElement[] layout = Take(_layout);
