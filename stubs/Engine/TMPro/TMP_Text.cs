@@ -143,8 +143,6 @@ namespace TMPro
             if (_havePropertiesChanged) GenerateTextMesh();
         }
 
-        public override void UpdateGeometry() => GenerateTextMesh();
-
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             if (ignoreActiveState || isActiveAndEnabled) GenerateTextMesh();

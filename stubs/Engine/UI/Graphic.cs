@@ -128,11 +128,7 @@ namespace UnityEngine.UI
                 VerticesDirty = false;
                 UpdateGeometry();
             }
-            if (MaterialDirty)
-            {
-                MaterialDirty = false;
-                UpdateMaterial();
-            }
+            MaterialDirty = false;
         }
 
         /// <summary>A graphic un-culled while dirty goes back into the rebuild queue.</summary>
@@ -141,22 +137,20 @@ namespace UnityEngine.UI
             if (!canvasRenderer.cull && (VerticesDirty || MaterialDirty)) CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
         }
 
-        public virtual void LayoutComplete() { }
-        public virtual void GraphicUpdateComplete() { }
-        public bool IsDestroyed() => this == null;
+        void ICanvasElement.LayoutComplete() { }
+        void ICanvasElement.GraphicUpdateComplete() { }
+        bool ICanvasElement.IsDestroyed() => this == null;
 
         /// <summary>Builds the mesh: OnPopulateMesh, then every enabled IMeshModifier on this object, into the renderer.</summary>
-        public virtual void UpdateGeometry()
+        void UpdateGeometry()
         {
             VertexHelper vh = s_VertexHelper;
+            vh.Clear();
             if (rectTransform.rect.width >= 0f && rectTransform.rect.height >= 0f) OnPopulateMesh(vh);
-            else vh.Clear();
             foreach (IMeshModifier modifier in GetComponents<IMeshModifier>())
                 if (!(modifier is Behaviour b) || b.isActiveAndEnabled) modifier.ModifyMesh(vh);
             canvasRenderer.SetMesh(vh.Vertices, vh.Indices);
         }
-
-        internal void UpdateMaterial() { }
 
         /// <summary>The default mesh: one quad over the rect in the graphic's colour.</summary>
         public virtual void OnPopulateMesh(VertexHelper vh)
