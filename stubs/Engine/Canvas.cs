@@ -43,7 +43,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isRootCanvas => Above() == null;
+        internal bool isRootCanvas => Above() == null;
 
         public Canvas rootCanvas
         {

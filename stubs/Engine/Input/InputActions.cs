@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem
 {
     public enum InputActionChange { BoundControlsChanged = 8 }
 
-    public enum InputDeviceChange { Added, Removed }
+    public enum InputDeviceChange { Added }
 
     public static class InputSystem
     {

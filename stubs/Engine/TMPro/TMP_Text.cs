@@ -83,12 +83,6 @@ namespace TMPro
 
         public override Color color { get => base.color; set { if (base.color != value) { base.color = value; Changed(); } } }
 
-        public float alpha
-        {
-            get => color.a;
-            set { Color c = color; c.a = value; color = c; }
-        }
-
         public float fontSize
         {
             get => _fontSize;

@@ -24,7 +24,7 @@ namespace TMPro
     [System.Flags]
     public enum FontStyles { UpperCase = 16 }
 
-    public enum TMP_TextElementType { Character, Sprite }
+    public enum TMP_TextElementType { Character }
 
     [System.Flags]
     public enum TMP_VertexDataUpdateFlags { Vertices = 1, Uv0 = 2 }

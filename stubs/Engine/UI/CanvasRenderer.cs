@@ -43,7 +43,6 @@ namespace UnityEngine
         }
 
         public void SetAlpha(float alpha) => _alpha = alpha;
-        public float GetAlpha() => _alpha;
 
         /// <summary>The renderer's alpha times the alphas of the CanvasGroups above it, up to one that ignores its parents.</summary>
         public float GetInheritedAlpha()
@@ -69,7 +68,7 @@ namespace UnityEngine
             _indices = indices.ToArray();
         }
 
-        public void Clear()
+        internal void Clear()
         {
             _vertices = new UIVertex[0];
             _indices = new int[0];

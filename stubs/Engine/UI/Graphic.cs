@@ -169,7 +169,7 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic
     {
-        bool _maskable = true;
+        bool _maskable = true, _clipped;
 
         public bool maskable
         {
@@ -191,40 +191,43 @@ namespace UnityEngine.UI
         public override void OnDisable()
         {
             base.OnDisable();
-            if (GetComponent<CanvasRenderer>() != null)
-            {
-                canvasRenderer.DisableRectClipping();
-                canvasRenderer.cull = false;
-            }
+            RecalculateClipping();
         }
 
         public override void OnTransformParentChanged()
         {
             base.OnTransformParentChanged();
-            if (isActiveAndEnabled) RecalculateClipping();
+            RecalculateClipping();
         }
 
-        /// <summary>Takes the clip of the enabled RectMask2Ds above (their canvas rects intersected) and culls against it.</summary>
+        /// <summary>
+        /// Takes the clip of the enabled RectMask2Ds above (their canvas rects intersected) and culls against it; a
+        /// graphic that leaves its masks is unclipped and unculled.
+        /// </summary>
         public virtual void RecalculateClipping()
         {
-            if (!_maskable || !isActiveAndEnabled || RectMask2D.ClipFor(transform.parent, canvas, out Rect clip) == 0)
+            if (_maskable && isActiveAndEnabled && RectMask2D.ClipFor(transform.parent, canvas, out Rect clip) > 0)
             {
-                canvasRenderer.DisableRectClipping();
-                Cull(default, false, true);
-                return;
+                _clipped = true;
+                canvasRenderer.EnableRectClipping(clip);
+                Cull(clip, true);
             }
-            canvasRenderer.EnableRectClipping(clip);
-            Cull(clip, true);
+            else if (_clipped)
+            {
+                _clipped = false;
+                canvasRenderer.DisableRectClipping();
+                SetCull(false);
+            }
         }
 
-        public virtual void Cull(Rect clipRect, bool validRect) => Cull(clipRect, validRect, false);
+        public virtual void Cull(Rect clipRect, bool validRect) =>
+            SetCull(!validRect || !Overlaps(clipRect, RectMask2D.CanvasRect(rectTransform, canvas)));
 
-        void Cull(Rect clipRect, bool validRect, bool unclipped)
+        void SetCull(bool cull)
         {
-            bool cull = !unclipped && (!validRect || !Overlaps(clipRect, RectMask2D.CanvasRect(rectTransform, canvas)));
             if (canvasRenderer.cull == cull) return;
             canvasRenderer.cull = cull;
-            if (!cull) SetVerticesDirty();
+            OnCullingChanged();
         }
 
         static bool Overlaps(Rect a, Rect b) => b.xMax > a.xMin && b.xMin < a.xMax && b.yMax > a.yMin && b.yMin < a.yMax;

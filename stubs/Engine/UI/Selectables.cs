@@ -38,7 +38,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable { }
 
-    public class Scrollbar : Selectable, IDragHandler, IPointerUpHandler
+    public class Scrollbar : Selectable
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnDrag(PointerEventData eventData) { }
@@ -49,7 +49,7 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable { }
 
-    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
+    public class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
 
