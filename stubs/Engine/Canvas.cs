@@ -32,6 +32,7 @@ namespace UnityEngine
         internal static void HookRenderStep() { }
 
         public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
 
         public float scaleFactor
         {

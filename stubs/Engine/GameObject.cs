@@ -40,6 +40,7 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string value) => tag == value;
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
 
         public static GameObject Find(string name)
         {

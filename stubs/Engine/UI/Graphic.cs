@@ -12,14 +12,16 @@ namespace UnityEngine.UI
     {
         static readonly VertexHelper s_VertexHelper = new VertexHelper();
         static Material s_DefaultUI;
-        public static Texture2D s_WhiteTexture;
+        public static Texture2D s_WhiteTexture = Texture2D.whiteTexture;
 
         Color _color = Color.white;
         Material _material;
         bool _raycastTarget = true;
         internal bool VerticesDirty, MaterialDirty;
 
-        public static Material defaultGraphicMaterial => s_DefaultUI ??= new Material { name = "Default UI Material" };
+        /// <summary>Unity's default UI material: the "UI/Default" shader.</summary>
+        public static Material defaultGraphicMaterial =>
+            s_DefaultUI ??= new Material(Shader.Find("UI/Default") ?? Shader.Create("UI/Default")) { name = "Default UI Material" };
 
         public virtual Color color
         {

@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.Screen and RectTransformUtility. The screen is 1920x1080 until a host or test
 // calls Screen.SetSize (not Unity API) or sets safeArea (a setter Unity lacks); the safe area is the whole screen
-// unless set. Screen-space canvases carry no camera here, so screen points are world points.
+// unless set. Every screen-space canvas is fitted to the screen here as an overlay is, whatever its camera, so a
+// point on a canvas is its own screen point and RectTransformUtility passes points through without the camera.
 namespace UnityEngine
 {
     public static class Screen
@@ -26,6 +27,14 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new Vector2(worldPoint.x, worldPoint.y);
+
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = rect.InverseTransformPoint(screenPoint);
+            return true;
+        }
+
         internal static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
         {
             Vector3 local = rect.InverseTransformPoint(screenPoint);
