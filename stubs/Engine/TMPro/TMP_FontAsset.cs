@@ -1,6 +1,7 @@
 // Stand-in for TextMesh Pro's TMP_FontAsset and TMP_Character, and UnityEngine.TextCore's FaceInfo, Glyph and
 // GlyphMetrics: a font holds its face metrics, material, atlas textures, fallbacks and the characters it has. A
-// dynamic font (from CreateFontAsset) adds any character asked of it, with an advance of half its point size.
+// dynamic font (from CreateFontAsset: a blank atlas and a distance-field material on it) adds any character asked
+// of it, with an advance of half its point size.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.TextCore;
@@ -25,9 +26,15 @@ namespace TMPro
             int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
         {
             if (font == null) return null;
+            var atlas = new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false) { name = font.name + " Atlas" };
+            var material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = font.name + " Atlas Material" };
+            material.SetTexture(ShaderUtilities.ID_MainTex, atlas);
+            material.SetFloat(ShaderUtilities.ID_GradientScale, atlasPadding + 1);
             return new TMP_FontAsset
             {
                 name = font.name,
+                material = material,
+                atlasTextures = new[] { atlas },
                 PopulationMode = atlasPopulationMode,
                 faceInfo = new FaceInfo { pointSize = samplingPointSize, scale = 1f, capLine = samplingPointSize * 0.7f },
             };
