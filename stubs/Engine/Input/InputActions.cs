@@ -14,8 +14,9 @@ namespace UnityEngine.InputSystem
     public static class InputSystem
     {
         public static InputActionAsset actions { get; set; }
-        public static event Action<object, InputActionChange> onActionChange;
-        public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
+        /// <summary>Bindings and devices never change here, so these events are never raised.</summary>
+        public static event Action<object, InputActionChange> onActionChange { add { } remove { } }
+        public static event Action<InputDevice, InputDeviceChange> onDeviceChange { add { } remove { } }
     }
 
     public class InputActionAsset : Object

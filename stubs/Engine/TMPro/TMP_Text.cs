@@ -152,26 +152,25 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float size = _autoSize ? _fontSizeMax : _fontSizeBase;
-            List<List<Glyph>> lines = Lay(Parse(text ?? ""), size, _wordWrapping ? width - _margin.x - _margin.z : float.PositiveInfinity);
+            List<List<Letter>> lines = Lay(Parse(text ?? ""), size, _wordWrapping ? width - _margin.x - _margin.z : float.PositiveInfinity);
             float widest = 0f;
-            foreach (List<Glyph> line in lines) widest = Mathf.Max(widest, line.Count * Advance(size));
+            foreach (List<Letter> line in lines) widest = Mathf.Max(widest, line.Count * Advance(size));
             return new Vector2(widest + _margin.x + _margin.z, lines.Count * LineHeight(size) + _margin.y + _margin.w);
         }
 
-        struct Glyph
+        struct Letter
         {
             public char Character;
             public Color32 Color;
-            public bool Tinted;
         }
 
         float Advance(float size) => size * (0.5f + _characterSpacing * 0.01f);
         float LineHeight(float size) => size * (1f + _lineSpacing * 0.01f);
 
         /// <summary>The characters of the text without its rich-text tags, with the colours the tags give them.</summary>
-        List<Glyph> Parse(string source)
+        List<Letter> Parse(string source)
         {
-            var glyphs = new List<Glyph>(source.Length);
+            var glyphs = new List<Letter>(source.Length);
             var colors = new Stack<Color32>();
             byte? alphaTag = null;
             bool noParse = false;
@@ -197,7 +196,7 @@ namespace TMPro
                 Color32 color = colors.Count > 0 && !_overrideColorTags ? colors.Peek() : (Color32)this.color;
                 if (alphaTag.HasValue) color.a = alphaTag.Value;
                 if ((_fontStyle & FontStyles.UpperCase) != 0) c = char.ToUpperInvariant(c);
-                glyphs.Add(new Glyph { Character = c, Color = color, Tinted = colors.Count > 0 });
+                glyphs.Add(new Letter { Character = c, Color = color });
             }
             return glyphs;
         }
@@ -237,22 +236,22 @@ namespace TMPro
         }
 
         /// <summary>Splits the characters into lines at line breaks, and at spaces where a line would pass wrapWidth.</summary>
-        List<List<Glyph>> Lay(List<Glyph> glyphs, float size, float wrapWidth)
+        List<List<Letter>> Lay(List<Letter> glyphs, float size, float wrapWidth)
         {
-            var lines = new List<List<Glyph>> { new List<Glyph>() };
+            var lines = new List<List<Letter>> { new List<Letter>() };
             int perLine = float.IsInfinity(wrapWidth) || wrapWidth <= 0f ? int.MaxValue : Math.Max(1, (int)Math.Floor(wrapWidth / Advance(size) + 1e-4f));
-            foreach (Glyph g in glyphs)
+            foreach (Letter g in glyphs)
             {
-                List<Glyph> line = lines[lines.Count - 1];
+                List<Letter> line = lines[lines.Count - 1];
                 if (g.Character == '\n')
                 {
-                    lines.Add(new List<Glyph>());
+                    lines.Add(new List<Letter>());
                     continue;
                 }
                 if (line.Count >= perLine && g.Character != ' ')
                 {
                     int space = line.FindLastIndex(x => x.Character == ' ');
-                    var next = new List<Glyph>();
+                    var next = new List<Letter>();
                     if (space >= 0)
                     {
                         next.AddRange(line.GetRange(space + 1, line.Count - space - 1));
@@ -278,7 +277,7 @@ namespace TMPro
         {
             _havePropertiesChanged = false;
             Rect box = InnerRect();
-            List<Glyph> glyphs = Parse(_text);
+            List<Letter> glyphs = Parse(_text);
             float wrap = _wordWrapping ? box.width : float.PositiveInfinity;
             float size = _fontSizeBase;
             if (_autoSize)
@@ -287,7 +286,7 @@ namespace TMPro
                 while (size > _fontSizeMin && !Fits(Lay(glyphs, size, wrap), size, box)) size = Mathf.Max(_fontSizeMin, size - 1f);
             }
             _fontSize = size;
-            List<List<Glyph>> lines = Lay(glyphs, size, wrap);
+            List<List<Letter>> lines = Lay(glyphs, size, wrap);
             if (lines.Count > _maxVisibleLines) lines.RemoveRange(_maxVisibleLines, lines.Count - _maxVisibleLines);
             if (_overflowMode != TextOverflowModes.Overflow) Cut(lines, size, box);
             Fill(lines, size, box);
@@ -295,16 +294,16 @@ namespace TMPro
             Upload();
         }
 
-        bool Fits(List<List<Glyph>> lines, float size, Rect box)
+        bool Fits(List<List<Letter>> lines, float size, Rect box)
         {
             if (lines.Count * LineHeight(size) > box.height + 1e-3f) return false;
-            foreach (List<Glyph> line in lines)
+            foreach (List<Letter> line in lines)
                 if (line.Count * Advance(size) > box.width + 1e-3f) return false;
             return true;
         }
 
         /// <summary>Truncate and Ellipsis drop the lines below the rect and the characters past its right edge.</summary>
-        void Cut(List<List<Glyph>> lines, float size, Rect box)
+        void Cut(List<List<Letter>> lines, float size, Rect box)
         {
             int keep = Math.Max(1, (int)Math.Floor(box.height / LineHeight(size) + 1e-4f));
             bool cut = lines.Count > keep;
@@ -312,22 +311,22 @@ namespace TMPro
             int perLine = Math.Max(0, (int)Math.Floor(box.width / Advance(size) + 1e-4f));
             for (int i = 0; i < lines.Count; i++)
             {
-                List<Glyph> line = lines[i];
+                List<Letter> line = lines[i];
                 bool over = line.Count > perLine;
                 if (over) line.RemoveRange(perLine, line.Count - perLine);
                 if (_overflowMode == TextOverflowModes.Ellipsis && (over || cut && i == lines.Count - 1) && line.Count > 0)
-                    line[line.Count - 1] = new Glyph { Character = '…', Color = line[line.Count - 1].Color };
+                    line[line.Count - 1] = new Letter { Character = '…', Color = line[line.Count - 1].Color };
             }
         }
 
-        void Fill(List<List<Glyph>> lines, float size, Rect box)
+        void Fill(List<List<Letter>> lines, float size, Rect box)
         {
             TMP_TextInfo info = textInfo;
             int count = 0, visible = 0;
-            foreach (List<Glyph> line in lines) count += line.Count + 1;
+            foreach (List<Letter> line in lines) count += line.Count + 1;
             count--;
-            foreach (List<Glyph> line in lines)
-                foreach (Glyph g in line)
+            foreach (List<Letter> line in lines)
+                foreach (Letter g in line)
                     if (!char.IsWhiteSpace(g.Character)) visible++;
             if (info.characterInfo.Length < Math.Max(count, 1)) info.characterInfo = new TMP_CharacterInfo[Math.Max(count, 8)];
             ref TMP_MeshInfo mesh = ref info.meshInfo[0];
@@ -353,11 +352,11 @@ namespace TMPro
             int c = 0, v = 0;
             for (int l = 0; l < lines.Count; l++)
             {
-                List<Glyph> line = lines[l];
+                List<Letter> line = lines[l];
                 float width = line.Count * advance;
                 float x = (align & 1) != 0 ? box.xMin : (align & 4) != 0 ? box.xMax - width : box.center.x - width / 2f;
                 float baseline = top - l * lineHeight - size * 0.8f;
-                foreach (Glyph g in line)
+                foreach (Letter g in line)
                 {
                     bool shown = !char.IsWhiteSpace(g.Character);
                     info.characterInfo[c++] = new TMP_CharacterInfo

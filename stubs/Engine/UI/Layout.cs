@@ -10,7 +10,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class AspectRatioFitter : EventSystems.UIBehaviour
     {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { None, FitInParent = 3 }
 
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
