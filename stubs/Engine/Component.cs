@@ -86,6 +86,7 @@ namespace UnityEngine
         internal void Added()
         {
             Awoken = Started = Enabled = false;
+            if (this is MonoBehaviour mono) mono.Coroutines = new List<Coroutine>();
             EngineLoop.Behaviours.Add(this);
             if (gameObject.activeInHierarchy) ActiveChanged(true);
         }
@@ -127,7 +128,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        internal List<Coroutine> Coroutines = new List<Coroutine>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
