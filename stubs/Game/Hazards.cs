@@ -31,7 +31,7 @@ public class EnemyAICollisionDetect : MonoBehaviour
 public class Turret : NetworkBehaviour
 {
     public Transform aimPoint;
-    public PlayerControllerB target;
+    float _cooldown;
 
     void Awake()
     {
@@ -39,11 +39,15 @@ public class Turret : NetworkBehaviour
         aimPoint.SetParent(transform, false);
     }
 
-    /// <summary>Fires at the player it targets.</summary>
+    /// <summary>Fires at the local player within its range, once a second.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (target != null && !target.isPlayerDead) target.DamagePlayer(50, CauseOfDeath.Gunshots);
+        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        _cooldown -= Time.deltaTime;
+        if (local == null || local.isPlayerDead || _cooldown > 0f || Vector3.Distance(local.transform.position, transform.position) > 10f) return;
+        _cooldown = 1f;
+        local.DamagePlayer(20, CauseOfDeath.Gunshots);
     }
 }
 

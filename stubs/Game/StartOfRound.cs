@@ -79,6 +79,7 @@ public class StartOfRound : NetworkBehaviour
         hud.planetInfoHeaderText.text = "CELESTIAL BODY: " + currentLevel.PlanetName;
         hud.planetIntroAnimator.SetTrigger("introAnimation");
         hud.quotaAnimator.SetBool("visible", true);
+        hud.SetClockVisible(true);
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTimeStarted = true;
         OnShipLandedMiscEvents();
         yield return new WaitForSeconds(3f);
@@ -99,7 +100,7 @@ public class StartOfRound : NetworkBehaviour
         if (inShipPhase || shipIsLeaving) return;
         shipIsLeaving = true;
         shipDoorsEnabled = false;
-        if (HUDManager.Instance != null) HUDManager.Instance.shipLeavingEarlyIcon.enabled = false;
+        if (HUDManager.Instance != null) HUDManager.Instance.SetClockVisible(false);
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTimeStarted = false;
         EndOfGameClientRpc(0, 1, 0);
     }
