@@ -173,7 +173,7 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LateUpdate()
         {
-            if (!IsOwner || isPlayerDead) return;
+            if (!IsOwner || isPlayerDead || sprintMeterUI == null) return;
             sprintMeterUI.fillAmount = sprintMeter;
             SetHoverTipAndCurrentInteractTrigger();
         }
