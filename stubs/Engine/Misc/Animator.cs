@@ -40,6 +40,7 @@ namespace UnityEngine
         const float StateLength = 1f;
 
         Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        Dictionary<int, float> _floats = new Dictionary<int, float>();
         int _state;
         float _stateStart;
 
@@ -63,6 +64,7 @@ namespace UnityEngine
         public void Rebind()
         {
             _bools = new Dictionary<int, bool>();
+            _floats = new Dictionary<int, float>();
             _state = 0;
             _stateStart = Time.time;
             isInitialized = runtimeAnimatorController != null;
@@ -79,6 +81,7 @@ namespace UnityEngine
         public bool GetBool(int id) => _bools.TryGetValue(id, out bool value) && value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
+        public void SetFloat(string name, float value) => _floats[StringToHash(name)] = value;
         public void SetTrigger(string name) => _bools[StringToHash(name)] = true;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>

@@ -7,6 +7,7 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         public VolumeProfile profileRef { get; set; }
+        public float weight { get; set; } = 1f;
     }
 
     public sealed class VolumeProfile : Object
