@@ -497,8 +497,8 @@ namespace SYVADEX
         {
             // The Auto theme with the Native preset means no tint. Any tint in place is handed
             // back.
-            if (UiThemeState.CurrentHudTheme == HudTheme.Auto
-                && UiTheme.CurrentPreset == HudColorPreset.Native)
+            if (UiThemeState.CurrentHudTheme == HudTheme.Vanilla
+                && UiTheme.CurrentPreset == HudColorPreset.VanillaUi)
             {
                 if (_tinted)
                 {
@@ -899,7 +899,7 @@ namespace SYVADEX
                                      ?? HudIdleMode.Follow;
             return configured == HudIdleMode.Hide
                 && HudIdleFadeSettings.IdleDrives(configured)
-                && owner.Kind != HudSurfaceOwnerKind.OwnedBy;
+                && owner.Kind != HudSurfaceOwnerKind.Mod;
         }
 
         private bool _rootWasHidden;

@@ -49,7 +49,7 @@ internal static class ClockRenderer
         // The check reads as target null, or neither themed nor replaced by a third-party mod. So
         // stock transforms are protected only while a theme owns the Clock or another mod has
         // replaced it.
-        if (target == null || !ThemeSlot.IsThemed && HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Clock).Kind != HudSurfaceOwnerKind.ReplacedByMod)
+        if (target == null || !ThemeSlot.IsThemed && HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Clock).Kind != HudSurfaceOwnerKind.Mod)
         {
             return false;
         }
@@ -614,7 +614,7 @@ internal static class ClockVisibilitySettings
     {
         // Resolve only ever widens visibility. A true argument passes through unchanged. A false
         // one stays false with no local player, or when a third-party mod has replaced the Clock.
-        if (visible || localPlayer == null || HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Clock).Kind == HudSurfaceOwnerKind.ReplacedByMod)
+        if (visible || localPlayer == null || HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Clock).Kind == HudSurfaceOwnerKind.Mod)
         {
             return visible;
         }

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using ZENRIRIXCompany.Experience.UIInfra;
 using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX

@@ -55,7 +55,7 @@ internal static class ControlTipsNeverHold
     }
 
     internal static bool Holds(HudSurfaceOwner owner) =>
-        owner.Kind == HudSurfaceOwnerKind.Vanilla
+        owner.Kind == HudSurfaceOwnerKind.None
         && ControlTipsVisibility.HidesTips;
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace SYVADEX
     {
         internal static bool Themed(HudTheme active)
         {
-            return active == HudTheme.Ink || active == HudTheme.Retro;
+            return active == HudTheme.Hairline || active == HudTheme.Immersive;
         }
 
         internal static bool Play(

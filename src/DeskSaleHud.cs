@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using ZENRIRIXCompany.Experience.Authority;
 using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX

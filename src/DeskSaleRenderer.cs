@@ -234,7 +234,7 @@ namespace SYVADEX
                     }
                     // The stock is handed back with its preset unless Immersive owns the surface,
                     // in which case the targets are only released.
-                    _claims?.Sync(false, owner.Kind != ZENRIRIXOwnerKind.Immersive);
+                    _claims?.Sync(false, owner.Kind != ZENRIRIXOwnerKind.ExperienceTheme);
                     if (model.Active == null) _cues.Clear();
                     return;
                 }
@@ -423,7 +423,7 @@ namespace SYVADEX
             _themeSlot.Unbind();
             SetAlpha(0f);
             _claims?.Sync(false,
-                ZENRIRIXOwner.OwnerOf(ZENRIRIXSurface.DeskSale).Kind != ZENRIRIXOwnerKind.Immersive);
+                ZENRIRIXOwner.OwnerOf(ZENRIRIXSurface.DeskSale).Kind != ZENRIRIXOwnerKind.ExperienceTheme);
             GameplayHudHost.LayoutChanged -= OnLayoutChanged;
             for (int i = 0; i < _stockGroups.Length; i++)
             {

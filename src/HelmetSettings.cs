@@ -1,7 +1,6 @@
 using System;
 using HarmonyLib;
 using ZENRIRIXCompany.Experience.UITheme;
-using ZENRIRIXCore.Config;
 
 namespace SYVADEX;
 

@@ -292,7 +292,7 @@ internal static class ModStepAsideHelp
     };
 
     private static bool FrameDrawsChat
-        => HudThemePackages.Active?.Theme == HudTheme.Frame
+        => HudThemePackages.Active?.Theme == HudTheme.Immersive
             && HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Chat);
 
     private static string OwnerName(HudSurface surface)
@@ -300,7 +300,7 @@ internal static class ModStepAsideHelp
         var owner = HudSurfaceOwnership.ThirdPartyOwnerOf(surface);
         // Only challenger-token owners are named. Any other kind gives null, so the caller keeps
         // its own wording.
-        return owner.Kind == HudSurfaceOwnerKind.ExternalChallengerToken ? DisplayName(owner.OwnerId) : null;
+        return owner.Kind == HudSurfaceOwnerKind.Mod ? DisplayName(owner.OwnerId) : null;
     }
 }
 

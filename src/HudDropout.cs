@@ -59,7 +59,7 @@ namespace SYVADEX {
             input.FrameRoute = HudFlicker.Drives;
             // With no theme package active the Terminal theme is used. A theme change during a
             // dropout ends it.
-            input.Theme = HudThemePackages.Active?.Theme ?? HudTheme.Terminal;
+            input.Theme = HudThemePackages.Active?.Theme ?? HudTheme.Vanilla;
             // With no local player the share is 0, which is below both rearm levels, so both
             // triggers arm again.
             input.Share = hasLocal ? InsanityMeterReader.Share(local) : 0f;

@@ -42,8 +42,8 @@ namespace SYVADEX
             {
                 // A colour flash is blocked only under the Lethal skin when the preset is also
                 // Lethal or its tint is suspended.
-                return UiThemeState.CurrentHudTheme != HudTheme.Lethal
-                    || (UiTheme.CurrentPreset != HudColorPreset.Lethal
+                return UiThemeState.CurrentHudTheme != HudTheme.Vanilla
+                    || (UiTheme.CurrentPreset != HudColorPreset.VanillaUi
                         && !HudKnownOwnerRegistration.PresetTintSuspendedByLethalHud);
             }
         }

@@ -94,7 +94,7 @@ internal static class HudFlicker
             Alive = player != null && !player.isPlayerDead,
             HudShown = GameplayUiVisibility.IsVisible,
             FrameRoute = Drives,
-            Theme = HudThemePackages.Active?.Theme ?? HudTheme.Armory,
+            Theme = HudThemePackages.Active?.Theme ?? HudTheme.Vanilla,
             RoundLive = round != null && clock != null
                 && HudDropoutModel.RoundLive(round.inShipPhase, round.shipIsLeaving, clock.currentDayTimeStarted),
             FearWeight = FearWeight()

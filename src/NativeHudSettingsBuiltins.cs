@@ -25,7 +25,7 @@ internal static class NativeHudSettingsBuiltins
     /// </summary>
     private static readonly HudColorPreset[] PresetOrder =
     {
-        HudColorPreset.Vanilla, HudColorPreset.Wave, HudColorPreset.Apex, HudColorPreset.Cyan, HudColorPreset.Transmission
+        HudColorPreset.VanillaUi, HudColorPreset.ClassicGreen, HudColorPreset.BlueAnalysis, HudColorPreset.SignalGreen, HudColorPreset.MintHud
     };
 
     internal static void Register(NativeSettingsRegistry registry)

@@ -1,9 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ZENRIRIXCompany.Experience.Ui;
 using ZENRIRIXCompany.Experience.UITheme;
-using ZENRIRIXCompany.Experience.SuitStations;
 
 namespace SYVADEX
 {

@@ -150,7 +150,7 @@ public sealed class NativeSettingsRegistry : IHudSettingsHost
     /// <summary>The themes the row currently offers: every available theme outside VR, and two fixed ones inside it.</summary>
     private static IReadOnlyList<HudTheme> ThemeChoices => !LcvrSession.InVr
         ? HudThemePackages.Available
-        : _vrThemeChoices ??= Array.AsReadOnly(new[] { HudTheme.Terminal, HudTheme.Pro });
+        : _vrThemeChoices ??= Array.AsReadOnly(new[] { HudTheme.Vanilla, HudTheme.Hairline });
 
     public NativeSettingsRegistry(Action<string> warning = null)
     {
@@ -425,7 +425,7 @@ public sealed class NativeSettingsRegistry : IHudSettingsHost
         if (themes == null) return true;
         for (int i = 0; i < themes.Count; i++)
             if (themes[i] == stagedTheme
-                || stagedTheme == HudTheme.ExternalBridge && themes[i] == HudTheme.Terminal)
+                || stagedTheme == HudTheme.Immersive && themes[i] == HudTheme.Vanilla)
                 return true;
         return false;
     }
@@ -434,7 +434,7 @@ public sealed class NativeSettingsRegistry : IHudSettingsHost
     /// Whether the row steps aside because the immersive frame takes over for the staged theme.
     /// </summary>
     private static bool FrameTakesOver(Entry row, HudTheme stagedTheme)
-        => row.YieldsToImmersive && stagedTheme == HudTheme.ExternalBridge && NativeSettingsAvailability.ImmersiveOffReason() == null;
+        => row.YieldsToImmersive && stagedTheme == HudTheme.Immersive && NativeSettingsAvailability.ImmersiveOffReason() == null;
 
     public void Save()
     {
@@ -478,7 +478,7 @@ public sealed class NativeSettingsRegistry : IHudSettingsHost
     /// <summary>Whether confirming this menu switches to the immersive theme while the visor settings are still off.</summary>
     internal bool ConfirmTurnsOnVisor()
         => _byId.TryGetValue(ThemeId, out Entry theme) && theme.Changed
-           && StagedTheme() == HudTheme.ExternalBridge && _themes[((HudSettingsDropdown)theme.Control).Read()] != HudTheme.ExternalBridge
+           && StagedTheme() == HudTheme.Immersive && _themes[((HudSettingsDropdown)theme.Control).Read()] != HudTheme.Immersive
            && NativeSettingsAvailability.VisorStagesAllowed()
            && !NativeSettingsAvailability.VisorStackDown()
            && (StaysOff("zenririx.ui.show-visor") || StaysOff("zenririx.ui.helmet-immersion"));
@@ -567,7 +567,7 @@ public sealed class NativeSettingsRegistry : IHudSettingsHost
         // The uint cast folds the negative and too-large checks into one: -1 becomes 4294967295.
         // Without a snapshot or a theme row, the theme reads as Terminal.
         if (_themes == null || !_byId.TryGetValue(ThemeId, out Entry entry) || (uint)entry.Dropdown >= (uint)_themes.Count)
-            return HudTheme.Terminal;
+            return HudTheme.Vanilla;
         return _themes[entry.Dropdown];
     }
 

@@ -11,7 +11,7 @@ namespace SYVADEX
         internal const float BaseTop = 224f;
 
         internal static bool IncludesRawControlTips(HudSurfaceOwner owner)
-            => owner.Kind == HudSurfaceOwnerKind.ReticleTips;
+            => owner.Kind == HudSurfaceOwnerKind.ExperienceTheme;
 
         /// <summary>
         /// Raw tips are composed only for a ReticleTips owner whose tips are not hidden.
@@ -20,7 +20,7 @@ namespace SYVADEX
             => !tipsHidden && IncludesRawControlTips(owner);
 
         internal static bool UsesStockColumn(HudSurfaceOwner owner)
-            => owner.Kind == HudSurfaceOwnerKind.Native;
+            => owner.Kind == HudSurfaceOwnerKind.None;
 
         /// <summary>
         /// The prompt subtree always blocks tint. Control-tip targets block it only when the owner
@@ -30,11 +30,11 @@ namespace SYVADEX
             bool promptSubtree,
             bool controlTipTarget,
             HudSurfaceOwner owner)
-            => promptSubtree || (controlTipTarget && owner.Kind != HudSurfaceOwnerKind.Native);
+            => promptSubtree || (controlTipTarget && owner.Kind != HudSurfaceOwnerKind.None);
 
         internal static bool ShouldTintStockHold(HudSurfaceOwner owner, object holdGraphic)
             => holdGraphic != null
-                && owner.Kind == HudSurfaceOwnerKind.Native
+                && owner.Kind == HudSurfaceOwnerKind.None
                 && StockHudHandback.MayTint(holdGraphic);
 
         /// <summary>

@@ -254,7 +254,7 @@ namespace SYVADEX
         /// </summary>
         internal static bool Applies(HudSurfaceOwner owner, VanillaTooltipType chosen, HudTheme theme)
         {
-            return owner.Kind == HudSurfaceOwnerKind.VanillaStock
+            return owner.Kind == HudSurfaceOwnerKind.None
                 && VanillaTooltipPolicy.Effective(chosen, theme, owner) != VanillaTooltipType.Minimal;
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using TMPro;
-using ZENRIRIXCompany.Experience.BakedPostfx;
 using ZENRIRIXCompany.Experience.Scan;
 using ZENRIRIXCompany.Experience.UITheme;
 using UnityEngine;

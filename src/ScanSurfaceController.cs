@@ -66,7 +66,7 @@ internal sealed class ScanSurfaceController
         // Any owner but the template releases the surface. No owner means stock draws; another
         // owner means this body yields.
         var owner = HudSurfaceOwnership.OwnerOf(HudSurface.Scan).Kind;
-        if (owner != HudSurfaceOwnerKind.Template)
+        if (owner != HudSurfaceOwnerKind.ExperienceTheme)
         {
             Deactivate();
             return owner == HudSurfaceOwnerKind.None ? ScanSurfaceRole.Stock : ScanSurfaceRole.Yielded;
@@ -331,7 +331,7 @@ internal sealed class ScanSurfaceController
     {
         // Only releases here. Taking the surface back waits for the next node update, which
         // supplies the HUD.
-        if (_active && HudSurfaceOwnership.OwnerOf(HudSurface.Scan).Kind != HudSurfaceOwnerKind.Template)
+        if (_active && HudSurfaceOwnership.OwnerOf(HudSurface.Scan).Kind != HudSurfaceOwnerKind.ExperienceTheme)
         {
             Deactivate();
         }

@@ -283,7 +283,7 @@ namespace SYVADEX
                     if (slot == null) continue;
                     // Updated for every slot on every pass, including LateUpdate, so the cards
                     // follow the stock popups' fade and their removal.
-                    var transition = _model.Update(i, slot.LiveChild, bindTheme, owner.Kind == HudSurfaceOwnerKind.Stock, slot.SourceVisible);
+                    var transition = _model.Update(i, slot.LiveChild, bindTheme, owner.Kind == HudSurfaceOwnerKind.None, slot.SourceVisible);
                     // Release runs before Show, so a slot that is handed back and claimed again in
                     // one pass ends up claimed.
                     if (transition.Release) slot.Hide(transition.TintOnHandback);

@@ -164,7 +164,7 @@ internal static class StockRoleInk
         out Color ink)
     {
         // The retro theme yields its frame ink even when recoloring is off.
-        if (activeTheme == HudTheme.ImmersiveRetro)
+        if (activeTheme == HudTheme.Immersive)
         {
             ink = ImmersiveStyle.Frame;
             return true;

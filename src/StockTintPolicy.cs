@@ -11,7 +11,7 @@ internal static class StockScanTintGate
     /// False while a third party owns the scan surface outright.
     /// </summary>
     internal static bool MayTint =>
-        !(HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.ScanMeter).Kind == HudSurfaceOwnerKind.Exclusive);
+        !(HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.ScanMeter).Kind == HudSurfaceOwnerKind.Mod);
 
     /// <summary>
     /// Whether tinting is allowed and the scan fade is not owned elsewhere.
@@ -27,5 +27,5 @@ internal static class StockTintPolicy
     /// <summary>
     /// Every preset but none tints.
     /// </summary>
-    internal static bool Tints(HudColorPreset effectivePreset) => effectivePreset != HudColorPreset.None;
+    internal static bool Tints(HudColorPreset effectivePreset) => effectivePreset != HudColorPreset.VanillaUi;
 }

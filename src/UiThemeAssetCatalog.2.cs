@@ -935,7 +935,7 @@ namespace SYVADEX
             var themes = new List<HudTheme>();
             foreach (HudTheme theme in Enum.GetValues(typeof(HudTheme)))
             {
-                if (theme != HudTheme.Preview_Vanilla && HudThemes.IsDefined(theme))
+                if (theme != HudTheme.Vanilla && HudThemes.IsDefined(theme))
                 {
                     themes.Add(theme);
                 }

@@ -22,7 +22,7 @@ namespace SYVADEX
             // The chosen type applies only under the Vanilla theme with a vanilla owner. Otherwise
             // it falls back to Vanilla.
             return theme == HudTheme.Vanilla
-                && owner.Kind == HudSurfaceOwnerKind.Vanilla
+                && owner.Kind == HudSurfaceOwnerKind.None
                 ? chosen
                 : VanillaTooltipType.Vanilla;
         }

@@ -505,7 +505,7 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
 
         // Clock / XP / profit quota
         if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.StockClock).Kind
-            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.VanillaNeutral)
+            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None)
         {
             ApplyRole(hud.clockNumber, StockRoleInk.Element.ClockNumber);
         }
@@ -519,7 +519,7 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
 
         ApplyText(hud.buildModeControlTip, accent);
         if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.PromptControls).Kind
-            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.VanillaNeutral
+            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None
             && hud.controlTipLines != null)
         {
             foreach (TextMeshProUGUI line in hud.controlTipLines)
@@ -536,13 +536,13 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
 
         ApplyRole(hud.PTTIcon, StockRoleInk.Element.PushToTalkIcon);
         if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.PromptControls).Kind
-            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.VanillaNeutral)
+            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None)
         {
             ApplyGraphic(hud.holdInteractionFillAmount, accent);
         }
 
         if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.StockClock).Kind
-            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.VanillaNeutral)
+            == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None)
         {
             ApplyGraphic(hud.shipLeavingEarlyIcon, dim);
             ApplyRole(hud.clockIcon, StockRoleInk.Element.ClockIcon);

@@ -300,7 +300,7 @@ internal sealed class VisorFrameHotbarAttachment : VisorFrameAttachment, IHudHot
                 : null;
         }
         // The sheet stays null if the lookup fails, and it is passed on as is.
-        UiThemeBundle.TryGetSprite(HudTheme.Hotbar, SheetName, out _sheet);
+        UiThemeBundle.TryGetSprite(HudTheme.Immersive, SheetName, out _sheet);
         // The entry layer: its own canvas so nothing painted separately joins its batch.
         _barRoot = _barParts != null
             ? HairlineChrome.CreateRect(root, "Bars")

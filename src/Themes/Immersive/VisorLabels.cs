@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
-using ZENRIRIXCore.Core;
-using ZENRIRIXCore.Rendering;
 
 namespace SYVADEX.Themes.Immersive
 {

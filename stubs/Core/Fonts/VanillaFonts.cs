@@ -1,0 +1,127 @@
+// Stand-in for the core mod's ZENRIRIXCompany.Experience.Fonts: the game's own HUD fonts for other mods
+// (VanillaFonts: the 3270 HUD font asset, the HUD clock's material, and shared copies of a font material
+// wearing the clock's underlay), and the stock HUD text face (VanillaHudText, VanillaHudFace).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+
+namespace ZENRIRIXCompany.Experience.Fonts
+{
+    public static class VanillaFonts
+    {
+        static readonly string[] UnderlayFloats = { "_UnderlayOffsetX", "_UnderlayOffsetY", "_UnderlayDilate", "_UnderlaySoftness" };
+        const string UnderlayColor = "_UnderlayColor", UnderlayKeyword = "UNDERLAY_ON";
+
+        sealed class Underlaid
+        {
+            internal Material Face, Style, Copy;
+            internal int Users;
+        }
+
+        static readonly List<Underlaid> s_underlaid = new List<Underlaid>();
+        static TMP_FontAsset s_hud3270;
+
+        /// <summary>The game's 3270 HUD font (the SDF asset the stock HUD texts are set in), once loaded.</summary>
+        public static bool TryGetHud3270Sdf(out TMP_FontAsset font)
+        {
+            if (s_hud3270 == null)
+                s_hud3270 = Resources.FindObjectsOfTypeAll<TMP_FontAsset>()
+                    .FirstOrDefault(f => f.name.IndexOf("3270", StringComparison.OrdinalIgnoreCase) >= 0);
+            font = s_hud3270;
+            return font != null;
+        }
+
+        /// <summary>The material of the stock HUD clock's digits, or null before the HUD exists.</summary>
+        public static Material HudClockMaterial()
+        {
+            HUDManager hud = HUDManager.Instance;
+            return hud != null && hud.clockNumber != null ? hud.clockNumber.fontSharedMaterial : null;
+        }
+
+        /// <summary>
+        /// A copy of the face material wearing the style material's underlay, shared by every caller asking
+        /// for the same pair; each acquire needs its release. Without a style the face itself comes back.
+        /// </summary>
+        public static Material AcquireUnderlaid(Material face, Material style)
+        {
+            if (face == null || style == null) return face;
+            Underlaid entry = s_underlaid.FirstOrDefault(u => u.Face == face && u.Style == style && u.Copy != null);
+            if (entry == null)
+            {
+                var copy = new Material(face) { name = face.name + " (Underlaid)" };
+                if (style.HasProperty(UnderlayColor)) copy.SetColor(UnderlayColor, style.GetColor(UnderlayColor));
+                foreach (string property in UnderlayFloats)
+                    if (style.HasProperty(property)) copy.SetFloat(property, style.GetFloat(property));
+                if (style.IsKeywordEnabled(UnderlayKeyword)) copy.EnableKeyword(UnderlayKeyword);
+                else copy.DisableKeyword(UnderlayKeyword);
+                entry = new Underlaid { Face = face, Style = style, Copy = copy };
+                s_underlaid.Add(entry);
+            }
+            entry.Users++;
+            return entry.Copy;
+        }
+
+        /// <summary>Gives back one acquire; the copy is destroyed with its last user.</summary>
+        public static void ReleaseUnderlaid(Material material)
+        {
+            Underlaid entry = s_underlaid.FirstOrDefault(u => ReferenceEquals(u.Copy, material));
+            if (entry == null || --entry.Users > 0) return;
+            s_underlaid.Remove(entry);
+            if (entry.Copy != null) UnityEngine.Object.Destroy(entry.Copy);
+        }
+
+        /// <summary>Destroys every underlaid copy, whoever still holds it.</summary>
+        public static void ReleaseAllUnderlaid()
+        {
+            foreach (Underlaid entry in s_underlaid)
+                if (entry.Copy != null) UnityEngine.Object.Destroy(entry.Copy);
+            s_underlaid.Clear();
+        }
+    }
+
+    /// <summary>The look of a stock HUD text: its font, material, colour, style and spacing.</summary>
+    public readonly struct VanillaHudFace
+    {
+        readonly TMP_FontAsset _font;
+        readonly Material _material;
+        readonly Color _color;
+        readonly FontStyles _style;
+        readonly float _characterSpacing;
+
+        internal VanillaHudFace(TMP_Text source)
+        {
+            _font = source.font;
+            _material = source.fontSharedMaterial;
+            _color = source.color;
+            _style = source.fontStyle;
+            _characterSpacing = source.characterSpacing;
+        }
+
+        /// <summary>Gives the label this face at the given size; an empty face changes only the size.</summary>
+        public void Style(TMP_Text label, float fontSize)
+        {
+            if (label == null) return;
+            if (_font != null)
+            {
+                label.font = _font;
+                if (_material != null) label.fontSharedMaterial = _material;
+                label.color = _color;
+                label.fontStyle = _style;
+                label.characterSpacing = _characterSpacing;
+            }
+            label.fontSize = fontSize;
+        }
+    }
+
+    public static class VanillaHudText
+    {
+        /// <summary>The face of the HUD's first control-tip line, or an empty face without one.</summary>
+        public static VanillaHudFace StockFace(HUDManager hud)
+        {
+            TMP_Text line = hud != null && hud.controlTipLines != null ? hud.controlTipLines.FirstOrDefault(l => l != null) : null;
+            return line != null ? new VanillaHudFace(line) : default;
+        }
+    }
+}
