@@ -23,12 +23,12 @@ namespace ZENRIRIXCompany.Experience.Fonts
         static readonly List<Underlaid> s_underlaid = new List<Underlaid>();
         static TMP_FontAsset s_hud3270;
 
-        /// <summary>The game's 3270 HUD font (the SDF asset the stock HUD texts are set in), once loaded.</summary>
+        /// <summary>The game's 3270 HUD font: the SDF asset a stock HUD text is set in, once one is.</summary>
         public static bool TryGetHud3270Sdf(out TMP_FontAsset font)
         {
             if (s_hud3270 == null)
-                s_hud3270 = Resources.FindObjectsOfTypeAll<TMP_FontAsset>()
-                    .FirstOrDefault(f => f.name.IndexOf("3270", StringComparison.OrdinalIgnoreCase) >= 0);
+                s_hud3270 = Resources.FindObjectsOfTypeAll<TMP_Text>().Select(t => t.font)
+                    .FirstOrDefault(f => f != null && f.name.IndexOf("3270", StringComparison.OrdinalIgnoreCase) >= 0);
             font = s_hud3270;
             return font != null;
         }
@@ -51,11 +51,13 @@ namespace ZENRIRIXCompany.Experience.Fonts
             if (entry == null)
             {
                 var copy = new Material(face) { name = face.name + " (Underlaid)" };
-                if (style.HasProperty(UnderlayColor)) copy.SetColor(UnderlayColor, style.GetColor(UnderlayColor));
+                if (style.HasProperty(UnderlayColor))
+                {
+                    copy.SetColor(UnderlayColor, style.GetColor(UnderlayColor));
+                    copy.EnableKeyword(UnderlayKeyword);
+                }
                 foreach (string property in UnderlayFloats)
-                    if (style.HasProperty(property)) copy.SetFloat(property, style.GetFloat(property));
-                if (style.IsKeywordEnabled(UnderlayKeyword)) copy.EnableKeyword(UnderlayKeyword);
-                else copy.DisableKeyword(UnderlayKeyword);
+                    if (style.HasProperty(property)) copy.SetFloat(property, style.GetFloat(Shader.PropertyToID(property)));
                 entry = new Underlaid { Face = face, Style = style, Copy = copy };
                 s_underlaid.Add(entry);
             }
