@@ -1,6 +1,6 @@
 // Stand-in for the core mod's ZENRIRIXCompany.Experience.Fonts: the game's own HUD fonts for other mods
 // (VanillaFonts: the 3270 HUD font asset, the HUD clock's material, and shared copies of a font material
-// wearing the clock's underlay), and the stock HUD text face (VanillaHudText, VanillaHudFace).
+// wearing the clock's underlay), and the face of a stock HUD text (VanillaHudText; VanillaHudFace.cs holds it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,40 +80,6 @@ namespace ZENRIRIXCompany.Experience.Fonts
             foreach (Underlaid entry in s_underlaid)
                 if (entry.Copy != null) UnityEngine.Object.Destroy(entry.Copy);
             s_underlaid.Clear();
-        }
-    }
-
-    /// <summary>The look of a stock HUD text: its font, material, colour, style and spacing.</summary>
-    public readonly struct VanillaHudFace
-    {
-        readonly TMP_FontAsset _font;
-        readonly Material _material;
-        readonly Color _color;
-        readonly FontStyles _style;
-        readonly float _characterSpacing;
-
-        internal VanillaHudFace(TMP_Text source)
-        {
-            _font = source.font;
-            _material = source.fontSharedMaterial;
-            _color = source.color;
-            _style = source.fontStyle;
-            _characterSpacing = source.characterSpacing;
-        }
-
-        /// <summary>Gives the label this face at the given size; an empty face changes only the size.</summary>
-        public void Style(TMP_Text label, float fontSize)
-        {
-            if (label == null) return;
-            if (_font != null)
-            {
-                label.font = _font;
-                if (_material != null) label.fontSharedMaterial = _material;
-                label.color = _color;
-                label.fontStyle = _style;
-                label.characterSpacing = _characterSpacing;
-            }
-            label.fontSize = fontSize;
         }
     }
 
