@@ -1,5 +1,6 @@
 using System.IO;
 using BepInEx.Configuration;
+using UnityEngine;
 using Xunit;
 
 namespace SYVADEX.Tests
@@ -31,6 +32,25 @@ namespace SYVADEX.Tests
             giActive = true;
             Assert.Equal(ClockFormat.TwelveHour, ClockFormatSettings.Effective);
             giActive = false;
+        }
+
+        [Fact]
+        public void NeverHidesTheTipsUntilAnEscapePromptAndHandsTheirAlphaBack()
+        {
+            ControlTipsVisibility.BindConfig(new ConfigFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".cfg"), true));
+            var tips = new HUDElement { canvasGroup = new GameObject("Tooltips").AddComponent<CanvasGroup>(), targetAlpha = 0.7f };
+            tips.canvasGroup.alpha = 0.7f;
+            ControlTipsNeverHold.Initialize();
+            ControlTipsVisibility.Mode.Value = ControlTipsMode.Never;
+            ControlTipsNeverHold.Sync(tips);
+            Assert.Equal(0f, tips.canvasGroup.alpha);
+            ControlTipCriticalFallback.Observe("[E] to escape", clearingSlot0Write: true);
+            Assert.Equal(0.7f, tips.canvasGroup.alpha);
+            ControlTipCriticalFallback.Observe(null, clearingSlot0Write: false);
+            Assert.Equal(0f, tips.canvasGroup.alpha);
+            ControlTipsVisibility.Mode.Value = ControlTipsMode.Vanilla;
+            ControlTipsNeverHold.Shutdown();
+            Assert.Equal(0.7f, tips.canvasGroup.alpha);
         }
     }
 }
