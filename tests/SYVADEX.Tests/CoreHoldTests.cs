@@ -51,6 +51,7 @@ namespace SYVADEX.Tests
             ControlTipsVisibility.Mode.Value = ControlTipsMode.Vanilla;
             ControlTipsNeverHold.Shutdown();
             Assert.Equal(0.7f, tips.canvasGroup.alpha);
+            Object.DestroyImmediate(tips.canvasGroup.gameObject);
         }
     }
 }
