@@ -55,13 +55,13 @@ internal struct ChatIdleOpacityOverride
     {
         _rescales = HudOpacity.Rescales;
         var effective = HudOpacity.Apply(element, _writtenRaw);
-        if (element.targetAlpha != effective && HudOpacity.Carries(element, element.targetAlpha, _writtenRaw, match: true))
+        if (element.targetAlpha != effective && HudOpacity.Carries(element, element.targetAlpha, _writtenRaw, rescaled: true))
             element.targetAlpha = effective;
 
         var visible = element.canvasGroup;
         if (HudSuppressionRegistry.TryGetHandBackAlpha(visible, out var handBack)
             && handBack != effective
-            && HudOpacity.Carries(element, handBack, _writtenRaw, match: true))
+            && HudOpacity.Carries(element, handBack, _writtenRaw, rescaled: true))
             HudSuppressionRegistry.UpdateHeldTarget(element, effective);
     }
 

@@ -54,6 +54,47 @@ namespace SYVADEX
 
         internal int SlotCount => _slots.Length;
 
+        /// <summary>Whether the source feeds this item in the slot this frame.</summary>
+        internal bool Feeds(int frame, int slot, TItem item) => Slot(frame, slot, item).Fed;
+
+        /// <summary>
+        /// The slot's feed for this frame. The spare and the pull are asked only for a readout
+        /// caller of a readout cache, the pull at most once per frame; any other caller reads
+        /// neither.
+        /// </summary>
+        internal HotbarSlotFeed Drawn(int frame, int slot, TItem item, bool readout)
+        {
+            HotbarSlotFeed feed = Slot(frame, slot, item);
+            if (!(readout && _readout)) return new HotbarSlotFeed { Fed = feed.Fed, Rounds = feed.Rounds, Capacity = feed.Capacity };
+            if (!_pullAsked[slot] && item != null)
+            {
+                _pullAsked[slot] = true;
+                feed.Pulling = _source.TryReadPull(item, out feed.Landed, out feed.Needed);
+                _slots[slot] = feed;
+            }
+            return feed;
+        }
+
+        /// <summary>Reads the slot again when the frame, the source Version or the item changes.</summary>
+        private HotbarSlotFeed Slot(int frame, int slot, TItem item)
+        {
+            int version = _source.Version;
+            if (_frames[slot] == frame && _versions[slot] == version && ReferenceEquals(_items[slot], item))
+                return _slots[slot];
+            _frames[slot] = frame;
+            _versions[slot] = version;
+            _items[slot] = item;
+            _pullAsked[slot] = false;
+            var feed = default(HotbarSlotFeed);
+            if (item != null)
+            {
+                feed.Fed = _source.TryRead(item, out feed.Rounds, out feed.Capacity);
+                if (_readout) feed.Spared = _source.TryReadSpare(item, out feed.Spare);
+            }
+            _slots[slot] = feed;
+            return feed;
+        }
+
         /// <summary>
         /// Whether the throwable source answered this frame, and what it said when it did: the
         /// icon, the count, and whether it is held. Only a readout is given the answer; any

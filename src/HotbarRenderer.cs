@@ -60,7 +60,7 @@ internal sealed class HotbarRenderer : MonoBehaviour
     private float _prefabFactor      = 1f;
 
     private readonly HotbarGaugeReader _gauges =
-        new HotbarGaugeReader(new HotbarFeedCache<GrabbableObject, Sprite>(HotbarAmmoProvider.Source, slotCount: 8, pocket: true));
+        new HotbarGaugeReader(new HotbarFeedCache<GrabbableObject, Sprite>(HotbarAmmoProvider.Source, 8, readout: true));
     private readonly HotbarGaugeReader _utilityGauge =
         new HotbarGaugeReader(HotbarAmmoProvider.UtilityFeed);
     private float _rowFactor  = 1f;
