@@ -1,4 +1,5 @@
 using System;
+using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 

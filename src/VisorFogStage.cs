@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using GameNetcodeStuff;
+using HarmonyLib;
 using ZENRIRIXCompany.Core.Pilot;
 using ZENRIRIXCore.Lifecycle;
 using UnityEngine;
