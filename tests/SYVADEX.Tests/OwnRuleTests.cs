@@ -107,3 +107,31 @@ namespace SYVADEX.Tests
         }
     }
 }
+
+namespace SYVADEX.Tests
+{
+    public class DangerHudRuleTests
+    {
+        [Fact]
+        public void VignetteStrengthensBelowTheThresholdAndTheHeartbeatWaitsForHalfOfIt()
+        {
+            Assert.Equal(0f, PlayerDangerHud.LowHealthStrength(35, 35));
+            Assert.Equal(0.6f, PlayerDangerHud.LowHealthStrength(0, 35), 4);
+            Assert.True(PlayerDangerHud.LowHealthStrength(10, 35) > PlayerDangerHud.LowHealthStrength(30, 35));
+            Assert.True(PlayerDangerHud.BeatRate(0, 35) > PlayerDangerHud.BeatRate(34, 35));
+            Assert.False(PlayerDangerHud.HeartbeatDue(18, 35));
+            Assert.True(PlayerDangerHud.HeartbeatDue(17, 35));
+            Assert.Equal(0.8f, PlayerDangerHud.FlashFor(80), 4);
+        }
+
+        [Fact]
+        public void ArcPointsClockwiseFromAheadAndFadesOut()
+        {
+            Assert.Equal(0f, DirectionalDamageHud.ScreenAngle(new UnityEngine.Vector3(0f, 5f, 3f)), 3);
+            Assert.Equal(90f, DirectionalDamageHud.ScreenAngle(new UnityEngine.Vector3(2f, 0f, 0f)), 3);
+            Assert.Equal(180f, System.Math.Abs(DirectionalDamageHud.ScreenAngle(new UnityEngine.Vector3(0f, 0f, -1f))), 3);
+            Assert.Equal(1f, DirectionalDamageHud.ArcAlpha(1f, 0f), 4);
+            Assert.Equal(0f, DirectionalDamageHud.ArcAlpha(1f, 1.4f));
+        }
+    }
+}
