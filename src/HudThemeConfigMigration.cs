@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX
 {
