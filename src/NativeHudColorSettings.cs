@@ -261,8 +261,6 @@ internal static class NativeHudColorSettings
         Place(panel.Viewport, page, content);
         panel.Mask = panel.Viewport.gameObject.AddComponent<RectMask2D>();
         panel.Scroll = panel.Viewport.gameObject.AddComponent<ScrollRect>();
-        panel.Scroll.viewport = panel.Viewport;
-        panel.Scroll.horizontal = false;
         panel.ViewportSnap = panel.Viewport.gameObject.AddComponent<NativeSettingsViewportSnap>();
         panel.ViewportSnap.Scroll = panel.Scroll;
         panel.Ready = true;
@@ -384,7 +382,8 @@ internal static class NativeHudColorSettings
         panel.Content.sizeDelta = new Vector2(plan.ContentWidth, plan.ContentHeight);
         panel.Content.anchoredPosition = Vector2.zero;
         panel.Scroll.content = panel.Content;
-        panel.Scroll.vertical = plan.Scrolls;
+        // Only a page taller than the viewport scrolls, stop by stop.
+        panel.Scroll.enabled = plan.Scrolls;
         panel.ViewportSnap.Stops = plan.ScrollStops;
 
         foreach (NativeSettingsColumnPlan column in plan.Columns)
