@@ -84,7 +84,7 @@ internal static class NativeHudColorSettings
         try
         {
             if (!TryInject(manager))
-                UiPlugin.Log?.LogInfo($"[SYVADEX] HUD settings: no DISPLAY box in {manager.name}; the HUD page is not offered there.");
+                UiPlugin.Log?.LogDebug($"[SYVADEX] HUD settings: no DISPLAY box in {manager.name}; the HUD page is not offered there.");
         }
         catch (Exception ex)
         {
