@@ -11,7 +11,8 @@ internal enum VisorTurnOnPart
     Hotbar,
     Top,
     Lower,
-    Compass
+    Compass,
+    Hidden
 }
 
 internal sealed class VisorTurnOnState
