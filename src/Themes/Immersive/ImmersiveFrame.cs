@@ -299,7 +299,7 @@ namespace SYVADEX.Themes.Immersive
 
             long incurred = VisorFrameCost.Begin();
             PlaceGlass(host, player);
-            VisorFrameCost.End(VisorFramePart.PoseAndRigMeasurement, incurred);
+            VisorFrameCost.End(VisorFrameCost.Place, incurred);
         }
 
         static void PlaceGlass(GameplayHudHost host, GameNetcodeStuff.PlayerControllerB player)

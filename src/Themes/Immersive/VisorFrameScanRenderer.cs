@@ -13,12 +13,12 @@ namespace SYVADEX.Themes.Immersive
         /// <summary>
         /// Live if any attachment in the list is live.
         /// </summary>
-        internal override bool HasLiveAttachment => AnyLive(_attachments);
+        internal override bool HasLiveAttachment => VisorFrameAttachment.AnyLive(_attachments);
 
         /// <summary>
         /// The list is passed as the owner of the new attachment.
         /// </summary>
         public override HudSurfaceAttachment Attach(Transform root)
-            => Open(new VisorFrameScanAttachment(), root, _attachments);
+            => VisorFrameAttachment.Open(new VisorFrameScanAttachment(), root, _attachments);
     }
 }

@@ -281,7 +281,7 @@ internal sealed class VisorHudLight : MonoBehaviour
         // Regions whose shimmer is due rebuild now.
         int due = _slots.TakeShimmerDue(Now);
         for (i = 0; i < due; i++) _regions[_slots.Due(i)].Rebuild();
-        VisorFrameCost.End(VisorFrameRole.Light, begun);
+        VisorFrameCost.End(VisorFrameCost.Light, begun);
     }
 
     private void OnDestroy()
@@ -553,7 +553,7 @@ internal sealed class VisorHudLightRegion : MaskableGraphic
                 vh.AddTriangle(above + i, below + i + 1, above + i + 1);
             }
         }
-        VisorFrameCost.End(Under ? VisorFrameRole.UnderLight : VisorFrameRole.Light, begun);
+        VisorFrameCost.End(VisorFrameCost.Light, begun);
     }
 
     private void Row(VertexHelper vh, float y, float scanWeight, float along,

@@ -45,7 +45,7 @@ internal sealed class VisorRadarScope : IVisorHudLightMember, IVisorHudLightOwne
     private readonly VisorRadarTimeline _timeline = new VisorRadarTimeline();
     private readonly VisorRadarPicture _picture = new VisorRadarPicture();
     private readonly VisorFrameStrokes _strokes = new VisorFrameStrokes();
-    private readonly WillRenderCanvases _tick;
+    private readonly Canvas.WillRenderCanvases _tick;
     private readonly Action _onLayerDestroying;
 
     private readonly List<Seen> _tactical = new List<Seen>(16);
