@@ -193,6 +193,50 @@ namespace SYVADEX.Themes.Immersive
         private Boolean _keyLaid;
         private Single _keyLeft, _keyLine;
 
+        // Lays the tip right of the cursor on the aim line: the tip row's label, then its key, each
+        // grown into the light box.
+        private void LayTip(in VisorPictureView view, Single tipX, Single aimY)
+        {
+            if (_tip.Count == 0 || _cursor == PromptCursorState.Hidden)
+            {
+                _label.Show(false);
+                HideKey();
+                return;
+            }
+
+            ref readonly VisorTipRow row = ref _tip.Row(0);
+            Single baseline = VisorCrosshairModel.TipBaseline(aimY);
+            _label.SetText(row.Label.Text);
+            _label.SetLevel(VisorCrosshairModel.TipLabelLevel(_cursor));
+            _label.Place(tipX, baseline, 0f, 0f, 0f);
+            _label.Show(row.LabelWidth > 0f);
+            if (row.LabelWidth > 0f)
+            {
+                Grow(tipX, baseline - VisorCrosshairTable.TipLabel.Cap, tipX + row.LabelWidth, baseline);
+            }
+
+            // Only sheet mode gives a token; otherwise the label already carries it in brackets.
+            if (_token != null)
+            {
+                _key.SetLabel(_token, _path, _pad);
+            }
+
+            if (_token == null || !_key.Shown)
+            {
+                HideKey();
+                return;
+            }
+
+            Single left = VisorCrosshairModel.TipKeyLeft(in view, tipX, row.LabelWidth);
+            Single line = VisorCrosshairModel.TipKeyLine(aimY, _key.Cell == VisorTipCell.Pill);
+            _key.SetInk(ImmersiveStyle.Frame, VisorCrosshairModel.TipKeyLevel(_cursor));
+            _key.Draw(left, _key.Width, left, line, 0f);
+            _keyLaid = true;
+            _keyLeft = left;
+            _keyLine = line;
+            Grow(left, line - VisorTipsTable.CapAbove * 1.0152284f, left + _key.Width, line + VisorTipsTable.CapBelow * 1.0152284f);
+        }
+
         private void HideKey()
         {
             _key.Hide();

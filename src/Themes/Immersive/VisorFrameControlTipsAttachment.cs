@@ -165,6 +165,36 @@ namespace SYVADEX.Themes.Immersive
             WriteAlpha(Time.unscaledDeltaTime);
         }
 
+        /// <summary>
+        /// Lays the rows into the column and repaints when they, the cursor or the column changed:
+        /// each row's label and key caption into a text slot of this pass, the key pictures, and the
+        /// ink and light box. A leading cursor row goes to the crosshair's tip while the cursor
+        /// shows, and the column takes the rest.
+        /// </summary>
+        private void Draw()
+        {
+            if (!Built) return;
+            _sheet = _pictures.HasSheet;
+            bool tip = _cursorShown && _count > 0 && _rows[0].Cursor;
+            int first = tip ? 1 : 0;
+            _column.Set(_rows, first, _count - first, _measure, _ellipsis, _sheet);
+            _crosshair.SetTip(_rows, tip, _measure, _ellipsis, _sheet);
+            if (!_due && _column.Version == _drawnVersion) return;
+            _due = false;
+            _drawnVersion = _column.Version;
+            _pass++;
+            for (int i = 0; i < _column.Count; i++)
+            {
+                ref readonly VisorTipRow row = ref _column.Row(i);
+                if (row.Label.Text.Length > 0) Write(in row.Label);
+                if (row.HasPicture && row.Picture.Text.Text.Length > 0) Write(in row.Picture.Text);
+            }
+            // Slots this pass did not write are hidden, not removed.
+            for (int i = 0; i < _slots.Count; i++) if (_slots[i].Pass != _pass) _slots[i].Label.Show(false);
+            _pictures.Draw(_column);
+            ReportBox();
+        }
+
         private void Write(in VisorTipText text)
         {
             TextSlot slot = SlotFor(text.Cap, text.Align);

@@ -77,6 +77,27 @@ internal sealed class VisorFrameKeyCap
         if (_text != null) Ink(_text, _picture.Text.Level);
     }
 
+    /// <summary>
+    /// Draws the key with its ink from left over width (a width under Width cuts the caption), on
+    /// the straight line through (lineX, lineY) with the given shear; an unshown key hides.
+    /// </summary>
+    internal void Draw(float left, float width, float lineX, float lineY, float shear)
+    {
+        if (!_picture.Shown) { Hide(); return; }
+        _picture.Lay(new VisorStraightLine(lineX, lineY, shear), left, width, _measure, _ellipsis);
+        VisorTipText text = _picture.Text;
+        VisorFrameLabel label = TextFor(text.Cap);
+        if (_text != null && !ReferenceEquals(_text, label)) _text.Show(false);
+        _text = label;
+        label.SetText(text.Text);
+        label.SetSpacing(text.Spacing);
+        Ink(label, text.Level);
+        label.Place(text.X, text.Y, text.Slope, 0f, 0f);
+        label.Show(text.Text.Length > 0);
+        _graphic.Draw(_picture);
+        _drawn = true;
+    }
+
     internal void Hide()
     {
         if (!_drawn) return;

@@ -276,6 +276,19 @@ namespace SYVADEX.Themes.Immersive
         }
 
         /// <summary>
+        /// The picture's ink width. Only measured cells size to their text, which TextWidth may
+        /// cut; the others keep their fixed width.
+        /// </summary>
+        private float WidthOf(VisorTipCell cell, ref string text)
+            => VisorTipSheet.PictureWidth(cell, VisorTipSheet.Measured(cell) && !string.IsNullOrEmpty(text)
+                ? TextWidth(ref text, VisorTipSheet.Style(cell)) : 0f);
+
+        /// <summary>
+        /// A laid row; index must be below Count.
+        /// </summary>
+        internal ref readonly VisorTipRow Row(int index) => ref _rows[index];
+
+        /// <summary>
         /// Widths are capped at 148.44. Longer text is cut with the ellipsis, and the cap is
         /// returned rather than the cut text's own width.
         /// </summary>
@@ -620,6 +633,69 @@ namespace SYVADEX.Themes.Immersive
                 : 28.2f;
 
         /// <summary>
+        /// The text style a cell's caption prints in.
+        /// </summary>
+        internal static VisorText Style(VisorTipCell cell)
+            => cell == VisorTipCell.Ring ? VisorTipsTable.Ring
+                : cell == VisorTipCell.Trig ? VisorTipsTable.Trigger
+                : cell == VisorTipCell.Stick ? VisorTipsTable.Stick
+                : VisorTipsTable.Key;
+
+        /// <summary>
+        /// Lays a cell's picture with its ink from inkLeft to inkRight on the line, appending its
+        /// quads (one, or three for a sliced cell) to quads. The sheet cell carries MarginTexels
+        /// round its ink, which is MarginDesign above and below and MarginTexels × TexelPx left and
+        /// right. A pill's ink spans PillAbove to PillBelow, every other cell CapAbove to CapBelow.
+        /// The caption is centred on the ink, on the line, lifted for pills and sticks.
+        /// </summary>
+        internal static VisorTipPicture Picture<TLine>(TLine line, VisorTipCell cell, float inkLeft,
+            float inkRight, string text, VisorTipQuad[] quads, ref int quadCount)
+            where TLine : struct, IVisorTipLine
+        {
+            bool pill = cell == VisorTipCell.Pill;
+            float above = pill ? VisorTipsTable.PillAbove : VisorTipsTable.CapAbove;
+            float below = pill ? VisorTipsTable.PillBelow : VisorTipsTable.CapBelow;
+            float margin = VisorTipsTable.MarginTexels * VisorTipsTable.TexelPx;
+            float x0 = inkLeft - margin, x1 = inkRight + margin;
+            float top = above + VisorTipsTable.MarginDesign, bottom = below + VisorTipsTable.MarginDesign;
+            VisorTipCellRect r = Rects[(int)cell];
+            float v0 = 1f - (float)r.Y / Height, v1 = 1f - (float)(r.Y + r.H) / Height;
+            int first = quadCount;
+            if (r.Sliced)
+            {
+                // The ends keep their texel width; a key cut narrower than both ends meets in the
+                // middle, and a quad with no width is left out.
+                float left = x0 + r.BorderLeft * VisorTipsTable.TexelPx;
+                float right = x1 - r.BorderRight * VisorTipsTable.TexelPx;
+                if (right < left) left = right = (x0 + x1) / 2f;
+                float uLeft = (float)(r.X + r.BorderLeft) / Width, uRight = (float)(r.X + r.W - r.BorderRight) / Width;
+                if (left > x0) AddQuad(line, quads, ref quadCount, x0, left, top, bottom, (float)r.X / Width, uLeft, v0, v1);
+                if (right > left) AddQuad(line, quads, ref quadCount, left, right, top, bottom, uLeft, uRight, v0, v1);
+                if (x1 > right) AddQuad(line, quads, ref quadCount, right, x1, top, bottom, uRight, (float)(r.X + r.W) / Width, v0, v1);
+            }
+            else if (x1 > x0)
+            {
+                AddQuad(line, quads, ref quadCount, x0, x1, top, bottom, (float)r.X / Width, (float)(r.X + r.W) / Width, v0, v1);
+            }
+            VisorText style = Style(cell);
+            float lift = pill ? VisorTipsTable.BumperTextLift : cell == VisorTipCell.Stick ? VisorTipsTable.StickTextLift : 0f;
+            float x = (inkLeft + inkRight) / 2f;
+            return new VisorTipPicture
+            {
+                Cell = cell,
+                InkLeft = inkLeft, InkRight = inkRight,
+                InkTopLeft = line.SpriteY(inkLeft, above), InkBottomLeft = line.SpriteY(inkLeft, -below),
+                InkTopRight = line.SpriteY(inkRight, above), InkBottomRight = line.SpriteY(inkRight, -below),
+                Text = new VisorTipText
+                {
+                    Text = text ?? string.Empty, X = x, Y = line.TextY(x, lift), Slope = line.Slope,
+                    Cap = style.Cap, Spacing = style.Spacing, Level = style.Level, Align = VisorAlign.Centre,
+                },
+                FirstQuad = first, QuadCount = quadCount - first,
+            };
+        }
+
+        /// <summary>
         /// There is no bounds check: the caller must leave room in quads. Below is measured
         /// downward, hence the negation.
         /// </summary>
@@ -702,6 +778,79 @@ namespace SYVADEX.Themes.Immersive
         /// Outside sheet mode, the box is just the text width.
         /// </summary>
         private float Box(float text) => _sheet ? VisorTipSheet.PictureWidth(_cell, text) : text;
+
+        /// <summary>
+        /// The caption as last laid.
+        /// </summary>
+        internal VisorTipText Text => _place;
+
+        private VisorText Style => _sheet ? VisorTipSheet.Style(_cell) : VisorTipsTable.Key;
+
+        /// <summary>
+        /// Reads the binding into a cell and its caption; false when label, path, pad and mode are
+        /// as last read. Outside sheet mode the key is its bracketed word, as the column writes it.
+        /// Width is the whole key, its text capped at KeyTextMaxWidth; MinWidth is the key cut to
+        /// the ellipsis alone, or the whole width for a cell that does not size to its text.
+        /// </summary>
+        internal bool SetLabel(string label, bool pad, bool sheet, VisorTextWidth measure,
+            string ellipsis, string path)
+        {
+            if (_read && pad == _pad && sheet == _sheet && string.Equals(label, _label, StringComparison.Ordinal)
+                && string.Equals(path, _path, StringComparison.Ordinal)) return false;
+            _read = true;
+            _label = label;
+            _path = path;
+            _pad = pad;
+            _sheet = sheet;
+            _laidWidth = float.NaN;
+            VisorTipKey key = VisorTipKey.Of(label, path, pad);
+            _shown = key.Shown;
+            _cell = sheet ? key.Cell : VisorTipCell.Keycap;
+            _whole = !key.Shown ? string.Empty
+                : sheet ? key.Text ?? string.Empty
+                : "[" + (key.Text ?? label.Trim().ToUpperInvariant()) + "]";
+            if (!_shown)
+            {
+                _width = _minWidth = 0f;
+                return true;
+            }
+            VisorText style = Style;
+            bool sized = !sheet || VisorTipSheet.Measured(_cell);
+            _width = Box(sized && _whole.Length > 0
+                ? Math.Min(measure(_whole, in style), VisorTipsTable.KeyTextMaxWidth) : 0f);
+            _minWidth = sized ? Box(measure(ellipsis, in style)) : _width;
+            return true;
+        }
+
+        /// <summary>
+        /// Lays the key with its ink from left over width on the line; a width under the whole
+        /// key cuts the caption to the room left. In sheet mode the quads are laid anew.
+        /// </summary>
+        internal void Lay<TLine>(TLine line, float left, float width, VisorTextWidth measure,
+            string ellipsis) where TLine : struct, IVisorTipLine
+        {
+            VisorText style = Style;
+            if (width != _laidWidth)
+            {
+                _laidWidth = width;
+                _text = !_sheet || VisorTipSheet.Measured(_cell)
+                    ? VisorTopRightModel.Cut(_whole, _sheet ? width - VisorTipSheet.Padding(_cell) : width,
+                        in style, measure, ellipsis)
+                    : _whole;
+            }
+            _quadCount = 0;
+            if (_sheet)
+            {
+                _place = VisorTipSheet.Picture(line, _cell, left, left + width, _text, _quads, ref _quadCount).Text;
+                return;
+            }
+            float x = left + width / 2f;
+            _place = new VisorTipText
+            {
+                Text = _text, X = x, Y = line.TextY(x, 0f), Slope = line.Slope,
+                Cap = style.Cap, Spacing = style.Spacing, Level = style.Level, Align = VisorAlign.Centre,
+            };
+        }
     }
 
     /// <summary>
