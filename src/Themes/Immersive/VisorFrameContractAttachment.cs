@@ -528,7 +528,7 @@ namespace SYVADEX.Themes.Immersive
         private readonly VisorContractCardModel _model = new VisorContractCardModel();
         private readonly VisorFrameLabel[] _texts = new VisorFrameLabel[PrintedTexts];
         private readonly int[] _shown = new int[PrintedTexts];
-        private readonly VisorTypingTicks _ticks = new VisorTypingTicks(onTexture: true);
+        private readonly VisorTypingTicks _ticks = new VisorTypingTicks(contractCard: true);
         private readonly VisorMeshGroup[] _boxGroups = new VisorMeshGroup[Boxes];
         private readonly VisorFrameMeshPair[] _boxes = new VisorFrameMeshPair[Boxes];
         private readonly VisorFrameStrokes _spine = new VisorFrameStrokes();

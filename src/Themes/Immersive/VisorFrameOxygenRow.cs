@@ -143,7 +143,7 @@ namespace SYVADEX.Themes.Immersive
 				// The label width is measured once in Make, so placement leaves room for "O2".
 				_bars.PlaceBesideUtility(_row, Slot, _inkLeft, _labelWidth, out _place);
 				_bar.Draw(_bars, Slot, in _place, 1f, 1f);
-				_label.Place(_place.Left, VisorFrameHotbarBars.LabelBaseline(in _place, _labelWidth));
+				_label.Place(_place.Left, VisorFrameHotbarBars.LabelBaseline(in _place, _labelWidth), 0f, 0f);
 				_label.Show(true);
 			}
 			else if (_bar != null)

@@ -127,8 +127,8 @@ namespace SYVADEX.Themes.Immersive
             group.interactable = false;
             group.blocksRaycasts = false;
             // Glow is created first, so as the earlier sibling it renders beneath the ink.
-            _glow = VisorFrameInk.Create(_marks, "ReticleGlow", _strokes, beyond: true);
-            _ink = VisorFrameInk.Create(_marks, "ReticleInk", _strokes, beyond: false);
+            _glow = VisorFrameInk.Create(_marks, "ReticleGlow", _strokes, glow: true);
+            _ink = VisorFrameInk.Create(_marks, "ReticleInk", _strokes, glow: false);
             // Forces the first draw after a rebuild to fill the new ink, even if the frame is
             // unchanged.
             _drawn = false;

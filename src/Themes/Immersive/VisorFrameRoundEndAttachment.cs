@@ -15,6 +15,17 @@ namespace SYVADEX.Themes.Immersive
         private CanvasGroup[] _ancestors;
         private VisorRoundEndStock _stock;
 
+        /// <summary>
+        /// Without a feed (a challenge file) the block claims no stock and never joins the page.
+        /// </summary>
+        private VisorFrameRoundEndAttachment(HudRoundEndPanel panel, Transform page, bool feeds)
+            : base("VisorFrameRoundEnd" + panel)
+        {
+            _panel = panel;
+            _page = page;
+            _feed = feeds ? new VisorRoundEndPageFeed(VisorFrameRoundEndPage.Model, panel, ReadLocalSlot, ReadStockNotes) : null;
+        }
+
         internal HudRoundEndPanel Panel => _panel;
         internal VisorRoundEndPageFeed Feed => _feed;
 

@@ -104,7 +104,7 @@ internal sealed class VisorFrameUtility : IVisorHudLightMember, IVisorHudLightOw
         // made after them, draws over everything.
         _outlinePair.Light.transform.SetAsLastSibling();
         _selectedPair.Light.transform.SetAsLastSibling();
-        _icon = VisorFrameSprite.Create(_root, "Icon", preserveAspect: true, additive: true);
+        _icon = VisorFrameSprite.Create(_root, "Icon", edge: true, ink: true);
         _icon.color = VisorFrameSpriteInk.Tint(0.8f);
 
         // Snapping starts a rebuilt cell at the settled held level, with no fade playing.

@@ -609,7 +609,7 @@ internal sealed class VisorPlayerMenuAttachment : HudAttachmentBase
         {
             record.SpriteCleared = true;
             var spriteMark = record.StockMark;
-            record.Ledger.Apply(image, SpriteKey, () => spriteMark.ReadSprite(image), value => image.sprite = value, stock => spriteMark.MirrorSprite(stock), () => image != null);
+            record.Ledger.Apply(image, SpriteKey, () => spriteMark.ReadSprite(image), value => image.sprite = value, stock => spriteMark.MirrorSprite(stock, null), () => image != null);
         }
 
         // A hidden graphic is disabled only when it takes no raycasts and carries no Mask.
