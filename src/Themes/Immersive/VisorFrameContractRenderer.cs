@@ -7,10 +7,10 @@ using GameHudSurface = ZENRIRIXCompany.Experience.UITheme.HudSurface;
 namespace SYVADEX.Themes.Immersive;
 
 /// <summary>
-/// Renderer for the Radar surface. Each Attach opens a new attachment and tracks it, and any live
+/// Renderer for the ContractCard surface. Each Attach opens a new attachment and tracks it, and any live
 /// one counts as live.
 /// </summary>
-[ImmersiveSurface(GameHudSurface.Radar)]
+[ImmersiveSurface(GameHudSurface.ContractCard)]
 internal sealed class VisorFrameContractRenderer : VisorFrameRenderer
 {
     private readonly List<VisorFrameAttachment> _attachments = new List<VisorFrameAttachment>(1);
