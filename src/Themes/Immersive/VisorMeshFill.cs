@@ -1,7 +1,7 @@
 namespace SYVADEX.Themes.Immersive;
 
 /// <summary>
-/// Which vertices of a filled part stand: all (None), the filled share, or the rest.
+/// A mesh part's fill role, by its name: none, the filled share ("-fill"), or the rest ("-rest").
 /// </summary>
 internal enum VisorMeshFill
 {
