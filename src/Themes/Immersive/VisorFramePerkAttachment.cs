@@ -143,7 +143,7 @@ namespace SYVADEX.Themes.Immersive
 
 				// The sprite is refreshed every frame, so a swapped vanilla sprite shows even when
 				// the slot is unchanged.
-				icon.Sprite.Set(icon.Image.sprite, 28.5f);
+				icon.Sprite.Set(icon.Image.sprite, 28.5f, -VisorVitalsTexts.Lean);
 				if (slot == icon.Slot && !moved) { continue; }
 
 				VisorPerkRowModel.Place(slot, offset.x, offset.y, -22f, out icon.X, out icon.Y);
