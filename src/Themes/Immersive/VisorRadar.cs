@@ -455,7 +455,7 @@ namespace SYVADEX.Themes.Immersive
       SetVerticesDirty();
     }
 
-    protected override void OnPopulateMesh(VertexHelper vh)
+    public override void OnPopulateMesh(VertexHelper vh)
     {
       vh.Clear();
       if (_texture == null || !(_level > 0f)) return;
