@@ -34,7 +34,7 @@ public sealed class CombatReticleHud : MonoBehaviour, IReticleThemeHost
     private ReticleChrome _chrome;
     private bool _themeSubscribed;
     private GameplayUiRootFade _dimFade;
-    private readonly HudSurfaceSlot _themeSlot = new(HudSurface.CombatReticle);
+    private readonly HudSurfaceSlot _themeSlot = new(HudSurface.ControlTips);
     private CanvasGroup _rootGroup;
     private IReticleThemeDrawer _drawer;
     private ReticleShape _weaponShape = ReticleShape.None;
@@ -358,9 +358,9 @@ public sealed class CombatReticleHud : MonoBehaviour, IReticleThemeHost
     {
         // "this != null" uses Unity's equality, so a destroyed HUD does not bind.
         bool owned = PromptPresentationPolicy.BindsThemeSlot(
-            HudSurfaceOwnership.OwnerOf(HudSurface.CombatReticle),
+            HudSurfaceOwnership.OwnerOf(HudSurface.ControlTips),
             this != null,
-            HudThemePackages.RendererFor(HudSurface.CombatReticle) != null);
+            HudThemePackages.RendererFor(HudSurface.ControlTips) != null);
         if (!owned)
         {
             _themeSlot.Unbind();

@@ -540,10 +540,10 @@ namespace SYVADEX
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.Scan: return _scanPrefabs;
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.Notifications: return _notificationPrefabs;
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.PickupRows: return _pickupRowsPrefabs;
-                case ZENRIRIXCompany.Experience.UITheme.HudSurface.Death: return _deathPrefabs;
+                case ZENRIRIXCompany.Experience.UITheme.HudSurface.DeathScreen: return _deathPrefabs;
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.ControlTips: return _controlTipsPrefabs;
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.Quota: return _quotaPrefabs;
-                case ZENRIRIXCompany.Experience.UITheme.HudSurface.Desk: return _deskSalePrefabs;
+                case ZENRIRIXCompany.Experience.UITheme.HudSurface.DeskSale: return _deskSalePrefabs;
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.PlanetCard: return _planetCardPrefabs;
                 case ZENRIRIXCompany.Experience.UITheme.HudSurface.Loading: return _loadingPrefabs;
                 default: return null;

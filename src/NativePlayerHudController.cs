@@ -127,7 +127,7 @@ namespace SYVADEX
         static void OnOwnershipChanged()
         {
             // No longer owned: stand down, so a later ownership change reinitializes cleanly.
-            if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.PlayerInfo))
+            if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Vitals))
             {
                 if (_instance != null)
                 {
@@ -148,7 +148,7 @@ namespace SYVADEX
         internal static void Ensure(HUDManager hud)
         {
             GameplayHudHost host = GameplayHudHost.Ensure(hud);
-            if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.PlayerInfo))
+            if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Vitals))
             {
                 return;
             }
@@ -285,7 +285,7 @@ namespace SYVADEX
         void SyncPlanetCard()
         {
             bool held = PlanetCardPresenter.Holds(
-                HudThemePackages.RendererFor(HudSurface.PlayerInfo),
+                HudThemePackages.RendererFor(HudSurface.Vitals),
                 HudThemePackages.RendererFor(HudSurface.PlanetCard));
             // Already in the wanted state: only the card's visibility is reapplied.
             if (held == (_planetCard != null))
@@ -372,7 +372,7 @@ namespace SYVADEX
             {
                 NativePlayerHudController instance = _instance;
                 return instance != null && !float.IsNaN(instance._prefabAlpha)
-                    ? GameplayHudHost.PrefabLayerGroup(HudSurface.PlayerInfo)
+                    ? GameplayHudHost.PrefabLayerGroup(HudSurface.Vitals)
                     : null;
             }
         }
@@ -421,7 +421,7 @@ namespace SYVADEX
             {
                 InsanityMeterReader.Shared?.SetPlayer(_player);
                 _modMeters.Tick(VitalsHostRebind.OwnInstance(
-                    GameplayHudHost.PrefabInstance(HudSurface.PlayerInfo), _host));
+                    GameplayHudHost.PrefabInstance(HudSurface.Vitals), _host));
             }
 
             FadePrefabVitals(visor);
@@ -557,7 +557,7 @@ namespace SYVADEX
             if (float.IsNaN(_prefabAlpha))
             {
                 // Entering a fade stretch.
-                HudOpacity.BeginCarrying(GameplayHudHost.PrefabLayerGroup(HudSurface.PlayerInfo));
+                HudOpacity.BeginCarrying(GameplayHudHost.PrefabLayerGroup(HudSurface.Vitals));
             }
 
             // If the carried alpha is still NaN, this frame jumps straight to the target instead
@@ -575,7 +575,7 @@ namespace SYVADEX
             }
 
             _prefabAlpha = value;
-            GameplayHudHost.SetPrefabLayerAlpha(HudSurface.PlayerInfo, value);
+            GameplayHudHost.SetPrefabLayerAlpha(HudSurface.Vitals, value);
             if (visor != null)
             {
                 // The visor gets the host layer's alpha when that layer exists, else the tracked
@@ -587,7 +587,7 @@ namespace SYVADEX
         // The host-owned layer's alpha when it exists, else the tracked fade.
         float VitalsAlpha()
         {
-            CanvasGroup layer = GameplayHudHost.PrefabLayerGroup(HudSurface.PlayerInfo);
+            CanvasGroup layer = GameplayHudHost.PrefabLayerGroup(HudSurface.Vitals);
             return layer != null ? layer.alpha : _prefabAlpha;
         }
 
@@ -607,11 +607,11 @@ namespace SYVADEX
             }
 
             // Close the stretch first, then restore full opacity.
-            HudOpacity.EndCarrying(GameplayHudHost.PrefabLayerGroup(HudSurface.PlayerInfo));
+            HudOpacity.EndCarrying(GameplayHudHost.PrefabLayerGroup(HudSurface.Vitals));
             _prefabAlpha = float.NaN;
             // EndCarrying runs before the NaN reset and the write of full opacity, so the stretch
             // is closed before the layer goes back to 1.
-            GameplayHudHost.SetPrefabLayerAlpha(HudSurface.PlayerInfo, 1f);
+            GameplayHudHost.SetPrefabLayerAlpha(HudSurface.Vitals, 1f);
         }
 
         void OnSettingsChanged()

@@ -220,7 +220,7 @@ internal sealed class NotificationRenderer : MonoBehaviour
             {
                 return null;
             }
-            Transform prefab = GameplayHudHost.PrefabInstance(HudSurface.NotificationRenderer);
+            Transform prefab = GameplayHudHost.PrefabInstance(HudSurface.Notifications);
             Transform statuses = prefab != null ? prefab.Find("Statuses") : null;
             if (statuses == null)
             {
@@ -474,7 +474,7 @@ internal sealed class NotificationRenderer : MonoBehaviour
     private readonly List<Graphic> _handBackGraphics = new(8);
     private object[] _handBackScope = Array.Empty<object>();
     private readonly NotificationThemeBinding _theme =
-        new(HudSurface.NotificationRenderer);
+        new(HudSurface.Notifications);
     private readonly NotificationPrefabReplay _prefab = new(0.25f);
     private float _statusFactor = 1f;
     private int _paintedVersion = -1;

@@ -112,7 +112,7 @@ namespace SYVADEX
         private static readonly Vector3[] ViewportCorners = new Vector3[8];
         private static readonly int[] _picked = new int[8];
 
-        private readonly HudSurfaceSlot _themeSlot = new HudSurfaceSlot(HudSurface.Fresh);
+        private readonly HudSurfaceSlot _themeSlot = new HudSurfaceSlot(HudSurface.Scan);
         internal ScanOverlay()
         {
             // Cached once, so subscribing and unsubscribing reuse the same delegate instead of
@@ -429,7 +429,7 @@ namespace SYVADEX
         /// </summary>
         private static RectTransform PrefabFrame()
         {
-            var parent = GameplayHudHost.PrefabParent(HudSurface.Fresh);
+            var parent = GameplayHudHost.PrefabParent(HudSurface.Scan);
             if (parent == null)
                 return null;
             // The last child draws on top. The cast yields null if it is not a RectTransform.

@@ -187,7 +187,7 @@ internal sealed class HairlineQuotaPresenter : HudSurfaceAttachment, IHudQuotaBa
         _view.SetMet(Visible(_met));
         _view.SetOvertime(_bonus.isActiveAndEnabled ? _bonus.text : string.Empty);
         // The themed layer follows the stock fade on every refresh. Dispose puts it back to 1.
-        GameplayHudHost.SetPrefabLayerAlpha(HudSurface.Transmission, StockAlpha());
+        GameplayHudHost.SetPrefabLayerAlpha(HudSurface.Quota, StockAlpha());
     }
 
     // Runs once per frame after the stock HUD and replays the banner cue
@@ -277,7 +277,7 @@ internal sealed class HairlineQuotaPresenter : HudSurfaceAttachment, IHudQuotaBa
         }
 
         _prefab.Dispose();
-        GameplayHudHost.SetPrefabLayerAlpha(HudSurface.Transmission, 1f);
+        GameplayHudHost.SetPrefabLayerAlpha(HudSurface.Quota, 1f);
     }
 
     // The effective stock alpha, read from the quota banners' ancestor

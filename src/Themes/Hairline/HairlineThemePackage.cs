@@ -77,20 +77,20 @@ internal sealed class HairlineThemePackage : HudThemePackage
 	{
 		// The parent is passed as a delegate so it is resolved when the renderer needs it, not
 		// when the renderer is made.
-		map.Add(HudSurface.VitalsChrome, () => new HudVitalsPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Vitals"), () => _assets.PrefabParent(HudSurface.VitalsChrome)));
-		map.Add(HudSurface.HotbarControlsLeft, () => new HudHotbarPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Hotbar"), () => _assets.PrefabParent(HudSurface.HotbarControlsLeft)));
+		map.Add(HudSurface.Vitals, () => new HudVitalsPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Vitals"), () => _assets.PrefabParent(HudSurface.Vitals)));
+		map.Add(HudSurface.Hotbar, () => new HudHotbarPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Hotbar"), () => _assets.PrefabParent(HudSurface.Hotbar)));
 		// The right-hand controls hide only while the vitals renderer holds a live attachment.
-		map.Add(HudSurface.HotbarControlsRight, () => new HudHideOnlyRenderer(() => Draws(HudSurface.VitalsChrome)));
-		map.Add(HudSurface.HudClockBottomLeft, () => new HudClockPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Clock"), () => _assets.PrefabParent(HudSurface.HudClockBottomLeft)));
+		map.Add(HudSurface.UtilitySlot, () => new HudHideOnlyRenderer(() => Draws(HudSurface.Vitals)));
+		map.Add(HudSurface.Clock, () => new HudClockPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Clock"), () => _assets.PrefabParent(HudSurface.Clock)));
 		// The right clock hides only while the left clock renderer holds a live attachment.
-		map.Add(HudSurface.HudClockBottomRight, () => new HudHideOnlyRenderer(() => Draws(HudSurface.HudClockBottomLeft)));
+		map.Add(HudSurface.CompassStrip, () => new HudHideOnlyRenderer(() => Draws(HudSurface.Clock)));
 	}
 
 
 	/// <summary>Registers the chrome renderers (chat box and control tips) into the shared factory map.</summary>
 	private void RegisterChromeRenderers(Dictionary<HudSurface, Func<HudSurfaceRenderer>> map)
 	{
-		map.Add(HudSurface.ChatBox, () => new HudChatPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Chat"), () => _assets.PrefabParent(HudSurface.ChatBox)));
+		map.Add(HudSurface.Chat, () => new HudChatPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Chat"), () => _assets.PrefabParent(HudSurface.Chat)));
 		map.Add(HudSurface.ControlTips, () => new HairlineControlTipsRenderer(_assets));
 	}
 
@@ -98,7 +98,7 @@ internal sealed class HairlineThemePackage : HudThemePackage
 	/// <summary>Registers the event-screen renderers (drop-off, desk sale, planet card, loading, notifications, scan, pickup rows and death screen) into the shared factory map.</summary>
 	private void RegisterEventRenderers(Dictionary<HudSurface, Func<HudSurfaceRenderer>> map)
 	{
-		map.Add(HudSurface.DropOff, () => new HairlineDropOffRenderer());
+		map.Add(HudSurface.ScrapPopup, () => new HairlineDropOffRenderer());
 		map.Add(HudSurface.DeskSale, () => new HudDeskSalePrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "DeskSale"), () => _assets.PrefabParent(HudSurface.DeskSale)));
 		map.Add(HudSurface.PlanetCard, () => new HudPlanetCardPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "PlanetCard"), () => _assets.PrefabParent(HudSurface.PlanetCard)));
 		map.Add(HudSurface.Loading, () => new HudLoadingPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "Loading"), () => _assets.PrefabParent(HudSurface.Loading)));
@@ -117,11 +117,11 @@ internal sealed class HairlineThemePackage : HudThemePackage
 		RoundEndStateSprites states = new RoundEndStateSprites();
 		// The three round-end panels all build from the same "RoundEnd" prefab and differ only in
 		// panel and options.
-		map.Add(HudSurface.EndgameReport, () => new HudRoundEndPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), HudRoundEndPanel.Report, EndgameCardRoot, ReportPage, HairlineRoundEndStock.Endgame, stampReset: true, states.Of));
-		map.Add(HudSurface.UpdateBanner, () => new HudRoundEndPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), HudRoundEndPanel.Update, EndgameCardRoot, stockFind: HairlineRoundEndStock.Endgame, stampReset: true) { RankTierColor = HairlineRankTierColors.Of });
-		map.Add(HudSurface.QuotaLog, () => new HudRoundEndPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), HudRoundEndPanel.QuotaLog, EndgameCardRoot, stockFind: HairlineRoundEndStock.Endgame, stampReset: true));
+		map.Add(HudSurface.RoundEndReport, () => new HudRoundEndPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), HudRoundEndPanel.Report, EndgameCardRoot, ReportPage, HairlineRoundEndStock.Endgame, stampReset: true, states.Of));
+		map.Add(HudSurface.RoundEndXp, () => new HudRoundEndPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), HudRoundEndPanel.Xp, EndgameCardRoot, stockFind: HairlineRoundEndStock.Endgame, stampReset: true) { RankTierColor = HairlineRankTierColors.Of });
+		map.Add(HudSurface.RoundEndPenalty, () => new HudRoundEndPrefabRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), HudRoundEndPanel.Fines, EndgameCardRoot, stockFind: HairlineRoundEndStock.Endgame, stampReset: true));
 		// The quota renderer takes both the "RoundEnd" and the "QuotaBanners" prefabs.
-		map.Add(HudSurface.QuotaBanners, () => new HairlineQuotaRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), _assets.PrefabSource(HudTheme.Hairline, "QuotaBanners"), () => _assets.PrefabParent(HudSurface.QuotaBanners)));
+		map.Add(HudSurface.RoundEndQuota, () => new HairlineQuotaRenderer(_assets.PrefabSource(HudTheme.Hairline, "RoundEnd"), _assets.PrefabSource(HudTheme.Hairline, "QuotaBanners"), () => _assets.PrefabParent(HudSurface.Quota)));
 	}
 
 

@@ -99,10 +99,11 @@ namespace ZENRIRIXCompany.Experience.UITheme
         /// <summary>Tells the surfaces to ask the drawn package for their renderers again.</summary>
         public static void RefreshRenderers() => RaiseChanged();
 
-        /// <summary>Resolves ownership, raises Changed, then, when the drawn theme moved, the palette events.</summary>
+        /// <summary>Resolves ownership, hands back slots whose renderer moved, raises Changed, then, when the drawn theme moved, the palette events.</summary>
         internal static void RaiseChanged()
         {
             HudSurfaceOwnership.Resolve();
+            HudSurfaceSlot.PackagesChanged();
             CoreEvents.Raise(Changed, "HudThemePackages.Changed");
             HudTheme drawn = UiThemeState.CurrentHudTheme;
             if (drawn == s_drawn) return;
