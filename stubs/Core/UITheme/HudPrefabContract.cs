@@ -96,7 +96,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
         }
 
         /// <summary>The name of the index-th copy of a template row.</summary>
-        public static string RowPath(string template, int index) => template + index;
+        internal static string RowPath(string template, int index) => template + index;
 
         public static class ContractCardPath
         {
