@@ -271,7 +271,7 @@ namespace SYVADEX.Themes.Immersive
 			if (prefab != null) { return prefab.alpha; }
 
 			var info = HUDManager.Instance;
-			return HudOpacity.Apply(VanillaHudElementAlpha.Intended(info != null ? info.PlayerInfo : null));
+			return HudOpacity.Apply(VanillaHudElementAlpha.Intended(info != null ? info.PlayerInfo : null, 1f));
 		}
 
 		// The stock perk row's claim: hidden through a hide-only renderer, with its alpha restored from the vanilla vitals group

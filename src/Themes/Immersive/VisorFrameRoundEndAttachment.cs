@@ -126,9 +126,9 @@ namespace SYVADEX.Themes.Immersive
             {
                 case HudRoundEndPanel.Report:
                     return root == RoundEndRoots.Report(hud) ? root.Find("Text") : null;
-                case HudRoundEndPanel.Level:
+                case HudRoundEndPanel.Xp:
                     return root == RoundEndRoots.LevelUp(hud) ? root : null;
-                case HudRoundEndPanel.Penalty:
+                case HudRoundEndPanel.Fines:
                     return root == RoundEndRoots.Penalty(hud) ? root : null;
                 default:
                     return null;

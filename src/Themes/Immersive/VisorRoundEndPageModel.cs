@@ -507,20 +507,20 @@ internal sealed class VisorRoundEndPageModel
     {
         switch (beat)
         {
-            case HudRoundEndBeat.Windup:
+            case HudRoundEndBeat.RewardedReveal:
                 // A new reveal: nothing is revealed yet and the count-ups are dropped.
                 _revealing = true; _revealed = 0; Array.Clear(_countUp, 0, _countUp.Length); break;
             // Only beats 0 to 30 fit the mask. Gates outside that range are never held, so nothing
             // waits on a bit that cannot be set.
-            case HudRoundEndBeat.Cell: if (slot >= 0 && slot < 31) _revealed |= 1 << slot; break;
-            case HudRoundEndBeat.Rise:
+            case HudRoundEndBeat.LeftReveal: if (slot >= 0 && slot < 31) _revealed |= 1 << slot; break;
+            case HudRoundEndBeat.LeftValue:
                 // A count-up is kept only for an existing cell, and an unchanged text costs
                 // nothing.
                 if (slot < 0 || slot >= _cellCount || string.Equals(_countUp[slot], text, StringComparison.Ordinal)) return;
                 _countUp[slot] = text; break;
             // Released lets every gated slot through and drops the count-ups, so the cells fall
             // back to their stored values.
-            case HudRoundEndBeat.Released: _revealing = false; Array.Clear(_countUp, 0, _countUp.Length); break;
+            case HudRoundEndBeat.RevealComplete: _revealing = false; Array.Clear(_countUp, 0, _countUp.Length); break;
             case HudRoundEndBeat.OutcomeSettled: return;
             default: return;
         }

@@ -55,9 +55,9 @@ internal sealed class VisorRoundEndStock : HudSurfaceAttachment
             _root = root ?? throw new ArgumentNullException(nameof(root));
             // Only the XP and MoneyDown panels have graphics to hold; other panels rely on claims
             // alone.
-            _holds = panel == HudRoundEndPanel.XpForShip
+            _holds = panel == HudRoundEndPanel.Xp
                 ? new[] { new GraphicHold(LevelUpBox, keepDrawn: true) }
-                : panel == HudRoundEndPanel.MoneyDown
+                : panel == HudRoundEndPanel.Report
                     ? new[] { new GraphicHold("BGBoxes", false), new GraphicHold("Lines", false) }
                     : Array.Empty<GraphicHold>();
             // Claiming at construction hides the stock parts before the first refresh.
@@ -146,7 +146,7 @@ internal sealed class VisorRoundEndStock : HudSurfaceAttachment
         {
             switch (_panel)
             {
-                case HudRoundEndPanel.MoneyDown:
+                case HudRoundEndPanel.Report:
                     Transform rows = _root.Find("Text");
                     for (int i = 0; rows != null && i < rows.childCount; i++)
                     {
@@ -156,7 +156,7 @@ internal sealed class VisorRoundEndStock : HudSurfaceAttachment
                         if (name != AllDead && !name.StartsWith(OwnPrefix, StringComparison.Ordinal)) Add(found, child);
                     }
                     break;
-                case HudRoundEndPanel.XpForShip:
+                case HudRoundEndPanel.Xp:
                     HUDManager hud = HUDManager.Instance;
                     for (int i = 0; i < XpPanels.Length; i++) Add(found, _root.Find(XpPanels[i]));
                     // The HUD's own reference wins when it sits under the root; otherwise the
@@ -177,7 +177,7 @@ internal sealed class VisorRoundEndStock : HudSurfaceAttachment
             if (node == null || node == _root || node.GetComponent<Canvas>() != null || found.Contains(node)) return;
 
             // An ancestor of the level-up box stays unclaimed so the box itself is not hidden with it.
-            Transform tent = _panel == HudRoundEndPanel.XpForShip ? _root.Find(LevelUpBox) : null;
+            Transform tent = _panel == HudRoundEndPanel.Xp ? _root.Find(LevelUpBox) : null;
             if (tent != null && tent.IsChildOf(node)) return;
             found.Add(node);
         }
