@@ -80,7 +80,7 @@ internal sealed class VisorFrameNotificationsAttachment : VisorFrameAttachment,
 
     public void SetEntry(HudNotificationLane lane, int index, NotificationEntry entry)
     {
-        _line.Set(lane, index, entry);
+        _line.Set((NotificationLane)lane, index, entry);
     }
 
     // The line draws from entries alone.

@@ -368,7 +368,7 @@ namespace SYVADEX.Themes.Immersive
             // The utility is built under root's parent. The oxygen row needs the utility's
             // InkLeft, so the utility comes first.
             _utility.Build(root.parent, Font());
-            _oxygen.Build(root, Font(), _utility.InkLeft, ((HudSurfaceAttachment)this).Shows);
+            _oxygen.Build(root, Font(), _utility.InkLeft, Shows);
         }
 
         private bool CopyParts()

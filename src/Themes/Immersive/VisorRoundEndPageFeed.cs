@@ -41,13 +41,13 @@ internal sealed class VisorRoundEndPageFeed {
     internal IHudRoundEndSource? Source => _source;
 
     internal void Attached(bool stockShows, bool reportLive) {
-        if (stockShows) _model.Arm(_panel, owned: true);
-        else if (reportLive) _model.Arm(_panel, owned: false);
+        if (stockShows) _model.Arm(_panel, late: true);
+        else if (reportLive) _model.Arm(_panel, late: false);
     }
 
     internal void Play(HudMotionCue cue) {
         if (cue == HudMotionCue.Arrived) {
-            _model.Arm(_panel, owned: false);
+            _model.Arm(_panel, late: false);
         }
     }
 
@@ -74,7 +74,7 @@ internal sealed class VisorRoundEndPageFeed {
     }
 
     internal void Restart(bool armed) {
-        if (armed) _model.Arm(_panel, owned: false);
+        if (armed) _model.Arm(_panel, late: false);
         Array.Fill(_rowSlots, int.MinValue);
         Array.Clear(_sourceNotes, 0, _sourceNotes.Length);
         Array.Clear(_seenNotes, 0, _seenNotes.Length);
