@@ -122,5 +122,32 @@ namespace SYVADEX.Tests
             Assert.Equal("12", card.Text(VisorMoonCardPiece.Number));
             Assert.Equal("TITAN", card.Text(VisorMoonCardPiece.Name));
         }
+
+        [Fact]
+        public void FrameGroupsFollowTheFitTableRows()
+        {
+            Assert.Equal(17.333334f, VisorFrameFit.Edge(VisorFrameGroup.Radar));
+            Assert.Equal(2606.3f, VisorFrameFit.Edge(VisorFrameGroup.ContractCard));
+            Assert.True(VisorFrameFit.IsLeft(VisorFrameGroup.MoonCard));
+            Assert.False(VisorFrameFit.IsLeft(VisorFrameGroup.ControlTips));
+        }
+
+        [Fact]
+        public void ContractCardStartsHiddenAndItsLineFieldsClearTitleAndTimer()
+        {
+            var card = new VisorContractCardModel();
+            Assert.Equal(VisorContractPhase.Hidden, card.Phase);
+            card.Bind();
+            Assert.Equal(VisorContractPhase.Empty, card.Phase);
+            Assert.Equal(VisorContractFields.None, VisorContractCardModel.LineField(0) & (VisorContractFields.Title | VisorContractFields.Timer));
+        }
+
+        [Fact]
+        public void CrosshairTipReadsInTheTipColumnsLabelStyle()
+        {
+            Assert.Equal(VisorTipsTable.Label.Cap, VisorCrosshairTable.TipLabel.Cap);
+            Assert.Equal(VisorTipsTable.Label.Spacing, VisorCrosshairTable.TipLabel.Spacing);
+            Assert.Equal(VisorAlign.Left, VisorCrosshairTable.TipLabel.Align);
+        }
     }
 }
