@@ -289,7 +289,7 @@ namespace SYVADEX
         {
             if (minimal)
             {
-                StockMinimal.Apply(_group.transform, _log, _field, settled: !composing);
+                StockMinimal.Apply(_group.transform, _log, _field, hidden: !composing);
                 return;
             }
             StockMinimal.Release();

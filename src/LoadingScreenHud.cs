@@ -36,7 +36,7 @@ internal static class LcvrSession
             {
                 _resolved = true;
                 _inVr = Resolve();
-                if (_inVr) (_info != null ? (Action)(() => _info(VrLine)) : () => UiPlugin.Log?.LogInfo(VrLine))();
+                if (_inVr) (_info != null ? (Action)(() => _info(VrLine)) : () => UiPlugin.Log?.LogInfo(VrLine)).Invoke();
             }
 
             return _inVr;
@@ -58,7 +58,7 @@ internal static class LcvrSession
             if (inVr != null && inVr.PropertyType == typeof(bool) && inVr.GetGetMethod() != null)
                 return (bool)inVr.GetValue(null);
             var problem = "public static bool VRSession.InVR is unavailable";
-            (_warning != null ? (Action)(() => _warning(problem)) : () => UiPlugin.Log?.LogWarning(problem))();
+            (_warning != null ? (Action)(() => _warning(problem)) : () => UiPlugin.Log?.LogWarning(problem)).Invoke();
             return false;
         }
         catch (Exception error)
@@ -66,7 +66,7 @@ internal static class LcvrSession
             // Any failure in the probe, such as a type load or a throwing getter, ends as non-VR
             // with a warning. It never reaches the caller.
             var problem = "LethalCompanyVR VR session probe failed (" + error.GetType().Name + "); treating this session as non-VR.";
-            (_warning != null ? (Action)(() => _warning(problem)) : () => UiPlugin.Log?.LogWarning(problem))();
+            (_warning != null ? (Action)(() => _warning(problem)) : () => UiPlugin.Log?.LogWarning(problem)).Invoke();
             return false;
         }
     }

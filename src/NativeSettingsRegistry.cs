@@ -203,8 +203,8 @@ public sealed class NativeSettingsRegistry : IHudSettingsHost
     /// Registers a setting, optionally controlled by the toggle `parentId`: inactive until that switch is on, at any depth.
     /// `shownOutsideThemes` keeps the row visible where the theme list would hide it.
     /// </summary>
-    internal bool Register(string section, HudSettingsControl control, string parentId,
-        Func<bool> available, Func<bool> shownOutsideThemes = null, bool yieldsToImmersive = false,
+    internal bool Register(string section, HudSettingsControl control, string parentId = null,
+        Func<bool> available = null, Func<bool> shownOutsideThemes = null, bool yieldsToImmersive = false,
         Func<bool> editable = null)
     {
         // A blank section or a null control is refused without a warning.

@@ -216,7 +216,7 @@ namespace SYVADEX
                 ZENRIRIXCompany.Experience.UITheme.HudNotificationLane laneIndex =
                     (ZENRIRIXCompany.Experience.UITheme.HudNotificationLane)source;
                 int visible = queue.VisibleCount(source);
-                lane.Cues.Begin(retainThroughShutdown: true);
+                lane.Cues.Begin(themed: true);
                 for (int s = 0; s < SlotCount; s++)
                 {
                     // Slots past the visible count step with a null entry, so a card that was
@@ -355,9 +355,9 @@ namespace SYVADEX
                 _tier = entry.Tier;
                 _overflow = overflow;
                 string head = NotificationThemeRules.HeaderLine(
-                    includeTierAndSource: true,
+                    labelled: true,
                     lane,
-                    includeHeader: true,
+                    hasBody: true,
                     entry.Tier,
                     entry.Header,
                     entry.Body)

@@ -1385,7 +1385,7 @@ internal sealed class NotificationRenderer : MonoBehaviour
                 _lineBody = body;
                 _lineTier = tierPainted;
                 _header.text = NotificationThemeRules.HeaderLine(
-                    frozen: false, _lane, !singleLine, entry.Tier,
+                    labelled: false, _lane, !singleLine, entry.Tier,
                     entry.Header, entry.Body) ?? string.Empty;
             }
             if (_body != null && (_dirty || !ReferenceEquals(entry.Body, _bodySource)))

@@ -126,7 +126,7 @@ internal static class VanillaHudElementAlphaWriterPatch
         // element goes through the idle fade.
         float multiplied = manager != null && ReferenceEquals(element, manager.Chat)
             ? TerminalChatPing.NoteChatWrite(element, alpha, LocalPlayerAtTerminal())
-            : HudIdleFade.NoteWrite(element, alpha, hidesCompass: true);
+            : HudIdleFade.NoteWrite(element, alpha, activity: true);
         HudOpacity.Land(element, multiplied);
         // The value recorded is the one the writer passed, not the faded or opacity-scaled one.
         VanillaHudElementAlpha.Record(element, alpha);

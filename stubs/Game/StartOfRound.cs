@@ -26,7 +26,7 @@ public class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance;
     public PlayerControllerB localPlayerController;
     public PlayerControllerB[] allPlayerScripts;
-    public bool inShipPhase = true, shipHasLanded, shipIsLeaving, shipDoorsEnabled, isChallengeFile;
+    public bool inShipPhase = true, shipHasLanded, shipIsLeaving, shipDoorsEnabled, isChallengeFile, localPlayerUsingController;
     public SelectableLevel currentLevel = new SelectableLevel();
     public EndOfGameStats gameStats = new EndOfGameStats();
     public float companyBuyingRate = 0.3f;

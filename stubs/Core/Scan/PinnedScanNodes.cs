@@ -8,9 +8,9 @@ namespace ZENRIRIXCompany.Experience.Scan
 {
     public static class PinnedScanNodes
     {
-        static readonly Dictionary<Component, (string Owner, float Until)> s_pins = new Dictionary<Component, (string, float)>();
+        static readonly Dictionary<Component, (object Owner, float Until)> s_pins = new Dictionary<Component, (object, float)>();
 
-        public static bool Pin(Component node, float seconds, string owner)
+        public static bool Pin(Component node, float seconds, object owner)
         {
             if (node == null || owner == null || !(seconds > 0f)) return false;
             s_pins[node] = (owner, Time.time + seconds);
@@ -22,12 +22,12 @@ namespace ZENRIRIXCompany.Experience.Scan
             if (!ReferenceEquals(node, null)) s_pins.Remove(node);
         }
 
-        public static bool IsPinnedBy(Component node, string owner) => Live(node, out string by) && by == owner;
+        public static bool IsPinnedBy(Component node, object owner) => Live(node, out object by) && Equals(by, owner);
 
         /// <summary>Whether only its pin keeps the node on screen.</summary>
         public static bool IsPinOnly(Component node) => Live(node, out _);
 
-        static bool Live(Component node, out string owner)
+        static bool Live(Component node, out object owner)
         {
             owner = null;
             if (ReferenceEquals(node, null) || !s_pins.TryGetValue(node, out var pin)) return false;

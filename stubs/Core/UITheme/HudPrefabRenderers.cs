@@ -344,6 +344,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
 
             public void PlayShow() { }
             public void PlayHide() { }
+            public void Advance(float now) { }
 
             /// <summary>A default pin (no name) hides the slot's marker.</summary>
             public void SetPin(int slot, HudScanPin pin)

@@ -197,6 +197,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
         void SetTotalBar(float fill);
         void PlayShow();
         void PlayHide();
+        void Advance(float now);
         void SetPin(int slot, HudScanPin pin);
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for TextMesh Pro's TMP_InputField and TMP_Dropdown. An input field holds its text (shown through its
 // text component), caret and colours, and is focused while the current EventSystem has it selected; a dropdown
 // holds its caption text.
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -39,6 +40,27 @@ namespace TMPro
 
     public class TMP_Dropdown : Selectable
     {
+        public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
+
+        readonly List<string> _options = new List<string>();
+        int _value;
         public TMP_Text captionText { get; set; }
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+
+        public int value
+        {
+            get => _value;
+            set { int old = _value; SetValueWithoutNotify(value); if (_value != old) onValueChanged.Invoke(_value); }
+        }
+
+        public void ClearOptions() => _options.Clear();
+        public void AddOptions(List<string> options) => _options.AddRange(options);
+
+        /// <summary>Selects the option and shows its text in the caption.</summary>
+        public void SetValueWithoutNotify(int input)
+        {
+            _value = _options.Count == 0 ? 0 : Mathf.Clamp(input, 0, _options.Count - 1);
+            if (captionText != null && _options.Count > 0) captionText.text = _options[_value];
+        }
     }
 }

@@ -18,6 +18,7 @@ namespace UnityEngine.UI
         Material _material;
         bool _raycastTarget = true;
         internal bool VerticesDirty, MaterialDirty;
+        protected bool useLegacyMeshGeneration { get; set; } = true;
 
         /// <summary>Unity's default UI material: the "UI/Default" shader.</summary>
         public static Material defaultGraphicMaterial =>

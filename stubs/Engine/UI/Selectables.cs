@@ -2,6 +2,7 @@
 // state colours), Button, Toggle, Slider, Scrollbar, InputField and ScrollRect, holding their state; pointer input
 // is not simulated, so their drag and pointer handlers only end what they hold.
 using System.Runtime.CompilerServices;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -32,11 +33,64 @@ namespace UnityEngine.UI
         };
     }
 
-    public class Button : Selectable { }
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
 
-    public class Toggle : Selectable { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+    }
 
-    public class Slider : Selectable { }
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+
+        bool _isOn;
+        public Graphic graphic { get; set; }
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public bool isOn
+        {
+            get => _isOn;
+            set { if (_isOn == value) return; SetIsOnWithoutNotify(value); onValueChanged.Invoke(value); }
+        }
+
+        public void SetIsOnWithoutNotify(bool value)
+        {
+            _isOn = value;
+            if (graphic != null) graphic.canvasRenderer.SetAlpha(value ? 1f : 0f);
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        public class SliderEvent : UnityEvent<float> { }
+
+        float _value;
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+
+        public float value
+        {
+            get => _value;
+            set { float old = _value; SetValueWithoutNotify(value); if (_value != old) onValueChanged.Invoke(_value); }
+        }
+
+        /// <summary>Clamps the value and moves the fill's right edge and the handle to it.</summary>
+        public void SetValueWithoutNotify(float input)
+        {
+            _value = Mathf.Clamp(input, minValue, maxValue);
+            float t = maxValue > minValue ? (_value - minValue) / (maxValue - minValue) : 0f;
+            if (fillRect != null) fillRect.anchorMax = new Vector2(t, fillRect.anchorMax.y);
+            if (handleRect != null)
+            {
+                handleRect.anchorMin = new Vector2(t, handleRect.anchorMin.y);
+                handleRect.anchorMax = new Vector2(t, handleRect.anchorMax.y);
+            }
+        }
+    }
 
     public class Scrollbar : Selectable
     {
