@@ -193,7 +193,7 @@ internal sealed class LoadingScreenPresenter
     // The gate's log spells its reason with its own constant names.
     private static readonly string[] GateNames = Enum.GetNames(typeof(GameplayUiHideReason));
     private readonly Action<string> _log;
-    private readonly HudSurfaceSlot _slot = new(HudSurface.LoadingTextLayer);
+    private readonly HudSurfaceSlot _slot = new(HudSurface.Loading);
     private Phase _phase = Phase.Disarmed;
     private LoadingLog _logged = LoadingLog.Unlogged;
     private string _loggedWhy;
@@ -284,7 +284,7 @@ internal sealed class LoadingScreenPresenter
     }
 
     private static string NotOwned() =>
-        HudSurfaceOwnership.OwnerOf(HudSurface.LoadingTextLayer).Kind != HudSurfaceOwnerKind.None
+        HudSurfaceOwnership.OwnerOf(HudSurface.Loading).Kind != HudSurfaceOwnerKind.None
             ? "another owner"
             : FrameNotDrawing;
 
@@ -308,7 +308,7 @@ internal sealed class LoadingScreenPresenter
         // Hands back only when the layer's renderer differs from the bound one. While Immersive is
         // still active, the reason reads as the frame not drawing.
         if (_slot.Root != null
-            && !ReferenceEquals(HudThemePackages.RendererFor(HudSurface.LoadingTextLayer), _slot.Renderer))
+            && !ReferenceEquals(HudThemePackages.RendererFor(HudSurface.Loading), _slot.Renderer))
             HandBack(HudThemePackages.Active?.Theme == HudTheme.Immersive ? FrameNotDrawing : "theme changed");
     }
 
@@ -317,7 +317,7 @@ internal sealed class LoadingScreenPresenter
         if (Idle) return;
         if (Drawing || _phase == Phase.Showing)
         {
-            if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.LoadingTextLayer))
+            if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Loading))
             {
                 HandBack(NotOwned());
                 return;
@@ -386,7 +386,7 @@ internal sealed class LoadingScreenPresenter
     private void Show(TMP_Text text, Animator screen)
     {
         // Without ownership the phase stays Armed, and the next tick retries.
-        if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.LoadingTextLayer))
+        if (!HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Loading))
         {
             if (HudThemePackages.Active?.Theme == HudTheme.Immersive) Log(LoadingLog.HandedBack, NotOwned());
             return;
