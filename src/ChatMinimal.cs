@@ -27,7 +27,7 @@ internal static class ChatMinimal
                && owner.Kind != HudSurfaceOwnerKind.Mod;
     }
 
-    internal static bool Applies() => Applies(HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.TypingChat));
+    internal static bool Applies() => Applies(HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Chat));
 
     /// <summary>A full-alpha write is recorded as chat activity.</summary>
     internal static void NoteVanillaWrite(float alpha)

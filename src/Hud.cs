@@ -250,7 +250,7 @@ internal static class ModStepAsideHelp
 
     internal static string Clock(string text)
     {
-        var owner = OwnerName(HudSurface.StockBoard);
+        var owner = OwnerName(HudSurface.Clock);
         return owner != null ? $"Off while {owner} runs the clock." : text;
     }
 

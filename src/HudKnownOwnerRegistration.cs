@@ -40,12 +40,12 @@ internal static class HudKnownOwnerRegistration
     {
         new YieldRule(HudSurface.Chat, LethalHudGuid, "Chat Coverage"),
         new YieldRule(HudSurface.Compass, LethalHudGuid, "Compass Coverage"),
-        new YieldRule(HudSurface.StatusText, LethalHudGuid, "Status Text Coverage"),
-        new YieldRule(HudSurface.Health, EladsHudGuid, null),
-        new YieldRule(HudSurface.Health, LethalHudGuid, null),
-        new YieldRule(HudSurface.Health, OxygenGuid, null, OxygenMeterReader.SharedUnbound),
-        new YieldRule(HudSurface.Bars, "FlipMods.ReservedItemSlotCore", null),
-        new YieldRule(HudSurface.Bars, "FlipMods.HotbarPlus", null),
+        new YieldRule(HudSurface.Notifications, LethalHudGuid, "Status Text Coverage"),
+        new YieldRule(HudSurface.Vitals, EladsHudGuid, null),
+        new YieldRule(HudSurface.Vitals, LethalHudGuid, null),
+        new YieldRule(HudSurface.Vitals, OxygenGuid, null, OxygenMeterReader.SharedUnbound),
+        new YieldRule(HudSurface.Hotbar, "FlipMods.ReservedItemSlotCore", null),
+        new YieldRule(HudSurface.Hotbar, "FlipMods.HotbarPlus", null),
         new YieldRule(HudSurface.Chat, NiceChatGuid, "Chat Coverage"),
     };
 

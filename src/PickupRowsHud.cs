@@ -253,7 +253,7 @@ internal static class PickupRowsHud
             // A child that is not a RectTransform resolves to null.
             _floor = hud != null ? hud.Find("Tips") as RectTransform : null;
             Transform anchor =
-                GameplayHudHost.PrefabInstance(HudSurface.Stats);
+                GameplayHudHost.PrefabInstance(HudSurface.ControlTips);
             Transform stats =
                 anchor != null && anchor.childCount > 0
                     ? anchor.GetChild(anchor.childCount - 1)

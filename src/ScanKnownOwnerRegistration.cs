@@ -16,8 +16,8 @@ internal static class ScanKnownOwnerRegistration
     internal static void RegisterKnownOwners()
     {
         HudSurfaceOwnership.RegisterKnownOwner(
-            HudSurface.AlignedElements, BetterItemScanGuid, null);
+            HudSurface.Scan, BetterItemScanGuid, null);
         HudSurfaceOwnership.RegisterKnownOwner(
-            HudSurface.AlignedElements, ScanTweaksGuid, null);
+            HudSurface.Scan, ScanTweaksGuid, null);
     }
 }

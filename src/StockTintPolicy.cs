@@ -11,7 +11,7 @@ internal static class StockScanTintGate
     /// False while a third party owns the scan surface outright.
     /// </summary>
     internal static bool MayTint =>
-        !(HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.ScanMeter).Kind == HudSurfaceOwnerKind.Mod);
+        !(HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Scan).Kind == HudSurfaceOwnerKind.Mod);
 
     /// <summary>
     /// Whether tinting is allowed and the scan fade is not owned elsewhere.

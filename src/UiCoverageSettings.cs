@@ -91,7 +91,7 @@ namespace SYVADEX
                 case HudSurface.Compass:
                     return ParseMode(CompassCoverage?.Value);
                 case HudSurface.Notifications:
-                case HudSurface.ClockNotice:
+                case HudSurface.Clock:
                     return ParseMode(StatusTextCoverage?.Value);
                 default:
                     return HudSurfaceMode.Auto;

@@ -55,7 +55,7 @@ internal sealed class VanillaTooltipPresentation : IVanillaTooltipPoser<TextMesh
         VanillaTooltipType mode = VanillaTooltipPolicy.Effective(
             VanillaTooltipSettings.Current,
             UiThemeState.CurrentHudTheme,
-            HudSurfaceOwnership.OwnerOf(HudSurface.Tooltips));
+            HudSurfaceOwnership.OwnerOf(HudSurface.ControlTips));
         // A missing HUD passes null lines rather than throwing.
         _pose.Sync(hud, hud != null ? hud.controlTipLines : null, mode, themed, hud);
     }

@@ -231,7 +231,7 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
         EnsureRoleInks(hud);
         if (PromptPresentationPolicy.ShouldTintStockHold(
             HudKnownOwnerRegistration.PresetTintOwnerOf(
-                HudSurface.PromptControls), hud.holdInteractionFillAmount))
+                HudSurface.ControlTips), hud.holdInteractionFillAmount))
         {
             ApplyGraphic(hud.holdInteractionFillAmount, UiTheme.Accent);
         }
@@ -504,7 +504,7 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
         ApplyText(hud.holdButtonToEndGameEarlyVotesText, dim);
 
         // Clock / XP / profit quota
-        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.StockClock).Kind
+        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.Clock).Kind
             == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None)
         {
             ApplyRole(hud.clockNumber, StockRoleInk.Element.ClockNumber);
@@ -518,7 +518,7 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
         ApplyText(hud.EndOfRunStatsText, dim);
 
         ApplyText(hud.buildModeControlTip, accent);
-        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.PromptControls).Kind
+        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.ControlTips).Kind
             == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None
             && hud.controlTipLines != null)
         {
@@ -535,13 +535,13 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
         Color dim = UiTheme.Dim;
 
         ApplyRole(hud.PTTIcon, StockRoleInk.Element.PushToTalkIcon);
-        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.PromptControls).Kind
+        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.ControlTips).Kind
             == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None)
         {
             ApplyGraphic(hud.holdInteractionFillAmount, accent);
         }
 
-        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.StockClock).Kind
+        if (HudKnownOwnerRegistration.PresetTintOwnerOf(ZENRIRIXCompany.Experience.UITheme.HudSurface.Clock).Kind
             == ZENRIRIXCompany.Experience.UITheme.HudSurfaceOwnerKind.None)
         {
             ApplyGraphic(hud.shipLeavingEarlyIcon, dim);
