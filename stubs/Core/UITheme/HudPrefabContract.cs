@@ -14,7 +14,7 @@
 //   Chat          "":G Plate Log:T Input:T Hint:T
 //   Scan          Nodes/Node Nodes/Node/Header:T Nodes/Node/Sub:T Pins/Pin Pins/Pin/Name:T Pins/Pin/Sub:T
 //                 Sweep:I Total Total/Text:T Total/Bar:I
-//   Notifications for each lane L of Tips, Global, Status: L:G L/Card L/Card/Header:T L/Card/Body:T L/Card/Warning
+//   Notifications for each lane L of Tips, Global, Statuses: L:G L/Card L/Card/Header:T L/Card/Body:T L/Card/Warning
 //   ControlTips   Lines/Line:G Lines/Line/Text:T Cursor Cursor/Hold:I Cursor/Text:T
 //   ContractCard  HeaderDock/Header:I HeaderDock/Header/Title:T HeaderDock/Header/Icon:I BeltDock Fault:T Result:T
 //                 for R of Rows/Objective, Rows/Side: R:G R/Box:I R/Done:I R/Text:T
@@ -52,7 +52,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
             ["Clock"] = Nodes(":G Container/Time:T Container/ShipLeaving Container/Quota Container/Compass:G Container/Compass/Strip"),
             ["Chat"] = Nodes(":G Plate Log:T Input:T Hint:T"),
             ["Scan"] = Nodes("Nodes/Node Nodes/Node/Header:T Nodes/Node/Sub:T Pins/Pin Pins/Pin/Name:T Pins/Pin/Sub:T Sweep:I Total Total/Text:T Total/Bar:I"),
-            ["Notifications"] = new[] { "Tips", "Global", "Status" }.SelectMany(l => Nodes($"{l}:G {l}/Card {l}/Card/Header:T {l}/Card/Body:T {l}/Card/Warning")).ToArray(),
+            ["Notifications"] = new[] { "Tips", "Global", "Statuses" }.SelectMany(l => Nodes($"{l}:G {l}/Card {l}/Card/Header:T {l}/Card/Body:T {l}/Card/Warning")).ToArray(),
             ["ControlTips"] = Nodes("Lines/Line:G Lines/Line/Text:T Cursor Cursor/Hold:I Cursor/Text:T"),
             ["ContractCard"] = Nodes("HeaderDock/Header:I HeaderDock/Header/Title:T HeaderDock/Header/Icon:I BeltDock Fault:T Result:T")
                 .Concat(new[] { "Rows/Objective", "Rows/Side" }.SelectMany(r => Nodes($"{r}:G {r}/Box:I {r}/Done:I {r}/Text:T"))).ToArray(),

@@ -235,7 +235,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
         {
             internal Attachment(Transform instance) : base(null, null, instance) { }
 
-            static string Lane(HudNotificationLane lane) => lane == HudNotificationLane.Tip ? "Tips" : lane.ToString();
+            static string Lane(HudNotificationLane lane) => lane == HudNotificationLane.Tip ? "Tips" : lane == HudNotificationLane.Status ? "Statuses" : lane.ToString();
 
             public void SetCard(HudNotificationLane lane, int index, string header, string body, bool warning, bool active)
             {

@@ -5,7 +5,7 @@
 //   texture    <address> <width> <height> [key=value ...]   a blank (transparent) RGBA32 Texture2D
 //   sprite     <address> <width> <height> [key=value ...]   a blank Texture2D and a Sprite covering it, pivot at
 //                                                          the centre (keys set the sprite, e.g. border=l,b,r,t)
-//   shader     <address> <shader name> [passes=A,B] [properties=_A,_B] [supported=false]
+//   shader     <address> <shader name> [passes=A,B] [properties=_A,_B]
 //                                                          a shader, which Shader.Find then also finds
 //   audio      <address> <seconds> [frequency] [channels]   a silent AudioClip (48000 Hz, 1 channel by default)
 //   text       <address> [file=<path beside the bundle>]   a TextAsset whose text is the file's, or else the
