@@ -197,8 +197,8 @@ namespace SYVADEX.Themes.Immersive
         {
             // With no weapon or target segments the shape is read as Dot, so a shape change alone
             // does not re-rest an empty part.
-            var weapon = frame.WeaponCount > 0 ? frame.WeaponShape : ReticleShape.Dot;
-            var target = frame.TargetCount > 0 ? frame.TargetShape : ReticleShape.Dot;
+            var weapon = frame.WeaponCount > 0 ? frame.WeaponShape : ReticleShape.None;
+            var target = frame.TargetCount > 0 ? frame.TargetShape : ReticleShape.None;
             bool mark = frame.MarkCount > 0;
             if (_rested && weapon == _restWeapon && target == _restTarget && mark == _restMark
                 && frame.RestRadius == _restRadius && unitX == _restUnitX && unitY == _restUnitY

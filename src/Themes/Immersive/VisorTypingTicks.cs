@@ -41,7 +41,7 @@ internal sealed class VisorTypingTicks
         if (!visible || count <= previous || now - _lastAt < MinGapSeconds) return false;
 
         int pick = _contractCard ? ContractIndex(_lastPick, draw01) : -1;
-        HudSound tick = _contractCard ? HudSounds.ContractTick(pick) : HudSound.TypingTick;
+        HudSound tick = _contractCard ? HudSounds.ContractTick(pick) : HudSound.MoonCardType;
         // A refused play leaves _lastAt and _lastPick alone, so the next step can try again.
         if (!sound.PlayOneShot(HudVoice.Tick, tick)) return false;
         _lastAt = now;
