@@ -149,5 +149,48 @@ namespace SYVADEX.Tests
             Assert.Equal(VisorTipsTable.Label.Spacing, VisorCrosshairTable.TipLabel.Spacing);
             Assert.Equal(VisorAlign.Left, VisorCrosshairTable.TipLabel.Align);
         }
+
+        [Fact]
+        public void KeycapPictureIsThreeSlicesRoundItsInkWithTheCaptionCentred()
+        {
+            var quads = new VisorTipQuad[4];
+            int count = 0;
+            var key = VisorTipSheet.Picture(new VisorStraightLine(100f, 200f, 0.1f), VisorTipCell.Keycap, 100f, 150f, "SPACE", quads, ref count);
+            Assert.Equal(3, count);
+            Assert.True(quads[0].X0 < 100f && quads[2].X1 > 150f);
+            Assert.Equal(125f, key.Text.X);
+            Assert.True(key.InkTopLeft < key.InkBottomLeft);
+            var mouse = VisorTipSheet.Picture(new VisorStraightLine(0f, 0f, 0f), VisorTipCell.MouseL, 0f, 20.61f, null, quads, ref count);
+            Assert.Equal(1, mouse.QuadCount);
+            Assert.Equal(string.Empty, mouse.Text.Text);
+        }
+
+        [Fact]
+        public void KeyPictureReadsOnceAndCutsItsCaptionToANarrowerWidth()
+        {
+            var key = new VisorKeyPicture();
+            VisorTextWidth tenEach = (string text, in VisorText style) => text.Length * 10f;
+            Assert.True(key.SetLabel("Space", false, true, tenEach, "…", null));
+            Assert.False(key.SetLabel("Space", false, true, tenEach, "…", null));
+            Assert.Equal(50f + VisorTipsTable.KeyPadding, key.Width, 3);
+            key.Lay(new VisorStraightLine(0f, 0f, 0f), 0f, 40f, tenEach, "…");
+            Assert.Equal("S…", key.Text.Text);
+        }
+
+        [Fact]
+        public void ContractCardAndRadarAreDrawnByTheirOwnRenderers()
+        {
+            var registry = ImmersiveSurfaceRegistry.Scan(() => true, typeof(ImmersiveSurfaces).Assembly);
+            Assert.IsType<VisorFrameContractRenderer>(registry.For(ZENRIRIXCompany.Experience.UITheme.HudSurface.ContractCard));
+            Assert.IsType<VisorFrameRadarRenderer>(registry.For(ZENRIRIXCompany.Experience.UITheme.HudSurface.Radar));
+        }
+
+        [Fact]
+        public void PlayerMenuRendererRefusesARootThatIsNoRectTransform()
+        {
+            var root = new UnityEngine.GameObject("NotAMenu");
+            Assert.Throws<System.ArgumentException>(() => new VisorPlayerMenuRenderer().Attach(root.transform));
+            UnityEngine.Object.DestroyImmediate(root);
+        }
     }
 }
