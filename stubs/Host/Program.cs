@@ -140,6 +140,9 @@ static class Program
             case "tree": Print(GameObject.Find(rest)?.transform ?? FindRoot(rest), 1); break;
             case "quit":
                 EngineLoop.Quit();
+                int left = HarmonyLib.Harmony.GetAllPatchedMethods()
+                    .Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(s_plugin.Info.Metadata.GUID));
+                Console.WriteLine($"  patched methods left under {s_plugin.Info.Metadata.GUID}: {left}");
                 return false;
             default: Console.WriteLine("  ! unknown command"); break;
         }
