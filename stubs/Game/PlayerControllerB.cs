@@ -32,11 +32,12 @@ namespace GameNetcodeStuff
         public QuickMenuManager quickMenuManager;
         public PlayerControllerB spectatedPlayerScript;
 
-        /// <summary>Builds the player's camera, visor and helmet light, as the player prefab holds them.</summary>
+        /// <summary>Builds the player's camera, visor (its helmet mesh the first child) and helmet light, as the player prefab holds them.</summary>
         void Awake()
         {
             gameplayCamera = Child("MainCamera").AddComponent<Camera>();
             localVisor = Child("ScavengerHelmet").transform;
+            new GameObject("ScavengerHelmetGlass").AddComponent<MeshRenderer>().transform.SetParent(localVisor, false);
             localVisorTargetPoint = Child("VisorTargetPoint").transform;
             helmetLight = Child("HelmetLight").AddComponent<Light>();
             helmetLight.enabled = false;

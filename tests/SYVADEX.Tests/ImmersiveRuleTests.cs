@@ -182,7 +182,7 @@ namespace SYVADEX.Tests
         {
             var registry = ImmersiveSurfaceRegistry.Scan(() => true, typeof(ImmersiveSurfaces).Assembly);
             Assert.IsType<VisorFrameContractRenderer>(registry.For(ZENRIRIXCompany.Experience.UITheme.HudSurface.ContractCard));
-            Assert.IsType<VisorFrameRadarRenderer>(registry.For(ZENRIRIXCompany.Experience.UITheme.HudSurface.Radar));
+            Assert.IsType<VisorFrameRadarRenderer>(registry.For(ZENRIRIXCompany.Experience.UITheme.HudSurface.MinimapViewport));
         }
 
         [Fact]

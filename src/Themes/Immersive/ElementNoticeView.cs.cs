@@ -18,7 +18,7 @@ using ZENRIRIXCompany.Experience.UITheme;
 namespace SYVADEX.Themes.Immersive;
 
 /// <summary>The visor's notification line, drawn from the gameplay text surface.</summary>
-[ImmersiveSurface(HudSurface.GameplayText)]
+[ImmersiveSurface(HudSurface.Notifications)]
 internal sealed class VisorFrameNotificationsRenderer : VisorFrameRenderer
 {
     internal override bool HasLiveAttachment { get { return VisorFrameAttachment.AnyLive(_attachments); } }

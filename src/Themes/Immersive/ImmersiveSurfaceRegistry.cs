@@ -14,12 +14,12 @@ namespace SYVADEX.Themes.Immersive
         /// Indexed by HudSurface: a renderer appears here only under its own Surface, never under
         /// the surface it carries.
         /// </summary>
-        private readonly VisorFrameRenderer[] _renderers = new VisorFrameRenderer[Enum.GetValues(typeof(HudSurface)).Length];
+        private readonly VisorFrameRenderer[] _renderers = new VisorFrameRenderer[29];
         /// <summary>
         /// Records every claimed surface, carried ones included, so a second claim on any surface
         /// throws.
         /// </summary>
-        private readonly VisorFrameRenderer[] _owners = new VisorFrameRenderer[Enum.GetValues(typeof(HudSurface)).Length];
+        private readonly VisorFrameRenderer[] _owners = new VisorFrameRenderer[29];
         /// <summary>
         /// Assembly still to scan; null once the scan has run or when renderers were given
         /// directly.

@@ -109,10 +109,10 @@ namespace SYVADEX.Themes.Immersive
             _frame = frame;
             // The lambdas query the registry each time, since its renderers are loaded only after
             // the frame first draws.
-            _compass = new HudHideOnlyRenderer(() => _frame.Carries(HudSurface.Compass));
-            // The toolbelt is hidden only when both the LocalStats and NightVision renderers have
+            _compass = new HudHideOnlyRenderer(() => _frame.Carries(HudSurface.Clock));
+            // The toolbelt is hidden only when both the Vitals and Hotbar renderers have
             // a live attachment.
-            _utility = new HudHideOnlyRenderer(() => _frame.Carries(HudSurface.LocalStats) && _frame.Carries(HudSurface.NightVision));
+            _utility = new HudHideOnlyRenderer(() => _frame.Carries(HudSurface.Vitals) && _frame.Carries(HudSurface.Hotbar));
         }
 
         public override bool IsAvailable
@@ -126,23 +126,25 @@ namespace SYVADEX.Themes.Immersive
         {
             switch (surface)
             {
-                case HudSurface.NightVision:
-                case HudSurface.InventoryBars:
+                case HudSurface.ControlTips:
+                case HudSurface.Hotbar:
                 case HudSurface.Compass:
-                case HudSurface.Scanner:
+                case HudSurface.DeskSale:
                 case HudSurface.Clock:
+                case HudSurface.MinimapViewport:
+                case HudSurface.PerkStatusStrip:
                     // These need only a registered renderer, with no mesh check.
                     return _frame.For(surface);
 
-                case HudSurface.SinkCompass:
+                case HudSurface.CompassStrip:
                     // There is no compass to sink into without the carrying surface.
-                    return _frame.For(HudSurface.Compass) == null ? null : _compass;
+                    return _frame.For(HudSurface.Clock) == null ? null : _compass;
 
                 case HudSurface.DeathScreen:
-                case HudSurface.ActionPhaseReport:
+                case HudSurface.Notifications:
                     return Notice(surface);
 
-                case HudSurface.LocalStats:
+                case HudSurface.Vitals:
                     return Vitals();
 
                 case HudSurface.Chat:
@@ -154,17 +156,17 @@ namespace SYVADEX.Themes.Immersive
                 case HudSurface.ContractCard:
                     return ContractCard();
 
-                case HudSurface.SinkToolbelt:
+                case HudSurface.UtilitySlot:
                     // The toolbelt is hidden only when the vitals renderer and its meshes are
                     // present.
                     return Vitals() == null ? null : _utility;
 
-                case HudSurface.PlanetCardArts:
+                case HudSurface.Loading:
                     // Gated on vitals, not on PlanetCard, so the arts can draw while the card
                     // itself lacks its moon-card meshes.
                     return Vitals() == null ? null : _frame.For(surface);
 
-                case HudSurface.Hotbar:
+                case HudSurface.Scan:
                     return Scan();
 
                 case HudSurface.PlayerMenu:
@@ -172,20 +174,19 @@ namespace SYVADEX.Themes.Immersive
                     // draws.
                     return _frame.Draws ? _menu : null;
 
-                case HudSurface.RoundEndTitle:
-                case HudSurface.RoundEndSubtitle:
-                case HudSurface.RoundEndSummary:
-                    // Holding stock blanks these three, but the backdrop and RunEndStatus below
-                    // are not held.
+                case HudSurface.RoundEndReport:
+                case HudSurface.RoundEndXp:
+                case HudSurface.RoundEndPenalty:
+                    // Holding stock blanks these three, but the quota below
+                    // is not held.
                     return HoldsRoundEndStock ? null : RoundEnd(surface);
 
-                case HudSurface.RoundEndRating:
-                    // The token strip is offered only when the subtitle renderer and the round-end
+                case HudSurface.UpgradesTokenStrip:
+                    // The token strip is offered only when the XP renderer and the round-end
                     // meshes are present.
-                    return HoldsRoundEndStock || RoundEnd(HudSurface.RoundEndSubtitle) == null ? null : _tokens;
+                    return HoldsRoundEndStock || RoundEnd(HudSurface.RoundEndXp) == null ? null : _tokens;
 
-                case HudSurface.RoundEndBackdrop:
-                case HudSurface.RunEndStatus:
+                case HudSurface.RoundEndQuota:
                     return RoundEnd(surface);
             }
 
@@ -201,15 +202,15 @@ namespace SYVADEX.Themes.Immersive
 
         private VisorFrameRenderer Scan()
         {
-            VisorFrameRenderer renderer = _frame.For(HudSurface.Hotbar);
-            // The hotbar scan also draws the warning triangle, so both mesh sets must be in the
+            VisorFrameRenderer renderer = _frame.For(HudSurface.Scan);
+            // The scan also draws the warning triangle, so both mesh sets must be in the
             // bundle.
             return renderer != null && _assets.HasMeshes(HudTheme.Immersive, ScanMeshParts) && _assets.HasMeshes(HudTheme.Immersive, NoticeMeshParts) ? renderer : null;
         }
 
         private VisorFrameRenderer Vitals()
         {
-            VisorFrameRenderer renderer = _frame.For(HudSurface.LocalStats);
+            VisorFrameRenderer renderer = _frame.For(HudSurface.Vitals);
             return renderer != null && _assets.HasMeshes(HudTheme.Immersive, MeshParts) ? renderer : null;
         }
 

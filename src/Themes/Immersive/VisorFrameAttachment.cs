@@ -728,7 +728,7 @@ internal sealed class VisorFrameChatAttachment : VisorFrameAttachment, IHudChatV
     }
 }
 
-[ImmersiveSurface(HudSurface.Clock, Carries = HudSurface.ClockIcon)]
+[ImmersiveSurface(HudSurface.Clock, Carries = HudSurface.CompassStrip)]
 internal sealed class VisorFrameClockRenderer : VisorFrameRenderer
 {
     internal override bool HasLiveAttachment => VisorFrameAttachment.AnyLive(_attachments);

@@ -29,12 +29,12 @@ namespace SYVADEX.Themes.Immersive
         /// </summary>
         private static readonly Side[] Table =
         {
-            new Side(true, -57.7f, 123.5f, HudSurface.PrimaryStatus),   // primary-status: the top reference
-            new Side(true, 17.333334f, 153.9f, HudSurface.GlitchTimer),
-            new Side(true, CrossHaloLeft, 53.2f, HudSurface.PlayerNames),
-            new Side(true, 40, 831.7f, HudSurface.ControlHints),        // ControlHints: the rooted bottom row
-            new Side(false, 2606.3f, 141.3f, HudSurface.PlayerNames),   // central readout
-            new Side(false, 2595.1f, 106.8f, HudSurface.GlitchTimer),   // central timer, its own gap to the east block
+            new Side(true, -57.7f, 123.5f, HudSurface.Vitals),   // primary-status: the top reference
+            new Side(true, 17.333334f, 153.9f, HudSurface.Clock),
+            new Side(true, CrossHaloLeft, 53.2f, HudSurface.ControlTips),
+            new Side(true, 40, 831.7f, HudSurface.Hotbar),        // Hotbar: the rooted bottom row
+            new Side(false, 2606.3f, 141.3f, HudSurface.ControlTips),   // central readout
+            new Side(false, 2595.1f, 106.8f, HudSurface.Clock),   // central timer, its own gap to the east block
         };
         internal static bool IsLeft(VisorFrameGroup group) { return Table[(int)group].Left; }
         internal static float Edge(VisorFrameGroup group) { return Table[(int)group].Edge; }

@@ -4,7 +4,7 @@ using SYVADEX.Themes.Hairline;
 
 namespace SYVADEX.Themes.Immersive
 {
-	[ImmersiveSurface(HudSurface.PerkStatus)]
+	[ImmersiveSurface(HudSurface.PerkStatusStrip)]
 	internal sealed class VisorFramePerkRenderer : VisorFrameRenderer
 	{
 		readonly List<VisorFrameAttachment> _attachments = new List<VisorFrameAttachment>(1);

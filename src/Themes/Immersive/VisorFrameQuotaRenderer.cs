@@ -6,7 +6,7 @@ namespace SYVADEX.Themes.Immersive;
 
 /// <summary>The quota banners' strip inside the visor'd ship plane: the
 /// fired report where there is one, else the quota banners.</summary>
-[ImmersiveSurface(HudSurface.LoadingScreen)]
+[ImmersiveSurface(HudSurface.RoundEndQuota)]
 internal sealed class VisorFrameQuotaRenderer : VisorFrameRenderer
 {
     /// <summary>Live while any of its attachments is.</summary>

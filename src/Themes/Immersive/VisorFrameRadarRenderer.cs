@@ -7,7 +7,7 @@ namespace SYVADEX.Themes.Immersive
     /// Immersive claims the stock command net minimap through the stock claim
     /// and binds it to the live visor radar scope.
     /// </summary>
-    [ImmersiveSurface(HudSurface.Radar)]
+    [ImmersiveSurface(HudSurface.MinimapViewport)]
     internal sealed class VisorFrameRadarRenderer : VisorFrameRenderer
     {
         /// <summary>

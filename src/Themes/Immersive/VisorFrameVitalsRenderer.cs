@@ -7,7 +7,7 @@ using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX.Themes.Immersive
 {
-    [ImmersiveSurface(HudSurface.Vitals, Carries = HudSurface.SelfRed)]
+    [ImmersiveSurface(HudSurface.Vitals, Carries = HudSurface.UtilitySlot)]
     internal sealed class VisorFrameVitalsRenderer : VisorFrameRenderer
     {
         /// <summary>

@@ -98,7 +98,7 @@ internal static class VisorTurnOn
 internal static class VisorTurnOnModel
 {
     /// <summary>
-    /// TopText and TopRight fade together, as do LowerText and Vitals. Any other surface is not
+    /// Chat and ContractCard fade together, as do ControlTips and Vitals. Any other surface is not
     /// faded.
     /// </summary>
     internal static VisorTurnOnPart PartOf(HudSurface surface)
@@ -106,9 +106,9 @@ internal static class VisorTurnOnModel
         switch (surface)
         {
             case HudSurface.Compass: return VisorTurnOnPart.Compass;
-            case HudSurface.TopText:
-            case HudSurface.TopRight: return VisorTurnOnPart.Top;
-            case HudSurface.LowerText:
+            case HudSurface.Chat:
+            case HudSurface.ContractCard: return VisorTurnOnPart.Top;
+            case HudSurface.ControlTips:
             case HudSurface.Vitals: return VisorTurnOnPart.Lower;
             case HudSurface.Hotbar: return VisorTurnOnPart.Hotbar;
             default: return VisorTurnOnPart.None;
