@@ -1,0 +1,122 @@
+using System;
+using System.Linq;
+using SYVADEX.Themes.Immersive;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using ZENRIRIXCompany.Experience.UITheme;
+
+namespace SYVADEX.Tests
+{
+    /// <summary>Jobs 12–17: the Hairline and Immersive theme surfaces and the boot lines, through the loaded plug-in.</summary>
+    [Collection("Plugin")]
+    public class JobsThemeSurfaceTests
+    {
+        const string Host = "Systems/Canvas/ZENRIRIX_GameplayHudHost";
+        const string Stock = "Systems/Canvas/PlayerScreen/HUDContainer/";
+        readonly PluginFixture _plugin;
+
+        public JobsThemeSurfaceTests(PluginFixture plugin) => _plugin = plugin;
+
+        /// <summary>Draws the HUD theme for the check, then puts it back to Vanilla.</summary>
+        void WithTheme(string theme, Action check)
+        {
+            _plugin.Plugin.Config["Theme", "HUD Theme"].SetSerializedValue(theme);
+            try { EngineLoop.RunFrames(10); check(); }
+            finally { _plugin.Plugin.Config["Theme", "HUD Theme"].SetSerializedValue("Vanilla"); EngineLoop.RunFrames(3); }
+        }
+
+        static Transform At(string path) => GameObject.Find(path)?.transform;
+
+        static bool Hidden(string stockPath) => HudSuppressionRegistry.IsSuppressed(At(Stock + stockPath).GetComponent<CanvasGroup>());
+
+        [Fact]
+        public void Job12_HairlineDrawsGameplayAndChromePrefabsAndHidesTheirStock()
+        {
+            string[] stock = { "TopLeftCorner/Self", "Inventory/Slot0", "Inventory/UtilitySlot", "ProfitQuota/ClockNumber", "Compass", "Chat/ChatText" };
+            WithTheme("Hairline", () =>
+            {
+                foreach (string prefab in new[] { "Vitals/ZENRIRIX_Vitals", "Hotbar/ZENRIRIX_Hotbar", "Clock/ZENRIRIX_Clock", "Chat/ZENRIRIX_Chat", "ControlTips/SYVADEX_PromptPrefabHost/ZENRIRIX_ControlTips" })
+                    Assert.NotNull(At(Host + "/Prefabs/" + prefab));
+                Assert.All(stock, path => Assert.True(Hidden(path), path));
+            });
+            Assert.Null(At(Host + "/Prefabs/Vitals/ZENRIRIX_Vitals"));
+            Assert.All(stock, path => Assert.False(Hidden(path), path));
+        }
+
+        [Fact]
+        public void Job13_HairlineEventSurfacesFollowTheRound()
+        {
+            WithTheme("Hairline", () =>
+            {
+                foreach (string prefab in new[] { "Prefabs/Notifications/ZENRIRIX_Notifications", "Prefabs/Scan/ZENRIRIX_Scan", "Prefabs/PickupRows/ZENRIRIX_PickupRows", "Prefabs/DeskSale/ZENRIRIX_DeskSale" })
+                    Assert.NotNull(At(Host + "/" + prefab));
+                Assert.True(HudSuppressionRegistry.IsSuppressed(At(Host + "/RightStack/ZENRIRIX_ScrapCollected").GetComponent<CanvasGroup>()));
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunFrames(30);
+                Assert.NotNull(At("Systems/Canvas/ZENRIRIX_LoadingLayer/ZENRIRIX_Loading"));
+                Assert.NotNull(At("Systems/Canvas/ZENRIRIX_PlanetCardLayer/Prefabs/ZENRIRIX_PlanetCard"));
+                EngineLoop.RunSeconds(6);
+                GameNetworkManager.Instance.localPlayerController.KillPlayer(CauseOfDeath.Gravity);
+                EngineLoop.RunFrames(30);
+                Assert.NotNull(At("Systems/Canvas/ZENRIRIX_DeathLayer/Prefabs/ZENRIRIX_DeathScreen"));
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(4);
+            });
+            Assert.False(GameNetworkManager.Instance.localPlayerController.isPlayerDead);
+        }
+
+        [Fact]
+        public void Job14_HairlineRoundEndPanelsDrawOverTheStatsReport()
+        {
+            WithTheme("Hairline", () =>
+            {
+                HUDManager.Instance.FillEndGameStats(StartOfRound.Instance.gameStats);
+                EngineLoop.RunFrames(10);
+                Transform stats = HUDManager.Instance.endgameStatsAnimator.transform;
+                Assert.Contains(stats.GetComponentsInChildren<Transform>(true), t => t.name == "ZENRIRIX_RoundEnd");
+            });
+            Assert.DoesNotContain(HUDManager.Instance.endgameStatsAnimator.GetComponentsInChildren<Transform>(true), t => t.name == "ZENRIRIX_RoundEnd");
+        }
+
+        [Fact]
+        public void Job15_ImmersiveFramePutsTwoCanvasesOnTheGlassWhileTheLocalPlayerLives()
+        {
+            WithTheme("Immersive", () =>
+            {
+                Assert.True(ImmersiveFrame.Draws);
+                Transform eye = At(Host + "/ImmersiveFrame/Eye");
+                Assert.Equal(new[] { "Under", "Pose" }, Enumerable.Range(0, eye.childCount).Select(eye.GetChild).Where(t => t.GetComponent<Canvas>() != null).Select(t => t.name));
+            });
+            Assert.False(ImmersiveFrame.Draws);
+        }
+
+        [Fact]
+        public void Job16_EveryImmersiveRendererServesTheSlotMeantForIt()
+        {
+            WithTheme("Immersive", () =>
+            {
+                Assert.Contains("Immersive surfaces: Chat, Clock (+CompassStrip), ContractCard, ControlTips, DeskSale, Hotbar, Loading, MinimapViewport, "
+                    + "Notifications, PerkStatusStrip, PlanetCard, RoundEndPenalty, RoundEndQuota, RoundEndReport, RoundEndXp, Scan, Vitals (+UtilitySlot) in ", _plugin.Log);
+                Assert.IsType<VisorFrameVitalsRenderer>(HudThemePackages.RendererFor(HudSurface.Vitals));
+                Assert.IsType<VisorFrameHotbarRenderer>(HudThemePackages.RendererFor(HudSurface.Hotbar));
+                Assert.IsType<VisorFrameScanRenderer>(HudThemePackages.RendererFor(HudSurface.Scan));
+                Assert.IsType<VisorFrameQuotaRenderer>(HudThemePackages.RendererFor(HudSurface.RoundEndQuota));
+                Assert.IsType<HudHideOnlyRenderer>(HudThemePackages.RendererFor(HudSurface.UtilitySlot));
+                Transform plane = At(Host + "/ImmersiveFrame/Eye/Pose/Plane");
+                foreach (string view in new[] { "VisorFrameVitals", "VisorFrameHotbar", "VisorFrameChat", "VisorFrameClock", "VisorFrameControlTips", "VisorFrameNotifications" })
+                    Assert.NotNull(plane.Find(view));
+            });
+            Assert.Null(HudThemePackages.RendererFor(HudSurface.Vitals));
+        }
+
+        [Fact]
+        public void Job17_HairlineBrandsTheSystemsOnlineLineAndHandsItBack()
+        {
+            TMP_Text line = At(Stock + "BottomMiddle/SystemsOnline/TipLeft1").GetComponent<TMP_Text>();
+            string stock = line.text;
+            WithTheme("Hairline", () => Assert.Equal("ZENRIRIX UI <alpha=#8C>1.0.3", line.text));
+            Assert.Equal(stock, line.text);
+        }
+    }
+}
