@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using SYVADEX;
+using Xunit;
+
+namespace SYVADEX.Tests
+{
+    [Collection("Plugin")]
+    public class JobsStartupThemeTests
+    {
+        readonly PluginFixture _plugin;
+
+        public JobsStartupThemeTests(PluginFixture plugin) => _plugin = plugin;
+
+        /// <summary>Runs the Host as a process on a script, with a config folder of its own already holding the given files.</summary>
+        static string RunHost(string script, Dictionary<string, string> files, out string folder, bool pilot = false)
+        {
+            folder = Path.Combine(Path.GetTempPath(), "syvadex-jobs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in files) File.WriteAllText(Path.Combine(folder, file.Key), file.Value);
+            string path = Path.Combine(folder, "script.txt");
+            File.WriteAllText(path, script);
+            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{path}\" --config \"{folder}\"")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            if (pilot) start.Environment["ZENRIRIX_PILOT"] = "1";
+            using Process host = Process.Start(start);
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            return output;
+        }
+
+        // Jobs 1-5: the legacy section is copied, its master switch folded, LethalCCTV's choice carried,
+        // the section renamed and the retired keys dropped, all before the binders read the file.
+        [Fact]
+        public void AFreshStartCarriesTheLegacySettingsOverThroughEveryMigration()
+        {
+            var files = new Dictionary<string, string>
+            {
+                ["com.zenririx.company.cfg"] = "[05 - Other]\nOther Key = 1\n\n[06 - UI Theme]\n\n## Master switch\nEnable Global UI Overhaul = true\n\n"
+                    + "Color Theme = Blue\n\nVanilla UI Recoloring Enabled = true\n\nPlayer HUD Show Planet Information = false\n\n"
+                    + "Runtime Theme Sweeps Enabled = true\n\n[07 - Next]\nNext Key = 2\n",
+                ["com.zenririx.company.lethalcctv.cfg"] = "[HUD]\nHide HUD On CCTV Focus = false\n",
+                [UiPlugin.Guid + ".cfg"] = "[Hide HUD]\n\n## Retired\nDuring Landing And Takeoff = false\n\n[Idle Fade]\n\n## Retired clock\nClock = Hide\n",
+            };
+            string output = RunHost("frames 3\nconfig [Theme] Color Theme\nconfig [Theme] HUD Theme\nconfig [Elements] Show Planet Information\n"
+                + "config [Hide HUD] At Stations\nquit\n", files, out string folder);
+            string cfg = File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg"));
+
+            Assert.Contains("Migrated the \"06 - UI Theme\" section from com.zenririx.company.cfg.", output);
+            Assert.DoesNotContain("Other Key", cfg);
+            Assert.DoesNotContain("Next Key", cfg);
+            Assert.DoesNotContain("Enable Global UI Overhaul", cfg);
+            Assert.Contains("  Color Theme = Blue", output);
+            Assert.Contains("HUD Theme = Vanilla", output);
+            Assert.Contains("  Show Planet Information = false", output);
+            Assert.Contains("  At Stations = false", output);
+            Assert.DoesNotContain("[06 - UI Theme]", cfg);
+            Assert.DoesNotContain("Runtime Theme Sweeps", cfg);
+            Assert.DoesNotContain("During Landing And Takeoff", cfg);
+            Assert.DoesNotContain("Clock = Hide", cfg);
+            Assert.Contains("Dropped retired UI settings", output);
+        }
+        // Job 6: the fresh cfg holds every section and key of the schema with its default.
+        [Fact]
+        public void TheConfigHoldsTheWholeSchemaWithItsDefaults()
+        {
+            string[] schema =
+            {
+                "Theme|Color Theme=Vanilla", "Theme|HUD Theme=Vanilla", "Theme|HUD Scale=1", "Theme|HUD Opacity=1",
+                "Theme|Insanity HUD Dropout=true", "Theme|Immersive Light=1",
+                "Elements|Show Planet Information", "Elements|Weight Unit=Auto", "Elements|Clock Outside=Vanilla", "Elements|Clock Inside Facility",
+                "Elements|Clock Format", "Elements|Control Tips=Vanilla", "Elements|Control Tip Style=Vanilla", "Elements|Pickup And Scan Feedback",
+                "Elements|Interaction Reticle", "Elements|Show Crosshair", "Elements|Vanilla Cursor Icon", "Elements|Chat Coverage=Auto",
+                "Elements|Compass Coverage=Auto", "Elements|Status Text Coverage=Auto", "Elements|Compass Visibility=Vanilla",
+                "Idle Fade|Enabled=false", "Idle Fade|Delay Seconds=4", "Idle Fade|Resting Opacity=0.3", "Idle Fade|Fade Seconds=0.5",
+                "Idle Fade|Transition Seconds=0.35", "Idle Fade|Hotbar=Follow", "Idle Fade|Vitals=Follow", "Idle Fade|Compass=Follow",
+                "Idle Fade|Chat=Follow", "Idle Fade|Control Tips=Follow", "Idle Fade|Chat Idle Opacity=0",
+                "Hide HUD|At Stations=true", "Hide HUD|During Landing, Takeoff And Report=true", "Hide HUD|Hotkey=F10",
+                "Visor FX|Visor Fog=false", "Visor FX|Fog Strength=1", "Visor FX|Visor Blood=true", "Visor FX|Visor Blood Splash=true",
+                "Helmet|Helmet Immersion", "Helmet|Glass Depth", "Helmet|Glare", "Helmet|Helmet Sound=0.5", "Helmet|Hit Jolt", "Helmet|Rim Sheen",
+                "Helmet|Rim Bend", "Helmet|Glass Wear", "Helmet|Helmet Sway", "Helmet|Glare Threshold", "Helmet|Breath Volume",
+                "Helmet|Knock Volume", "Helmet|Muffle=0",
+                "Damage Feedback|Enabled=false", "Damage Feedback|Hit Direction", "Damage Feedback|Low Health Vignette",
+                "Damage Feedback|Heartbeat=false", "Damage Feedback|Low Health Threshold=35",
+                "Scan|Sweep Reveal", "Scan|Show Distance", "Scan|Threat Tags", "Scan|Pin On Hold",
+            };
+            string text = _plugin.ConfigText;
+            foreach (string item in schema)
+            {
+                string[] parts = item.Split('|', '=');
+                var entry = _plugin.Plugin.Config[parts[0], parts[1]];
+                Assert.True(entry != null, item);
+                Assert.Contains("[" + parts[0] + "]", text);
+                Assert.Contains("\n" + parts[1] + " = ", text);
+                if (parts.Length > 2) Assert.Equal(parts[2], Convert.ToString(entry.DefaultValue is bool b ? (b ? "true" : "false") : entry.DefaultValue, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            Assert.Contains("# Acceptable value range: From 0.7 to 1", text);
+            Assert.Contains("# Acceptable value range: From 0.3 to 4", text);
+            Assert.Contains("# Acceptable value range: From 1 to 99", text);
+            Assert.Null(_plugin.Plugin.Config["Visor FX", "Visor Debug View"]);
+        }
+
+        // Job 6, guard: an unknown Color Theme is reset to Vanilla and saved at the start.
+        [Fact]
+        public void AnUnknownColorThemeIsResetToVanillaAndSaved()
+        {
+            string output = RunHost("config [Theme] Color Theme\nquit\n",
+                new Dictionary<string, string> { [UiPlugin.Guid + ".cfg"] = "[Theme]\n\nColor Theme = Purple\n" }, out string folder);
+
+            Assert.Contains("  Color Theme = Vanilla", output);
+            Assert.Contains("Color Theme = Vanilla", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
+        }
+    }
+}
