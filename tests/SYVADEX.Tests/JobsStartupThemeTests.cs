@@ -115,5 +115,39 @@ namespace SYVADEX.Tests
             Assert.Contains("  Color Theme = Vanilla", output);
             Assert.Contains("Color Theme = Vanilla", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
         }
+        // Job 7: on a pilot run the dev keys are bound and an edit of the cfg while the game runs is
+        // reloaded within half a second, the HUD theme republished.
+        [Fact]
+        public void APilotRunReloadsTheConfigEditedWhileTheGameRuns()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "syvadex-pilot-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --config \"{folder}\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.Environment["ZENRIRIX_PILOT"] = "1";
+            using Process host = Process.Start(start);
+            host.StandardInput.WriteLine("seconds 1");
+            host.StandardInput.WriteLine("config [Visor FX] Visor Debug View");
+            host.StandardInput.Flush();
+            string line;
+            // The dev key is bound on pilot runs only ("  ! no setting" otherwise).
+            while ((line = host.StandardOutput.ReadLine()) != null && !line.StartsWith("  Visor Debug View = ") && !line.StartsWith("  ! ")) { }
+
+            string cfg = Path.Combine(folder, UiPlugin.Guid + ".cfg");
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("HUD Theme = Vanilla", "HUD Theme = Hairline"));
+            host.StandardInput.WriteLine("seconds 0.6");
+            host.StandardInput.WriteLine("quit");
+            host.StandardInput.Flush();
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+
+            Assert.StartsWith("  Visor Debug View = ", line);
+            Assert.Contains("[SYVADEX] HUD Theme changed: Vanilla -> Hairline", output);
+            Assert.Contains("[pilot] config reloaded (HUD Theme requested Hairline, drawn Hairline)", output);
+        }
     }
 }
