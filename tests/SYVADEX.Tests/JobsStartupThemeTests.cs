@@ -65,7 +65,7 @@ namespace SYVADEX.Tests
             Assert.DoesNotContain("Clock = Hide", cfg);
             Assert.Contains("Dropped retired UI settings", output);
         }
-        // Job 6: the fresh cfg holds every section and key of the schema with its default.
+        // Job 6: a fresh start writes a cfg holding every section and key of the schema with its default.
         [Fact]
         public void TheConfigHoldsTheWholeSchemaWithItsDefaults()
         {
@@ -89,20 +89,26 @@ namespace SYVADEX.Tests
                 "Damage Feedback|Heartbeat=false", "Damage Feedback|Low Health Threshold=35",
                 "Scan|Sweep Reveal", "Scan|Show Distance", "Scan|Threat Tags", "Scan|Pin On Hold",
             };
-            string text = _plugin.ConfigText;
+            RunHost("quit\n", new Dictionary<string, string>(), out string folder);
+            string text = File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg"));
+            var values = new Dictionary<string, string>();
+            string section = null;
+            foreach (string line in text.Split('\n'))
+            {
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                else if (!line.StartsWith("#") && line.Contains(" = ")) values[section + "|" + line.Substring(0, line.IndexOf(" = "))] = line.Substring(line.IndexOf(" = ") + 3);
+            }
             foreach (string item in schema)
             {
-                string[] parts = item.Split('|', '=');
-                var entry = _plugin.Plugin.Config[parts[0], parts[1]];
-                Assert.True(entry != null, item);
-                Assert.Contains("[" + parts[0] + "]", text);
-                Assert.Contains("\n" + parts[1] + " = ", text);
-                if (parts.Length > 2) Assert.Equal(parts[2], Convert.ToString(entry.DefaultValue is bool b ? (b ? "true" : "false") : entry.DefaultValue, System.Globalization.CultureInfo.InvariantCulture));
+                string[] parts = item.Split('=');
+                Assert.True(values.ContainsKey(parts[0]), item);
+                if (parts.Length > 1) Assert.Equal(parts[1], values[parts[0]]);
             }
             Assert.Contains("# Acceptable value range: From 0.7 to 1", text);
+            Assert.Contains("# Acceptable value range: From 0.2 to 1", text);
             Assert.Contains("# Acceptable value range: From 0.3 to 4", text);
             Assert.Contains("# Acceptable value range: From 1 to 99", text);
-            Assert.Null(_plugin.Plugin.Config["Visor FX", "Visor Debug View"]);
+            Assert.False(values.ContainsKey("Visor FX|Visor Debug View"));
         }
 
         // Job 6, guard: an unknown Color Theme is reset to Vanilla and saved at the start.
