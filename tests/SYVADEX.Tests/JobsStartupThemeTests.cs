@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using SYVADEX;
+using UnityEngine;
 using Xunit;
+using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX.Tests
 {
@@ -15,19 +17,18 @@ namespace SYVADEX.Tests
         public JobsStartupThemeTests(PluginFixture plugin) => _plugin = plugin;
 
         /// <summary>Runs the Host as a process on a script, with a config folder of its own already holding the given files.</summary>
-        static string RunHost(string script, Dictionary<string, string> files, out string folder, bool pilot = false)
+        static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null)
         {
             folder = Path.Combine(Path.GetTempPath(), "syvadex-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             foreach (var file in files) File.WriteAllText(Path.Combine(folder, file.Key), file.Value);
             string path = Path.Combine(folder, "script.txt");
             File.WriteAllText(path, script);
-            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{path}\" --config \"{folder}\"")
+            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(hostDir ?? AppContext.BaseDirectory, "Host.dll")}\" \"{path}\" --config \"{folder}\"")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            if (pilot) start.Environment["ZENRIRIX_PILOT"] = "1";
             using Process host = Process.Start(start);
             string output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
@@ -154,6 +155,54 @@ namespace SYVADEX.Tests
             Assert.StartsWith("  Visor Debug View = ", line);
             Assert.Contains("[SYVADEX] HUD Theme changed: Vanilla -> Hairline", output);
             Assert.Contains("[pilot] config reloaded (HUD Theme requested Hairline, drawn Hairline)", output);
+        }
+        // Job 8: a HUD Theme change is published and logged once as a change; the start value was not.
+        [Fact]
+        public void ChangingTheHudThemeRepublishesAndLogsTheChange()
+        {
+            var theme = _plugin.Plugin.Config["Theme", "HUD Theme"];
+            string log = _plugin.LogDuring(() =>
+            {
+                theme.SetSerializedValue("Hairline");
+                EngineLoop.RunFrames(2);
+                Assert.Equal(HudTheme.Hairline, UiThemeState.CurrentHudTheme);
+                theme.SetSerializedValue("Vanilla");
+                EngineLoop.RunFrames(2);
+            });
+
+            Assert.Equal(HudTheme.Vanilla, UiThemeState.CurrentHudTheme);
+            Assert.Contains("[SYVADEX] HUD Theme changed: Vanilla -> Hairline (active theme Hairline)", log);
+            Assert.Contains("[SYVADEX] HUD Theme changed: Hairline -> Vanilla", log);
+            Assert.DoesNotContain("HUD Theme changed", _plugin.Log.Substring(0, _plugin.Log.IndexOf("SYVADEX 1.0.3 loaded.")));
+            Assert.DoesNotContain("unavailable", log);
+        }
+
+        // Jobs 8 and 11: without the theme bundle beside the DLL the themes are not offered, a saved
+        // Hairline falls back to Vanilla with one notice, and the stored value is kept.
+        [Fact]
+        public void WithoutTheThemeBundleASavedThemeFallsBackToVanillaWithOneNotice()
+        {
+            string hostDir = Path.Combine(Path.GetTempPath(), "syvadex-nobundle-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(hostDir);
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+                if (Path.GetFileName(file) != "zenririx-ui-themes.bundle") File.Copy(file, Path.Combine(hostDir, Path.GetFileName(file)));
+            string output = RunHost("set [Theme] HUD Theme = Hairline\nframes 3\nquit\n",
+                new Dictionary<string, string>(), out _, hostDir);
+
+            Assert.Contains("Themes keep their built-in look.", output);
+            Assert.Contains("HUD Theme changed: Vanilla -> Hairline (active theme Vanilla)", output);
+            Assert.Single(output.Split('\n'), l => l.Contains("HUD Theme Hairline unavailable (theme bundle prefabs incomplete); using Vanilla"));
+            Assert.Contains("  HUD Theme = Hairline", output);
+        }
+        // Job 11: both theme packages are registered and offered, their bundles loaded beside the DLL.
+        [Fact]
+        public void BothThemePackagesAreOfferedWithTheirBundles()
+        {
+            Assert.Equal(new[] { HudTheme.Vanilla, HudTheme.Hairline, HudTheme.Immersive }, HudThemePackages.Available);
+            Assert.Contains("[UiThemeBundle] Loaded theme bundle zenririx-ui-themes.bundle", _plugin.Log);
+            Assert.True(VisorAssets.BundleLoaded);
+            Assert.Equal("Hairline", HudThemePackages.DisplayName(HudTheme.Hairline));
+            Assert.Equal("Immersive", HudThemePackages.DisplayName(HudTheme.Immersive));
         }
     }
 }
