@@ -204,5 +204,56 @@ namespace SYVADEX.Tests
             Assert.Equal("Hairline", HudThemePackages.DisplayName(HudTheme.Hairline));
             Assert.Equal("Immersive", HudThemePackages.DisplayName(HudTheme.Immersive));
         }
+        // Job 9: CommitPreset writes and saves the Color Theme and repaints each listener once, even
+        // when an earlier listener throws.
+        [Fact]
+        public void CommitPresetSavesTheColorThemeAndReachesEveryListener()
+        {
+            var seen = new List<HudColorPreset>();
+            Action<HudColorPreset> throws = _ => throw new InvalidOperationException("boom");
+            Action<HudColorPreset> records = seen.Add;
+            UiTheme.ThemeChanged += throws;
+            UiTheme.ThemeChanged += records;
+            string log;
+            try
+            {
+                log = _plugin.LogDuring(() => UiThemeCommands.CommitPresetHandler(HudColorPreset.ClassicGreen));
+                Assert.Contains("\nColor Theme = Green\n", _plugin.ConfigText);
+            }
+            finally
+            {
+                UiTheme.ThemeChanged -= throws;
+                UiTheme.ThemeChanged -= records;
+                UiTheme.CommitPreset(HudColorPreset.VanillaUi);
+            }
+
+            Assert.Equal(new[] { HudColorPreset.ClassicGreen }, seen);
+            Assert.Contains("[SYVADEX] UI theme listener failed: boom", log);
+            Assert.Equal(HudColorPreset.VanillaUi, UiTheme.CurrentPreset);
+        }
+        // Job 10: a colour preset tints the stock HUD texts with the palette; Vanilla hands the stock colours back.
+        [Fact]
+        public void AColourPresetTintsTheStockHudAndVanillaRestoresIt()
+        {
+            var texts = new TMPro.TMP_Text[] { _plugin.Hud.HUDQuotaNumerator, _plugin.Hud.planetInfoHeaderText };
+            Color[] stock = Array.ConvertAll(texts, t => t.color);
+            try
+            {
+                UiTheme.CommitPreset(HudColorPreset.BlueAnalysis);
+                EngineLoop.RunFrames(30);
+                Assert.NotNull(GameObject.Find("ZENRIRIX_VanillaUiThemePolish"));
+                Assert.Equal(UiTheme.Accent, texts[0].color);
+                Assert.Equal(UiTheme.Accent, texts[1].color);
+                Assert.NotEqual(stock[0], texts[0].color);
+            }
+            finally
+            {
+                UiTheme.CommitPreset(HudColorPreset.VanillaUi);
+                EngineLoop.RunFrames(2);
+            }
+
+            Assert.Null(GameObject.Find("ZENRIRIX_VanillaUiThemePolish"));
+            Assert.Equal(stock, Array.ConvertAll(texts, t => t.color));
+        }
     }
 }
