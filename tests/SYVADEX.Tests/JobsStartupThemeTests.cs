@@ -255,5 +255,42 @@ namespace SYVADEX.Tests
             Assert.Null(GameObject.Find("ZENRIRIX_VanillaUiThemePolish"));
             Assert.Equal(stock, Array.ConvertAll(texts, t => t.color));
         }
+        // Job 9 rules: a preview is not written until committed, a revert drops it, an outside edit of the
+        // setting overrides it, and no preview is taken while another HUD theme is drawn.
+        [Fact]
+        public void APreviewIsHeldApartFromTheConfigUntilCommitted()
+        {
+            var color = _plugin.Plugin.Config["Theme", "Color Theme"];
+            var theme = _plugin.Plugin.Config["Theme", "HUD Theme"];
+            try
+            {
+                UiThemeCommands.PreviewPresetHandler(HudColorPreset.MintHud);
+                Assert.Equal(HudColorPreset.MintHud, UiTheme.CurrentPreset);
+                Assert.Equal("Vanilla", color.GetSerializedValue());
+                UiThemeCommands.RevertPreviewHandler();
+                Assert.Equal(HudColorPreset.VanillaUi, UiTheme.CurrentPreset);
+
+                UiTheme.PreviewPreset(HudColorPreset.SignalGreen);
+                color.SetSerializedValue("Blue");
+                Assert.False(UiTheme.HasPreview);
+                Assert.Equal(HudColorPreset.BlueAnalysis, UiTheme.CurrentPreset);
+
+                UiTheme.PreviewPreset(HudColorPreset.ClassicGreen);
+                UiThemeCommands.CommitPreviewHandler();
+                Assert.Equal("Green", color.GetSerializedValue());
+                Assert.Contains("\nColor Theme = Green\n", _plugin.ConfigText);
+
+                theme.SetSerializedValue("Hairline");
+                UiTheme.PreviewPreset(HudColorPreset.MintHud);
+                Assert.False(UiTheme.HasPreview);
+                Assert.Equal(HudColorPreset.VanillaUi, UiTheme.CurrentPreset);
+            }
+            finally
+            {
+                theme.SetSerializedValue("Vanilla");
+                UiTheme.CommitPreset(HudColorPreset.VanillaUi);
+                EngineLoop.RunFrames(2);
+            }
+        }
     }
 }
