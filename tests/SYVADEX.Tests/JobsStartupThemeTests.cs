@@ -292,5 +292,25 @@ namespace SYVADEX.Tests
                 EngineLoop.RunFrames(2);
             }
         }
+        // Job 1 guards: no copy when our file already holds a theme block, nor from a header that differs in case.
+        [Fact]
+        public void TheLegacyCopyIsSkippedForAThemeBlockOfOursOrAHeaderOfAnotherCase()
+        {
+            string legacy = "[06 - UI Theme]\nColor Theme = Blue\n";
+            string held = RunHost("config [Theme] Color Theme\nquit\n", new Dictionary<string, string>
+            {
+                ["com.zenririx.company.cfg"] = legacy,
+                [UiPlugin.Guid + ".cfg"] = "[Player HUD]\nSome Key = 1\n",
+            }, out _);
+            string otherCase = RunHost("config [Theme] Color Theme\nquit\n", new Dictionary<string, string>
+            {
+                ["com.zenririx.company.cfg"] = legacy.Replace("UI Theme", "ui theme"),
+            }, out string folder);
+
+            Assert.DoesNotContain("Migrated the \"06 - UI Theme\" section", held + otherCase);
+            Assert.Contains("  Color Theme = Vanilla", held);
+            Assert.Contains("  Color Theme = Vanilla", otherCase);
+            Assert.DoesNotContain("ui theme", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
+        }
     }
 }
