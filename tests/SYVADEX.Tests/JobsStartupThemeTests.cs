@@ -17,7 +17,7 @@ namespace SYVADEX.Tests
         public JobsStartupThemeTests(PluginFixture plugin) => _plugin = plugin;
 
         /// <summary>Runs the Host as a process on a script, with a config folder of its own already holding the given files.</summary>
-        static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null)
+        static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null, string pilot = null)
         {
             folder = Path.Combine(Path.GetTempPath(), "syvadex-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -29,6 +29,7 @@ namespace SYVADEX.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            if (pilot != null) start.Environment["ZENRIRIX_PILOT"] = pilot;
             using Process host = Process.Start(start);
             string output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
@@ -311,6 +312,22 @@ namespace SYVADEX.Tests
             Assert.Contains("  Color Theme = Vanilla", held);
             Assert.Contains("  Color Theme = Vanilla", otherCase);
             Assert.DoesNotContain("ui theme", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
+        }
+        // Job 7 guards: the debug triggers fire once and read back false; only the exact "1" makes a pilot run.
+        [Fact]
+        public void PilotDebugTriggersFireOnceAndOnlyTheExactOneMakesAPilotRun()
+        {
+            string script = "set [Visor FX] Visor Debug Breath = true\nset [Visor FX] Visor Debug Rig = true\nframes 3\n"
+                + "config [Visor FX] Visor Debug Breath\nconfig [Visor FX] Visor Debug Rig\nquit\n";
+            string pilot = RunHost(script, new Dictionary<string, string>(), out _, pilot: "1");
+            string notPilot = RunHost(script, new Dictionary<string, string>(), out _, pilot: "true");
+
+            Assert.Single(pilot.Split('\n'), l => l.Contains("helmet breath start: pilot trigger"));
+            Assert.Contains("helmet rig frame 1 ", pilot);
+            Assert.Contains("  Visor Debug Breath = false", pilot);
+            Assert.Contains("  Visor Debug Rig = false", pilot);
+            Assert.Contains("  ! no setting [Visor FX] Visor Debug Breath", notPilot);
+            Assert.DoesNotContain("[pilot]", notPilot);
         }
     }
 }
