@@ -329,5 +329,31 @@ namespace SYVADEX.Tests
             Assert.Contains("  ! no setting [Visor FX] Visor Debug Breath", notPilot);
             Assert.DoesNotContain("[pilot]", notPilot);
         }
+        // Job 10, end-game stats: the report is recoloured under a preset and left stock under Vanilla.
+        [Fact]
+        public void ThePerformanceReportIsRecolouredOnlyUnderAPreset()
+        {
+            var grade = _plugin.Hud.statsUIElements.gradeLetter;
+            Color stock = grade.color;
+            string vanilla = _plugin.LogDuring(() => _plugin.Hud.FillEndGameStats(StartOfRound.Instance.gameStats));
+            string blue;
+            try
+            {
+                UiTheme.CommitPreset(HudColorPreset.BlueAnalysis);
+                EngineLoop.RunFrames(30);
+                grade.color = stock;
+                blue = _plugin.LogDuring(() => _plugin.Hud.FillEndGameStats(StartOfRound.Instance.gameStats));
+                Assert.Equal(UiTheme.Accent, grade.color);
+            }
+            finally
+            {
+                UiTheme.CommitPreset(HudColorPreset.VanillaUi);
+                EngineLoop.RunFrames(2);
+            }
+
+            Assert.Contains("Stock performance report colour-preset recolour skipped: statsPanel=found, preset=VanillaUi", vanilla);
+            Assert.Contains("Stock performance report colour-preset recolour applied: statsPanel=found, preset=BlueAnalysis", blue);
+            Assert.Equal(stock, grade.color);
+        }
     }
 }
