@@ -113,15 +113,18 @@ namespace SYVADEX.Tests
             Assert.False(values.ContainsKey("Visor FX|Visor Debug View"));
         }
 
-        // Job 6, guard: an unknown Color Theme is reset to Vanilla and saved at the start.
+        // Job 6, guard: an unknown Color Theme is reset to Vanilla and saved at the start; another case is kept as written.
         [Fact]
-        public void AnUnknownColorThemeIsResetToVanillaAndSaved()
+        public void AnUnknownColorThemeIsResetToVanillaAndSavedButAnotherCaseIsKept()
         {
             string output = RunHost("config [Theme] Color Theme\nquit\n",
                 new Dictionary<string, string> { [UiPlugin.Guid + ".cfg"] = "[Theme]\n\nColor Theme = Purple\n" }, out string folder);
+            string lower = RunHost("config [Theme] Color Theme\nquit\n",
+                new Dictionary<string, string> { [UiPlugin.Guid + ".cfg"] = "[Theme]\n\nColor Theme = green\n" }, out _);
 
             Assert.Contains("  Color Theme = Vanilla", output);
             Assert.Contains("Color Theme = Vanilla", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
+            Assert.Contains("  Color Theme = green", lower);
         }
         // Job 7: on a pilot run the dev keys are bound and an edit of the cfg while the game runs is
         // reloaded within half a second, the HUD theme republished.
@@ -187,13 +190,14 @@ namespace SYVADEX.Tests
             Directory.CreateDirectory(hostDir);
             foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
                 if (Path.GetFileName(file) != "zenririx-ui-themes.bundle") File.Copy(file, Path.Combine(hostDir, Path.GetFileName(file)));
-            string output = RunHost("set [Theme] HUD Theme = Hairline\nframes 3\nquit\n",
+            string output = RunHost("set [Theme] HUD Theme = Hairline\nframes 3\nset [Theme] HUD Theme = Immersive\nframes 3\nquit\n",
                 new Dictionary<string, string>(), out _, hostDir);
 
             Assert.Contains("Themes keep their built-in look.", output);
             Assert.Contains("HUD Theme changed: Vanilla -> Hairline (active theme Vanilla)", output);
             Assert.Single(output.Split('\n'), l => l.Contains("HUD Theme Hairline unavailable (theme bundle prefabs incomplete); using Vanilla"));
             Assert.Contains("  HUD Theme = Hairline", output);
+            Assert.Single(output.Split('\n'), l => l.Contains("HUD Theme Immersive unavailable (theme bundle prefabs incomplete); using Vanilla"));
         }
         // Job 11: both theme packages are registered and offered, their bundles loaded beside the DLL.
         [Fact]
