@@ -36,7 +36,7 @@ namespace SYVADEX.Tests
             return output;
         }
 
-        // Jobs 1-5: the legacy section is copied, its master switch folded, LethalCCTV's choice carried,
+        // Jobs 1-5: the legacy section is copied, its master switch and recolouring folded, LethalCCTV's choice carried,
         // the section renamed and the retired keys dropped, all before the binders read the file.
         [Fact]
         public void AFreshStartCarriesTheLegacySettingsOverThroughEveryMigration()
@@ -44,12 +44,12 @@ namespace SYVADEX.Tests
             var files = new Dictionary<string, string>
             {
                 ["com.zenririx.company.cfg"] = "[05 - Other]\nOther Key = 1\n\n[06 - UI Theme]\n\n## Master switch\nEnable Global UI Overhaul = true\n\n"
-                    + "Color Theme = Blue\n\nVanilla UI Recoloring Enabled = true\n\nPlayer HUD Show Planet Information = false\n\n"
+                    + "Color Theme = Blue\n\nVanilla UI Recoloring Enabled = false\n\nPlayer HUD Show Planet Information = false\n\n"
                     + "Runtime Theme Sweeps Enabled = true\n\n[07 - Next]\nNext Key = 2\n",
                 ["com.zenririx.company.lethalcctv.cfg"] = "[HUD]\nHide HUD On CCTV Focus = false\n",
                 [UiPlugin.Guid + ".cfg"] = "[Hide HUD]\n\n## Retired\nDuring Landing And Takeoff = false\n\n[Idle Fade]\n\n## Retired clock\nClock = Hide\n",
             };
-            string output = RunHost("frames 3\nconfig [Theme] Color Theme\nconfig [Theme] HUD Theme\nconfig [Elements] Show Planet Information\n"
+            string output = RunHost("frames 3\nconfig [Theme] Color Theme\nconfig [Elements] Show Planet Information\n"
                 + "config [Hide HUD] At Stations\nquit\n", files, out string folder);
             string cfg = File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg"));
 
@@ -57,8 +57,8 @@ namespace SYVADEX.Tests
             Assert.DoesNotContain("Other Key", cfg);
             Assert.DoesNotContain("Next Key", cfg);
             Assert.DoesNotContain("Enable Global UI Overhaul", cfg);
-            Assert.Contains("  Color Theme = Blue", output);
-            Assert.Contains("HUD Theme = Vanilla", output);
+            // Recolouring was off, so the preset folds to Vanilla.
+            Assert.Contains("  Color Theme = Vanilla", output);
             Assert.Contains("  Show Planet Information = false", output);
             Assert.Contains("  At Stations = false", output);
             Assert.DoesNotContain("[06 - UI Theme]", cfg);
