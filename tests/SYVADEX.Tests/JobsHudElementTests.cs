@@ -1,0 +1,134 @@
+using System;
+using System.Linq;
+using GameNetcodeStuff;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using ZENRIRIXCompany.Experience.UITheme;
+
+namespace SYVADEX.Tests
+{
+    /// <summary>Jobs 18–35 (HUD elements), one short test a job, through the plug-in as the Host loads it.</summary>
+    [Collection("Plugin")]
+    public class JobsHudElementTests
+    {
+        readonly PluginFixture _plugin;
+
+        public JobsHudElementTests(PluginFixture plugin) => _plugin = plugin;
+
+        HUDManager Hud => HUDManager.Instance;
+        static PlayerControllerB Player => GameNetworkManager.Instance.localPlayerController;
+
+        /// <summary>Sets a config value for the action, then puts the old one back.</summary>
+        void With(string section, string key, string value, Action action)
+        {
+            var entry = _plugin.Plugin.Config[section, key];
+            string old = entry.GetSerializedValue();
+            entry.SetSerializedValue(value);
+            try { action(); }
+            finally { entry.SetSerializedValue(old); EngineLoop.RunFrames(2); }
+        }
+
+        void Hairline(Action action) => With("Theme", "HUD Theme", "Hairline", () => { EngineLoop.RunFrames(3); action(); });
+
+        static Transform Node(string path)
+        {
+            foreach (GameObject root in UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.root.gameObject).Distinct())
+            {
+                if (root.name == path) return root.transform;
+                if (path.StartsWith(root.name + "/") && root.transform.Find(path.Substring(root.name.Length + 1)) is Transform t) return t;
+            }
+            return null;
+        }
+
+        static string Text(string path) => Node(path)?.GetComponent<TMP_Text>()?.text;
+
+        const string Host = "Systems/Canvas/ZENRIRIX_GameplayHudHost";
+
+        [Fact]
+        public void Job18_HostHoldsEveryLayerAndPublishesAScreenResize()
+        {
+            Assert.True(new[] { "PlayerInfo", "Hotbar", "RightStack", "CenterAlerts", "EdgeAlerts", "Prefabs" }.All(l => Node(Host + "/" + l) != null));
+            Assert.True(new[] { "ZENRIRIX_PlanetCardLayer", "ZENRIRIX_LoadingLayer", "ZENRIRIX_RoundEndGlassGate", "ZENRIRIX_DeathLayer" }
+                .All(l => Node("Systems/Canvas/" + l) != null));
+            int changes = 0;
+            Action count = () => changes++;
+            GameplayHudMotion.LayoutChanged += count;
+            try
+            {
+                Screen.SetSize(1280, 720);
+                EngineLoop.RunFrames(2);
+            }
+            finally
+            {
+                Screen.SetSize(1920, 1080);
+                EngineLoop.RunFrames(2);
+                GameplayHudMotion.LayoutChanged -= count;
+            }
+            Assert.True(changes > 0);
+        }
+
+        [Fact]
+        public void Job21_HotbarSuppressesTheStockInventoryWhileHairlineDrawsIt()
+        {
+            GameObject frame = Hud.itemSlotIconFrames[0].gameObject;
+            Hairline(() =>
+            {
+                Assert.True(HudSuppressionRegistry.IsSuppressed(frame.GetComponent<CanvasGroup>()));
+                Assert.Equal(0f, frame.GetComponent<CanvasGroup>().alpha);
+            });
+            CanvasGroup left = frame.GetComponent<CanvasGroup>();
+            Assert.True(left == null || !HudSuppressionRegistry.IsSuppressed(left));
+        }
+
+        [Fact]
+        public void Job23_WeightInKilograms()
+        {
+            float carried = Player.carryWeight;
+            With("Elements", "Weight Unit", "Kilograms", () =>
+            {
+                Player.carryWeight = 1.2f;
+                Hud.UpdateWeightCounter();
+                Assert.Equal("10 kg", Hud.weightCounter.text);
+            });
+            Player.carryWeight = carried;
+            Hud.UpdateWeightCounter();
+        }
+
+        [Fact]
+        public void Job24_TwentyFourHourClock()
+        {
+            With("Elements", "Clock Format", "TwentyFourHour", () =>
+            {
+                Hud.SetClock(822f / 1080f, 18f, false);
+                Assert.Equal("19:42", Hud.clockNumber.text);
+            });
+        }
+
+        [Fact]
+        public void Job25_HiddenCompassIsSuppressedAndReleased()
+        {
+            CanvasGroup group = Hud.Compass.canvasGroup;
+            With("Elements", "Compass Visibility", "Hidden", () =>
+            {
+                EngineLoop.RunFrames(2);
+                Assert.True(HudSuppressionRegistry.IsSuppressed(group));
+                Assert.Equal(0f, group.alpha);
+            });
+            Assert.False(HudSuppressionRegistry.IsSuppressed(group));
+        }
+
+        [Fact]
+        public void Job28_GlobalNotificationBecomesAHairlineCard()
+        {
+            Hairline(() =>
+            {
+                Hud.DisplayGlobalNotification("Power surge");
+                EngineLoop.RunFrames(3);
+                string lane = Host + "/Prefabs/Notifications/ZENRIRIX_Notifications/Global/Card0";
+                Assert.Contains("Power surge", Text(lane + "/Header") + Text(lane + "/Body"));
+                Assert.True(HudSuppressionRegistry.IsSuppressed(Hud.globalNotificationAnimator.GetComponent<CanvasGroup>()));
+            });
+        }
+    }
+}
