@@ -78,6 +78,7 @@ public class StartOfRound : NetworkBehaviour
         shipHasLanded = true;
         hud.planetInfoHeaderText.text = "CELESTIAL BODY: " + currentLevel.PlanetName;
         hud.planetIntroAnimator.SetTrigger("introAnimation");
+        hud.planetIntroAnimator.Play("PlanetIntro"); // the game's controller takes the trigger into its intro state
         hud.quotaAnimator.SetBool("visible", true);
         hud.SetClockVisible(true);
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTimeStarted = true;

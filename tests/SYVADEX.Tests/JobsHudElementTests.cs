@@ -130,5 +130,109 @@ namespace SYVADEX.Tests
                 Assert.True(HudSuppressionRegistry.IsSuppressed(Hud.globalNotificationAnimator.GetComponent<CanvasGroup>()));
             });
         }
+
+        [Fact]
+        public void Job19_VitalsControllerPushesHealthIntoTheHairlineVitals()
+        {
+            Hairline(() =>
+            {
+                Assert.NotNull(Node(Host + "/PlayerInfo/ZENRIRIX_NativePlayerHudController"));
+                Player.DamagePlayer(30, CauseOfDeath.Bludgeoning);
+                EngineLoop.RunFrames(3);
+                Assert.Equal(Player.health.ToString(), Text(Host + "/Prefabs/Vitals/ZENRIRIX_Vitals/Health"));
+                StartOfRound.Instance.ReviveDeadPlayers();
+            });
+        }
+
+        [Fact]
+        public void Job20_PlanetCardParksTheStockCardAndPlaysTheThemedIntro()
+        {
+            Hairline(() =>
+            {
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunSeconds(3.3f);
+                Assert.Equal("ZENRIRIX_PlanetCardLayer", Hud.planetIntroAnimator.transform.parent.parent.name);
+                Assert.Contains(StartOfRound.Instance.currentLevel.PlanetName, Text("Systems/Canvas/ZENRIRIX_PlanetCardLayer/Prefabs/ZENRIRIX_PlanetCard/Header/Name"));
+                Land();
+            });
+        }
+
+        /// <summary>Ends the round begun by StartGame: take off, wait for the ship to be back in orbit.</summary>
+        static void Land()
+        {
+            EngineLoop.RunSeconds(4f);
+            StartOfRound.Instance.ShipLeave();
+            EngineLoop.RunSeconds(4f);
+        }
+
+        public sealed class Ammo
+        {
+            public bool TryGetHotbarAmmo(GrabbableObject item, out int rounds, out int capacity) { rounds = 3; capacity = 8; return true; }
+        }
+
+        [Fact]
+        public void Job22_AmmoProviderIsBoundAndAWrongShapeDoesNotDisplaceIt()
+        {
+            var provider = new Ammo();
+            string log = _plugin.LogDuring(() =>
+            {
+                Assert.True(HotbarAmmoProvider.RegisterProvider(provider));
+                Assert.False(HotbarAmmoProvider.RegisterProvider(new object()));
+            });
+            try
+            {
+                Assert.Contains("Registered hotbar ammo provider " + typeof(Ammo).FullName + ": bound TryGetHotbarAmmo", log);
+                Assert.Contains("Rejected hotbar ammo provider System.Object", log);
+                Assert.True(HotbarAmmoProvider.Source.TryRead(new GameObject("Gun").AddComponent<GrabbableObject>(), out int rounds, out int capacity));
+                Assert.Equal((3, 8), (rounds, capacity));
+            }
+            finally { HotbarAmmoProvider.UnregisterProvider(provider); }
+        }
+
+        [Fact]
+        public void Job26_HairlineChatShowsTheLogWithTheNameTagInTheAccent()
+        {
+            Hairline(() =>
+            {
+                Hud.chatText.text = "<color=#FF0000>Ann</color>: hi";
+                EngineLoop.RunFrames(3);
+                string log = Text(Host + "/Prefabs/Chat/ZENRIRIX_Chat/Log");
+                Hud.chatText.text = "";
+                Assert.Equal("<color=#" + ColorUtility.ToHtmlStringRGB(SYVADEX.Themes.Hairline.HairlineStyle.Accent) + ">Ann</color>: hi", log);
+            });
+        }
+
+        [Fact]
+        public void Job29_HairlineScanTagReadsValueAndDistance()
+        {
+            var node = new GameObject("ScanNode Golden cup").AddComponent<ScanNodeProperties>();
+            node.nodeType = 2;
+            node.scrapValue = 120;
+            node.headerText = "Golden cup";
+            node.transform.position = Player.transform.position + Vector3.forward * 3f;
+            Hairline(() =>
+            {
+                EngineLoop.RunSeconds(0.5f);
+                Hud.PingScan_performed();
+                EngineLoop.RunFrames(30);
+                string tag = Host + "/Prefabs/Scan/ZENRIRIX_Scan/Nodes/Node0";
+                Assert.Equal("[GOLDEN CUP]", Text(tag + "/Header"));
+                Assert.Equal("$120 · 3 m", Text(tag + "/Sub"));
+                UnityEngine.Object.Destroy(node.gameObject);
+                EngineLoop.RunFrames(2);
+            });
+        }
+
+        [Fact]
+        public void Job30_WeightCounterPulsesAndSettles()
+        {
+            EngineLoop.RunSeconds(0.3f);
+            Transform counter = Hud.weightCounter.transform;
+            Hud.UpdateWeightCounter();
+            EngineLoop.RunFrames(2);
+            Assert.True(counter.localScale.x > 1f);
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, counter.localScale.x);
+        }
     }
 }
