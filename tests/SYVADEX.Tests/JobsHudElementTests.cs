@@ -98,11 +98,16 @@ namespace SYVADEX.Tests
         [Fact]
         public void Job24_TwentyFourHourClock()
         {
-            With("Elements", "Clock Format", "TwentyFourHour", () =>
+            // The entry the plug-in reads (CoreHoldTests may have bound it to a file of its own before the plug-in loaded).
+            var format = ClockFormatSettings.Format;
+            ClockFormat old = format.Value;
+            format.Value = ClockFormat.TwentyFourHour;
+            try
             {
                 Hud.SetClock(822f / 1080f, 18f, false);
                 Assert.Equal("19:42", Hud.clockNumber.text);
-            });
+            }
+            finally { format.Value = old; }
         }
 
         [Fact]
