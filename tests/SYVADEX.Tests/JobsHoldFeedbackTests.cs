@@ -1,0 +1,73 @@
+using System.Linq;
+using GameNetcodeStuff;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using ZENRIRIXCore.Modules.Hud;
+using ZENRIRIXCompany.Experience.UITheme;
+
+namespace SYVADEX.Tests
+{
+    /// <summary>Jobs 36–50: prompts, reticle, visibility gate and holds, idle fade, opacity, scale, dropout, flicker, hit feedback, theme audio.</summary>
+    [Collection("Plugin")]
+    public class JobsHoldFeedbackTests
+    {
+        readonly PluginFixture _plugin;
+
+        public JobsHoldFeedbackTests(PluginFixture plugin) => _plugin = plugin;
+
+        static PlayerControllerB Player => GameNetworkManager.Instance.localPlayerController;
+        static CanvasGroup HostRoot => GameObject.Find("ZENRIRIX_GameplayHudHost").GetComponent<CanvasGroup>();
+
+        static void Press(Key key)
+        {
+            Keyboard.current.Press(key);
+            EngineLoop.RunFrames(1);
+            Keyboard.current.Release(key);
+            EngineLoop.RunFrames(1);
+        }
+
+        [Fact]
+        public void Job42TheHideKeyHidesTheHudAndShowsItAgain()
+        {
+            Press(Key.F10);
+            EngineLoop.RunSeconds(0.5f);
+            Transform special = HUDManager.Instance.HUDContainer.transform.Find("SpecialHUDGraphics");
+            Assert.Equal(new[] { 0f, 0f, 0f }, new[] { HostRoot.alpha, HUDManager.Instance.Inventory.canvasGroup.alpha, special.GetComponent<CanvasGroup>().alpha });
+            Press(Key.F10);
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(new[] { 1f, 1f }, new[] { HostRoot.alpha, HUDManager.Instance.Inventory.canvasGroup.alpha });
+        }
+
+        [Fact]
+        public void Job40TheTerminalHoldsTheStockGroupsButTheTipsAndReleasesOnQuit()
+        {
+            HUDManager hud = HUDManager.Instance;
+            Terminal terminal = Object.FindObjectOfType<Terminal>();
+            terminal.BeginUsingTerminal();
+            EngineLoop.RunSeconds(0.5f);
+            Assert.True(HudSuppressionRegistry.IsHeldBy(hud.Inventory.canvasGroup, "SYVADEX.Terminal"));
+            Assert.True(HudSuppressionRegistry.IsHeldBy(hud.PlayerInfo.canvasGroup, "SYVADEX.Terminal"));
+            Assert.False(HudSuppressionRegistry.IsHeldBy(hud.Tooltips.canvasGroup, "SYVADEX.Terminal"));
+            Assert.Equal(0f, hud.Chat.canvasGroup.alpha);
+            terminal.QuitTerminal();
+            EngineLoop.RunSeconds(1f);
+            Assert.False(HudSuppressionRegistry.IsSuppressed(hud.Inventory.canvasGroup));
+            Assert.Equal(1f, hud.Chat.canvasGroup.alpha);
+        }
+
+        [Fact]
+        public void Job39ThePauseMenuFadesTheHostAndPublishesTheGate()
+        {
+            Player.quickMenuManager.OpenQuickMenu();
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(0f, HostRoot.alpha);
+            Assert.False(GameplayUiVisibilitySignal.IsVisible);
+            Assert.True(GameplayUiVisibilitySignal.IsVisibleUnderPauseMenu);
+            Player.quickMenuManager.CloseQuickMenu();
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, HostRoot.alpha);
+            Assert.True(GameplayUiVisibilitySignal.IsVisible);
+        }
+    }
+}
