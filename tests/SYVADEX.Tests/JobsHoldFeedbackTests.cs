@@ -69,5 +69,21 @@ namespace SYVADEX.Tests
             Assert.Equal(1f, HostRoot.alpha);
             Assert.True(GameplayUiVisibilitySignal.IsVisible);
         }
+
+        [Fact]
+        public void Job41TheHudHidesFromLandingUntilLandedAndFromTakeoffUntilOrbit()
+        {
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(1f);
+            Assert.Equal(0f, HostRoot.alpha);
+            EngineLoop.RunSeconds(3f);
+            Assert.Equal(1f, HostRoot.alpha);
+            StartOfRound.Instance.ShipLeave();
+            EngineLoop.RunSeconds(1f);
+            Assert.Equal(0f, HostRoot.alpha);
+            EngineLoop.RunSeconds(4f);
+            Assert.True(StartOfRound.Instance.inShipPhase);
+            Assert.Equal(1f, HostRoot.alpha);
+        }
     }
 }
