@@ -85,5 +85,26 @@ namespace SYVADEX.Tests
             Assert.True(StartOfRound.Instance.inShipPhase);
             Assert.Equal(1f, HostRoot.alpha);
         }
+
+        [Fact]
+        public void Job43AnIdleHotbarFadesToRestingAndAPingWakesIt()
+        {
+            HUDElement inventory = HUDManager.Instance.Inventory;
+            _plugin.Plugin.Config["Idle Fade", "Enabled"].SetSerializedValue("true");
+            try
+            {
+                EngineLoop.RunSeconds(5f);
+                Assert.Equal(0.3f, inventory.targetAlpha, 3);
+                HUDManager.Instance.PingHUDElement(inventory, 1f, 1f, 1f);
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(1f, inventory.targetAlpha);
+            }
+            finally
+            {
+                _plugin.Plugin.Config["Idle Fade", "Enabled"].SetSerializedValue("false");
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.Equal(1f, inventory.targetAlpha);
+        }
     }
 }
