@@ -106,5 +106,27 @@ namespace SYVADEX.Tests
             }
             Assert.Equal(1f, inventory.targetAlpha);
         }
+
+        [Fact]
+        public void Job44HudOpacityHalvesTheStockElementsClampedAtAFifth()
+        {
+            HUDManager hud = HUDManager.Instance;
+            var opacity = _plugin.Plugin.Config["Theme", "HUD Opacity"];
+            try
+            {
+                opacity.SetSerializedValue("0.5");
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(new[] { 0.5f, 0.5f }, new[] { hud.Inventory.targetAlpha, hud.Chat.canvasGroup.alpha });
+                opacity.SetSerializedValue("0.05");
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(0.2f, hud.Inventory.targetAlpha, 3);
+            }
+            finally
+            {
+                opacity.SetSerializedValue("1");
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.Equal(1f, hud.Inventory.targetAlpha);
+        }
     }
 }
