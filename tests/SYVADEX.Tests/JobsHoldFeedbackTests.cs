@@ -19,6 +19,12 @@ namespace SYVADEX.Tests
         static PlayerControllerB Player => GameNetworkManager.Instance.localPlayerController;
         static CanvasGroup HostRoot => GameObject.Find("ZENRIRIX_GameplayHudHost").GetComponent<CanvasGroup>();
 
+        sealed class FloatNear : System.Collections.Generic.IEqualityComparer<float>
+        {
+            public bool Equals(float a, float b) => Mathf.Abs(a - b) < 1e-3f;
+            public int GetHashCode(float f) => 0;
+        }
+
         static void Press(Key key)
         {
             Keyboard.current.Press(key);
@@ -127,6 +133,26 @@ namespace SYVADEX.Tests
                 EngineLoop.RunSeconds(0.5f);
             }
             Assert.Equal(1f, hud.Inventory.targetAlpha);
+        }
+
+        [Fact]
+        public void Job45HudScaleShrinksTheContainerAndCounterScalesTheScan()
+        {
+            Transform container = HUDManager.Instance.HUDContainer.transform;
+            Transform scan = HostRoot.transform.Find("Prefabs/Scan");
+            var scale = _plugin.Plugin.Config["Theme", "HUD Scale"];
+            try
+            {
+                scale.SetSerializedValue("0.8");
+                EngineLoop.RunFrames(3);
+                Assert.Equal(new[] { 0.8f, 0.8f, 1.25f }, new[] { container.localScale.x, scan.parent.localScale.x, scan.localScale.x }, new FloatNear());
+            }
+            finally
+            {
+                scale.SetSerializedValue("1");
+                EngineLoop.RunFrames(3);
+            }
+            Assert.Equal(Vector3.one, container.localScale);
         }
     }
 }
