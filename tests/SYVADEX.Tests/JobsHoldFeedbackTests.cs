@@ -154,5 +154,28 @@ namespace SYVADEX.Tests
             }
             Assert.Equal(Vector3.one, container.localScale);
         }
+
+        [Fact]
+        public void Job46InsanityOverFourTenthsFlickersThenDarkensTheHudForSeconds()
+        {
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(7f);
+            try
+            {
+                Assert.Equal(1f, HostRoot.alpha);
+                Player.insanityLevel = Player.maxInsanityLevel * 0.5f;
+                EngineLoop.RunSeconds(2f);
+                Assert.Equal(0f, HostRoot.alpha);
+                Assert.False(GameplayUiVisibility.IsVisible);
+                EngineLoop.RunSeconds(4f);
+                Assert.Equal(1f, HostRoot.alpha);
+            }
+            finally
+            {
+                Player.insanityLevel = 0f;
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(5f);
+            }
+        }
     }
 }
