@@ -177,5 +177,32 @@ namespace SYVADEX.Tests
                 EngineLoop.RunSeconds(5f);
             }
         }
+
+        [Fact]
+        public void Job48ALocalHitDipsTheHudWithAHitFlickerSound()
+        {
+            try
+            {
+                Player.DamagePlayer(20);
+                Assert.Equal(0.4f, HudHitFlicker.Strength, 3);
+                Assert.Contains(HudHitFlicker.Sound, new[] { HudSound.HitFlicker1, HudSound.HitFlicker2, HudSound.HitFlicker3 });
+                EngineLoop.RunSeconds(0.2f);
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "SYVADEX_HudThemeAudio" && s.isPlaying);
+                Assert.Equal(0.42f, HUDManager.Instance.Inventory.targetAlpha, 2);
+            }
+            finally
+            {
+                StartOfRound.Instance.ReviveDeadPlayers();
+                EngineLoop.RunSeconds(3f);
+            }
+            Assert.Equal(1f, HUDManager.Instance.Inventory.targetAlpha);
+        }
+
+        [Fact]
+        public void Job50TheThemeAudioHasFiveHiddenVoicesAndAllTwentyFiveClips()
+        {
+            Assert.Equal(5, Object.FindObjectsOfType<AudioSource>(true).Count(s => s.name == "SYVADEX_HudThemeAudio"));
+            Assert.All(Enumerable.Range(0, HudSounds.Count), i => Assert.True(HudThemeAudio.Seconds((HudSound)i) > 0f, ((HudSound)i).ToString()));
+        }
     }
 }
