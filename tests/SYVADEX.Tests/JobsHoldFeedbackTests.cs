@@ -204,5 +204,31 @@ namespace SYVADEX.Tests
             Assert.Equal(5, Object.FindObjectsOfType<AudioSource>(true).Count(s => s.name == "SYVADEX_HudThemeAudio"));
             Assert.All(Enumerable.Range(0, HudSounds.Count), i => Assert.True(HudThemeAudio.Seconds((HudSound)i) > 0f, ((HudSound)i).ToString()));
         }
+
+        [Fact]
+        public void Job47FearLoopsItsSoundAndDipsTheStockHudOpacity()
+        {
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(7f);
+            float lowest = 1f;
+            try
+            {
+                HUDManager.Instance.insanityScreenFilter.weight = 1f;
+                for (int i = 0; i < 120; i++)
+                {
+                    EngineLoop.RunFrames(1);
+                    lowest = Mathf.Min(lowest, HudOpacity.Multiplier);
+                }
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "SYVADEX_HudThemeAudio" && s.loop && s.isPlaying);
+            }
+            finally
+            {
+                HUDManager.Instance.insanityScreenFilter.weight = 0f;
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(5f);
+            }
+            Assert.True(lowest < 1f);
+            Assert.Equal(1f, HudOpacity.Multiplier);
+        }
     }
 }
