@@ -1,0 +1,234 @@
+using System.Linq;
+using GameNetcodeStuff;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using ZENRIRIXCore.Modules.Hud;
+using ZENRIRIXCompany.Experience.UITheme;
+
+namespace SYVADEX.Tests
+{
+    /// <summary>Jobs 36–50: prompts, reticle, visibility gate and holds, idle fade, opacity, scale, dropout, flicker, hit feedback, theme audio.</summary>
+    [Collection("Plugin")]
+    public class JobsHoldFeedbackTests
+    {
+        readonly PluginFixture _plugin;
+
+        public JobsHoldFeedbackTests(PluginFixture plugin) => _plugin = plugin;
+
+        static PlayerControllerB Player => GameNetworkManager.Instance.localPlayerController;
+        static CanvasGroup HostRoot => GameObject.Find("ZENRIRIX_GameplayHudHost").GetComponent<CanvasGroup>();
+
+        sealed class FloatNear : System.Collections.Generic.IEqualityComparer<float>
+        {
+            public bool Equals(float a, float b) => Mathf.Abs(a - b) < 1e-3f;
+            public int GetHashCode(float f) => 0;
+        }
+
+        static void Press(Key key)
+        {
+            Keyboard.current.Press(key);
+            EngineLoop.RunFrames(1);
+            Keyboard.current.Release(key);
+            EngineLoop.RunFrames(1);
+        }
+
+        [Fact]
+        public void Job42TheHideKeyHidesTheHudAndShowsItAgain()
+        {
+            Press(Key.F10);
+            EngineLoop.RunSeconds(0.5f);
+            Transform special = HUDManager.Instance.HUDContainer.transform.Find("SpecialHUDGraphics");
+            Assert.Equal(new[] { 0f, 0f, 0f }, new[] { HostRoot.alpha, HUDManager.Instance.Inventory.canvasGroup.alpha, special.GetComponent<CanvasGroup>().alpha });
+            Press(Key.F10);
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(new[] { 1f, 1f }, new[] { HostRoot.alpha, HUDManager.Instance.Inventory.canvasGroup.alpha });
+        }
+
+        [Fact]
+        public void Job40TheTerminalHoldsTheStockGroupsButTheTipsAndReleasesOnQuit()
+        {
+            HUDManager hud = HUDManager.Instance;
+            Terminal terminal = Object.FindObjectOfType<Terminal>();
+            terminal.BeginUsingTerminal();
+            EngineLoop.RunSeconds(0.5f);
+            Assert.True(HudSuppressionRegistry.IsHeldBy(hud.Inventory.canvasGroup, "SYVADEX.Terminal"));
+            Assert.True(HudSuppressionRegistry.IsHeldBy(hud.PlayerInfo.canvasGroup, "SYVADEX.Terminal"));
+            Assert.False(HudSuppressionRegistry.IsHeldBy(hud.Tooltips.canvasGroup, "SYVADEX.Terminal"));
+            Assert.Equal(0f, hud.Chat.canvasGroup.alpha);
+            terminal.QuitTerminal();
+            EngineLoop.RunSeconds(1f);
+            Assert.False(HudSuppressionRegistry.IsSuppressed(hud.Inventory.canvasGroup));
+            Assert.Equal(1f, hud.Chat.canvasGroup.alpha);
+        }
+
+        [Fact]
+        public void Job39ThePauseMenuFadesTheHostAndPublishesTheGate()
+        {
+            Player.quickMenuManager.OpenQuickMenu();
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(0f, HostRoot.alpha);
+            Assert.False(GameplayUiVisibilitySignal.IsVisible);
+            Assert.True(GameplayUiVisibilitySignal.IsVisibleUnderPauseMenu);
+            Player.quickMenuManager.CloseQuickMenu();
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, HostRoot.alpha);
+            Assert.True(GameplayUiVisibilitySignal.IsVisible);
+        }
+
+        [Fact]
+        public void Job41TheHudHidesFromLandingUntilLandedAndFromTakeoffUntilOrbit()
+        {
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(1f);
+            Assert.Equal(0f, HostRoot.alpha);
+            EngineLoop.RunSeconds(3f);
+            Assert.Equal(1f, HostRoot.alpha);
+            StartOfRound.Instance.ShipLeave();
+            EngineLoop.RunSeconds(1f);
+            Assert.Equal(0f, HostRoot.alpha);
+            EngineLoop.RunSeconds(4f);
+            Assert.True(StartOfRound.Instance.inShipPhase);
+            Assert.Equal(1f, HostRoot.alpha);
+        }
+
+        [Fact]
+        public void Job43AnIdleHotbarFadesToRestingAndAPingWakesIt()
+        {
+            HUDElement inventory = HUDManager.Instance.Inventory;
+            _plugin.Plugin.Config["Idle Fade", "Enabled"].SetSerializedValue("true");
+            try
+            {
+                EngineLoop.RunSeconds(5f);
+                Assert.Equal(0.3f, inventory.targetAlpha, 3);
+                HUDManager.Instance.PingHUDElement(inventory, 1f, 1f, 1f);
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(1f, inventory.targetAlpha);
+            }
+            finally
+            {
+                _plugin.Plugin.Config["Idle Fade", "Enabled"].SetSerializedValue("false");
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.Equal(1f, inventory.targetAlpha);
+        }
+
+        [Fact]
+        public void Job44HudOpacityHalvesTheStockElementsClampedAtAFifth()
+        {
+            HUDManager hud = HUDManager.Instance;
+            var opacity = _plugin.Plugin.Config["Theme", "HUD Opacity"];
+            try
+            {
+                opacity.SetSerializedValue("0.5");
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(new[] { 0.5f, 0.5f }, new[] { hud.Inventory.targetAlpha, hud.Chat.canvasGroup.alpha });
+                opacity.SetSerializedValue("0.05");
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(0.2f, hud.Inventory.targetAlpha, 3);
+            }
+            finally
+            {
+                opacity.SetSerializedValue("1");
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.Equal(1f, hud.Inventory.targetAlpha);
+        }
+
+        [Fact]
+        public void Job45HudScaleShrinksTheContainerAndCounterScalesTheScan()
+        {
+            Transform container = HUDManager.Instance.HUDContainer.transform;
+            Transform scan = HostRoot.transform.Find("Prefabs/Scan");
+            var scale = _plugin.Plugin.Config["Theme", "HUD Scale"];
+            try
+            {
+                scale.SetSerializedValue("0.8");
+                EngineLoop.RunFrames(3);
+                Assert.Equal(new[] { 0.8f, 0.8f, 1.25f }, new[] { container.localScale.x, scan.parent.localScale.x, scan.localScale.x }, new FloatNear());
+            }
+            finally
+            {
+                scale.SetSerializedValue("1");
+                EngineLoop.RunFrames(3);
+            }
+            Assert.Equal(Vector3.one, container.localScale);
+        }
+
+        [Fact]
+        public void Job46InsanityOverFourTenthsFlickersThenDarkensTheHudForSeconds()
+        {
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(7f);
+            try
+            {
+                Assert.Equal(1f, HostRoot.alpha);
+                Player.insanityLevel = Player.maxInsanityLevel * 0.5f;
+                EngineLoop.RunSeconds(2f);
+                Assert.Equal(0f, HostRoot.alpha);
+                Assert.False(GameplayUiVisibility.IsVisible);
+                EngineLoop.RunSeconds(4f);
+                Assert.Equal(1f, HostRoot.alpha);
+            }
+            finally
+            {
+                Player.insanityLevel = 0f;
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(5f);
+            }
+        }
+
+        [Fact]
+        public void Job48ALocalHitDipsTheHudWithAHitFlickerSound()
+        {
+            try
+            {
+                Player.DamagePlayer(20);
+                Assert.Equal(0.4f, HudHitFlicker.Strength, 3);
+                Assert.Contains(HudHitFlicker.Sound, new[] { HudSound.HitFlicker1, HudSound.HitFlicker2, HudSound.HitFlicker3 });
+                EngineLoop.RunSeconds(0.2f);
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "SYVADEX_HudThemeAudio" && s.isPlaying);
+                Assert.Equal(0.42f, HUDManager.Instance.Inventory.targetAlpha, 2);
+            }
+            finally
+            {
+                StartOfRound.Instance.ReviveDeadPlayers();
+                EngineLoop.RunSeconds(3f);
+            }
+            Assert.Equal(1f, HUDManager.Instance.Inventory.targetAlpha);
+        }
+
+        [Fact]
+        public void Job50TheThemeAudioHasFiveHiddenVoicesAndAllTwentyFiveClips()
+        {
+            Assert.Equal(5, Object.FindObjectsOfType<AudioSource>(true).Count(s => s.name == "SYVADEX_HudThemeAudio"));
+            Assert.All(Enumerable.Range(0, HudSounds.Count), i => Assert.True(HudThemeAudio.Seconds((HudSound)i) > 0f, ((HudSound)i).ToString()));
+        }
+
+        [Fact]
+        public void Job47FearLoopsItsSoundAndDipsTheStockHudOpacity()
+        {
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(7f);
+            float lowest = 1f;
+            try
+            {
+                HUDManager.Instance.insanityScreenFilter.weight = 1f;
+                for (int i = 0; i < 120; i++)
+                {
+                    EngineLoop.RunFrames(1);
+                    lowest = Mathf.Min(lowest, HudOpacity.Multiplier);
+                }
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "SYVADEX_HudThemeAudio" && s.loop && s.isPlaying);
+            }
+            finally
+            {
+                HUDManager.Instance.insanityScreenFilter.weight = 0f;
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(5f);
+            }
+            Assert.True(lowest < 1f);
+            Assert.Equal(1f, HudOpacity.Multiplier);
+        }
+    }
+}
