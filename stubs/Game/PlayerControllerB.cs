@@ -32,11 +32,14 @@ namespace GameNetcodeStuff
         public QuickMenuManager quickMenuManager;
         public PlayerControllerB spectatedPlayerScript;
 
-        /// <summary>Builds the player's camera, visor and helmet light, as the player prefab holds them.</summary>
+        /// <summary>Builds the player's camera, visor (with its helmet mesh) and helmet light, as the player prefab holds them.</summary>
         void Awake()
         {
             gameplayCamera = Child("MainCamera").AddComponent<Camera>();
             localVisor = Child("ScavengerHelmet").transform;
+            var helmet = new GameObject("HelmetMesh");
+            helmet.transform.SetParent(localVisor, false);
+            helmet.AddComponent<MeshRenderer>();
             localVisorTargetPoint = Child("VisorTargetPoint").transform;
             helmetLight = Child("HelmetLight").AddComponent<Light>();
             helmetLight.enabled = false;

@@ -1,0 +1,42 @@
+using System;
+using System.Linq;
+using GameNetcodeStuff;
+using SYVADEX;
+using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
+using Xunit;
+
+namespace SYVADEX.Tests
+{
+    /// <summary>Jobs 51–64: the visor stages, the helmet, settings, compatibility, resets and teardown.</summary>
+    [Collection("Plugin")]
+    public class JobsVisorSettingsTests
+    {
+        readonly PluginFixture _plugin;
+
+        public JobsVisorSettingsTests(PluginFixture plugin) => _plugin = plugin;
+
+        static PlayerControllerB Player => GameNetworkManager.Instance.localPlayerController;
+
+        [Fact]
+        public void TheVisorPassRunsOnTheGameplayCameraAndShowVisorOffHidesTheVisor()
+        {
+            EngineLoop.RunFrames(3);
+            CustomPassVolume volume = Resources.FindObjectsOfTypeAll<CustomPassVolume>().Single(v => v.gameObject.name == "SYVADEX_VisorPostFxVolume");
+            Assert.Same(Player.gameplayCamera, volume.targetCamera);
+            Assert.True(volume.enabled && VisorPostFxHost.PassEnabled && VisorPostFxHost.ActiveCount > 0);
+
+            Renderer helmet = Player.localVisor.GetComponentInChildren<Renderer>(true);
+            var show = _plugin.Plugin.Config["Visor FX", "Show Visor"];
+            try
+            {
+                show.SetSerializedValue("false");
+                EngineLoop.RunFrames(2);
+                Assert.True(helmet.forceRenderingOff);
+                Assert.False(VisorPostFxHost.PassEnabled);
+            }
+            finally { show.SetSerializedValue("true"); EngineLoop.RunFrames(2); }
+            Assert.False(helmet.forceRenderingOff);
+        }
+    }
+}
