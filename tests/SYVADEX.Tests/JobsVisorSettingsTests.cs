@@ -38,5 +38,31 @@ namespace SYVADEX.Tests
             finally { show.SetSerializedValue("true"); EngineLoop.RunFrames(2); }
             Assert.False(helmet.forceRenderingOff);
         }
+
+        [Fact]
+        public void RainLandsOnTheVisorOutdoorsInRainyWeather()
+        {
+            SelectableLevel level = StartOfRound.Instance.currentLevel;
+            float time = TimeOfDay.Instance.normalizedTimeOfDay;
+            try
+            {
+                level.currentWeather = LevelWeatherType.Rainy;
+                TimeOfDay.Instance.currentDayTimeStarted = true;
+                Player.isInHangarShipRoom = false;
+                string log = _plugin.LogDuring(() => EngineLoop.RunSeconds(2f));
+                Assert.Equal(VisorRainGateReason.Raining, VisorRainGate.Shared.Reason);
+                Assert.Contains("rain gate Raining", log);
+                Assert.True(VisorPostFxHost.RainWetness > 0f, log);
+            }
+            finally
+            {
+                level.currentWeather = LevelWeatherType.None;
+                EngineLoop.RunFrames(1);
+                TimeOfDay.Instance.currentDayTimeStarted = false;
+                TimeOfDay.Instance.normalizedTimeOfDay = time;
+                Player.isInHangarShipRoom = true;
+                EngineLoop.RunFrames(2);
+            }
+        }
     }
 }
