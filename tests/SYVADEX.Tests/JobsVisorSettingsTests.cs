@@ -64,5 +64,29 @@ namespace SYVADEX.Tests
                 EngineLoop.RunFrames(2);
             }
         }
+
+        [Fact]
+        public void ABurstValveNearbyFogsTheVisorAndHidesTheGamesCondensation()
+        {
+            var fog = _plugin.Plugin.Config["Visor FX", "Visor Fog"];
+            var valve = new GameObject("SteamValve").AddComponent<SteamValveHazard>();
+            valve.transform.position = Player.transform.position + Vector3.forward * 2f;
+            valve.valveHasBurst = true;
+            try
+            {
+                fog.SetSerializedValue("true");
+                _plugin.Hud.increaseHelmetCondensation = true;
+                string log = _plugin.LogDuring(() => EngineLoop.RunSeconds(1.5f));
+                Assert.Contains("fog stage active=True", log);
+                Assert.Equal(0f, _plugin.Hud.helmetCondensationMaterial.color.a);
+            }
+            finally
+            {
+                fog.SetSerializedValue("false");
+                _plugin.Hud.increaseHelmetCondensation = false;
+                UnityEngine.Object.Destroy(valve.gameObject);
+                EngineLoop.RunFrames(2);
+            }
+        }
     }
 }
