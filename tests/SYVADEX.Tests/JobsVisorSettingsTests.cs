@@ -88,5 +88,24 @@ namespace SYVADEX.Tests
                 EngineLoop.RunFrames(2);
             }
         }
+
+        [Fact]
+        public void AHitSplatsBloodOnTheVisorThatDriesAway()
+        {
+            try
+            {
+                string hit = _plugin.LogDuring(() => { Player.DamagePlayer(30, CauseOfDeath.Mauling); EngineLoop.RunFrames(3); });
+                Assert.Contains("Visor blood stage active", hit);
+                Assert.Contains("Visor blood stage inactive (dry)", _plugin.LogDuring(() => EngineLoop.RunSeconds(20f)));
+            }
+            finally { Heal(); }
+        }
+
+        static void Heal()
+        {
+            Player.health = 100;
+            HUDManager.Instance.UpdateHealthUI(100, false);
+            EngineLoop.RunFrames(2);
+        }
     }
 }
