@@ -33,7 +33,7 @@ public partial class HUDManager
         HUDContainer = Make<CanvasGroup>(playerScreenTexture.transform, "HUDContainer").gameObject;
         HUDContainer.AddComponent<AspectRatioFitter>();
         Transform hud = HUDContainer.transform;
-        visorCracksObject = Make<RectTransform>(hud, "VisorCracks").gameObject;
+        visorCracksObject = Make<Image>(hud, "VisorCracks").gameObject;
         visorCracksObject.SetActive(false);
 
         // Top left: the player's vitals, the planet card and the status line.

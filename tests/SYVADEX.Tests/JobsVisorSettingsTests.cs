@@ -107,5 +107,21 @@ namespace SYVADEX.Tests
             HUDManager.Instance.UpdateHealthUI(100, false);
             EngineLoop.RunFrames(2);
         }
+
+        [Fact]
+        public void HitsCrackTheVisorOverTheGamesCracksAndHealingMendsIt()
+        {
+            var vanilla = _plugin.Hud.visorCracksObject.GetComponent<UnityEngine.UI.Image>();
+            try
+            {
+                string log = _plugin.LogDuring(() => { Player.DamagePlayer(30, CauseOfDeath.Bludgeoning); EngineLoop.RunFrames(3); });
+                Assert.Contains("crack sfx Light played=True", log);
+                Assert.Equal(1, VisorCrackStage.Level);
+                Assert.False(vanilla.enabled);
+            }
+            finally { Heal(); EngineLoop.RunSeconds(3f); }
+            Assert.Equal(0, VisorCrackStage.Level);
+            Assert.True(vanilla.enabled);
+        }
     }
 }
