@@ -101,10 +101,13 @@ namespace SYVADEX.Tests
             finally { Heal(); }
         }
 
+        /// <summary>Heals the player as the game does, then revives as a round end does, which clears the visor stages.</summary>
         static void Heal()
         {
             Player.health = 100;
             HUDManager.Instance.UpdateHealthUI(100, false);
+            EngineLoop.RunFrames(2);
+            StartOfRound.Instance.ReviveDeadPlayers();
             EngineLoop.RunFrames(2);
         }
 
@@ -118,10 +121,13 @@ namespace SYVADEX.Tests
                 Assert.Contains("crack sfx Light played=True", log);
                 Assert.Equal(1, VisorCrackStage.Level);
                 Assert.False(vanilla.enabled);
+                Player.health = 100;
+                HUDManager.Instance.UpdateHealthUI(100, false);
+                EngineLoop.RunSeconds(3f);
+                Assert.Equal(0, VisorCrackStage.Level);
+                Assert.True(vanilla.enabled);
             }
-            finally { Heal(); EngineLoop.RunSeconds(3f); }
-            Assert.Equal(0, VisorCrackStage.Level);
-            Assert.True(vanilla.enabled);
+            finally { Heal(); }
         }
     }
 }
