@@ -129,5 +129,21 @@ namespace SYVADEX.Tests
             }
             finally { Heal(); }
         }
+
+        [Fact]
+        public void TheCurvedGlassDrawsWithDepthOrGlareAndStopsWithNeither()
+        {
+            var depth = _plugin.Plugin.Config["Helmet", "Glass Depth"];
+            var glare = _plugin.Plugin.Config["Helmet", "Glare"];
+            try
+            {
+                depth.SetSerializedValue("0");
+                Assert.DoesNotContain("glass stage active=False", _plugin.LogDuring(() => EngineLoop.RunFrames(2)));
+                glare.SetSerializedValue("0");
+                Assert.Contains("glass stage active=False", _plugin.LogDuring(() => EngineLoop.RunFrames(2)));
+            }
+            finally { depth.SetSerializedValue("1"); glare.SetSerializedValue("1"); }
+            Assert.Contains("glass stage active=True depth=1.00", _plugin.LogDuring(() => EngineLoop.RunFrames(2)));
+        }
     }
 }
