@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
 using SYVADEX;
@@ -144,6 +146,34 @@ namespace SYVADEX.Tests
             }
             finally { depth.SetSerializedValue("1"); glare.SetSerializedValue("1"); }
             Assert.Contains("glass stage active=True depth=1.00", _plugin.LogDuring(() => EngineLoop.RunFrames(2)));
+        }
+
+        [Fact]
+        public void ThePilotsDebugViewFollowsItsSettingAndReadsOutOfRangeAsFinal()
+        {
+            string output = RunHost("frames 5\nset [Visor FX] Visor Debug View = RainHeight\nframes 3\n"
+                + "set [Visor FX] Visor Debug View = 9\nframes 3\nquit\n", pilot: true);
+            int shown = output.IndexOf("debug view RainHeight", StringComparison.Ordinal);
+            Assert.True(shown > 0, output);
+            Assert.Contains("debug view Final", output.Substring(shown));
+        }
+
+        /// <summary>Runs the Host as a process on a script and a config folder of its own; returns what it printed.</summary>
+        static string RunHost(string script, bool pilot = false, string args = "")
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "syvadex-jobsE-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "script.txt"), script);
+            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{Path.Combine(folder, "script.txt")}\" --config \"{folder}\" {args}")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            if (pilot) start.Environment["ZENRIRIX_PILOT"] = "1";
+            using Process host = Process.Start(start);
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            return output;
         }
     }
 }
