@@ -175,5 +175,23 @@ namespace SYVADEX.Tests
             host.WaitForExit();
             return output;
         }
+
+        [Fact]
+        public void AHitJoltsTheHelmetWhichSettlesBack()
+        {
+            Transform visor = Player.localVisor;
+            EngineLoop.RunSeconds(2f);
+            Quaternion rest = visor.localRotation;
+            float jolt = 0f;
+            try
+            {
+                Player.DamagePlayer(20, CauseOfDeath.Bludgeoning);
+                for (int k = 0; k < 10; k++) { EngineLoop.RunFrames(1); jolt = Math.Max(jolt, Quaternion.Angle(rest, visor.localRotation)); }
+            }
+            finally { Heal(); }
+            Assert.True(jolt > 0.2f, "jolt " + jolt);
+            EngineLoop.RunSeconds(3f);
+            Assert.True(Quaternion.Angle(rest, visor.localRotation) < 0.05f);
+        }
     }
 }
