@@ -193,5 +193,22 @@ namespace SYVADEX.Tests
             EngineLoop.RunSeconds(3f);
             Assert.True(Quaternion.Angle(rest, visor.localRotation) < 0.05f);
         }
+
+        [Fact]
+        public void MuffleLowersTheListenersCutoffAndZeroLeavesTheGamesFilter()
+        {
+            var muffle = _plugin.Plugin.Config["Helmet", "Muffle"];
+            AudioLowPassFilter lowPass = _plugin.Hud.audioListenerLowPass;
+            try
+            {
+                muffle.SetSerializedValue("1");
+                EngineLoop.RunFrames(2);
+                Assert.True(lowPass.enabled);
+                Assert.Equal(4000f, lowPass.cutoffFrequency, 1f);
+            }
+            finally { muffle.SetSerializedValue("0"); EngineLoop.RunFrames(2); }
+            Assert.False(lowPass.enabled);
+            Assert.Equal(20000f, lowPass.cutoffFrequency);
+        }
     }
 }
