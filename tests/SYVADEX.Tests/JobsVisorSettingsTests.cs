@@ -210,5 +210,25 @@ namespace SYVADEX.Tests
             Assert.False(lowPass.enabled);
             Assert.Equal(20000f, lowPass.cutoffFrequency);
         }
+
+        [Fact]
+        public void TheSettingsCapabilityStagesSnapsAndCommitsARowToTheConfig()
+        {
+            Assert.True(ZENRIRIXCore.Modules.ModuleCapabilityRegistry.TryGet(NativeSettingsRegistry.CapabilityId, out NativeSettingsRegistry settings));
+            Assert.Equal("Theme", settings.SectionAt(0));
+            try
+            {
+                settings.Open();
+                Assert.False(settings.SetSlider("zenririx.ui.hud-opacity", float.NaN));
+                Assert.False(settings.SetSlider("zenririx.ui.hud-opacity", 0.1f));
+                Assert.True(settings.SetSlider("zenririx.ui.hud-opacity", 0.62f));
+                Assert.Equal(1f, HudOpacitySettings.Opacity.Value);
+                settings.Save();
+                Assert.Equal(0.6f, HudOpacitySettings.Opacity.Value, 0.0001f);
+                Assert.Equal(0.6f, settings.GetSlider("zenririx.ui.hud-opacity"), 0.0001f);
+                Assert.Throws<ArgumentException>(() => settings.GetSlider("zenririx.ui.no-such-row"));
+            }
+            finally { HudOpacitySettings.Opacity.Value = 1f; settings.Open(); }
+        }
     }
 }
