@@ -1,11 +1,14 @@
-// Stand-in for the game's network manager (GameNetworkManager), terminal (Terminal), pause menu (QuickMenuManager),
+// Stand-in for the game's network manager (GameNetworkManager), terminal (Terminal), pause menu (QuickMenuManager, with
+// its settings panel),
 // main menu (MenuManager), settings (IngamePlayerSettings), signal translator (SignalTranslator) and scan nodes
 // (ScanNodeProperties): the fields the plug-in reads and the methods it patches.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class GameNetworkManager : MonoBehaviour
 {
@@ -49,6 +52,25 @@ public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
     public GameObject menuContainer;
+
+    /// <summary>The menu's settings panel, as the menu prefab holds it: a DISPLAY box (its frame, title and one button).</summary>
+    void Awake()
+    {
+        Transform panel = Rect<RectTransform>(transform, "SettingsPanel", Vector2.zero, new Vector2(800f, 600f)).transform;
+        Rect<Image>(panel, "DisplayBox", new Vector2(-200f, 100f), new Vector2(240f, 150f));
+        Rect<TextMeshProUGUI>(panel, "DisplayTitle", new Vector2(-200f, 160f), new Vector2(200f, 20f)).text = "DISPLAY";
+        Button fullscreen = Rect<Button>(panel, "FullscreenButton", new Vector2(-200f, 110f), new Vector2(200f, 30f));
+        Rect<TextMeshProUGUI>(fullscreen.transform, "Label", Vector2.zero, new Vector2(200f, 30f)).text = "Fullscreen";
+    }
+
+    static T Rect<T>(Transform parent, string name, Vector2 position, Vector2 size) where T : Component
+    {
+        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        rect.SetParent(parent, false);
+        rect.anchoredPosition = position;
+        rect.sizeDelta = size;
+        return rect.gameObject.AddComponent<T>();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() => CloseQuickMenu();

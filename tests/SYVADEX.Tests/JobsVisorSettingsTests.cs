@@ -230,5 +230,27 @@ namespace SYVADEX.Tests
             }
             finally { HudOpacitySettings.Opacity.Value = 1f; settings.Open(); }
         }
+
+        [Fact]
+        public void ThePauseMenusHudPageStagesARowThatTheGamesConfirmCommits()
+        {
+            Transform menu = Player.quickMenuManager.transform;
+            var entry = menu.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == "ZENRIRIX_HudSettingsEntry");
+            var crosshair = ReticleSettings.ShowCrosshairEntry;
+            bool before = crosshair.Value;
+            entry.onClick.Invoke();
+            NativeHudSettingsPanel panel = menu.GetComponentInChildren<NativeHudSettingsPanel>(true);
+            try
+            {
+                Assert.True(panel.Page.activeInHierarchy);
+                NativeHudSettingsRow row = panel.Rows.Single(r => r.Id == "zenririx.ui.crosshair");
+                Assert.Equal("Show crosshair", row.Label.text);
+                row.Toggle.isOn = !before;
+                Assert.Equal(before, crosshair.Value);
+                IngamePlayerSettings.Instance.SaveChangedSettings();
+                Assert.Equal(!before, crosshair.Value);
+            }
+            finally { crosshair.Value = before; panel.Page.SetActive(false); }
+        }
     }
 }
