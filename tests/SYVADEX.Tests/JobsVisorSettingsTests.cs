@@ -2,11 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using SYVADEX;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using Xunit;
+using ZENRIRIXCompany.Experience.UITheme;
 
 namespace SYVADEX.Tests
 {
@@ -251,6 +254,30 @@ namespace SYVADEX.Tests
                 Assert.Equal(!before, crosshair.Value);
             }
             finally { crosshair.Value = before; panel.Page.SetActive(false); }
+        }
+
+        [Fact]
+        public void TheChatYieldsToNiceChatInAutoAndCoverageOnOverridesTheYield()
+        {
+            const string niceChat = "taffyko.NiceChat";
+            var coverage = _plugin.Plugin.Config["Elements", "Chat Coverage"];
+            Chainloader.PluginInfos[niceChat] = new PluginInfo { Metadata = new BepInPlugin(niceChat, niceChat, "1.0.0") };
+            try
+            {
+                string log = _plugin.LogDuring(HudSurfaceOwnership.Resolve);
+                Assert.Equal(niceChat, HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Chat).OwnerId);
+                Assert.Equal(HudSurfaceOwnerKind.Mod, HudSurfaceOwnership.OwnerOf(HudSurface.Chat).Kind);
+                Assert.Contains($"UI coverage 'Chat' yields to {niceChat} (mode Auto). Set 'Chat Coverage = On' in com.zenririx.ui.cfg to override.", log);
+                coverage.SetSerializedValue("On");
+                Assert.Equal(HudSurfaceMode.Forced, HudSurfaceOwnership.ModeProvider(HudSurface.Chat));
+            }
+            finally
+            {
+                coverage.SetSerializedValue("Auto");
+                Chainloader.PluginInfos.Remove(niceChat);
+                HudSurfaceOwnership.Resolve();
+            }
+            Assert.Equal(HudSurfaceOwnerKind.None, HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Chat).Kind);
         }
     }
 }
