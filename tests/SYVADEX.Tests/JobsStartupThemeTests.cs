@@ -67,6 +67,7 @@ namespace SYVADEX.Tests
             Assert.DoesNotContain("Clock = Hide", cfg);
             Assert.Contains("Dropped retired UI settings", output);
         }
+
         // Job 6: a fresh start writes a cfg holding every section and key of the schema with its default.
         [Fact]
         public void TheConfigHoldsTheWholeSchemaWithItsDefaults()
@@ -126,6 +127,7 @@ namespace SYVADEX.Tests
             Assert.Contains("Color Theme = Vanilla", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
             Assert.Contains("  Color Theme = green", lower);
         }
+
         // Job 7: on a pilot run the dev keys are bound and an edit of the cfg while the game runs is
         // reloaded within half a second, the HUD theme republished.
         [Fact]
@@ -160,6 +162,7 @@ namespace SYVADEX.Tests
             Assert.Contains("[SYVADEX] HUD Theme changed: Vanilla -> Hairline", output);
             Assert.Contains("[pilot] config reloaded (HUD Theme requested Hairline, drawn Hairline)", output);
         }
+
         // Job 8: a HUD Theme change is published and logged once as a change; the start value was not.
         [Fact]
         public void ChangingTheHudThemeRepublishesAndLogsTheChange()
@@ -192,6 +195,7 @@ namespace SYVADEX.Tests
                 if (Path.GetFileName(file) != "zenririx-ui-themes.bundle") File.Copy(file, Path.Combine(hostDir, Path.GetFileName(file)));
             string output = RunHost("set [Theme] HUD Theme = Hairline\nframes 3\nset [Theme] HUD Theme = Immersive\nframes 3\nquit\n",
                 new Dictionary<string, string>(), out _, hostDir);
+            Directory.Delete(hostDir, true);
 
             Assert.Contains("Themes keep their built-in look.", output);
             Assert.Contains("HUD Theme changed: Vanilla -> Hairline (active theme Vanilla)", output);
@@ -199,6 +203,7 @@ namespace SYVADEX.Tests
             Assert.Contains("  HUD Theme = Hairline", output);
             Assert.Single(output.Split('\n'), l => l.Contains("HUD Theme Immersive unavailable (theme bundle prefabs incomplete); using Vanilla"));
         }
+
         // Job 11: both theme packages are registered and offered, their bundles loaded beside the DLL.
         [Fact]
         public void BothThemePackagesAreOfferedWithTheirBundles()
@@ -209,6 +214,7 @@ namespace SYVADEX.Tests
             Assert.Equal("Hairline", HudThemePackages.DisplayName(HudTheme.Hairline));
             Assert.Equal("Immersive", HudThemePackages.DisplayName(HudTheme.Immersive));
         }
+
         // Job 9: CommitPreset writes and saves the Color Theme and repaints each listener once, even
         // when an earlier listener throws.
         [Fact]
@@ -236,6 +242,7 @@ namespace SYVADEX.Tests
             Assert.Contains("[SYVADEX] UI theme listener failed: boom", log);
             Assert.Equal(HudColorPreset.VanillaUi, UiTheme.CurrentPreset);
         }
+
         // Job 10: a colour preset tints the stock HUD texts with the palette; Vanilla hands the stock colours back.
         [Fact]
         public void AColourPresetTintsTheStockHudAndVanillaRestoresIt()
@@ -260,6 +267,7 @@ namespace SYVADEX.Tests
             Assert.Null(GameObject.Find("ZENRIRIX_VanillaUiThemePolish"));
             Assert.Equal(stock, Array.ConvertAll(texts, t => t.color));
         }
+
         // Job 9 rules: a preview is not written until committed, a revert drops it, an outside edit of the
         // setting overrides it, and no preview is taken while another HUD theme is drawn.
         [Fact]
@@ -297,6 +305,7 @@ namespace SYVADEX.Tests
                 EngineLoop.RunFrames(2);
             }
         }
+
         // Job 1 guards: no copy when our file already holds a theme block, nor from a header that differs in case.
         [Fact]
         public void TheLegacyCopyIsSkippedForAThemeBlockOfOursOrAHeaderOfAnotherCase()
@@ -317,6 +326,7 @@ namespace SYVADEX.Tests
             Assert.Contains("  Color Theme = Vanilla", otherCase);
             Assert.DoesNotContain("ui theme", File.ReadAllText(Path.Combine(folder, UiPlugin.Guid + ".cfg")));
         }
+
         // Job 7 guards: the debug triggers fire once and read back false; only the exact "1" makes a pilot run.
         [Fact]
         public void PilotDebugTriggersFireOnceAndOnlyTheExactOneMakesAPilotRun()
@@ -333,6 +343,7 @@ namespace SYVADEX.Tests
             Assert.Contains("  ! no setting [Visor FX] Visor Debug Breath", notPilot);
             Assert.DoesNotContain("[pilot]", notPilot);
         }
+
         // Job 10, end-game stats: the report is recoloured under a preset and left stock under Vanilla.
         [Fact]
         public void ThePerformanceReportIsRecolouredOnlyUnderAPreset()
