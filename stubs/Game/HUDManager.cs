@@ -317,7 +317,7 @@ public partial class HUDManager : NetworkBehaviour
         DisplayGlobalNotification("New creature data sent to terminal!");
     }
 
-    /// <summary>Shows the next collected item in the next scrap box.</summary>
+    /// <summary>Shows the next collected item in the next scrap box, with a copy of its model in place of the last one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisplayNewScrapFound()
     {
@@ -327,6 +327,8 @@ public partial class HUDManager : NetworkBehaviour
         ScrapItemHUDDisplay box = ScrapItemBoxes[nextBoxIndex];
         box.headerText.text = (item.itemProperties != null ? item.itemProperties.itemName : item.name) + " collected!";
         box.valueText.text = "Value: $" + item.scrapValue;
+        foreach (Transform shown in box.itemObjectContainer) Destroy(shown.gameObject);
+        if (item.itemProperties != null && item.itemProperties.spawnPrefab != null) Instantiate(item.itemProperties.spawnPrefab, box.itemObjectContainer);
         box.UIContainer.gameObject.SetActive(true);
         UIAudio.PlayOneShot(item.scrapValue >= 80 ? displayCollectedScrapSFX : displayCollectedScrapSFXSmall);
         bottomBoxIndex = nextBoxIndex;

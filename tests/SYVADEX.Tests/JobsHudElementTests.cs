@@ -239,5 +239,103 @@ namespace SYVADEX.Tests
             EngineLoop.RunSeconds(0.5f);
             Assert.Equal(1f, counter.localScale.x);
         }
+
+        static GrabbableObject Scrap(string name, int value) 
+        {
+            var item = new GameObject(name).AddComponent<GrabbableObject>();
+            item.itemProperties = new Item { itemName = name, isScrap = true, spawnPrefab = new GameObject(name + " model") };
+            item.scrapValue = value;
+            return item;
+        }
+
+        [Fact]
+        public void Job31_ScrapCollectedCardCarriesTheStockPopup()
+        {
+            Hairline(() =>
+            {
+                Hud.itemsToBeDisplayed.Add(Scrap("Golden cup", 120));
+                Hud.DisplayNewScrapFound();
+                EngineLoop.RunFrames(3);
+                Transform cards = Node(Host + "/RightStack/ZENRIRIX_ScrapCollected");
+                Transform shown = cards.Cast<Transform>().Single(t => t.gameObject.activeSelf);
+                Assert.Equal("Golden cup collected!", shown.Find("Collected item").GetComponent<TMP_Text>().text);
+                Assert.Equal("Value: $120", shown.Find("Collected value").GetComponent<TMP_Text>().text);
+                foreach (ScrapItemHUDDisplay box in Hud.ScrapItemBoxes) box.UIContainer.gameObject.SetActive(false);
+                EngineLoop.RunFrames(3);
+            });
+        }
+
+        [Fact]
+        public void Job32_DeskSaleReceiptGroupsTheItemsAndTotals()
+        {
+            Hairline(() =>
+            {
+                var desk = new GameObject("Desk").AddComponent<DepositItemsDesk>();
+                GrabbableObject cup = Scrap("Golden cup", 60), second = Scrap("Golden cup", 60);
+                second.itemProperties = cup.itemProperties;
+                var sold = new[] { cup, second, Scrap("Airhorn", 30) };
+                desk.itemsOnCounter.AddRange(sold);
+                desk.StartCoroutine(desk.delayedAcceptanceOfItems(0, sold));
+                EngineLoop.RunSeconds(1.5f);
+                string receipt = Host + "/Prefabs/DeskSale/ZENRIRIX_DeskSale";
+                Transform row = Node(receipt + "/Rows").Cast<Transform>().First(r => r.Find("Name").GetComponent<TMP_Text>().text.Length > 0);
+                Assert.Equal("Golden cup (x2)", row.Find("Name").GetComponent<TMP_Text>().text);
+                Assert.Equal("$120", row.Find("Value").GetComponent<TMP_Text>().text);
+                int percent = Mathf.RoundToInt(StartOfRound.Instance.companyBuyingRate * 100f);
+                Assert.Equal("$150 × " + percent + "% =", Text(receipt + "/Total/Label"));
+                Assert.Equal("$" + (int)(150 * StartOfRound.Instance.companyBuyingRate), Text(receipt + "/Total/Value"));
+                UnityEngine.Object.Destroy(desk.gameObject);
+                EngineLoop.RunSeconds(10f);
+            });
+        }
+
+        [Fact]
+        public void Job33_RoundEndReportBindsTheThemedReport()
+        {
+            Hairline(() =>
+            {
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunSeconds(6f);
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(1.5f);
+                string report = "Systems/Canvas/EndgameStats/Text/ZENRIRIX_RoundEnd/Report";
+                Assert.Equal(Player.playerUsername, Text(report + "/Rows/Row0/Name"));
+                Assert.Contains("COLLECTED 0 / " + TimeOfDay.Instance.profitQuota, Text(report + "/Footer"));
+                EngineLoop.RunSeconds(3f);
+            });
+        }
+
+        [Fact]
+        public void Job34_LoadingCoverShowsTheMoonAndWeatherWhileLoading()
+        {
+            Hairline(() =>
+            {
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunFrames(5);
+                string cover = "Systems/Canvas/ZENRIRIX_LoadingLayer/ZENRIRIX_Loading";
+                Assert.Equal(StartOfRound.Instance.currentLevel.PlanetName, Text(cover + "/Moon"));
+                Assert.Equal(Hud.loadingText.text, Text(cover + "/Status"));
+                Assert.True(Node(cover).gameObject.activeInHierarchy);
+                EngineLoop.RunSeconds(1.5f);
+                Assert.False(Node(cover) != null && Node(cover).gameObject.activeInHierarchy && Node(cover).GetComponent<CanvasGroup>().alpha > 0f);
+                Land();
+            });
+        }
+
+        [Fact]
+        public void Job35_DeathScreenShowsTheCauseUntilRevived()
+        {
+            Hairline(() =>
+            {
+                Player.KillPlayer(CauseOfDeath.Bludgeoning);
+                EngineLoop.RunFrames(30);
+                string screen = "Systems/Canvas/ZENRIRIX_DeathLayer/Prefabs/ZENRIRIX_DeathScreen";
+                Assert.Equal("Bludgeoning", Text(screen + "/Cause"));
+                Assert.Equal(Player.playerUsername, Text(screen + "/Name"));
+                StartOfRound.Instance.ReviveDeadPlayers();
+                EngineLoop.RunFrames(30);
+                Assert.False(Node(screen) != null && Node(screen).gameObject.activeInHierarchy && Node(screen).GetComponent<CanvasGroup>().alpha > 0f);
+            });
+        }
     }
 }
