@@ -240,7 +240,7 @@ namespace SYVADEX.Tests
             Assert.Equal(1f, counter.localScale.x);
         }
 
-        static GrabbableObject Scrap(string name, int value) 
+        static GrabbableObject Scrap(string name, int value)
         {
             var item = new GameObject(name).AddComponent<GrabbableObject>();
             item.itemProperties = new Item { itemName = name, isScrap = true, spawnPrefab = new GameObject(name + " model") };
@@ -336,6 +336,33 @@ namespace SYVADEX.Tests
                 EngineLoop.RunFrames(30);
                 Assert.False(Node(screen) != null && Node(screen).gameObject.activeInHierarchy && Node(screen).GetComponent<CanvasGroup>().alpha > 0f);
             });
+        }
+
+        [Fact]
+        public void Job27_HandsFullMovesIntoThePromptStackWhileAnotherModDrawsTheHotbar()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos["FlipMods.HotbarPlus"] = new BepInEx.PluginInfo { Metadata = new BepInEx.BepInPlugin("FlipMods.HotbarPlus", "HotbarPlus", "1.0.0") };
+            try
+            {
+                Hairline(() =>
+                {
+                    HudSurfaceOwnership.Resolve();
+                    var big = Scrap("Bottles", 40);
+                    big.itemProperties.twoHanded = true;
+                    Player.SwitchToItemSlot(0, big);
+                    EngineLoop.RunFrames(5);
+                    Assert.Contains(Node(Host + "/Prefabs/ControlTips").GetComponentsInChildren<TMP_Text>(), t => t.text == "Hands full");
+                    Assert.False(Hud.holdingTwoHandedItem.enabled);
+                    Player.DestroyItemInSlot(0);
+                    EngineLoop.RunFrames(3);
+                });
+            }
+            finally
+            {
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("FlipMods.HotbarPlus");
+                HudSurfaceOwnership.Resolve();
+                EngineLoop.RunFrames(3);
+            }
         }
     }
 }
