@@ -1,13 +1,15 @@
-using System.IO;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
 namespace SYVADEX.Tests
 {
     // Rules of the project's classes that rest on the core replacement (critical prompt, surface ownership).
+    [Collection("Plugin")]
     public class CoreHoldTests
     {
+        // The plug-in's fixture has bound the settings these rules read.
+        public CoreHoldTests(PluginFixture plugin) { }
+
         [Fact]
         public void EscapePromptPinsTipsOnlyFromAClearingWriteUntilItsTextGoes()
         {
@@ -26,18 +28,18 @@ namespace SYVADEX.Tests
         {
             bool giActive = false;
             ClockOwnership.RegisterKnownOwners(() => giActive);
-            ClockFormatSettings.BindConfig(new ConfigFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".cfg"), true));
+            ClockFormat before = ClockFormatSettings.Format.Value;
             ClockFormatSettings.Format.Value = ClockFormat.TwentyFourHour;
             Assert.Equal(ClockFormat.TwentyFourHour, ClockFormatSettings.Effective);
             giActive = true;
             Assert.Equal(ClockFormat.TwelveHour, ClockFormatSettings.Effective);
             giActive = false;
+            ClockFormatSettings.Format.Value = before;
         }
 
         [Fact]
         public void NeverHidesTheTipsUntilAnEscapePromptAndHandsTheirAlphaBack()
         {
-            ControlTipsVisibility.BindConfig(new ConfigFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".cfg"), true));
             var tips = new HUDElement { canvasGroup = new GameObject("Tooltips").AddComponent<CanvasGroup>(), targetAlpha = 0.7f };
             tips.canvasGroup.alpha = 0.7f;
             ControlTipsNeverHold.Initialize();
