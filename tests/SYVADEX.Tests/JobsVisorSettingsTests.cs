@@ -279,5 +279,26 @@ namespace SYVADEX.Tests
             }
             Assert.Equal(HudSurfaceOwnerKind.None, HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Chat).Kind);
         }
+
+        [Fact]
+        public void LeavingTheGameClearsTheVisorAndHelmetAndTheNextSessionTakesTheCameraAgain()
+        {
+            GameNetworkManager net = GameNetworkManager.Instance;
+            PlayerControllerB player = net.localPlayerController;
+            string log;
+            try
+            {
+                player.DamagePlayer(30, CauseOfDeath.Bludgeoning);
+                EngineLoop.RunFrames(3);
+                log = _plugin.LogDuring(() => { net.Disconnect(); EngineLoop.RunFrames(2); });
+                Assert.Contains("crack level 1->0 health=70 reason=reset", log);
+                Assert.Contains("lease released", log);
+                Assert.Contains("helmet rig off (disconnect)", log);
+            }
+            finally { net.localPlayerController = player; }
+            log = _plugin.LogDuring(() => { Heal(); EngineLoop.RunFrames(2); });
+            Assert.Contains("lease acquired=True", log);
+            Assert.True(VisorPostFxHost.PassEnabled);
+        }
     }
 }
