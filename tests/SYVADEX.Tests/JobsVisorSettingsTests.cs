@@ -300,5 +300,16 @@ namespace SYVADEX.Tests
             Assert.Contains("lease acquired=True", log);
             Assert.True(VisorPostFxHost.PassEnabled);
         }
+
+        [Fact]
+        public void DestroyingThePluginObjectAloneOnlyWarnsAndTheQuitStillTearsDownOnce()
+        {
+            string output = RunHost("frames 5\ndestroy BepInEx_Manager\nframes 5\nquit\n");
+            int warned = output.IndexOf("The plugin component's GameObject was destroyed mid-session", StringComparison.Ordinal);
+            Assert.True(warned > 0, output);
+            Assert.DoesNotContain("lease released", output.Substring(0, warned));
+            Assert.Single(output.Split('\n'), l => l.Contains("lease released"));
+            Assert.Contains("patched methods left under com.zenririx.ui: 0", output);
+        }
     }
 }
