@@ -161,6 +161,15 @@ namespace SYVADEX.Tests
             Assert.Contains("debug view Final", output.Substring(shown));
         }
 
+        [Fact]
+        public void WithImmersiveVisorLoadedTheVisorStagesStayOff()
+        {
+            string output = RunHost("frames 5\ndamage 30 Bludgeoning\nframes 5\nquit\n", args: "--plugin ImmersiveVisor");
+            Assert.Contains("ImmersiveVisor detected: Visor FX v2 stages off", output);
+            Assert.DoesNotContain("installed volume", output);
+            Assert.DoesNotContain("lease acquired", output);
+        }
+
         /// <summary>Runs the Host as a process on a script and a config folder of its own; returns what it printed.</summary>
         static string RunHost(string script, bool pilot = false, string args = "")
         {
