@@ -170,6 +170,26 @@ namespace SYVADEX.Tests
             Assert.DoesNotContain("lease acquired", output);
         }
 
+        [Fact]
+        public void TheSettingsRegistryRefusesRepeatsOrphansAndOutOfRangeChoicesWarningOncePerRepeat()
+        {
+            var warnings = new System.Collections.Generic.List<string>();
+            var registry = new NativeSettingsRegistry(warnings.Add);
+            int picked = 0;
+            var dropdown = new HudSettingsDropdown("t.pick", "Pick", "", new[] { "A", "B" }, 0, () => picked, v => picked = v);
+            Assert.True(registry.Register("S", dropdown));
+            Assert.False(registry.Register("S", dropdown));
+            Assert.False(registry.Register("S", dropdown));
+            Assert.False(registry.Register("S", new HudSettingsToggle("t.child", "Child", "", false, () => false, _ => { }), parentId: "t.pick"));
+            Assert.Equal(2, warnings.Count);
+            registry.Open();
+            Assert.False(registry.SetDropdown("t.pick", 2));
+            Assert.False(registry.SetDropdown("t.pick", -1));
+            Assert.True(registry.SetDropdown("t.pick", 1));
+            registry.Save();
+            Assert.Equal(1, picked);
+        }
+
         /// <summary>Runs the Host as a process on a script and a config folder of its own; returns what it printed.</summary>
         static string RunHost(string script, bool pilot = false, string args = "")
         {
