@@ -13,6 +13,7 @@
 //   scannode TYPE VALUE HEADER    put a scan node (1 creature, 2 scrap) beside the player;  scan
 //   land | takeoff | report       land the ship; take off (the round ends with its report); the report alone
 //   tree PATH                     print the objects under PATH with active state, alpha and text
+//   disconnect                    leave the game (the session's local player is gone)
 //   destroy NAME                  destroy a root object by name (as another mod's Find-based cleanup does)
 //   quit
 using System;
@@ -139,6 +140,7 @@ static class Program
             case "takeoff": StartOfRound.Instance.ShipLeave(); break;
             case "report": HUDManager.Instance.FillEndGameStats(StartOfRound.Instance.gameStats); break;
             case "tree": Print(GameObject.Find(rest)?.transform ?? FindRoot(rest), 1); break;
+            case "disconnect": GameNetworkManager.Instance.Disconnect(); break;
             case "destroy": UnityEngine.Object.Destroy(GameObject.Find(rest)); break;
             case "quit":
                 EngineLoop.Quit();

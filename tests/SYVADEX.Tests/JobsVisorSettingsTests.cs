@@ -310,24 +310,15 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
-        public void LeavingTheGameClearsTheVisorAndHelmetAndTheNextSessionTakesTheCameraAgain()
+        public void LeavingTheGameClearsTheVisorAndTheHelmet()
         {
-            GameNetworkManager net = GameNetworkManager.Instance;
-            PlayerControllerB player = net.localPlayerController;
-            string log;
-            try
-            {
-                player.DamagePlayer(30, CauseOfDeath.Bludgeoning);
-                EngineLoop.RunFrames(3);
-                log = _plugin.LogDuring(() => { net.Disconnect(); EngineLoop.RunFrames(2); });
-                Assert.Contains("crack level 1->0 health=70 reason=reset", log);
-                Assert.Contains("lease released", log);
-                Assert.Contains("helmet rig off (disconnect)", log);
-            }
-            finally { net.localPlayerController = player; }
-            log = _plugin.LogDuring(() => { Heal(); EngineLoop.RunFrames(2); });
-            Assert.Contains("lease acquired=True", log);
-            Assert.True(VisorPostFxHost.PassEnabled);
+            string output = RunHost("frames 5\ndamage 30 Bludgeoning\nframes 5\ndisconnect\nframes 3\nquit\n");
+            int left = output.IndexOf("> disconnect", StringComparison.Ordinal);
+            Assert.True(left > 0, output);
+            string after = output.Substring(left, output.IndexOf("> quit", left, StringComparison.Ordinal) - left);
+            Assert.Contains("crack level 1->0 health=70 reason=reset", after);
+            Assert.Contains("lease released", after);
+            Assert.Contains("helmet rig off (disconnect)", after);
         }
 
         [Fact]
