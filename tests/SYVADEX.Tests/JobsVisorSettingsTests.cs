@@ -161,6 +161,35 @@ namespace SYVADEX.Tests
             Assert.Contains("debug view Final", output.Substring(shown));
         }
 
+        [Fact]
+        public void WithImmersiveVisorLoadedTheVisorStagesStayOff()
+        {
+            string output = RunHost("frames 5\ndamage 30 Bludgeoning\nframes 5\nquit\n", args: "--plugin ImmersiveVisor");
+            Assert.Contains("ImmersiveVisor detected: Visor FX v2 stages off", output);
+            Assert.DoesNotContain("installed volume", output);
+            Assert.DoesNotContain("lease acquired", output);
+        }
+
+        [Fact]
+        public void TheSettingsRegistryRefusesRepeatsOrphansAndOutOfRangeChoicesWarningOncePerRepeat()
+        {
+            var warnings = new System.Collections.Generic.List<string>();
+            var registry = new NativeSettingsRegistry(warnings.Add);
+            int picked = 0;
+            var dropdown = new HudSettingsDropdown("t.pick", "Pick", "", new[] { "A", "B" }, 0, () => picked, v => picked = v);
+            Assert.True(registry.Register("S", dropdown));
+            Assert.False(registry.Register("S", dropdown));
+            Assert.False(registry.Register("S", dropdown));
+            Assert.False(registry.Register("S", new HudSettingsToggle("t.child", "Child", "", false, () => false, _ => { }), parentId: "t.pick"));
+            Assert.Equal(2, warnings.Count);
+            registry.Open();
+            Assert.False(registry.SetDropdown("t.pick", 2));
+            Assert.False(registry.SetDropdown("t.pick", -1));
+            Assert.True(registry.SetDropdown("t.pick", 1));
+            registry.Save();
+            Assert.Equal(1, picked);
+        }
+
         /// <summary>Runs the Host as a process on a script and a config folder of its own; returns what it printed.</summary>
         static string RunHost(string script, bool pilot = false, string args = "")
         {
@@ -278,6 +307,29 @@ namespace SYVADEX.Tests
                 HudSurfaceOwnership.Resolve();
             }
             Assert.Equal(HudSurfaceOwnerKind.None, HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Chat).Kind);
+        }
+
+        [Fact]
+        public void LeavingTheGameClearsTheVisorAndTheHelmet()
+        {
+            string output = RunHost("frames 5\ndamage 30 Bludgeoning\nframes 5\ndisconnect\nframes 3\nquit\n");
+            int left = output.IndexOf("> disconnect", StringComparison.Ordinal);
+            Assert.True(left > 0, output);
+            string after = output.Substring(left, output.IndexOf("> quit", left, StringComparison.Ordinal) - left);
+            Assert.Contains("crack level 1->0 health=70 reason=reset", after);
+            Assert.Contains("lease released", after);
+            Assert.Contains("helmet rig off (disconnect)", after);
+        }
+
+        [Fact]
+        public void DestroyingThePluginObjectAloneOnlyWarnsAndTheQuitStillTearsDownOnce()
+        {
+            string output = RunHost("frames 5\ndestroy BepInEx_Manager\nframes 5\nquit\n");
+            int warned = output.IndexOf("The plugin component's GameObject was destroyed mid-session", StringComparison.Ordinal);
+            Assert.True(warned > 0, output);
+            Assert.DoesNotContain("lease released", output.Substring(0, warned));
+            Assert.Single(output.Split('\n'), l => l.Contains("lease released"));
+            Assert.Contains("patched methods left under com.zenririx.ui: 0", output);
         }
     }
 }
