@@ -230,5 +230,66 @@ namespace SYVADEX.Tests
             Assert.True(lowest < 1f);
             Assert.Equal(1f, HudOpacity.Multiplier);
         }
+
+        static int ReticleSegmentsDrawn()
+        {
+            GameObject reticle = GameObject.Find("ZENRIRIX_CombatReticleHud");
+            return reticle == null ? 0 : reticle.transform.Find("ReticleSegments").Cast<Transform>().Count(t => t.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void Job37TheCrosshairShowsInPlayAndClosesInThePauseMenu()
+        {
+            var crosshair = _plugin.Plugin.Config["Elements", "Show Crosshair"];
+            try
+            {
+                crosshair.SetSerializedValue("true");
+                EngineLoop.RunFrames(3);
+                Assert.True(ReticleSegmentsDrawn() > 0);
+                Player.quickMenuManager.OpenQuickMenu();
+                EngineLoop.RunFrames(3);
+                Assert.Equal(0, ReticleSegmentsDrawn());
+            }
+            finally
+            {
+                Player.quickMenuManager.CloseQuickMenu();
+                crosshair.SetSerializedValue("false");
+                EngineLoop.RunFrames(3);
+            }
+            Assert.Equal(0, ReticleSegmentsDrawn());
+        }
+
+        public sealed class RifleProvider
+        {
+            public ReticleShape ResolveWeaponShape(PlayerControllerB player) => ReticleShape.Rifle;
+            public float ResolveWeaponRadius(PlayerControllerB player) => 14f;
+        }
+
+        [Fact]
+        public void Job38AProviderMatchedByNameDrivesTheCrosshairAndAStaleUnregisterIsIgnored()
+        {
+            var provider = new RifleProvider();
+            string log = _plugin.LogDuring(() =>
+            {
+                Assert.False(CombatReticleProvider.RegisterProvider(new object()));
+                Assert.True(CombatReticleProvider.RegisterProvider(provider));
+            });
+            try
+            {
+                Assert.Contains("Rejected reticle provider System.Object", log);
+                Assert.Contains("Registered reticle provider " + typeof(RifleProvider).FullName, log);
+                CombatReticleProvider.UnregisterProvider(new RifleProvider());
+                Assert.True(CombatReticleProvider.IsRegistered);
+                EngineLoop.RunSeconds(0.2f);
+                Assert.True(ReticleSegmentsDrawn() > 0);
+            }
+            finally
+            {
+                CombatReticleProvider.UnregisterProvider(provider);
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.False(CombatReticleProvider.IsRegistered);
+            Assert.Equal(0, ReticleSegmentsDrawn());
+        }
     }
 }
