@@ -291,5 +291,27 @@ namespace SYVADEX.Tests
             Assert.False(CombatReticleProvider.IsRegistered);
             Assert.Equal(0, ReticleSegmentsDrawn());
         }
+
+        [Fact]
+        public void Job49LowHealthShowsTheVignetteAndTheArcUntilTheFeedbackIsTurnedOff()
+        {
+            var enabled = _plugin.Plugin.Config["Damage Feedback", "Enabled"];
+            try
+            {
+                enabled.SetSerializedValue("true");
+                Player.DamagePlayer(80, CauseOfDeath.Mauling, new Vector3(0f, 0f, 5f));
+                EngineLoop.RunSeconds(0.2f);
+                Assert.True(GameObject.Find("ZENRIRIX_PlayerDangerHud").transform.Find("Vignette").GetComponent<UnityEngine.UI.Image>().color.a > 0f);
+                Assert.NotNull(GameObject.Find("ZENRIRIX_DirectionalDamageHud"));
+            }
+            finally
+            {
+                enabled.SetSerializedValue("false");
+                StartOfRound.Instance.ReviveDeadPlayers();
+                EngineLoop.RunSeconds(3f);
+            }
+            Assert.Null(GameObject.Find("ZENRIRIX_PlayerDangerHud"));
+            Assert.Null(GameObject.Find("ZENRIRIX_DirectionalDamageHud"));
+        }
     }
 }
