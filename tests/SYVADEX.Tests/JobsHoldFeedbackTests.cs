@@ -313,5 +313,30 @@ namespace SYVADEX.Tests
             Assert.Null(GameObject.Find("ZENRIRIX_PlayerDangerHud"));
             Assert.Null(GameObject.Find("ZENRIRIX_DirectionalDamageHud"));
         }
+
+        [Fact]
+        public void Job36NeverHidesTheControlTipsUntilAnEscapePromptTakesSlotZero()
+        {
+            HUDManager hud = HUDManager.Instance;
+            var mode = _plugin.Plugin.Config["Elements", "Control Tips"];
+            try
+            {
+                mode.SetSerializedValue("Never");
+                EngineLoop.RunSeconds(0.5f);
+                Assert.True(HudSuppressionRegistry.IsHeldBy(hud.Tooltips.canvasGroup, "SYVADEX.ControlTipsNever"));
+                Assert.Equal(0f, hud.Tooltips.canvasGroup.alpha);
+                hud.ChangeControlTip(0, "[Space] to escape", clearAllOther: true);
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(1f, hud.Tooltips.canvasGroup.alpha);
+            }
+            finally
+            {
+                hud.ClearControlTips();
+                mode.SetSerializedValue("Vanilla");
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.False(HudSuppressionRegistry.IsSuppressed(hud.Tooltips.canvasGroup));
+            Assert.Equal(1f, hud.Tooltips.canvasGroup.alpha);
+        }
     }
 }
