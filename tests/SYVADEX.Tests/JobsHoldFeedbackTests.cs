@@ -318,10 +318,11 @@ namespace SYVADEX.Tests
         public void Job36NeverHidesTheControlTipsUntilAnEscapePromptTakesSlotZero()
         {
             HUDManager hud = HUDManager.Instance;
-            var mode = _plugin.Plugin.Config["Elements", "Control Tips"];
+            // The entry the plug-in reads (bound once per process: another test class may bind it first).
+            var mode = ControlTipsVisibility.Mode;
             try
             {
-                mode.SetSerializedValue("Never");
+                mode.Value = ControlTipsMode.Never;
                 EngineLoop.RunSeconds(0.5f);
                 Assert.True(HudSuppressionRegistry.IsHeldBy(hud.Tooltips.canvasGroup, "SYVADEX.ControlTipsNever"));
                 Assert.Equal(0f, hud.Tooltips.canvasGroup.alpha);
@@ -332,11 +333,46 @@ namespace SYVADEX.Tests
             finally
             {
                 hud.ClearControlTips();
-                mode.SetSerializedValue("Vanilla");
+                mode.Value = ControlTipsMode.Vanilla;
                 EngineLoop.RunSeconds(0.5f);
             }
             Assert.False(HudSuppressionRegistry.IsSuppressed(hud.Tooltips.canvasGroup));
             Assert.Equal(1f, hud.Tooltips.canvasGroup.alpha);
+        }
+
+        [Fact]
+        public void TurretFocusFadesTheHostOnlyWhileStationsHide()
+        {
+            var stations = _plugin.Plugin.Config["Hide HUD", "At Stations"];
+            try
+            {
+                TurretFocusSignal.Set(true);
+                EngineLoop.RunSeconds(0.3f);
+                Assert.Equal(0f, HostRoot.alpha);
+                stations.SetSerializedValue("false");
+                EngineLoop.RunSeconds(0.3f);
+                Assert.Equal(1f, HostRoot.alpha);
+            }
+            finally
+            {
+                TurretFocusSignal.Set(false);
+                stations.SetSerializedValue("true");
+                EngineLoop.RunSeconds(0.3f);
+            }
+            Assert.Equal(1f, HostRoot.alpha);
+        }
+
+        [Fact]
+        public void TheHideKeyIsIgnoredWhileTypingOrWithAModifier()
+        {
+            Player.isTypingChat = true;
+            Press(Key.F10);
+            Player.isTypingChat = false;
+            Keyboard.current.Press(Key.LeftCtrl);
+            Press(Key.F10);
+            Keyboard.current.Release(Key.LeftCtrl);
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, HostRoot.alpha);
         }
     }
 }
