@@ -368,6 +368,8 @@ namespace SYVADEX.Tests
             Player.isTypingChat = true;
             Press(Key.F10);
             Player.isTypingChat = false;
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, HostRoot.alpha);
             Keyboard.current.Press(Key.LeftCtrl);
             Press(Key.F10);
             Keyboard.current.Release(Key.LeftCtrl);
