@@ -230,5 +230,151 @@ namespace SYVADEX.Tests
             Assert.True(lowest < 1f);
             Assert.Equal(1f, HudOpacity.Multiplier);
         }
+
+        static int ReticleSegmentsDrawn()
+        {
+            GameObject reticle = GameObject.Find("ZENRIRIX_CombatReticleHud");
+            return reticle == null ? 0 : reticle.transform.Find("ReticleSegments").Cast<Transform>().Count(t => t.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void Job37TheCrosshairShowsInPlayAndClosesInThePauseMenu()
+        {
+            var crosshair = _plugin.Plugin.Config["Elements", "Show Crosshair"];
+            try
+            {
+                crosshair.SetSerializedValue("true");
+                EngineLoop.RunFrames(3);
+                Assert.True(ReticleSegmentsDrawn() > 0);
+                Player.quickMenuManager.OpenQuickMenu();
+                EngineLoop.RunFrames(3);
+                Assert.Equal(0, ReticleSegmentsDrawn());
+            }
+            finally
+            {
+                Player.quickMenuManager.CloseQuickMenu();
+                crosshair.SetSerializedValue("false");
+                EngineLoop.RunFrames(3);
+            }
+            Assert.Equal(0, ReticleSegmentsDrawn());
+        }
+
+        public sealed class RifleProvider
+        {
+            public ReticleShape ResolveWeaponShape(PlayerControllerB player) => ReticleShape.Rifle;
+            public float ResolveWeaponRadius(PlayerControllerB player) => 14f;
+        }
+
+        [Fact]
+        public void Job38AProviderMatchedByNameDrivesTheCrosshairAndAStaleUnregisterIsIgnored()
+        {
+            var provider = new RifleProvider();
+            string log = _plugin.LogDuring(() =>
+            {
+                Assert.False(CombatReticleProvider.RegisterProvider(new object()));
+                Assert.True(CombatReticleProvider.RegisterProvider(provider));
+            });
+            try
+            {
+                Assert.Contains("Rejected reticle provider System.Object", log);
+                Assert.Contains("Registered reticle provider " + typeof(RifleProvider).FullName, log);
+                CombatReticleProvider.UnregisterProvider(new RifleProvider());
+                Assert.True(CombatReticleProvider.IsRegistered);
+                EngineLoop.RunSeconds(0.2f);
+                Assert.True(ReticleSegmentsDrawn() > 0);
+            }
+            finally
+            {
+                CombatReticleProvider.UnregisterProvider(provider);
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.False(CombatReticleProvider.IsRegistered);
+            Assert.Equal(0, ReticleSegmentsDrawn());
+        }
+
+        [Fact]
+        public void Job49LowHealthShowsTheVignetteAndTheArcUntilTheFeedbackIsTurnedOff()
+        {
+            var enabled = _plugin.Plugin.Config["Damage Feedback", "Enabled"];
+            try
+            {
+                enabled.SetSerializedValue("true");
+                Player.DamagePlayer(80, CauseOfDeath.Mauling, new Vector3(0f, 0f, 5f));
+                EngineLoop.RunSeconds(0.2f);
+                Assert.True(GameObject.Find("ZENRIRIX_PlayerDangerHud").transform.Find("Vignette").GetComponent<UnityEngine.UI.Image>().color.a > 0f);
+                Assert.NotNull(GameObject.Find("ZENRIRIX_DirectionalDamageHud"));
+            }
+            finally
+            {
+                enabled.SetSerializedValue("false");
+                StartOfRound.Instance.ReviveDeadPlayers();
+                EngineLoop.RunSeconds(3f);
+            }
+            Assert.Null(GameObject.Find("ZENRIRIX_PlayerDangerHud"));
+            Assert.Null(GameObject.Find("ZENRIRIX_DirectionalDamageHud"));
+        }
+
+        [Fact]
+        public void Job36NeverHidesTheControlTipsUntilAnEscapePromptTakesSlotZero()
+        {
+            HUDManager hud = HUDManager.Instance;
+            // The entry the plug-in reads (bound once per process: another test class may bind it first).
+            var mode = ControlTipsVisibility.Mode;
+            try
+            {
+                mode.Value = ControlTipsMode.Never;
+                EngineLoop.RunSeconds(0.5f);
+                Assert.True(HudSuppressionRegistry.IsHeldBy(hud.Tooltips.canvasGroup, "SYVADEX.ControlTipsNever"));
+                Assert.Equal(0f, hud.Tooltips.canvasGroup.alpha);
+                hud.ChangeControlTip(0, "[Space] to escape", clearAllOther: true);
+                EngineLoop.RunSeconds(0.5f);
+                Assert.Equal(1f, hud.Tooltips.canvasGroup.alpha);
+            }
+            finally
+            {
+                hud.ClearControlTips();
+                mode.Value = ControlTipsMode.Vanilla;
+                EngineLoop.RunSeconds(0.5f);
+            }
+            Assert.False(HudSuppressionRegistry.IsSuppressed(hud.Tooltips.canvasGroup));
+            Assert.Equal(1f, hud.Tooltips.canvasGroup.alpha);
+        }
+
+        [Fact]
+        public void TurretFocusFadesTheHostOnlyWhileStationsHide()
+        {
+            var stations = _plugin.Plugin.Config["Hide HUD", "At Stations"];
+            try
+            {
+                TurretFocusSignal.Set(true);
+                EngineLoop.RunSeconds(0.3f);
+                Assert.Equal(0f, HostRoot.alpha);
+                stations.SetSerializedValue("false");
+                EngineLoop.RunSeconds(0.3f);
+                Assert.Equal(1f, HostRoot.alpha);
+            }
+            finally
+            {
+                TurretFocusSignal.Set(false);
+                stations.SetSerializedValue("true");
+                EngineLoop.RunSeconds(0.3f);
+            }
+            Assert.Equal(1f, HostRoot.alpha);
+        }
+
+        [Fact]
+        public void TheHideKeyIsIgnoredWhileTypingOrWithAModifier()
+        {
+            Player.isTypingChat = true;
+            Press(Key.F10);
+            Player.isTypingChat = false;
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, HostRoot.alpha);
+            Keyboard.current.Press(Key.LeftCtrl);
+            Press(Key.F10);
+            Keyboard.current.Release(Key.LeftCtrl);
+            EngineLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, HostRoot.alpha);
+        }
     }
 }
