@@ -140,6 +140,8 @@ public partial class HUDManager
 
         // Scan: the markers, the total and the effect.
         scanEffectAnimator = Make<Animator>(root, "ScanEffect");
+        scanEffectAnimator.gameObject.AddComponent<MeshRenderer>().sharedMaterial =
+            new Material(Shader.Find("HDRP/Lit") ?? Shader.Create("HDRP/Lit", null, new[] { "_BaseColor" })) { name = "ScanSphere" };
         Transform scan = Make<RectTransform>(hud, "ScanNodes");
         scanElements = new RectTransform[13];
         for (int i = 0; i < scanElements.Length; i++)
