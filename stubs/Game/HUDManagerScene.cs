@@ -85,6 +85,7 @@ public partial class HUDManager
         Transform systemsOnline = Make<RectTransform>(Make<RectTransform>(hud, "BottomMiddle"), "SystemsOnline");
         Text(systemsOnline, "TipLeft1", "SYSTEMS ONLINE");
         Make<Image>(systemsOnline, "Image (1)");
+        systemsOnline.gameObject.SetActive(false);
         Tooltips = Element(hud, "Tooltips");
         controlTipLines = new TextMeshProUGUI[4];
         for (int i = 0; i < controlTipLines.Length; i++) controlTipLines[i] = Text(Tooltips.canvasGroup.transform, "Tip" + (i + 1), "");

@@ -86,6 +86,11 @@ public class StartOfRound : NetworkBehaviour
         yield return new WaitForSeconds(3f);
         shipDoorsEnabled = true;
         hud.HideHUD(false);
+        // The helmet boots: "SYSTEMS ONLINE" shows for a few seconds.
+        GameObject systemsOnline = hud.HUDContainer.transform.Find("BottomMiddle/SystemsOnline").gameObject;
+        systemsOnline.SetActive(true);
+        yield return new WaitForSeconds(4f);
+        systemsOnline.SetActive(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -17,7 +17,7 @@ namespace SYVADEX.Tests
         public JobsStartupThemeTests(PluginFixture plugin) => _plugin = plugin;
 
         /// <summary>Runs the Host as a process on a script, with a config folder of its own already holding the given files.</summary>
-        static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null, string pilot = null)
+        internal static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null, string pilot = null)
         {
             folder = Path.Combine(Path.GetTempPath(), "syvadex-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);

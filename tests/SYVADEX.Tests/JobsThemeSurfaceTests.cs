@@ -118,5 +118,14 @@ namespace SYVADEX.Tests
             WithTheme("Hairline", () => Assert.Equal("ZENRIRIX UI <alpha=#8C>1.0.3", line.text));
             Assert.Equal(stock, line.text);
         }
+
+        [Fact]
+        public void Job17_TheVisorTurnOnLineDrawsWhenTheHelmetBootsUnderImmersive()
+        {
+            string output = JobsStartupThemeTests.RunHost("frames 30\nland\nseconds 9\nquit\n",
+                new System.Collections.Generic.Dictionary<string, string> { [UiPlugin.Guid + ".cfg"] = "[Theme]\nHUD Theme = Immersive\n" }, out _);
+            Assert.Contains("Immersive boot line bound at the HUD start", output);
+            Assert.Contains("Immersive boot line drawn at", output);
+        }
     }
 }
