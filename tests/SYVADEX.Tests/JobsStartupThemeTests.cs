@@ -17,14 +17,14 @@ namespace SYVADEX.Tests
         public JobsStartupThemeTests(PluginFixture plugin) => _plugin = plugin;
 
         /// <summary>Runs the Host as a process on a script, with a config folder of its own already holding the given files.</summary>
-        internal static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null, string pilot = null)
+        internal static string RunHost(string script, Dictionary<string, string> files, out string folder, string hostDir = null, string pilot = null, string args = "")
         {
             folder = Path.Combine(Path.GetTempPath(), "syvadex-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             foreach (var file in files) File.WriteAllText(Path.Combine(folder, file.Key), file.Value);
             string path = Path.Combine(folder, "script.txt");
             File.WriteAllText(path, script);
-            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(hostDir ?? AppContext.BaseDirectory, "Host.dll")}\" \"{path}\" --config \"{folder}\"")
+            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(hostDir ?? AppContext.BaseDirectory, "Host.dll")}\" \"{path}\" --config \"{folder}\" {args}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

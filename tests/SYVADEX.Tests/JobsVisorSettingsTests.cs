@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -191,22 +192,8 @@ namespace SYVADEX.Tests
         }
 
         /// <summary>Runs the Host as a process on a script and a config folder of its own; returns what it printed.</summary>
-        static string RunHost(string script, bool pilot = false, string args = "")
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "syvadex-jobsE-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "script.txt"), script);
-            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{Path.Combine(folder, "script.txt")}\" --config \"{folder}\" {args}")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            if (pilot) start.Environment["ZENRIRIX_PILOT"] = "1";
-            using Process host = Process.Start(start);
-            string output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
-            return output;
-        }
+        static string RunHost(string script, bool pilot = false, string args = "") =>
+            JobsStartupThemeTests.RunHost(script, new Dictionary<string, string>(), out _, pilot: pilot ? "1" : null, args: args);
 
         [Fact]
         public void AHitJoltsTheHelmetWhichSettlesBack()

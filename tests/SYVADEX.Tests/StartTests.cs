@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -33,18 +33,7 @@ namespace SYVADEX.Tests
         [Fact]
         public void TheHostRunsTheTeardownOnceAtQuit()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "syvadex-host-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string script = Path.Combine(folder, "quit.txt");
-            File.WriteAllText(script, "frames 5\nquit\nframes 1\n");
-            var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{script}\" --config \"{folder}\"")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using Process host = Process.Start(start);
-            string output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
+            string output = JobsStartupThemeTests.RunHost("frames 5\nquit\nframes 1\n", new Dictionary<string, string>(), out string folder);
 
             Assert.Contains("SYVADEX 1.0.3 loaded.", output);
             Assert.Contains("patched methods left under com.zenririx.ui: 0", output);
