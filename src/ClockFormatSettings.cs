@@ -20,7 +20,7 @@ internal static class ClockFormatSettings
     /// case the 24-hour reformat stands down. Checked live, not cached.
     /// </summary>
     internal static ClockFormat Effective => Current == ClockFormat.TwentyFourHour
-                                             && HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Vitals).Kind
+                                             && HudSurfaceOwnership.ThirdPartyOwnerOf(HudSurface.Clock).Kind
                                              != HudSurfaceOwnerKind.Mod
         ? ClockFormat.TwentyFourHour : ClockFormat.TwelveHour;
 

@@ -8,18 +8,17 @@ namespace SYVADEX;
 internal static class ClockOwnership
 {
     /// <summary>
-    /// Plugin identifiers registered as known owners of the Vitals surface, which is the surface
-    /// the clock checks.
+    /// Plugin identifiers registered as known owners of the Clock surface.
     /// </summary>
     internal const string BetterClockGuid = "ClockModAuthor.BetterClock";
 
     internal const string GeneralImprovementsGuid = "ImprovementsModAuthor.GeneralImprovements";
 
     /// <summary>
-    /// Reads ownership live on the same Vitals surface that the clock format's third-party check
+    /// Reads ownership live on the same Clock surface that the clock format's third-party check
     /// uses.
     /// </summary>
-    internal static bool Owned => HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Vitals);
+    internal static bool Owned => HudSurfaceOwnership.IsOwnedBySyvaDex(HudSurface.Clock);
 
     /// <summary>
     /// General Improvements counts as owning the clock when it is installed and either its always
@@ -35,9 +34,9 @@ internal static class ClockOwnership
     {
         // General Improvements counts as an owner only as decided by the caller's predicate.
         HudSurfaceOwnership.RegisterKnownOwner(
-            HudSurface.Vitals, GeneralImprovementsGuid, generalImprovementsActive);
+            HudSurface.Clock, GeneralImprovementsGuid, generalImprovementsActive);
         // Better Clock is registered for the same surface without a predicate.
         HudSurfaceOwnership.RegisterKnownOwner(
-            HudSurface.Vitals, BetterClockGuid, null);
+            HudSurface.Clock, BetterClockGuid, null);
     }
 }

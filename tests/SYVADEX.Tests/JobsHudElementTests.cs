@@ -111,6 +111,35 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job24_AClockModTakesTheClockNotTheVitalsUntilStatusTextCoverageIsOn()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[ClockOwnership.BetterClockGuid] = new BepInEx.PluginInfo { Metadata = new BepInEx.BepInPlugin(ClockOwnership.BetterClockGuid, "BetterClock", "1.0.0") };
+            try
+            {
+                Hairline(() =>
+                {
+                    HudSurfaceOwnership.Resolve();
+                    EngineLoop.RunFrames(3);
+                    Assert.Equal(HudSurfaceOwnerKind.Mod, HudSurfaceOwnership.OwnerOf(HudSurface.Clock).Kind);
+                    Assert.Null(Node(Host + "/Prefabs/Clock/ZENRIRIX_Clock"));
+                    Assert.NotNull(Node(Host + "/Prefabs/Vitals/ZENRIRIX_Vitals"));
+                    With("Elements", "Status Text Coverage", "On", () =>
+                    {
+                        HudSurfaceOwnership.Resolve();
+                        EngineLoop.RunFrames(3);
+                        Assert.NotNull(Node(Host + "/Prefabs/Clock/ZENRIRIX_Clock"));
+                    });
+                });
+            }
+            finally
+            {
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(ClockOwnership.BetterClockGuid);
+                HudSurfaceOwnership.Resolve();
+                EngineLoop.RunFrames(3);
+            }
+        }
+
+        [Fact]
         public void Job25_HiddenCompassIsSuppressedAndReleased()
         {
             CanvasGroup group = Hud.Compass.canvasGroup;
@@ -260,6 +289,21 @@ namespace SYVADEX.Tests
                 Transform shown = cards.Cast<Transform>().Single(t => t.gameObject.activeSelf);
                 Assert.Equal("Golden cup collected!", shown.Find("Collected item").GetComponent<TMP_Text>().text);
                 Assert.Equal("Value: $120", shown.Find("Collected value").GetComponent<TMP_Text>().text);
+                foreach (ScrapItemHUDDisplay box in Hud.ScrapItemBoxes) box.UIContainer.gameObject.SetActive(false);
+                EngineLoop.RunFrames(3);
+            });
+        }
+
+        [Fact]
+        public void Job31_HairlinePickupPostsARowAndHidesTheHologram()
+        {
+            Hairline(() =>
+            {
+                Hud.itemsToBeDisplayed.Add(Scrap("Brass bell", 60));
+                Hud.DisplayNewScrapFound();
+                EngineLoop.RunFrames(3);
+                Assert.Equal("Brass bell", Text(Host + "/Prefabs/PickupRows/ZENRIRIX_PickupRows/Rows/Row0/Name"));
+                Assert.All(Hud.ScrapItemBoxes.SelectMany(b => b.UIContainer.GetComponentsInChildren<Renderer>(true)), r => Assert.True(r.forceRenderingOff));
                 foreach (ScrapItemHUDDisplay box in Hud.ScrapItemBoxes) box.UIContainer.gameObject.SetActive(false);
                 EngineLoop.RunFrames(3);
             });

@@ -111,6 +111,25 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job16_TheImmersiveRoundEndReportAttachesAndListsTheCrew()
+        {
+            WithTheme("Immersive", () =>
+            {
+                string log = _plugin.LogDuring(() =>
+                {
+                    StartOfRound.Instance.StartGame();
+                    EngineLoop.RunSeconds(6f);
+                    StartOfRound.Instance.ShipLeave();
+                    EngineLoop.RunSeconds(1.5f);
+                });
+                Assert.DoesNotContain("could not attach", log);
+                Transform page = UnityEngine.Object.FindObjectsOfType<Transform>(true).Single(t => t.name == "RoundEndPage");
+                Assert.Contains(page.GetComponentsInChildren<TMP_Text>(), t => string.Equals(t.text, GameNetworkManager.Instance.localPlayerController.playerUsername, StringComparison.OrdinalIgnoreCase));
+                EngineLoop.RunSeconds(3f);
+            });
+        }
+
+        [Fact]
         public void Job17_HairlineBrandsTheSystemsOnlineLineAndHandsItBack()
         {
             TMP_Text line = At(Stock + "BottomMiddle/SystemsOnline/TipLeft1").GetComponent<TMP_Text>();

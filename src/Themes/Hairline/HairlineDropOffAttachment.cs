@@ -8,7 +8,7 @@ using SYVADEX.Themes.Shared;
 namespace SYVADEX.Themes.Hairline;
 
 /// <summary>The drop-off cards in Hairline: the item holograms are hidden while
-/// attached, and a click on a card posts its item as a pickup row.</summary>
+/// attached, and a card's show cue posts its item as a pickup row.</summary>
 internal sealed class HairlineDropOffAttachment : HudSurfaceAttachment {
     /// <summary>
     /// One static renderer shared by every instance; each attachment takes its own claim from it.
@@ -44,7 +44,7 @@ internal sealed class HairlineDropOffAttachment : HudSurfaceAttachment {
         var card = _host.CueCard;
         // The unsigned cast rejects negative and too-large card indices in one compare; -1 becomes
         // 4294967295.
-        if (_disposed || cue != HudMotionCue.Click || (uint)card >= (uint)_host.CardCount) return 0f;
+        if (_disposed || cue != HudMotionCue.NotificationShow || (uint)card >= (uint)_host.CardCount) return 0f;
         HideHologram(card);
         var item = _host.GetCardItem(card);
         if (item != null) {

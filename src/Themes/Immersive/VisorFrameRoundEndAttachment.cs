@@ -47,7 +47,7 @@ namespace SYVADEX.Themes.Immersive
         /// Only an alpha above 0.02 counts as showing, so a nearly faded stock page reads as
         /// hidden.
         /// </summary>
-        internal bool StockShows() => VisorQuotaStock.Alpha(_page, _ancestors) > 0.02f;
+        internal bool StockShows() => VisorQuotaStock.Alpha(_page, _ancestors ?? _page.GetComponentsInParent<CanvasGroup>(true)) > 0.02f;
 
         internal void HoldStock() => _stock?.Hold();
 
@@ -59,8 +59,8 @@ namespace SYVADEX.Themes.Immersive
         public override float Play(HudMotionCue cue)
         {
             if (_feed == null) return 0f;
-            // Cached on Open only, including inactive groups; until then StockShows gets null
-            // ancestors.
+            // Cached on Open only, including inactive groups; until then StockShows reads them
+            // itself.
             if (cue == HudMotionCue.Open)
                 _ancestors = _page.GetComponentsInParent<CanvasGroup>(true);
             _feed.Play(cue);

@@ -39,7 +39,6 @@ namespace ZENRIRIXCompany.Experience.UITheme
         AlertCleared,
         Arrived,
         CardAppear,
-        Click,
         Close,
         DayChange,
         DeskSaleHide,
