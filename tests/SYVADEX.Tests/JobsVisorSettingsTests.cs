@@ -297,6 +297,16 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void InVrTheThemesAndVisorAreOffAndTheSavedThemeIsKept()
+        {
+            string output = JobsStartupThemeTests.RunHost("frames 3\nset [Theme] HUD Theme = Immersive\nframes 3\nquit\n",
+                new Dictionary<string, string> { [UiPlugin.Guid + ".cfg"] = "[Theme]\nHUD Theme = Hairline\n" }, out _, args: "--plugin io.daxcess.lcvr");
+            Assert.Contains(LcvrSession.VrLine, output);
+            Assert.Contains("HUD Theme changed: Hairline -> Immersive (active theme Vanilla)", output);
+            Assert.DoesNotContain("installed volume", output);
+        }
+
+        [Fact]
         public void LeavingTheGameClearsTheVisorAndTheHelmet()
         {
             string output = RunHost("frames 5\ndamage 30 Bludgeoning\nframes 5\ndisconnect\nframes 3\nquit\n");
