@@ -8,6 +8,7 @@
 //   set [Section] Key = Value     set a config value;   config [Section] Key   print it
 //   plugin GUID                   announce another loaded mod
 //   damage N [Cause] | heal N | die [Cause]
+//   gore X Y Z                    an enemy hit bursts BloodVFX gore X right, Y up, Z ahead (metres) of the player's eyes, sprayed at them
 //   pickup SLOT NAME | switch SLOT
 //   terminal open|leave | pause open|close
 //   scannode TYPE VALUE HEADER    put a scan node (1 creature, 2 scrap) beside the player;  scan
@@ -74,6 +75,7 @@ static class Program
     {
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
+        Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ZENRIRIXBloodFX.dll")); // BloodVFX's assembly, a mod beside it
         Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "SYVADEX.dll"));
         foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             s_plugin = (BaseUnityPlugin)manager.AddComponent(type);
@@ -114,6 +116,11 @@ static class Program
                 HUDManager.Instance.UpdateHealthUI(Player.health, false);
                 break;
             case "die": Player.KillPlayer(w.Length > 1 ? Enum.Parse<CauseOfDeath>(w[1], true) : CauseOfDeath.Unknown); break;
+            case "gore":
+                Transform eyes = Player.gameplayCamera.transform;
+                Vector3 at = eyes.TransformPoint(new Vector3(float.Parse(w[1]), float.Parse(w[2]), float.Parse(w[3])));
+                ZENRIRIXCompany.Experience.BloodFX.BloodFXGoreSignal.Raise(at, eyes.position - at, 1f, false, new Color(0.5f, 0f, 0f, 1f));
+                break;
             case "pickup":
                 var item = new GameObject(w[2]).AddComponent<GrabbableObject>();
                 item.itemProperties = new Item { itemName = w[2] };

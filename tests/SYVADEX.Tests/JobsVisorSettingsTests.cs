@@ -107,6 +107,13 @@ namespace SYVADEX.Tests
             finally { Heal(); }
         }
 
+        [Fact]
+        public void BloodVfxGoreTwoMetresAheadSplashesTheVisorButFarOrBehindDoesNot()
+        {
+            string output = RunHost("frames 5\ngore 0 0 8\ngore 0 0 -2\ngore 0 0 2\nframes 3\nquit\n", args: "--plugin com.zenririx.bloodfx");
+            Assert.Contains("distance=2.00m", Assert.Single(output.Split('\n'), l => l.Contains("[VisorBloodSplash] splash")));
+        }
+
         /// <summary>Heals the player as the game does, then revives as a round end does, which clears the visor stages.</summary>
         static void Heal()
         {
