@@ -80,6 +80,23 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job14_HairlineXpPanelShowsTheStockRank()
+        {
+            WithTheme("Hairline", () =>
+            {
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunSeconds(6f);
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(2.5f);
+                HUDManager hud = HUDManager.Instance;
+                Transform xp = hud.endgameStatsAnimator.transform.Find("ZENRIRIX_RoundEnd/Xp");
+                Assert.Equal(hud.playerLevelText.text, xp.Find("Rank").GetComponent<TMP_Text>().text);
+                Assert.Equal(hud.playerLevelXPCounter.text, xp.Find("Value").GetComponent<TMP_Text>().text);
+                EngineLoop.RunSeconds(1f);
+            });
+        }
+
+        [Fact]
         public void Job15_ImmersiveFramePutsTwoCanvasesOnTheGlassWhileTheLocalPlayerLives()
         {
             WithTheme("Immersive", () =>

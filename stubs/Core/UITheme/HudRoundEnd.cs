@@ -355,6 +355,12 @@ namespace ZENRIRIXCompany.Experience.UITheme
                 return 0f;
             }
 
+            /// <summary>While it draws, it polls its source (the game fills the XP box after the report).</summary>
+            internal override void Tick()
+            {
+                if (Live) _source?.Poll();
+            }
+
             public override void Dispose()
             {
                 if (_source != null) _source.Changed -= _onChanged;
