@@ -339,6 +339,23 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job35_DeathScreenStillListsTheHeldItemsASecondAfterSettling()
+        {
+            Hairline(() =>
+            {
+                Player.SwitchToItemSlot(0, Scrap("Golden cup", 80));
+                EngineLoop.RunFrames(3);
+                Player.KillPlayer(CauseOfDeath.Bludgeoning);
+                EngineLoop.RunSeconds(2.5f);
+                Transform item = Node("Systems/Canvas/ZENRIRIX_DeathLayer/Prefabs/ZENRIRIX_DeathScreen/Items/Item0");
+                Assert.True(item.gameObject.activeSelf);
+                Assert.Equal("$80", item.Find("Value").GetComponent<TMP_Text>().text);
+                StartOfRound.Instance.ReviveDeadPlayers();
+                EngineLoop.RunFrames(30);
+            });
+        }
+
+        [Fact]
         public void Job27_HandsFullMovesIntoThePromptStackWhileAnotherModDrawsTheHotbar()
         {
             BepInEx.Bootstrap.Chainloader.PluginInfos["FlipMods.HotbarPlus"] = new BepInEx.PluginInfo { Metadata = new BepInEx.BepInPlugin("FlipMods.HotbarPlus", "HotbarPlus", "1.0.0") };

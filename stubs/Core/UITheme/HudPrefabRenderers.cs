@@ -456,6 +456,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
             readonly Transform _stock;
             HudDeathLog _log;
             int _drawn = -1;
+            bool _settled;
 
             internal Attachment(HudDeathScreenPrefabRenderer renderer, Transform root, Transform instance)
                 : base(null, ChildrenOf(root), instance)
@@ -473,10 +474,12 @@ namespace ZENRIRIXCompany.Experience.UITheme
             {
                 _log = log;
                 _drawn = -1;
+                _settled = false;
                 Draw();
             }
 
-            public bool SettlementDue(float elapsed) => elapsed >= SettleSeconds;
+            /// <summary>Once per play, from SettleSeconds on.</summary>
+            public bool SettlementDue(float elapsed) => !_settled && (_settled = elapsed >= SettleSeconds);
 
             public bool Advance(float elapsed)
             {
