@@ -14,7 +14,8 @@
 //                                                          properties: a number, a colour, a vector or @texture
 //   mesh       <address> [key=value ...]                    e.g. vertices=0,0,0;1,0,0;0,1,0 triangles=0,1,2
 //   controller <address> [<parameter>:<Float|Int|Bool|Trigger> ...]   a RuntimeAnimatorController
-//   asset      <address> <type full name> [key=value ...]   any other kind of asset (a Font, a TMP font asset ...)
+//   asset      <address> <type full name> [key=value ...]   any other kind of asset (a Font, a TMP font asset ...);
+//                                                          a TMP font asset's Characters=32-126,8230 lists its characters
 //   prefab     <address>                                   a prefab made of the node and component lines after it:
 //   node       <path> [inactive] [layer=<n>] [tag=<tag>]    a GameObject; the path's first name is the root's
 //   component  <path> <type full name> [key=value ...]      a component added to the node at that path

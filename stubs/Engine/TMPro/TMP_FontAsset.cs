@@ -1,7 +1,7 @@
 // Stand-in for TextMesh Pro's TMP_FontAsset and TMP_Character, and UnityEngine.TextCore's FaceInfo, Glyph and
 // GlyphMetrics: a font holds its face metrics, material, atlas textures, fallbacks and the characters it has. A
 // dynamic font (from CreateFontAsset: a blank atlas and a distance-field material on it) adds any character asked
-// of it, with an advance of half its point size.
+// of it, with an advance of half its point size; a bundle's font asset has the characters its Characters key lists.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.TextCore;
@@ -52,6 +52,19 @@ namespace TMPro
                 foreach (TMP_FontAsset fallback in fallbackFontAssetTable)
                     if (fallback != null && fallback.HasCharacter(character, true, tryAddCharacter)) return true;
             return false;
+        }
+
+        /// <summary>Set by a bundle: code points and ranges ("32-126,8230"), each added as a blank glyph.</summary>
+        internal string Characters
+        {
+            set
+            {
+                foreach (string part in value.Split(','))
+                {
+                    string[] ends = part.Split('-');
+                    for (int c = int.Parse(ends[0]); c <= int.Parse(ends[ends.Length - 1]); c++) Add((char)c);
+                }
+            }
         }
 
         public bool TryAddCharacters(string characters, out string missingCharacters)
