@@ -103,7 +103,8 @@ public partial class HUDManager : NetworkBehaviour
         ClearControlTips();
     }
 
-    /// <summary>Each frame: elements ease toward their target alpha, the helmet mists, scan markers follow their nodes.</summary>
+    /// <summary>Each frame: elements ease toward their target alpha, the helmet mists, scan markers follow their nodes, the
+    /// insanity filter follows the local player's insanity.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
@@ -115,7 +116,9 @@ public partial class HUDManager : NetworkBehaviour
         playerPingingScan = Mathf.Max(0f, playerPingingScan - Time.deltaTime);
         UnderwaterScreenFilters();
         PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-        if (local != null) UpdateScanNodes(local);
+        if (local == null) return;
+        UpdateScanNodes(local);
+        insanityScreenFilter.weight = Mathf.Clamp01(local.insanityLevel / local.maxInsanityLevel);
     }
 
     /// <summary>Lowers the listener's low-pass cutoff while the local player is under water.</summary>

@@ -17,6 +17,7 @@ public partial class HUDManager
         UIAudio = gameObject.AddComponent<AudioSource>();
         audioListenerLowPass = gameObject.AddComponent<AudioLowPassFilter>();
         insanityScreenFilter = gameObject.AddComponent<Volume>();
+        insanityScreenFilter.weight = 0f;
         helmetCondensationMaterial = new Material(Shader.Find("HDRP/Unlit")) { name = "HelmetCondensation" };
         helmetCondensationMaterial.color = new Color(1f, 1f, 1f, 0f);
         scanSFX = Clip("Scan"); tipsSFX = Clip("Tip"); warningSFX = Clip("Warning"); globalNotificationSFX = Clip("GlobalNotification");

@@ -210,23 +210,31 @@ namespace SYVADEX.Tests
         {
             StartOfRound.Instance.StartGame();
             EngineLoop.RunSeconds(7f);
-            float lowest = 1f;
-            try
+            static float Lowest()
             {
-                HUDManager.Instance.insanityScreenFilter.weight = 1f;
+                float lowest = 1f;
                 for (int i = 0; i < 120; i++)
                 {
                     EngineLoop.RunFrames(1);
                     lowest = Mathf.Min(lowest, HudOpacity.Multiplier);
                 }
+                return lowest;
+            }
+            // With insanity 0 the HUD holds still after landing.
+            float calm = Lowest(), lowest;
+            try
+            {
+                Player.insanityLevel = Player.maxInsanityLevel * 0.3f;
+                lowest = Lowest();
                 Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "SYVADEX_HudThemeAudio" && s.loop && s.isPlaying);
             }
             finally
             {
-                HUDManager.Instance.insanityScreenFilter.weight = 0f;
+                Player.insanityLevel = 0f;
                 StartOfRound.Instance.ShipLeave();
                 EngineLoop.RunSeconds(5f);
             }
+            Assert.Equal(1f, calm);
             Assert.True(lowest < 1f);
             Assert.Equal(1f, HudOpacity.Multiplier);
         }
