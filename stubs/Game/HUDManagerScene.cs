@@ -225,7 +225,9 @@ public partial class HUDManager
         Make<Image>(level, "LevelUpBox");
         gameOverAnimator = Make<Animator>(root, "GameOverScreen");
         playersFiredAnimator = Make<Animator>(root, "PlayersFired");
-        Make<Image>(playersFiredAnimator.transform, "MaskImage");
+        Transform fired = Make<Image>(playersFiredAnimator.transform, "MaskImage").transform;
+        Text(fired, "Title", "YOU ARE FIRED");
+        Text(fired, "Body", "The crew did not meet the profit quota by the deadline.");
         Make<RectTransform>(playersFiredAnimator.transform, "Stats");
         moneyRewardsAnimator = Make<Animator>(hud, "MoneyRewards");
         moneyRewardsListText = Text(moneyRewardsAnimator.transform, "ListText", "");
