@@ -1,6 +1,6 @@
 // Stand-in for the game's network manager (GameNetworkManager), terminal (Terminal), pause menu (QuickMenuManager, with
-// its settings panel),
-// main menu (MenuManager), settings (IngamePlayerSettings), signal translator (SignalTranslator) and scan nodes
+// its settings panel), main menu (MenuManager, with the same panel),
+// settings (IngamePlayerSettings), signal translator (SignalTranslator) and scan nodes
 // (ScanNodeProperties): the fields the plug-in reads and the methods it patches.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -53,14 +53,19 @@ public class QuickMenuManager : MonoBehaviour
     public bool isMenuOpen;
     public GameObject menuContainer;
 
-    /// <summary>The menu's settings panel, as the menu prefab holds it: a DISPLAY box (its frame, title and one button).</summary>
-    void Awake()
+    void Awake() => SettingsPanel(transform);
+
+    /// <summary>A menu's settings panel, as the menu prefabs hold it: a DISPLAY box (its frame, title, one button and one
+    /// dropdown with its caption).</summary>
+    internal static void SettingsPanel(Transform menu)
     {
-        Transform panel = Rect<RectTransform>(transform, "SettingsPanel", Vector2.zero, new Vector2(800f, 600f)).transform;
+        Transform panel = Rect<RectTransform>(menu, "SettingsPanel", Vector2.zero, new Vector2(800f, 600f)).transform;
         Rect<Image>(panel, "DisplayBox", new Vector2(-200f, 100f), new Vector2(240f, 150f));
         Rect<TextMeshProUGUI>(panel, "DisplayTitle", new Vector2(-200f, 160f), new Vector2(200f, 20f)).text = "DISPLAY";
         Button fullscreen = Rect<Button>(panel, "FullscreenButton", new Vector2(-200f, 110f), new Vector2(200f, 30f));
         Rect<TextMeshProUGUI>(fullscreen.transform, "Label", Vector2.zero, new Vector2(200f, 30f)).text = "Fullscreen";
+        TMP_Dropdown dropdown = Rect<TMP_Dropdown>(panel, "Dropdown", new Vector2(-200f, 60f), new Vector2(200f, 30f));
+        dropdown.captionText = Rect<TextMeshProUGUI>(dropdown.transform, "Label", Vector2.zero, new Vector2(200f, 30f));
     }
 
     static T Rect<T>(Transform parent, string name, Vector2 position, Vector2 size) where T : Component
@@ -91,8 +96,9 @@ public class QuickMenuManager : MonoBehaviour
 
 public class MenuManager : MonoBehaviour
 {
+    /// <summary>The main menu starts with the same settings panel as the pause menu.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { }
+    public void Awake() => QuickMenuManager.SettingsPanel(transform);
 }
 
 public class IngamePlayerSettings : MonoBehaviour

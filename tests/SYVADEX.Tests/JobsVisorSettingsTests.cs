@@ -263,13 +263,17 @@ namespace SYVADEX.Tests
             {
                 Assert.True(panel.Page.activeInHierarchy);
                 NativeHudSettingsRow row = panel.Rows.Single(r => r.Id == "zenririx.ui.crosshair");
+                NativeHudSettingsRow unit = panel.Rows.Single(r => r.Id == "zenririx.ui.weight-unit");
                 Assert.Equal("Show crosshair", row.Label.text);
                 row.Toggle.isOn = !before;
+                unit.Dropdown.value = 2;
                 Assert.Equal(before, crosshair.Value);
                 IngamePlayerSettings.Instance.SaveChangedSettings();
                 Assert.Equal(!before, crosshair.Value);
+                Assert.Equal(WeightUnit.Kilograms, PlayerHudSettings.WeightUnitEntry.Value);
+                Assert.Equal("Kilograms", unit.Dropdown.captionText.text);
             }
-            finally { crosshair.Value = before; panel.Page.SetActive(false); }
+            finally { crosshair.Value = before; PlayerHudSettings.WeightUnitEntry.Value = WeightUnit.Auto; panel.Page.SetActive(false); }
         }
 
         [Fact]

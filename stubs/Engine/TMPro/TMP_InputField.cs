@@ -2,6 +2,7 @@
 // text component), caret and colours, and is focused while the current EventSystem has it selected; a dropdown
 // holds its caption text.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -42,7 +43,8 @@ namespace TMPro
     {
         public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
 
-        readonly List<string> _options = new List<string>();
+        // Replaced, never changed in place: a copy made by Instantiate keeps its own options, as in Unity.
+        List<string> _options = new List<string>();
         int _value;
         public TMP_Text captionText { get; set; }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
@@ -53,8 +55,8 @@ namespace TMPro
             set { int old = _value; SetValueWithoutNotify(value); if (_value != old) onValueChanged.Invoke(_value); }
         }
 
-        public void ClearOptions() => _options.Clear();
-        public void AddOptions(List<string> options) => _options.AddRange(options);
+        public void ClearOptions() => _options = new List<string>();
+        public void AddOptions(List<string> options) => _options = new List<string>(_options.Concat(options));
 
         /// <summary>Selects the option and shows its text in the caption.</summary>
         public void SetValueWithoutNotify(int input)
