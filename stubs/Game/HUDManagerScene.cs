@@ -64,7 +64,7 @@ public partial class HUDManager
         planetRiskLevelText = Text(infoRow, "RiskLevel", "");
         planetInfoSummaryText = Text(planetIntroAnimator.transform, "PlanetSummary", "");
 
-        // Bottom middle: the hotbar, the systems-online line, the control tips.
+        // Bottom middle: the hotbar, the systems-online line, the control tips (a column with a small tilt).
         Inventory = Element(hud, "Inventory");
         Transform slots = Inventory.canvasGroup.transform;
         itemSlotIconFrames = new Image[4];
@@ -88,6 +88,7 @@ public partial class HUDManager
         Make<Image>(systemsOnline, "Image (1)");
         systemsOnline.gameObject.SetActive(false);
         Tooltips = Element(hud, "Tooltips");
+        Tooltips.canvasGroup.transform.localRotation = Quaternion.Euler(0f, 0f, 8f);
         controlTipLines = new TextMeshProUGUI[4];
         for (int i = 0; i < controlTipLines.Length; i++) controlTipLines[i] = Text(Tooltips.canvasGroup.transform, "Tip" + (i + 1), "");
         holdInteractionCanvasGroup = Make<CanvasGroup>(hud, "HoldInteraction");
