@@ -9,7 +9,8 @@
 //   plugin GUID                   announce another loaded mod
 //   damage N [Cause] | heal N | die [Cause]
 //   pickup SLOT NAME | switch SLOT
-//   terminal open|leave | pause open|close
+//   terminal open|leave | pause open|close   (the core's terminal signal follows the terminal)
+//   turret on|off                 the local player focuses a turret or lets go (the core's turret signal)
 //   scannode TYPE VALUE HEADER    put a scan node (1 creature, 2 scrap) beside the player;  scan
 //   land | takeoff | report       land the ship; take off (the round ends with its report); the report alone
 //   tree PATH                     print the objects under PATH with active state, alpha and text
@@ -123,7 +124,9 @@ static class Program
             case "terminal":
                 if (w[1] == "open") UnityEngine.Object.FindObjectOfType<Terminal>().BeginUsingTerminal();
                 else UnityEngine.Object.FindObjectOfType<Terminal>().QuitTerminal();
+                ZENRIRIXCore.Modules.Hud.TerminalUseSignal.Set(w[1] == "open");
                 break;
+            case "turret": ZENRIRIXCore.Modules.Hud.TurretFocusSignal.Set(w[1] == "on"); break;
             case "pause":
                 if (w[1] == "open") Player.quickMenuManager.OpenQuickMenu();
                 else Player.quickMenuManager.CloseQuickMenu();
