@@ -17,6 +17,7 @@ public partial class HUDManager
         UIAudio = gameObject.AddComponent<AudioSource>();
         audioListenerLowPass = gameObject.AddComponent<AudioLowPassFilter>();
         insanityScreenFilter = gameObject.AddComponent<Volume>();
+        insanityScreenFilter.weight = 0f;
         helmetCondensationMaterial = new Material(Shader.Find("HDRP/Unlit")) { name = "HelmetCondensation" };
         helmetCondensationMaterial.color = new Color(1f, 1f, 1f, 0f);
         scanSFX = Clip("Scan"); tipsSFX = Clip("Tip"); warningSFX = Clip("Warning"); globalNotificationSFX = Clip("GlobalNotification");
@@ -63,7 +64,7 @@ public partial class HUDManager
         planetRiskLevelText = Text(infoRow, "RiskLevel", "");
         planetInfoSummaryText = Text(planetIntroAnimator.transform, "PlanetSummary", "");
 
-        // Bottom middle: the hotbar, the systems-online line, the control tips.
+        // Bottom middle: the hotbar, the systems-online line, the control tips (a column with a small tilt).
         Inventory = Element(hud, "Inventory");
         Transform slots = Inventory.canvasGroup.transform;
         itemSlotIconFrames = new Image[4];
@@ -87,6 +88,7 @@ public partial class HUDManager
         Make<Image>(systemsOnline, "Image (1)");
         systemsOnline.gameObject.SetActive(false);
         Tooltips = Element(hud, "Tooltips");
+        Tooltips.canvasGroup.transform.localRotation = Quaternion.Euler(0f, 0f, 8f);
         controlTipLines = new TextMeshProUGUI[4];
         for (int i = 0; i < controlTipLines.Length; i++) controlTipLines[i] = Text(Tooltips.canvasGroup.transform, "Tip" + (i + 1), "");
         holdInteractionCanvasGroup = Make<CanvasGroup>(hud, "HoldInteraction");
@@ -224,7 +226,9 @@ public partial class HUDManager
         Make<Image>(level, "LevelUpBox");
         gameOverAnimator = Make<Animator>(root, "GameOverScreen");
         playersFiredAnimator = Make<Animator>(root, "PlayersFired");
-        Make<Image>(playersFiredAnimator.transform, "MaskImage");
+        Transform fired = Make<Image>(playersFiredAnimator.transform, "MaskImage").transform;
+        Text(fired, "Title", "YOU ARE FIRED");
+        Text(fired, "Body", "The crew did not meet the profit quota by the deadline.");
         Make<RectTransform>(playersFiredAnimator.transform, "Stats");
         moneyRewardsAnimator = Make<Animator>(hud, "MoneyRewards");
         moneyRewardsListText = Text(moneyRewardsAnimator.transform, "ListText", "");
