@@ -27,7 +27,8 @@ public partial class HUDManager
         meteorShowerWarningAudio = Clip("MeteorWarning");
 
         Canvas canvas = Make<Canvas>(transform, "Canvas");
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        canvas.renderMode = RenderMode.ScreenSpaceCamera;
+        canvas.worldCamera = Make<Camera>(transform, "UICamera");
         Transform root = canvas.transform;
         playerScreenTexture = Make<RawImage>(root, "PlayerScreen");
         playerScreenRectTransform = playerScreenTexture.rectTransform;

@@ -147,6 +147,25 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job16_TheImmersiveVisorScanLabelsTheNodeAndTotals()
+        {
+            var node = new GameObject("ScanNode Golden cup").AddComponent<ScanNodeProperties>();
+            node.nodeType = 2;
+            node.scrapValue = 80;
+            node.headerText = "Golden cup";
+            node.transform.position = GameNetworkManager.Instance.localPlayerController.transform.position + Vector3.forward * 3f;
+            WithTheme("Immersive", () =>
+            {
+                HUDManager.Instance.PingScan_performed();
+                EngineLoop.RunFrames(3);
+                TMP_Text[] texts = UnityEngine.Object.FindObjectsOfType<Transform>(true).Single(t => t.name == "VisorScan").GetComponentsInChildren<TMP_Text>();
+                Assert.Contains(texts, t => t.text == "GOLDEN CUP");
+                Assert.Contains(texts, t => t.name == "TotalValue" && t.text == "$80");
+                UnityEngine.Object.Destroy(node.gameObject);
+            });
+        }
+
+        [Fact]
         public void Job17_HairlineBrandsTheSystemsOnlineLineAndHandsItBack()
         {
             TMP_Text line = At(Stock + "BottomMiddle/SystemsOnline/TipLeft1").GetComponent<TMP_Text>();
