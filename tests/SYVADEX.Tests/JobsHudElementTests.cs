@@ -236,14 +236,21 @@ namespace SYVADEX.Tests
             });
         }
 
+        /// <summary>A scrap scan node 3 m ahead of the local player.</summary>
+        internal static ScanNodeProperties ScrapNode(string header, int value)
+        {
+            var node = new GameObject("ScanNode " + header).AddComponent<ScanNodeProperties>();
+            node.nodeType = 2;
+            node.scrapValue = value;
+            node.headerText = header;
+            node.transform.position = Player.transform.position + Vector3.forward * 3f;
+            return node;
+        }
+
         [Fact]
         public void Job29_HairlineScanTagReadsValueAndDistance()
         {
-            var node = new GameObject("ScanNode Golden cup").AddComponent<ScanNodeProperties>();
-            node.nodeType = 2;
-            node.scrapValue = 120;
-            node.headerText = "Golden cup";
-            node.transform.position = Player.transform.position + Vector3.forward * 3f;
+            ScanNodeProperties node = ScrapNode("Golden cup", 120);
             Hairline(() =>
             {
                 EngineLoop.RunSeconds(0.5f);

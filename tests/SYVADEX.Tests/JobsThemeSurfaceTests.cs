@@ -149,11 +149,7 @@ namespace SYVADEX.Tests
         [Fact]
         public void Job16_TheImmersiveVisorScanLabelsTheNodeAndTotals()
         {
-            var node = new GameObject("ScanNode Golden cup").AddComponent<ScanNodeProperties>();
-            node.nodeType = 2;
-            node.scrapValue = 80;
-            node.headerText = "Golden cup";
-            node.transform.position = GameNetworkManager.Instance.localPlayerController.transform.position + Vector3.forward * 3f;
+            ScanNodeProperties node = JobsHudElementTests.ScrapNode("Golden cup", 80);
             WithTheme("Immersive", () =>
             {
                 HUDManager.Instance.PingScan_performed();
