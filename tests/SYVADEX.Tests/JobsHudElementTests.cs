@@ -276,7 +276,7 @@ namespace SYVADEX.Tests
             Assert.Equal(1f, counter.localScale.x);
         }
 
-        static GrabbableObject Scrap(string name, int value)
+        internal static GrabbableObject Scrap(string name, int value)
         {
             var item = new GameObject(name).AddComponent<GrabbableObject>();
             item.itemProperties = new Item { itemName = name, isScrap = true, spawnPrefab = new GameObject(name + " model") };

@@ -114,7 +114,7 @@ namespace SYVADEX.Tests
             WithTheme("Immersive", () =>
             {
                 Assert.Contains("Immersive surfaces: Chat, Clock (+CompassStrip), ContractCard, ControlTips, DeskSale, Hotbar, Loading, MinimapViewport, "
-                    + "Notifications, PerkStatusStrip, PlanetCard, RoundEndPenalty, RoundEndQuota, RoundEndReport, RoundEndXp, Scan, Vitals (+UtilitySlot) in ", _plugin.Log);
+                    + "Notifications, PerkStatusStrip, PlanetCard, RoundEndPenalty, RoundEndQuota, RoundEndReport, RoundEndXp, Scan, ScrapPopup, Vitals (+UtilitySlot) in ", _plugin.Log);
                 Assert.IsType<VisorFrameVitalsRenderer>(HudThemePackages.RendererFor(HudSurface.Vitals));
                 Assert.IsType<VisorFrameHotbarRenderer>(HudThemePackages.RendererFor(HudSurface.Hotbar));
                 Assert.IsType<VisorFrameScanRenderer>(HudThemePackages.RendererFor(HudSurface.Scan));
@@ -158,6 +158,24 @@ namespace SYVADEX.Tests
                 Assert.Contains(texts, t => t.text == "GOLDEN CUP");
                 Assert.Contains(texts, t => t.name == "TotalValue" && t.text == "$80");
                 UnityEngine.Object.Destroy(node.gameObject);
+            });
+        }
+
+        [Fact]
+        public void Job16_AnImmersiveScrapPickupDrawsTheVisorLineAndHidesTheHologram()
+        {
+            WithTheme("Immersive", () =>
+            {
+                HUDManager hud = HUDManager.Instance;
+                hud.itemsToBeDisplayed.Add(JobsHudElementTests.Scrap("Gold bar", 95));
+                hud.DisplayNewScrapFound();
+                EngineLoop.RunFrames(3);
+                Transform line = At(Host + "/ImmersiveFrame/Eye/Pose/Plane/VisorFrameScrap");
+                Assert.Equal("+95", line.Find("Value").GetComponent<TMP_Text>().text);
+                Assert.Equal("GOLD BAR", line.Find("Name").GetComponent<TMP_Text>().text);
+                Assert.All(hud.ScrapItemBoxes.SelectMany(b => b.UIContainer.GetComponentsInChildren<Renderer>(true)), r => Assert.True(r.forceRenderingOff));
+                foreach (ScrapItemHUDDisplay box in hud.ScrapItemBoxes) box.UIContainer.gameObject.SetActive(false);
+                EngineLoop.RunFrames(3);
             });
         }
 

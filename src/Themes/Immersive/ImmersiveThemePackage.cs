@@ -133,6 +133,7 @@ namespace SYVADEX.Themes.Immersive
                 case HudSurface.Clock:
                 case HudSurface.MinimapViewport:
                 case HudSurface.PerkStatusStrip:
+                case HudSurface.ScrapPopup:
                     // These need only a registered renderer, with no mesh check.
                     return _frame.For(surface);
 

@@ -8,8 +8,22 @@ using SYVADEX.Themes.Hairline;
 
 namespace SYVADEX.Themes.Immersive
 {
+    [ImmersiveSurface(ZENRIRIXCompany.Experience.UITheme.HudSurface.ScrapPopup)]
+    internal sealed class VisorFrameScrapRenderer : VisorFrameRenderer
+    {
+        private readonly List<VisorFrameAttachment> _attachments = new List<VisorFrameAttachment>(1);
+
+        internal override bool HasLiveAttachment => VisorFrameAttachment.AnyLive(_attachments);
+
+        /// <summary>
+        /// The root is the scrap cards' view; the attachment reads its cards through it.
+        /// </summary>
+        public override ZENRIRIXCompany.Experience.UITheme.HudSurfaceAttachment Attach(Transform root)
+            => VisorFrameAttachment.Open(new VisorFrameScrapAttachment(root), root, _attachments);
+    }
+
     // The pickup announcement: the item's value and name, drawn as one line
-    // that rises and fades. Started by the scrap-collected cue; Hold/Release
+    // that rises and fades. Started by the scrap card's show cue; Hold/Release
     // show it while the key is held.
     internal sealed class VisorFrameScrapAttachment : VisorFrameAttachment, IVisorInkUser
     {
@@ -49,7 +63,7 @@ namespace SYVADEX.Themes.Immersive
             IScrapCollectedThemeHost host = ScrapCollectedHud.FindThemeHost(_stockRoot);
             // The uint cast rejects a negative CueCard and one past the last card in a single
             // compare. Every path returns 0f.
-            if (cue != ZENRIRIXCompany.Experience.UITheme.HudMotionCue.ScrapCollected || host == null || (uint)host.CueCard >= (uint)host.CardCount)
+            if (cue != ZENRIRIXCompany.Experience.UITheme.HudMotionCue.NotificationShow || host == null || (uint)host.CueCard >= (uint)host.CardCount)
                 return 0f;
 
             int index = host.CueCard;

@@ -61,7 +61,6 @@ namespace ZENRIRIXCompany.Experience.UITheme
         Running,
         ScanWave,
         Scene,
-        ScrapCollected,
         Show,
         SurfaceAppear,
         SurfaceEnter,
