@@ -46,26 +46,26 @@ namespace SYVADEX
 
         internal static bool NeedsSecondFrame(int activeCount)
         {
-            // With one stage, Step never writes the opaque buffer, so a second buffer is needed
-            // only from two stages on.
+            // With one stage, Step reads the frame copy and writes the camera, so a second buffer
+            // is needed only from two stages on.
             return activeCount >= 2;
         }
 
-        // Source and destination buffers for step i of a count-step chain. Even steps read the camera
-        // buffer and odd steps the opaque one; the last step always writes the camera.
+        // Source and destination buffers for step i of a count-step chain. Even steps read the frame
+        // copy and odd steps the second frame; the last step always writes the camera.
         internal static void Step(int step, int activeCount, out VisorChainBuffer source, out VisorChainBuffer destination)
         {
             if (step < 0 || step >= activeCount)
                 throw new ArgumentOutOfRangeException(nameof(step), step,
                     "step must be in [0, " + activeCount + ").");
 
-            // Example with 3 steps: 0 Camera→Opaque, 1 Opaque→Camera, 2 Camera→Camera. With 2
-            // steps: 0 Camera→Opaque, 1 Opaque→Camera.
+            // Example with 3 steps: 0 Frame→FrameB, 1 FrameB→Frame, 2 Frame→Camera. With 2
+            // steps: 0 Frame→FrameB, 1 FrameB→Camera.
             bool firstStep = (step & 1) == 0;
-            source = firstStep ? VisorChainBuffer.Camera : VisorChainBuffer.FrameB;
+            source = firstStep ? VisorChainBuffer.Frame : VisorChainBuffer.FrameB;
             destination = step == activeCount - 1
                 ? VisorChainBuffer.Camera
-                : (firstStep ? VisorChainBuffer.FrameB : VisorChainBuffer.Camera);
+                : (firstStep ? VisorChainBuffer.FrameB : VisorChainBuffer.Frame);
         }
     }
 }

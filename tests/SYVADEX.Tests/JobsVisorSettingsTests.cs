@@ -114,6 +114,29 @@ namespace SYVADEX.Tests
             Assert.Contains("distance=2.00m", Assert.Single(output.Split('\n'), l => l.Contains("[VisorBloodSplash] splash")));
         }
 
+        static readonly List<(string Source, string Destination)> s_steps = new List<(string, string)>();
+        static void RecordStep(UnityEngine.Rendering.RTHandle source, UnityEngine.Rendering.RTHandle destination) => s_steps.Add((source.name, destination.name));
+
+        [Fact]
+        public void TheStageChainStartsFromTheFrameCopyAndNoStageReadsWhatItWrites()
+        {
+            var harmony = new HarmonyLib.Harmony("tests.visor-chain");
+            foreach (Type stage in typeof(IVisorStage).Assembly.GetTypes().Where(t => !t.IsInterface && typeof(IVisorStage).IsAssignableFrom(t)))
+                harmony.Patch(stage.GetMethod("Render"), prefix: new HarmonyLib.HarmonyMethod(typeof(JobsVisorSettingsTests), nameof(RecordStep)));
+            try
+            {
+                Player.DamagePlayer(30, CauseOfDeath.Mauling);
+                EngineLoop.RunFrames(2);
+                s_steps.Clear();
+                EngineLoop.RunFrames(1);
+                Assert.True(s_steps.Count >= 3, string.Join(", ", s_steps));
+                Assert.Equal("_VisorFrame", s_steps[0].Source);
+                Assert.All(s_steps, step => Assert.NotEqual(step.Source, step.Destination));
+                Assert.Equal("CameraColor", s_steps[^1].Destination);
+            }
+            finally { harmony.UnpatchAll("tests.visor-chain"); Heal(); }
+        }
+
         /// <summary>Heals the player as the game does, then revives as a round end does, which clears the visor stages.</summary>
         static void Heal()
         {
