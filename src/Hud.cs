@@ -282,12 +282,12 @@ internal static class ModStepAsideHelp
     internal static string DisplayName(string guid) => guid switch
     {
         "LethalHUD" => "LethalHUD",
-        "authorA.NiceChat" => "NiceChat",
-        "authorB.BetterClock" => "LCBetterClock",
-        "authorC.GeneralImprovements" => "GeneralImprovements",
-        "authorD.ScanTweaks" => "ScanTweaks",
-        "authorE.BetterItemScan" => "BetterItemScan",
-        "authorF.PlayerHUDTweaks" => "PlayerHUDTweaks",
+        HudKnownOwnerRegistration.NiceChatGuid => "NiceChat",
+        ClockOwnership.BetterClockGuid => "LCBetterClock",
+        ClockOwnership.GeneralImprovementsGuid => "GeneralImprovements",
+        ScanKnownOwnerRegistration.ScanTweaksGuid => "ScanTweaks",
+        ScanKnownOwnerRegistration.BetterItemScanGuid => "BetterItemScan",
+        HudKnownOwnerRegistration.PlayerHudTweaksGuid => "PlayerHUDTweaks",
         _ => guid
     };
 

@@ -140,6 +140,24 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job24_TheClockFormatHelpNamesTheClockModByItsName()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[ClockOwnership.BetterClockGuid] = new BepInEx.PluginInfo { Metadata = new BepInEx.BepInPlugin(ClockOwnership.BetterClockGuid, "BetterClock", "1.0.0") };
+            try
+            {
+                HudSurfaceOwnership.Resolve();
+                Assert.True(ZENRIRIXCore.Modules.ModuleCapabilityRegistry.TryGet(NativeSettingsRegistry.CapabilityId, out NativeSettingsRegistry settings));
+                HudSettingsControl row = Enumerable.Range(0, settings.Count).Select(settings.ControlAt).Single(c => c.Id == "zenririx.ui.clock-format");
+                Assert.Equal("Off while LCBetterClock runs the clock.", row.Description);
+            }
+            finally
+            {
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(ClockOwnership.BetterClockGuid);
+                HudSurfaceOwnership.Resolve();
+            }
+        }
+
+        [Fact]
         public void Job25_HiddenCompassIsSuppressedAndReleased()
         {
             CanvasGroup group = Hud.Compass.canvasGroup;
