@@ -71,12 +71,16 @@ static class Program
         return 0;
     }
 
-    /// <summary>As the chainloader: every [BepInPlugin] class of the plug-in assemblies beside the host goes onto one manager object.</summary>
+    /// <summary>As the chainloader: every [BepInPlugin] class of the plug-in assemblies beside the host goes onto one manager object
+    /// (of the game stand-in's assembly, only the stand-ins of mods announced with --plugin).</summary>
     static void LoadPlugins()
     {
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ZENRIRIXBloodFX.dll")); // BloodVFX's assembly, a mod beside it
+        foreach (Type type in typeof(GameScene).Assembly.GetTypes()
+            .Where(t => t.GetCustomAttribute<BepInPlugin>() is BepInPlugin p && Chainloader.PluginInfos.ContainsKey(p.GUID)))
+            manager.AddComponent(type);
         Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "SYVADEX.dll"));
         foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             s_plugin = (BaseUnityPlugin)manager.AddComponent(type);

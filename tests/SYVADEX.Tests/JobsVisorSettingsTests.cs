@@ -318,6 +318,20 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job62_GeneralImprovementsWithAlwaysShowClockTakesTheClockNotTheVitals()
+        {
+            string output = JobsStartupThemeTests.RunHost("frames 5\ntree Systems/Canvas/ZENRIRIX_GameplayHudHost/Prefabs\nquit\n",
+                new Dictionary<string, string>
+                {
+                    [UiPlugin.Guid + ".cfg"] = "[Theme]\nHUD Theme = Hairline\n",
+                    ["ShaosilGaming.GeneralImprovements.cfg"] = "[UI]\nAlwaysShowClock = true\n",
+                }, out _, args: "--plugin ShaosilGaming.GeneralImprovements");
+            Assert.Contains("UI coverage 'Clock' yields to ShaosilGaming.GeneralImprovements (clock option enabled, mode Auto).", output);
+            Assert.DoesNotContain("ZENRIRIX_Clock", output);
+            Assert.Contains("ZENRIRIX_Vitals", output);
+        }
+
+        [Fact]
         public void LeavingTheGameClearsTheVisorAndTheHelmet()
         {
             string output = RunHost("frames 5\ndamage 30 Bludgeoning\nframes 5\ndisconnect\nframes 3\nquit\n");
