@@ -5,6 +5,7 @@
 // Commands (# starts a comment):
 //   frames N | seconds S          run frames
 //   press KEY                     press a key for one frame (UnityEngine.InputSystem.Key name)
+//   hold ACTION | letgo ACTION    hold down or let go of the control bound to one of the game's input actions (e.g. PingScan)
 //   set [Section] Key = Value     set a config value;   config [Section] Key   print it
 //   plugin GUID                   announce another loaded mod
 //   damage N [Cause] | heal N | die [Cause]
@@ -106,6 +107,7 @@ static class Program
                 Keyboard.current.Release(key);
                 EngineLoop.Frame();
                 break;
+            case "hold": case "letgo": InputSystem.actions.FindAction(w[1], true).Held = w[0] == "hold"; break;
             case "set":
                 ConfigEntryOf(rest.Substring(0, rest.IndexOf('=')), out var entry).SetSerializedValue(rest.Substring(rest.IndexOf('=') + 1).Trim());
                 Console.WriteLine("  " + entry.Definition.Key + " = " + entry.GetSerializedValue());

@@ -265,6 +265,24 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job29_HoldingTheScanKeyPinsTheScannedItem()
+        {
+            ScanNodeProperties node = ScrapNode("Golden cup", 120);
+            Hairline(() =>
+            {
+                EngineLoop.RunSeconds(0.5f);
+                Hud.PingScan_performed();
+                UnityEngine.InputSystem.InputAction scan = UnityEngine.InputSystem.InputSystem.actions.FindAction("PingScan");
+                scan.Held = true;
+                EngineLoop.RunSeconds(1f);
+                scan.Held = false;
+                Assert.Equal("PINNED · $120 · 3 m", Text(Host + "/Prefabs/Scan/ZENRIRIX_Scan/Pins/Pin0/Sub"));
+                UnityEngine.Object.Destroy(node.gameObject);
+                EngineLoop.RunFrames(2);
+            });
+        }
+
+        [Fact]
         public void Job30_WeightCounterPulsesAndSettles()
         {
             EngineLoop.RunSeconds(0.3f);

@@ -78,11 +78,14 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => Held;
 
-        /// <summary>The control name after the device part of the path, e.g. "&lt;Keyboard&gt;/e" shows "E".</summary>
+        /// <summary>The control's short name where it has one (the mouse buttons read "LMB", "RMB"), else its name after the
+        /// device part of the path, e.g. "&lt;Keyboard&gt;/e" shows "E".</summary>
         public string GetBindingDisplayString(int bindingIndex)
         {
             string path = _bindings[bindingIndex].effectivePath ?? "";
             string control = path.Substring(path.LastIndexOf('/') + 1);
+            if (control == "leftButton") return "LMB";
+            if (control == "rightButton") return "RMB";
             return control.Length <= 1 ? control.ToUpperInvariant() : char.ToUpperInvariant(control[0]) + control.Substring(1);
         }
     }
