@@ -85,7 +85,7 @@ namespace GameNetcodeStuff
             if (HUDManager.Instance != null) HUDManager.Instance.HideHUD(true);
         }
 
-        /// <summary>Switches the held slot (and fills it with an item picked up).</summary>
+        /// <summary>Switches the held slot (and fills it with an item picked up); the held item's drop tip shows.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
         {
@@ -101,6 +101,8 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = ItemSlots[slot];
             twoHanded = currentlyHeldObjectServer != null && currentlyHeldObjectServer.itemProperties != null && currentlyHeldObjectServer.itemProperties.twoHanded;
             if (hud == null) return;
+            if (currentlyHeldObjectServer != null) hud.ChangeControlTipMultiple(new string[0], true, currentlyHeldObjectServer.itemProperties);
+            else hud.ClearControlTips();
             hud.holdingTwoHandedItem.enabled = twoHanded;
             for (int i = 0; i < hud.itemSlotIconFrames.Length; i++)
             {
@@ -146,7 +148,11 @@ namespace GameNetcodeStuff
                 ItemSlots[i] = null;
                 if (HUDManager.Instance != null) HUDManager.Instance.itemSlotIcons[i].enabled = false;
             }
-            if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
+            if (currentlyHeldObjectServer == item)
+            {
+                currentlyHeldObjectServer = null;
+                if (HUDManager.Instance != null) HUDManager.Instance.ClearControlTips();
+            }
             twoHanded = false;
             if (HUDManager.Instance != null) HUDManager.Instance.holdingTwoHandedItem.enabled = false;
             item.isHeld = false;

@@ -6,6 +6,7 @@
 //   frames N | seconds S          run frames
 //   press KEY                     press a key for one frame (UnityEngine.InputSystem.Key name)
 //   hold ACTION | letgo ACTION    hold down or let go of the control bound to one of the game's input actions (e.g. PingScan)
+//   rebind ACTION PATH            bind an input action to another control path (e.g. Discard <Keyboard>/x), as the key settings do
 //   set [Section] Key = Value     set a config value;   config [Section] Key   print it
 //   plugin GUID                   announce another loaded mod
 //   damage N [Cause] | heal N | die [Cause]
@@ -108,6 +109,11 @@ static class Program
                 EngineLoop.Frame();
                 break;
             case "hold": case "letgo": InputSystem.actions.FindAction(w[1], true).Held = w[0] == "hold"; break;
+            case "rebind":
+                InputAction action = InputSystem.actions.FindAction(w[1], true);
+                action.ApplyBindingOverride(0, w[2]);
+                Console.WriteLine("  " + action.name + " = " + action.GetBindingDisplayString(0));
+                break;
             case "set":
                 ConfigEntryOf(rest.Substring(0, rest.IndexOf('=')), out var entry).SetSerializedValue(rest.Substring(rest.IndexOf('=') + 1).Trim());
                 Console.WriteLine("  " + entry.Definition.Key + " = " + entry.GetSerializedValue());

@@ -349,6 +349,35 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job36TheDropTipNamesTheReboundDiscardKey()
+        {
+            var theme = _plugin.Plugin.Config["Theme", "HUD Theme"];
+            InputAction discard = InputSystem.actions.FindAction("Discard");
+            var cup = new GameObject("Golden cup").AddComponent<GrabbableObject>();
+            cup.itemProperties = new Item { itemName = "Golden cup" };
+            try
+            {
+                theme.SetSerializedValue("Hairline");
+                Player.SwitchToItemSlot(0, cup);
+                EngineLoop.RunFrames(3);
+                Assert.Contains(TipTexts(), t => t == "Drop Golden cup : [G]");
+                discard.ApplyBindingOverride(0, "<Keyboard>/x");
+                EngineLoop.RunFrames(2);
+                Assert.Contains(TipTexts(), t => t == "Drop Golden cup : [X]");
+            }
+            finally
+            {
+                discard.ApplyBindingOverride(0, "<Keyboard>/g");
+                Player.DestroyItemInSlot(0);
+                theme.SetSerializedValue("Vanilla");
+                EngineLoop.RunFrames(3);
+            }
+        }
+
+        static string[] TipTexts() => GameObject.Find("ZENRIRIX_GameplayHudHost").transform.Find("Prefabs/ControlTips")
+            .GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).ToArray();
+
+        [Fact]
         public void TurretFocusFadesTheHostOnlyWhileStationsHide()
         {
             var stations = _plugin.Plugin.Config["Hide HUD", "At Stations"];

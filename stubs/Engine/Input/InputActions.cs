@@ -1,5 +1,6 @@
 // Stand-in for Unity Input System's actions: InputSystem (actions, onActionChange, onDeviceChange), InputActionAsset,
-// InputActionMap, InputAction and InputBinding. The constructors taking maps, actions and binding paths, and
+// InputActionMap, InputAction, InputBinding and the rebinding extension's ApplyBindingOverride, which raises
+// onActionChange with BoundControlsChanged. The constructors taking maps, actions and binding paths, and
 // InputAction.Held, are not Unity API: they let a host or test set up and hold an action.
 using System;
 using System.Collections.Generic;
@@ -14,9 +15,12 @@ namespace UnityEngine.InputSystem
     public static class InputSystem
     {
         public static InputActionAsset actions { get; set; }
-        /// <summary>Bindings and devices never change here, so these events are never raised.</summary>
-        public static event Action<object, InputActionChange> onActionChange { add { } remove { } }
+        /// <summary>Raised by a binding override, with the action as source.</summary>
+        public static event Action<object, InputActionChange> onActionChange;
+        /// <summary>Devices never change here, so this event is never raised.</summary>
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange { add { } remove { } }
+
+        internal static void ActionChanged(object source, InputActionChange change) => onActionChange?.Invoke(source, change);
     }
 
     public class InputActionAsset : Object
@@ -78,6 +82,13 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => Held;
 
+        /// <summary>Binds the binding to another control path (as the rebinding extension does), then reports the change.</summary>
+        public void ApplyBindingOverride(int bindingIndex, string path)
+        {
+            _bindings[bindingIndex].overridePath = path;
+            InputSystem.ActionChanged(this, InputActionChange.BoundControlsChanged);
+        }
+
         /// <summary>The control's short name where it has one (the mouse buttons read "LMB", "RMB"), else its name after the
         /// device part of the path, e.g. "&lt;Keyboard&gt;/e" shows "E".</summary>
         public string GetBindingDisplayString(int bindingIndex)
@@ -92,8 +103,9 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding
     {
+        internal string overridePath;
         public string path { get; set; }
-        public string effectivePath => path;
+        public string effectivePath => overridePath ?? path;
         public bool isComposite => false;
         public bool isPartOfComposite => false;
     }
