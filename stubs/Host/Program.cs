@@ -12,6 +12,7 @@
 //   damage N [Cause] | heal N | die [Cause]
 //   gore X Y Z                    an enemy hit bursts BloodVFX gore X right, Y up, Z ahead (metres) of the player's eyes, sprayed at them
 //   pickup SLOT NAME | switch SLOT
+//   collect VALUE NAME            a scrap item (with its model) of that value reaches the ship: queued and shown as collected
 //   terminal open|leave | pause open|close   (the core's terminal signal follows the terminal)
 //   turret on|off                 the local player focuses a turret or lets go (the core's turret signal)
 //   scannode TYPE VALUE HEADER    put a scan node (1 creature, 2 scrap) beside the player;  scan
@@ -135,9 +136,18 @@ static class Program
                 ZENRIRIXCompany.Experience.BloodFX.BloodFXGoreSignal.Raise(at, eyes.position - at, 1f, false, new Color(0.5f, 0f, 0f, 1f));
                 break;
             case "pickup":
-                var item = new GameObject(w[2]).AddComponent<GrabbableObject>();
-                item.itemProperties = new Item { itemName = w[2] };
+                string name = string.Join(" ", w.Skip(2));
+                var item = new GameObject(name).AddComponent<GrabbableObject>();
+                item.itemProperties = new Item { itemName = name };
                 Player.SwitchToItemSlot(int.Parse(w[1]), item);
+                break;
+            case "collect":
+                string scrapName = string.Join(" ", w.Skip(2));
+                var scrap = new GameObject(scrapName).AddComponent<GrabbableObject>();
+                scrap.itemProperties = new Item { itemName = scrapName, isScrap = true, spawnPrefab = new GameObject(scrapName + " model") };
+                scrap.scrapValue = int.Parse(w[1]);
+                HUDManager.Instance.itemsToBeDisplayed.Add(scrap);
+                HUDManager.Instance.DisplayNewScrapFound();
                 break;
             case "switch": Player.SwitchToItemSlot(int.Parse(w[1])); break;
             case "terminal":
