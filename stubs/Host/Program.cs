@@ -5,11 +5,14 @@
 // Commands (# starts a comment):
 //   frames N | seconds S          run frames
 //   press KEY                     press a key for one frame (UnityEngine.InputSystem.Key name)
+//   hold ACTION | letgo ACTION    hold down or let go of the control bound to one of the game's input actions (e.g. PingScan)
+//   rebind ACTION PATH            bind an input action to another control path (e.g. Discard <Keyboard>/x), as the key settings do
 //   set [Section] Key = Value     set a config value;   config [Section] Key   print it
 //   plugin GUID                   announce another loaded mod
 //   damage N [Cause] | heal N | die [Cause]
 //   gore X Y Z                    an enemy hit bursts BloodVFX gore X right, Y up, Z ahead (metres) of the player's eyes, sprayed at them
 //   pickup SLOT NAME | switch SLOT
+//   collect VALUE NAME            a scrap item (with its model) of that value reaches the ship: queued and shown as collected
 //   terminal open|leave | pause open|close   (the core's terminal signal follows the terminal)
 //   turret on|off                 the local player focuses a turret or lets go (the core's turret signal)
 //   scannode TYPE VALUE HEADER    put a scan node (1 creature, 2 scrap) beside the player;  scan
@@ -71,12 +74,16 @@ static class Program
         return 0;
     }
 
-    /// <summary>As the chainloader: every [BepInPlugin] class of the plug-in assemblies beside the host goes onto one manager object.</summary>
+    /// <summary>As the chainloader: every [BepInPlugin] class of the plug-in assemblies beside the host goes onto one manager object
+    /// (of the game stand-in's assembly, only the stand-ins of mods announced with --plugin).</summary>
     static void LoadPlugins()
     {
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ZENRIRIXBloodFX.dll")); // BloodVFX's assembly, a mod beside it
+        foreach (Type type in typeof(GameScene).Assembly.GetTypes()
+            .Where(t => t.GetCustomAttribute<BepInPlugin>() is BepInPlugin p && Chainloader.PluginInfos.ContainsKey(p.GUID)))
+            manager.AddComponent(type);
         Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "SYVADEX.dll"));
         foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             s_plugin = (BaseUnityPlugin)manager.AddComponent(type);
@@ -102,6 +109,12 @@ static class Program
                 Keyboard.current.Release(key);
                 EngineLoop.Frame();
                 break;
+            case "hold": case "letgo": InputSystem.actions.FindAction(w[1], true).Held = w[0] == "hold"; break;
+            case "rebind":
+                InputAction action = InputSystem.actions.FindAction(w[1], true);
+                action.ApplyBindingOverride(0, w[2]);
+                Console.WriteLine("  " + action.name + " = " + action.GetBindingDisplayString(0));
+                break;
             case "set":
                 ConfigEntryOf(rest.Substring(0, rest.IndexOf('=')), out var entry).SetSerializedValue(rest.Substring(rest.IndexOf('=') + 1).Trim());
                 Console.WriteLine("  " + entry.Definition.Key + " = " + entry.GetSerializedValue());
@@ -123,9 +136,18 @@ static class Program
                 ZENRIRIXCompany.Experience.BloodFX.BloodFXGoreSignal.Raise(at, eyes.position - at, 1f, false, new Color(0.5f, 0f, 0f, 1f));
                 break;
             case "pickup":
-                var item = new GameObject(w[2]).AddComponent<GrabbableObject>();
-                item.itemProperties = new Item { itemName = w[2] };
+                string name = string.Join(" ", w.Skip(2));
+                var item = new GameObject(name).AddComponent<GrabbableObject>();
+                item.itemProperties = new Item { itemName = name };
                 Player.SwitchToItemSlot(int.Parse(w[1]), item);
+                break;
+            case "collect":
+                string scrapName = string.Join(" ", w.Skip(2));
+                var scrap = new GameObject(scrapName).AddComponent<GrabbableObject>();
+                scrap.itemProperties = new Item { itemName = scrapName, isScrap = true, spawnPrefab = new GameObject(scrapName + " model") };
+                scrap.scrapValue = int.Parse(w[1]);
+                HUDManager.Instance.itemsToBeDisplayed.Add(scrap);
+                HUDManager.Instance.DisplayNewScrapFound();
                 break;
             case "switch": Player.SwitchToItemSlot(int.Parse(w[1])); break;
             case "terminal":
