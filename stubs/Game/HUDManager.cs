@@ -104,7 +104,7 @@ public partial class HUDManager : NetworkBehaviour
     }
 
     /// <summary>Each frame: elements ease toward their target alpha, the helmet mists, scan markers follow their nodes, the
-    /// insanity filter follows the local player's insanity.</summary>
+    /// insanity filter follows the round's fear level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
@@ -118,7 +118,7 @@ public partial class HUDManager : NetworkBehaviour
         PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         if (local == null) return;
         UpdateScanNodes(local);
-        insanityScreenFilter.weight = Mathf.Clamp01(local.insanityLevel / local.maxInsanityLevel);
+        insanityScreenFilter.weight = StartOfRound.Instance != null ? Mathf.Clamp01(StartOfRound.Instance.fearLevel) : 0f;
     }
 
     /// <summary>Lowers the listener's low-pass cutoff while the local player is under water.</summary>

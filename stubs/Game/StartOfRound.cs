@@ -29,7 +29,7 @@ public class StartOfRound : NetworkBehaviour
     public bool inShipPhase = true, shipHasLanded, shipIsLeaving, shipDoorsEnabled, isChallengeFile, localPlayerUsingController;
     public SelectableLevel currentLevel = new SelectableLevel();
     public EndOfGameStats gameStats = new EndOfGameStats();
-    public float companyBuyingRate = 0.3f;
+    public float companyBuyingRate = 0.3f, fearLevel;
     public AudioClip HUDSystemAlertSFX;
     public DissonanceComms voiceChatModule;
 

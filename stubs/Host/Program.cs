@@ -8,6 +8,7 @@
 //   set [Section] Key = Value     set a config value;   config [Section] Key   print it
 //   plugin GUID                   announce another loaded mod
 //   damage N [Cause] | heal N | die [Cause]
+//   fear X | insanity X           the fear level (as a close monster raises it); the local player's insanity as a share of its maximum
 //   gore X Y Z                    an enemy hit bursts BloodVFX gore X right, Y up, Z ahead (metres) of the player's eyes, sprayed at them
 //   pickup SLOT NAME | switch SLOT
 //   terminal open|leave | pause open|close   (the core's terminal signal follows the terminal)
@@ -116,6 +117,8 @@ static class Program
                 Player.health = Math.Min(100, Player.health + int.Parse(w[1]));
                 HUDManager.Instance.UpdateHealthUI(Player.health, false);
                 break;
+            case "fear": StartOfRound.Instance.fearLevel = float.Parse(w[1]); break;
+            case "insanity": Player.insanityLevel = Player.maxInsanityLevel * float.Parse(w[1]); break;
             case "die": Player.KillPlayer(w.Length > 1 ? Enum.Parse<CauseOfDeath>(w[1], true) : CauseOfDeath.Unknown); break;
             case "gore":
                 Transform eyes = Player.gameplayCamera.transform;

@@ -220,23 +220,51 @@ namespace SYVADEX.Tests
                 }
                 return lowest;
             }
-            // With insanity 0 the HUD holds still after landing.
+            // With no fear the HUD holds still after landing.
             float calm = Lowest(), lowest;
             try
             {
-                Player.insanityLevel = Player.maxInsanityLevel * 0.3f;
+                StartOfRound.Instance.fearLevel = 0.3f;
                 lowest = Lowest();
                 Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "SYVADEX_HudThemeAudio" && s.loop && s.isPlaying);
             }
             finally
             {
-                Player.insanityLevel = 0f;
+                StartOfRound.Instance.fearLevel = 0f;
                 StartOfRound.Instance.ShipLeave();
                 EngineLoop.RunSeconds(5f);
             }
             Assert.Equal(1f, calm);
             Assert.True(lowest < 1f);
             Assert.Equal(1f, HudOpacity.Multiplier);
+        }
+
+        [Fact]
+        public void Job47InsanityWithNoFearSoundsAnInsanityBurstOnTheVisor()
+        {
+            var theme = _plugin.Plugin.Config["Theme", "HUD Theme"];
+            theme.SetSerializedValue("Immersive");
+            StartOfRound.Instance.StartGame();
+            EngineLoop.RunSeconds(7f);
+            AudioSource[] voices = Object.FindObjectsOfType<AudioSource>(true).Where(s => s.name == "SYVADEX_HudThemeAudio").ToArray();
+            bool burst = false;
+            try
+            {
+                Player.insanityLevel = Player.maxInsanityLevel * 0.8f;
+                for (int i = 0; i < 900 && !burst; i++)
+                {
+                    EngineLoop.RunFrames(1);
+                    burst = voices.Any(s => s.isPlaying && s.clip != null && s.clip.name.StartsWith("insanity-burst-"));
+                }
+            }
+            finally
+            {
+                Player.insanityLevel = 0f;
+                theme.SetSerializedValue("Vanilla");
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(5f);
+            }
+            Assert.True(burst);
         }
 
         static int ReticleSegmentsDrawn()
