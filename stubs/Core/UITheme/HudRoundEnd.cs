@@ -170,7 +170,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
             state.AllDead = rows > 0 && dead == rows;
             state.Grade = Text(stats.gradeLetter);
             state.FooterCells.Clear();
-            state.FooterCells.Add(new HudRoundEndFooterCell("COLLECTED", Text(stats.quotaNumerator), "/ " + Text(stats.quotaDenominator), false));
+            state.FooterCells.Add(new HudRoundEndFooterCell("COLLECTED", Text(stats.quotaNumerator) + " / " + Text(stats.quotaDenominator), null, false));
             Raise();
         }
 
