@@ -97,6 +97,20 @@ namespace SYVADEX.Tests
         }
 
         [Fact]
+        public void Job14_HairlineReportPanelIsAtAlphaZeroOnceTheRoundIsOver()
+        {
+            WithTheme("Hairline", () =>
+            {
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunSeconds(6f);
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(4f);
+                Transform panel = HUDManager.Instance.endgameStatsAnimator.transform.Find("Text/ZENRIRIX_RoundEnd");
+                Assert.Equal(0f, panel.GetComponent<CanvasGroup>()?.alpha);
+            });
+        }
+
+        [Fact]
         public void Job15_ImmersiveFramePutsTwoCanvasesOnTheGlassWhileTheLocalPlayerLives()
         {
             WithTheme("Immersive", () =>

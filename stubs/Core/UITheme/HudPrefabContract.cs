@@ -18,7 +18,7 @@
 //   ControlTips   Lines/Line:G Lines/Line/Text:T Cursor Cursor/Hold:I Cursor/Text:T
 //   ContractCard  HeaderDock/Header:I HeaderDock/Header/Title:T HeaderDock/Header/Icon:I BeltDock Fault:T Result:T
 //                 for R of Rows/Objective, Rows/Side: R:G R/Box:I R/Done:I R/Text:T
-//   RoundEnd      Report Report/Title:T Report/Outcome:T Report/Rows/Row Report/Rows/Row/Name:T
+//   RoundEnd      "":G Report Report/Title:T Report/Outcome:T Report/Rows/Row Report/Rows/Row/Name:T
 //                 Report/Rows/Row/Notes:T Report/Rows/Row/State:I Report/Footer:T Report/AllDead
 //                 Xp Xp/Rank:T Xp/Value:T Xp/Fill:I Xp/Detail:T Fines Fines/Title:T Fines/Line:T Fines/Total:T
 //                 Fired Fired/Title:T Fired/Body:T
@@ -56,7 +56,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
             ["ControlTips"] = Nodes("Lines/Line:G Lines/Line/Text:T Cursor Cursor/Hold:I Cursor/Text:T"),
             ["ContractCard"] = Nodes("HeaderDock/Header:I HeaderDock/Header/Title:T HeaderDock/Header/Icon:I BeltDock Fault:T Result:T")
                 .Concat(new[] { "Rows/Objective", "Rows/Side" }.SelectMany(r => Nodes($"{r}:G {r}/Box:I {r}/Done:I {r}/Text:T"))).ToArray(),
-            ["RoundEnd"] = Nodes("Report Report/Title:T Report/Outcome:T Report/Rows/Row Report/Rows/Row/Name:T Report/Rows/Row/Notes:T "
+            ["RoundEnd"] = Nodes(":G Report Report/Title:T Report/Outcome:T Report/Rows/Row Report/Rows/Row/Name:T Report/Rows/Row/Notes:T "
                 + "Report/Rows/Row/State:I Report/Footer:T Report/AllDead Xp Xp/Rank:T Xp/Value:T Xp/Fill:I Xp/Detail:T "
                 + "Fines Fines/Title:T Fines/Line:T Fines/Total:T Fired Fired/Title:T Fired/Body:T"),
             ["QuotaBanners"] = Nodes("DaysLeft DaysLeft/Value:T DaysLeft/Label:T DaysLeft/Urgent NewQuota NewQuota/Label:T NewQuota/Value:T Overtime:T Met"),
