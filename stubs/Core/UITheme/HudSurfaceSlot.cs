@@ -32,10 +32,11 @@ namespace ZENRIRIXCompany.Experience.UITheme
         public HudSurfaceAttachment Attachment { get; private set; }
         public bool IsThemed => Attachment != null;
 
-        /// <summary>Seats the slot on a root; a new root re-attaches the drawn renderer there.</summary>
+        /// <summary>Seats the slot on a root; a new root re-attaches the drawn renderer there, the root it holds tells the
+        /// attachment its surface arrived again.</summary>
         public void Bind(Transform root)
         {
-            if (_bound && ReferenceEquals(root, Root)) return;
+            if (_bound && ReferenceEquals(root, Root)) { Call(a => a.Play(HudMotionCue.Arrived), "failed to play Arrived"); return; }
             _bound = true;
             Root = root;
             Sync();
