@@ -416,5 +416,6 @@ public partial class HUDManager : NetworkBehaviour
     public void ShowPlayersFiredScreen(bool show)
     {
         playersFiredAnimator.SetBool("gameOver", show);
+        playersFiredAnimator.GetComponent<CanvasGroup>().alpha = show ? 1f : 0f;
     }
 }

@@ -184,6 +184,7 @@ public partial class HUDManager
         Transform met = Make<RectTransform>(reachedProfitQuotaAnimator.transform, "MetQuota");
         reachedProfitQuotaBonusText = Text(Make<Image>(met, "Image").transform, "BonusText", "");
         endgameStatsAnimator = Make<Animator>(root, "EndgameStats");
+        endgameStatsAnimator.gameObject.AddComponent<CanvasGroup>().alpha = 0f; // shown by the end-of-round sequence
         Transform card = endgameStatsAnimator.transform;
         Make<Image>(card, "BGBoxes");
         Make<Image>(card, "Lines");
@@ -227,6 +228,7 @@ public partial class HUDManager
         Make<Image>(level, "LevelUpBox");
         gameOverAnimator = Make<Animator>(root, "GameOverScreen");
         playersFiredAnimator = Make<Animator>(root, "PlayersFired");
+        playersFiredAnimator.gameObject.AddComponent<CanvasGroup>().alpha = 0f; // shown by ShowPlayersFiredScreen
         Transform fired = Make<Image>(playersFiredAnimator.transform, "MaskImage").transform;
         Text(fired, "Title", "YOU ARE FIRED");
         Text(fired, "Body", "The crew did not meet the profit quota by the deadline.");

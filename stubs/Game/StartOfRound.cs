@@ -118,24 +118,31 @@ public class StartOfRound : NetworkBehaviour
         StartCoroutine(EndOfGame(bodiesInsured, connectedPlayersOnServer, scrapCollected));
     }
 
-    /// <summary>The end of the round: the quota hides, the stats report shows, dead players come back, the ship is back in orbit.</summary>
+    /// <summary>The end of the round: the quota hides, the stats card shows its report page, then the rank box in its
+    /// place, dead players come back, the ship is back in orbit and the card is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator EndOfGame(int bodiesInsured = 0, int connectedPlayersOnServer = 0, int scrapCollected = 0)
     {
         HUDManager hud = HUDManager.Instance;
+        CanvasGroup card = hud.endgameStatsAnimator.GetComponent<CanvasGroup>();
+        GameObject reportPage = hud.endgameStatsAnimator.transform.Find("Text").gameObject;
         hud.quotaAnimator.SetBool("visible", false);
         yield return new WaitForSeconds(1f);
         int dead = 0;
         foreach (PlayerControllerB player in allPlayerScripts) if (player.isPlayerDead) dead++;
         hud.FillEndGameStats(gameStats, scrapCollected);
         hud.endgameStatsAnimator.SetTrigger("displayStats");
+        card.alpha = 1f;
+        reportPage.SetActive(true);
         yield return new WaitForSeconds(1f);
         hud.SetPlayerLevel(localPlayerController.isPlayerDead, false, dead == allPlayerScripts.Length);
+        reportPage.SetActive(false);
         if (dead > 0) hud.ApplyPenalty(dead, bodiesInsured);
         yield return new WaitForSeconds(1f);
         gameStats.daysSpent++;
         ReviveDeadPlayers();
         SetShipReadyToLand();
+        card.alpha = 0f;
     }
 
     /// <summary>Brings every dead player back with full health.</summary>

@@ -151,12 +151,30 @@ namespace SYVADEX.Tests
                     StartOfRound.Instance.StartGame();
                     EngineLoop.RunSeconds(6f);
                     StartOfRound.Instance.ShipLeave();
-                    EngineLoop.RunSeconds(1.5f);
+                    EngineLoop.RunSeconds(2.1f);
                 });
                 Assert.DoesNotContain("could not attach", log);
                 Transform page = UnityEngine.Object.FindObjectsOfType<Transform>(true).Single(t => t.name == "RoundEndPage");
                 Assert.Contains(page.GetComponentsInChildren<TMP_Text>(), t => string.Equals(t.text, GameNetworkManager.Instance.localPlayerController.playerUsername, StringComparison.OrdinalIgnoreCase));
                 EngineLoop.RunSeconds(3f);
+            });
+        }
+
+        [Fact]
+        public void Job16_TheImmersiveXpBlockDrawsTheStockRankOnceTheReportPageGoes()
+        {
+            WithTheme("Immersive", () =>
+            {
+                StartOfRound.Instance.StartGame();
+                EngineLoop.RunSeconds(6f);
+                StartOfRound.Instance.ShipLeave();
+                EngineLoop.RunSeconds(2.8f);
+                Transform xp = UnityEngine.Object.FindObjectsOfType<Transform>(true).Single(t => t.name == "RoundEndPage").Find("Xp");
+                float alpha = xp.GetComponent<CanvasGroup>().alpha;
+                string[] texts = xp.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+                EngineLoop.RunSeconds(2f);
+                Assert.Equal(1f, alpha);
+                Assert.Contains(HUDManager.Instance.playerLevelText.text.ToUpperInvariant(), texts);
             });
         }
 
