@@ -18,7 +18,7 @@
 //   turret on|off                 the local player focuses a turret or lets go (the core's turret signal)
 //   scannode TYPE VALUE HEADER    put a scan node (1 creature, 2 scrap) beside the player;  scan
 //   land | takeoff | report       land the ship; take off (the round ends with its report); the report alone
-//   tree PATH                     print the objects under PATH with active state, alpha and text
+//   tree PATH                     print the objects under PATH with active state, alpha, text and the clips playing
 //   disconnect                    leave the game (the session's local player is gone)
 //   destroy NAME                  destroy a root object by name (as another mod's Find-based cleanup does)
 //   quit
@@ -211,7 +211,8 @@ static class Program
         string text = t.GetComponent<TMP_Text>() is TMP_Text tmp && !string.IsNullOrEmpty(tmp.text) ? $" \"{tmp.text.Replace("\n", "\\n")}\"" : "";
         string alpha = t.GetComponent<CanvasGroup>() is CanvasGroup g ? $" alpha={g.alpha:0.##}"
             : t.GetComponent<Graphic>() is Graphic gr ? $" alpha={gr.canvasRenderer.GetInheritedAlpha() * gr.color.a:0.##}" : "";
-        Console.WriteLine(new string(' ', depth * 2) + t.name + (t.gameObject.activeInHierarchy ? "" : " (inactive)") + alpha + text);
+        string sound = string.Concat(t.GetComponents<AudioSource>().Where(a => a.isPlaying && a.clip != null).Select(a => " playing=" + a.clip.name));
+        Console.WriteLine(new string(' ', depth * 2) + t.name + (t.gameObject.activeInHierarchy ? "" : " (inactive)") + alpha + text + sound);
         foreach (Transform child in t) Print(child, depth + 1);
     }
 }
