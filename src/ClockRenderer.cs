@@ -557,7 +557,7 @@ internal static class ClockViewModel
     // Where the bar starts and how long it runs in in-game minutes, and the 16:00 warning mark.
     private const float BarStartMinutes = 100f;
     private const float BarLengthMinutes = 980f;
-    private const float WarningMinutes = 16f * 60f;
+    private const float WarningMinutes = (16f - 6f) * 60f;
 
     // Map the stock clock normalized-time bool and day length into the prefab's own time-bar math.
     internal static ClockFrame Sample(float normalizedTimeOfDay, float numberOfHours, bool clockVisible, bool leavingIconVisible, bool ownsClock)
