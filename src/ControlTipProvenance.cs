@@ -106,7 +106,7 @@ internal sealed class ControlTipProvenance
         int index = _forcedIndex;
         // Nothing settles until ForceFrames have passed since the forced write.
         if ((uint)index >= (uint)_written.Length || frame <= _forcedFrame + ForceFrames) return;
-        bool reasserted = _writeFrame < _forcedFrame + ForceFrames
+        bool reasserted = _writeFrame == _forcedFrame
             || (observed != null
                 && System.String.Equals(observed, _forcedText, System.StringComparison.Ordinal));
         // When the forced text was not reasserted, tracking is released only once the observed

@@ -392,6 +392,13 @@ namespace SYVADEX.Tests
                 discard.ApplyBindingOverride(0, "<Keyboard>/x");
                 EngineLoop.RunFrames(2);
                 Assert.Contains(TipTexts(), t => t == "Drop Golden cup : [X]");
+                // A tip the game wrote a frame before a switch: once its frames pass, the drop tip
+                // that took its place is still the game's own line and follows the binding.
+                HUDManager.Instance.ChangeControlTip(0, "Grab : [E]");
+                EngineLoop.RunFrames(1);
+                Player.SwitchToItemSlot(0, cup);
+                EngineLoop.RunFrames(8);
+                Assert.Contains(TipTexts(), t => t == "Drop Golden cup : [X]");
             }
             finally
             {
