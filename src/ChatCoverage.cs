@@ -92,7 +92,7 @@ namespace SYVADEX
         /// <summary>
         /// Built once, when the type is first used, from the accent at that time.
         /// </summary>
-        private static readonly string HairlineNameTag = "<color=#" + ColorUtility.ToHtmlStringRGB(HairlineStyle.Accent) + ">";
+        private static readonly string HairlineNameTag = "<color=#" + ColorUtility.ToHtmlStringRGB(global::SYVADEX.Themes.Hairline.HairlineStyle.Accent) + ">";
         private static readonly ChatComposeLine ComposeLine = new ChatComposeLine(HairlineNameTag);
         private static readonly ChatStockMinimal StockMinimal = new ChatStockMinimal();
         private static readonly StockChatTags StockTags = new StockChatTags();

@@ -21,7 +21,7 @@ internal static class HairlineBootLineHud
     /// </summary>
     private static readonly HairlineBootLinePresenter Presenter = new(
         () => UiThemeState.CurrentHudTheme == HudTheme.Hairline,
-        () => HairlineStyle.Font(),
+        () => global::SYVADEX.Themes.Hairline.HairlineStyle.Font(),
         "1.0.3");
 
     /// <summary>

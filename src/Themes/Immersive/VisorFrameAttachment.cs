@@ -238,7 +238,7 @@ internal abstract class VisorFrameAttachment : HudSurfaceAttachment, IVisorHudLi
     protected static TMP_FontAsset Font()
     {
         HUDManager hud = HUDManager.Instance;
-        return HairlineStyle.Font(hud != null && hud.clockNumber != null ? hud.clockNumber.font : null);
+        return global::SYVADEX.Themes.Hairline.HairlineStyle.Font(hud != null && hud.clockNumber != null ? hud.clockNumber.font : null);
     }
 
     /// <summary>Builds the block's content under its root.</summary>

@@ -137,7 +137,7 @@ internal sealed class VisorPlayerMenuAttachment : HudAttachmentBase
     /// <summary>Reads the place first, then styles the menu.</summary>
     private void Build()
     {
-        _font = HairlineStyle.Font(null);
+        _font = global::SYVADEX.Themes.Hairline.HairlineStyle.Font(null);
         _writing = true;
         try
         {
