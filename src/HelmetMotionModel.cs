@@ -511,9 +511,9 @@ namespace SYVADEX
         }
 
         /// <summary>
-        /// How much the chin edge rises per unit of roll, summed over both flanks:
-        /// each flank is probed at three points, rotated by a small roll, and its
-        /// rise measured over <see cref="EdgeStepHeights"/>.
+        /// How much the chin edge rises per radian of roll, summed over both flanks:
+        /// each flank is probed at three points <see cref="EdgeStepHeights"/> apart,
+        /// rotated by a small roll, and its rise divided by that roll.
         /// </summary>
         private static float ChinRollReach()
         {
@@ -539,7 +539,7 @@ namespace SYVADEX
                     cos * rightX - sin * rightY, sin * rightX + cos * rightY));
             }
 
-            return rise / EdgeStepHeights;
+            return rise / ReachProbeRadians;
         }
     }
 }
