@@ -848,7 +848,7 @@ internal sealed class HotbarRenderer : MonoBehaviour
         {
             // Corners in order: (xMin, yMin), (xMin, yMax), (xMax, yMin), (xMax, yMax).
             var local = new Vector3(i < 2 ? srcRect.xMin : srcRect.xMax, (i & 1) == 0 ? srcRect.yMin : srcRect.yMax, 0f);
-            var withinParent = srcLocalPos + srcLocalRot * local;
+            var withinParent = srcLocalPos + srcLocalRot * Vector3.Scale(source.localScale, local);
             // A source without a parent is taken as already being in world space.
             var world = srcTransform != null ? srcTransform.TransformPoint(withinParent) : withinParent;
             var point = (Vector2)_rect.InverseTransformPoint(world);
