@@ -112,7 +112,7 @@ internal static class HudIdleFadeSettings
     /// </summary>
     internal static bool IdleDrives(HudIdleMode raw) =>
         Enabled != null && Enabled.Value &&
-        (raw == HudIdleMode.Fade || raw == HudIdleMode.Hide || raw == HudIdleMode.Minimal);
+        (raw == HudIdleMode.Follow || raw == HudIdleMode.Fade || raw == HudIdleMode.Hide || raw == HudIdleMode.Minimal);
 
     private static ConfigEntry<float> Bind(
         string key,
