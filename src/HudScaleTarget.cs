@@ -15,6 +15,7 @@ namespace SYVADEX
         private Vector3 _written;
         private float _scale = 1f;
         private Transform _yielded;
+        private float _yieldedScale = 1f;
 
         internal bool Holds { get { return _instance is not null; } }
 
@@ -52,11 +53,12 @@ namespace SYVADEX
                 Forget();
                 // The transform is yielded only while the factor is unchanged. A new factor takes
                 // it again.
-                if (scale == was) { _yielded = held; }
+                if (scale == was) { _yielded = held; _yieldedScale = was; }
             }
 
-            // A yield ends when the yielded transform is destroyed or a different one is reported.
-            if (_yielded is not null && (_yielded == null
+            // A yield ends when the yielded transform is destroyed, the factor changes or a different
+            // one is reported.
+            if (_yielded is not null && (_yielded == null || scale != _yieldedScale
                 || (transform != null && !ReferenceEquals(transform, _yielded))))
             {
                 _yielded = null;
