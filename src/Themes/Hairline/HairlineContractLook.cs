@@ -112,7 +112,7 @@ internal static class HairlineContractLook
     internal const string SideObjectiveDividerPath = "SideObjectiveSection/SideObjectiveDivider";
     internal const string CrashedShipTextPath = "CrashedShipSection/CrashedShipText";
     internal const string CrashedShipDividerPath = "CrashedShipSection/CrashedShipDivider";
-    internal const string BeltLabelPath = "TickerViewport/BeltLabel";
+    internal const string BeltLabelPath = "AlertBelt/TickerViewport/BeltLabel";
 
     /// <summary>Rule strokes at 85% text alpha: visibly quieter than text,
     /// legibly the one idiom.</summary>
