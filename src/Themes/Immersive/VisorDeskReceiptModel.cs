@@ -402,9 +402,10 @@ namespace SYVADEX.Themes.Immersive
             }
 
             // A fade-in already running keeps its start, so repeated calls do not restart it.
-            if (float.IsNaN(_shownAt))
+            if (float.IsNaN(_shownAt) || !float.IsNaN(_hiddenAt))
             {
                 _shownAt = now;
+                _hiddenAt = float.NaN;
             }
 
             return FadeInSeconds;
