@@ -135,8 +135,8 @@ internal sealed class VisorFrameHotbarModel
             return false;
         }
         VisorFrameLayout.TailPoint(RightCap, 1f, out var tailX, out _, out _);
-        x = tailX + UtilityGap;
-        y = VisorFrameRim.ChinY(x) - HandsFullGap;
+        x = tailX + UtilityGap * Scale;
+        y = VisorFrameRim.ChinY(x) - HandsFullGap * Scale;
         shear = -UtilityLean;
         return true;
     }
