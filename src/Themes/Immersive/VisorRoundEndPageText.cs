@@ -136,9 +136,11 @@ internal static class VisorRoundEndPageText
         {
             string line = Upper(value);
             string stamp = Upper(outcome);
-            // Either word being a prefix of the other counts; an empty side never does.
+            // Either word being a prefix of the other counts, as does the line ending with the
+            // stamp; an empty side never does.
             return line.Length > 0 && stamp.Length > 0 &&
                 (line.StartsWith(stamp, StringComparison.Ordinal) ||
+                 line.EndsWith(stamp, StringComparison.Ordinal) ||
                  stamp.StartsWith(line, StringComparison.Ordinal));
         }
 
