@@ -105,7 +105,7 @@ internal sealed class VisorSlotFades
             _changed[slot] = weight != _lit[slot];
             _lit[slot] = weight;
             // Slots past the count never count as moving.
-            moving |= _changed[slot] && slot < clamped;
+            moving |= (_changed[slot] || weight != (lit ? 1f : 0f)) && slot < clamped;
         }
         return moving;
     }
