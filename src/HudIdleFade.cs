@@ -1,469 +1,862 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
+using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using ZENRIRIXCompany.Experience.UITheme;
 using ZENRIRIXCore.Lifecycle;
-using ZENRIRIXCore.Modules.Hud;
+using SYVADEX.Themes.Immersive;
 
 namespace SYVADEX;
 
 /// <summary>
-/// Holds the hidden-gameplay state behind the station and transit hides: the terminal hold, the
-/// turret focus hold, the ship transit window and the manual hide key. All of them drive the
-/// shared <see cref="GameplayUiVisibility"/> pass, and a session boundary releases every hold.
+/// Fades idle HUD elements to a resting opacity and returns them to the game's own value the
+/// moment anything new happens.
 /// </summary>
-internal static class HudHideHolds
+internal static class HudIdleFade
 {
-    private static GameplayHudHost _quotaHost;
-    private static CanvasGroup _quotaGroup;
     /// <summary>
-    /// Fed back into the next key read, so the busy state carries across ticks.
+    /// Stays true after the fade is switched off while any element still carries a rewritten alpha,
+    /// so Frame keeps running until those are written back to the game's value.
     /// </summary>
-    private static bool _manualBusy;
+    internal static bool Active => _any || _pending || _staleCount > 0;
 
-    private const string PluginGuid = "com.zenririx.ui";
-    private const int TeardownOrder = 450;
-    private const int TickOrder = 400;
+    /// <summary>
+    /// Slot indices into the per-element arrays below; ElementAt and ElementCount have to agree
+    /// with them.
+    /// </summary>
+    private const int Hotbar = 0, Vitals = 1, Clock = 2, Compass = 3, Chat = 4, ControlTips = 5;
+    private const int ElementCount = 6;
 
-    // Reflection validates the enum by exact name before reading the field, so the field name and
-    // the enumerator name stay together here.
-    private const string RpcStageFieldName = "__rpc_exec_stage";
-    private const string RpcExecuteMemberName = "Execute";
+    private static readonly HudIdleMode[] Modes = new HudIdleMode[ElementCount];
+    /// <summary>
+    /// Seconds since the element's last activity; Step never lets it go past _delay.
+    /// </summary>
+    private static readonly float[] IdleFor = new float[ElementCount];
+    /// <summary>
+    /// Fade progress from 0 to 1: 0 leaves the game's value alone, 1 sits at the resting level.
+    /// </summary>
+    private static readonly float[] Weight = new float[ElementCount];
 
-    internal static readonly HudTerminalHold TerminalHold = new HudTerminalHold();
-    internal static readonly HudShipTransitWindow TransitWindow = new HudShipTransitWindow();
-    internal static readonly HudTurretFocusHold TurretHold = new HudTurretFocusHold();
-    internal static readonly HudManualHideHold ManualHold =
-        new HudManualHideHold("SYVADEX.ManualHide");
+    private static bool _any;
+    private static bool _pinned;
+    private static float _delay;
+    private static float _resting;
+    private static float _chatResting;
+    private static float _fadeSeconds;
+
+    // Elements whose target has to be written again; WasBlocked pushes after a block releases.
+    private static readonly bool[] Dirty = new bool[ElementCount];
+    private static readonly bool[] WasBlocked = new bool[ElementCount];
+    private static bool _pending;
+    /// <summary>
+    /// Change only through SetStale, which keeps _staleCount equal to the number of set bits.
+    /// </summary>
+    private static readonly bool[] Stale = new bool[ElementCount];
+    // Elements whose written alpha differs from the vanilla one, counted as their bits are set
+    // and cleared.
+    private static int _staleCount;
+    private static bool _subscribed;
+
+    private static HotbarWake _hotbar;
 
     private static bool _installed;
-
-    // Whether the ship transit patches applied; without them the transit hide never begins.
-    private static bool _transitHooked;
-
-    // Bound once from NetworkBehaviour's private execution guard. Null means the game's private
-    // mechanism changed and the check passes rather than guessing.
-    private static AccessTools.FieldRef<NetworkBehaviour, int> _rpcStage;
+    private static AccessTools.FieldRef<HUDManager, int> _previousHoursRef;
+    private static bool _previousHoursResolved;
     /// <summary>
-    /// The numeric value of the Execute enumerator; it means something only once _rpcStage is
-    /// bound.
+    /// Sentinel that differs from any real hour, so the first ObserveClock after a reset wakes the
+    /// clock.
     /// </summary>
-    private static int _rpcExecute;
+    private static int _clockHour = int.MinValue;
+    private static bool _shipLeaving;
+    private static string[] _tipTexts;
+    private static VitalsWake _vitals;
+
     /// <summary>
-    /// Set before the first attempt, so a failed bind is never retried.
+    /// Subscribes to the settings that decide the element modes and reads them.
     /// </summary>
-    private static bool _rpcStageResolved;
-
-    private static float Seconds => HudIdleFadeSettings.TransitionSeconds;
-
-    internal static void Install(HarmonyLib.Harmony harmony)
+    internal static void Initialize()
     {
-        // A second Install before Uninstall does nothing, so handlers are never subscribed twice.
-        if (_installed)
-            return;
-        _installed = true;
-        // Teardown unsubscribes everything, so a remount does not keep the old subscriptions beside the new ones.
-        ModuleTickRegistry.RegisterTeardown(PluginGuid, TeardownOrder, "HudHideHolds", Uninstall);
-        StationHudHideSignal.Changed += OnStationHudHideChanged;
-        if (HudVisibilitySettings.HideHudDuringTransitAndReport != null)
-            HudVisibilitySettings.HideHudDuringTransitAndReport.SettingChanged += OnTransitSettingChanged;
-        TurretFocusSignal.Changed += OnTurretFocusChanged;
-        if (harmony != null)
+        // Keeps a second Initialize from subscribing twice, which would run ReadSettings twice per
+        // change.
+        if (!_subscribed)
         {
-            TryPatch(harmony, typeof(HudTerminalHoldPatches),
-                "the terminal hold releases on the next frame after a quit or a death, and so does the Hide HUD key's");
-            // Only the transit patch result is kept, because it gates OnLandingCommitted and
-            // OnTakeoff. Other failures only log.
-            _transitHooked = TryPatch(harmony, typeof(HudShipTransitPatches),
-                "[Hide HUD] During Landing, Takeoff And Report hides nothing for the landing or the takeoff and the theme's loading cover never arms");
-            TryPatch(harmony, typeof(HudLandingSequencePatch),
-                "a landing hold on a moon without a clock ends when the ship has landed");
-            TryPatch(harmony, typeof(HudDropoutAudioPatch),
-                "the HUD's sounds keep playing while the insanity HUD dropout hides the HUD");
+            _subscribed = true;
+            HudIdleFadeSettings.SettingsChanged += ReadSettings;
+            UiCoverageSettings.SettingsChanged += ReadSettings;
+            ControlTipsVisibility.SettingsChanged += ReadSettings;
+            HudCriticalPrompt.Changed += ReadSettings;
+        }
+        ReadSettings();
+    }
+
+    internal static void Shutdown()
+    {
+        if (_subscribed)
+        {
+            _subscribed = false;
+            HudIdleFadeSettings.SettingsChanged -= ReadSettings;
+            UiCoverageSettings.SettingsChanged -= ReadSettings;
+            ControlTipsVisibility.SettingsChanged -= ReadSettings;
+            HudCriticalPrompt.Changed -= ReadSettings;
+        }
+        // Cleared before Reset so it does not mark the control tips dirty; with nothing pending or
+        // stale, Active then drops to false.
+        _any = false;
+        _pinned = false;
+        Reset();
+    }
+
+    /// <summary>
+    /// Back to all-shown and all-fresh.
+    /// </summary>
+    internal static void Reset()
+    {
+        Array.Clear(IdleFor, 0, ElementCount);
+        Array.Clear(Weight, 0, ElementCount);
+        Array.Clear(Dirty, 0, ElementCount);
+        Array.Clear(WasBlocked, 0, ElementCount);
+        _pending = false;
+        Array.Clear(Stale, 0, ElementCount);
+        _staleCount = 0;
+        _hotbar.Reset();
+        // Dirty has just been cleared, so a pinned tips element is marked again so the next push
+        // still writes it at full opacity.
+        if (_pinned) MarkDirty(ControlTips);
+        ResetDriver();
+    }
+
+    /// <summary>
+    /// The opacity an element ought to have, given how long it has sat unused: the caller's
+    /// value while it is busy, easing toward the resting opacity while it is idle.
+    /// </summary>
+    internal static float Effective(HUDElement element, float intended)
+    {
+        if (!_any && !_pinned) return intended;
+
+        int slot = SlotOf(element);
+        if (slot < 0) return intended;
+        // Returns full opacity even when the caller asked for less.
+        if (_pinned && slot == ControlTips) return 1f;    // an escape prompt overrules the rest
+
+        float weight = Weight[slot];
+        if (weight <= 0f) return intended;
+
+        // Never raises an element already lower than the resting level.
+        float resting = Resting(slot);
+        // With intended 0.2 and resting 0.3, rested stays 0.2.
+        float rested = intended < resting ? intended : resting;
+
+        // At full weight that is the value itself: spelling the blend out instead subtracts and
+        // multiplies the same floats and returns the resting opacity a few ULP short.
+        return weight >= 1f ? rested : intended + (rested - intended) * weight;
+    }
+
+    internal static float CarriedCompass(HUDManager hud, float shown) =>
+        HudOpacity.Apply(Effective(hud.Compass, shown));
+
+    internal static float NoteWrite(HUDElement element, float alpha, bool activity = true)
+    {
+        // Once the fade is off, writes still pass through here until every stale bit is cleared.
+        if (!_any && !_pinned && _staleCount == 0) return alpha;
+
+        int slot = SlotOf(element);
+        if (slot < 0) return alpha;
+
+        // A write that raises an element above its resting level wakes it.
+        if (activity && _any && Modes[slot] != HudIdleMode.Never && alpha > Resting(slot))
+            IdleFor[slot] = 0f;
+
+        float rewritten = Effective(element, alpha);
+        SetStale(slot, rewritten != alpha);
+        return rewritten;
+    }
+
+    /// <summary>
+    /// Wakes an element for a change the writes above never see.
+    /// </summary>
+    internal static void Ping(HUDElement element)
+    {
+        if (!_any) return;
+
+        int slot = SlotOf(element);
+        if (slot >= 0) IdleFor[slot] = 0f;
+    }
+
+    /// <summary>
+    /// Wakes the hotbar when <see cref="HotbarWake"/> reports a change on the selected slot.
+    /// </summary>
+    internal static void NoteHotbar(HUDElement inventory, int slot, int kind, int number, int capacity, int spare,
+        bool throwShown, int throwCount, bool throwHeld)
+    {
+        if (_hotbar.Step(slot, kind, number, capacity, spare, throwShown, throwCount, throwHeld))
+        {
+            Ping(inventory);
+        }
+    }
+
+    internal static void ForgetHotbar() => _hotbar.Reset();
+
+    /// <summary>
+    /// The once-per-update step while the HUD is visible.
+    /// </summary>
+    internal static void Tick(float deltaSeconds)
+    {
+        if (!_any) return;
+        HUDManager hud = HUDManager.Instance;
+        if (hud == null) return;
+        // A negative delta counts as zero, so idle time never runs backwards.
+        float delta = deltaSeconds > 0f ? deltaSeconds : 0f;
+
+        // A playing planet intro wakes the element that holds it.
+        Transform introToClose = PlanetCardPresenter.PlayingIntro(hud) != 0 ? hud.planetIntroAnimator.transform : null;
+
+        for (int slot = 0; slot < ElementCount; slot++)
+        {
+            HUDElement element = ElementAt(hud, slot);
+            // Clear also marks a partly faded element dirty, so the next push returns it to the
+            // game's value.
+            if (element == null || Modes[slot] == HudIdleMode.Never) { Clear(slot); continue; }
+
+            // Another consumer holding this element hidden stops the fade; chat keeps easing back.
+            if (HudIdleFade.HeldToHide(element.canvasGroup))
+            {
+                if (slot == Chat) CarryChat(delta);
+                else Clear(slot);
+                continue;
+            }
+
+            // Only a canvas group that contains the intro animator is woken by it.
+            if (introToClose != null && element.canvasGroup != null && introToClose.IsChildOf(element.canvasGroup.transform))
+                IdleFor[slot] = 0f;
+
+            Step(slot, delta);
+        }
+    }
+
+    /// <summary>
+    /// Per-frame step while no element may fade: every element is cleared, except chat, which
+    /// keeps easing back toward full opacity.
+    /// </summary>
+    internal static void Block(float deltaSeconds)
+    {
+        float delta = deltaSeconds > 0f ? deltaSeconds : 0f;
+        for (int slot = 0; slot < ElementCount; slot++)
+        {
+            // A chat set to Never is cleared like the rest rather than eased.
+            if (slot == Chat && Modes[Chat] != HudIdleMode.Never) CarryChat(delta);
+            else Clear(slot);
+        }
+    }
+
+    internal static void Frame(
+        HUDManager hud,
+        bool visible,
+        float deltaSeconds,
+        IReadOnlyDictionary<HUDElement, float> vanillaTargets)
+    {
+        // Push runs on hidden frames as well, so blocked and cleared elements still get written.
+        if (!Active || hud == null) return;
+
+        if (visible) Tick(deltaSeconds);
+        else Block(deltaSeconds);
+
+        Push(hud, vanillaTargets);
+    }
+
+    /// <summary>
+    /// Writes each changed element's target from the vanilla value and the fade's weight.
+    /// </summary>
+    private static void Push(HUDManager hud, IReadOnlyDictionary<HUDElement, float> vanillaTargets)
+    {
+        // Every dirty element is handled in this pass, so the flag is dropped up front.
+        _pending = false;
+
+        for (int slot = 0; slot < ElementCount; slot++)
+        {
+            HUDElement element = ElementAt(hud, slot);
+            CanvasGroup group = element?.canvasGroup;
+
+            bool blocked = element == null || HudSuppressionRegistry.IsSuppressed(group) ||
+                HudSuppressionRegistry.IsFadingIn(group);
+            // The first unblocked frame forces a rewrite even when nothing is dirty, because
+            // targetAlpha was not written while the element was blocked.
+            bool thawed = WasBlocked[slot] && !blocked;
+            WasBlocked[slot] = blocked;
+
+            // Minimal chat owns its own target.
+            if (slot == Chat && ChatMinimal.OwnsChatTarget)
+            {
+                // WasBlocked is updated above before this skip, so handing chat back does not look
+                // like a thaw later.
+                Dirty[slot] = false;
+                continue;
+            }
+
+            if (!Dirty[slot] && !thawed) continue;
+
+            Dirty[slot] = false;
+
+            // An element with no recorded game target is left alone, and its dirty flag is still
+            // dropped.
+            if (element != null && vanillaTargets.TryGetValue(element, out float restored))
+            {
+                float opacity = Effective(element, restored);
+                float themedOpacity = HudOpacity.Apply(element, opacity);
+
+                bool suppressed = HudSuppressionRegistry.UpdateHeldTarget(element, themedOpacity) ||
+                    HudSuppressionRegistry.IsFadingIn(group, element);
+
+                if (!blocked) element.targetAlpha = themedOpacity;
+
+                // A blocked element whose held target the registry did not take can only become
+                // stale here, never clear, so Active stays on until a later push writes it.
+                if (!blocked || suppressed) SetStale(slot, opacity != restored);
+                else if (opacity != restored) SetStale(slot, true);
+
+                // Runs even when the element was blocked.
+                Landed(hud, element, opacity);
+            }
+        }
+    }
+
+    private static void Step(int slot, float delta)
+    {
+        float idleFor = IdleFor[slot];
+        float delayDelta = delta;
+        if (idleFor < _delay)
+        {
+            // With delay 4, idleFor 3.9 and delta 0.3, idleFor stops at 4 and delayDelta is 0.1.
+            idleFor += delta;
+            if (idleFor >= _delay)
+            {
+                delayDelta = idleFor - _delay;
+                idleFor = _delay;
+            }
+        }
+        IdleFor[slot] = idleFor;
+
+        // A reset of IdleFor by a wake turns the target back to 0, and the weight eases down over
+        // _fadeSeconds.
+        float target = idleFor >= _delay ? 1f : 0f;
+        float weight = Weight[slot];
+        if (weight == target) return;
+
+        // Only the time past the delay advances the fade on the frame the delay runs out.
+        float direction = _fadeSeconds > 0f ? delayDelta / _fadeSeconds : 1f;
+        float next = target > weight ? MathF.Min(target, weight + direction)
+                                  : MathF.Max(target, weight - direction);
+        // Unchanged weight marks nothing dirty, so a settled element costs no push.
+        if (next == weight) return;
+
+        Weight[slot] = next;
+        MarkDirty(slot);
+    }
+
+    /// <summary>
+    /// Eases chat back toward full opacity while it is held or blocked.
+    /// </summary>
+    private static void CarryChat(float delta)
+    {
+        float weight = Weight[Chat];
+        // Only a chat woken before its delay ran out eases back; a chat already idle keeps its
+        // weight.
+        if (IdleFor[Chat] >= _delay || weight <= 0f) return;
+
+        float next = _fadeSeconds > 0f ? MathF.Max(0f, weight - delta / _fadeSeconds) : 0f;
+        if (next == weight) return;
+
+        Weight[Chat] = next;
+        MarkDirty(Chat);
+    }
+
+    private static void Clear(int slot)
+    {
+        IdleFor[slot] = 0f;
+        // Repeated clears of a settled element push nothing.
+        if (Weight[slot] == 0f) return;
+
+        Weight[slot] = 0f;
+        MarkDirty(slot);
+    }
+
+    private static void MarkDirty(int slot)
+    {
+        Dirty[slot] = true;
+        _pending = true;
+    }
+
+    private static void SetStale(int slot, bool stale)
+    {
+        // Count changes only on a real flip, so calling this twice with the same value is
+        // harmless.
+        if (Stale[slot] == stale) return;
+        Stale[slot] = stale;
+        _staleCount += stale ? 1 : -1;
+    }
+
+    /// <summary>
+    /// True while any consumer other than prefab-theme holds this group.
+    /// </summary>
+    internal static bool HeldToHide(CanvasGroup group)
+    {
+        int holders = HudSuppressionRegistry.HolderCount(group);
+        if (holders == 0) return false;
+        // A hold by "prefab-theme" alone does not count; two or more holders always do.
+        return holders > 1 || !HudSuppressionRegistry.IsHeldBy(group, "prefab-theme");
+    }
+
+    private static float Resting(int slot) =>
+        Modes[slot] == HudIdleMode.Hide ? 0f : (slot == Chat ? _chatResting : _resting);
+
+    /// <summary>
+    /// Read through HUDManager.Instance each call, so an element from a previous scene's
+    /// HUDManager is never matched.
+    /// </summary>
+    private static int SlotOf(HUDElement element)
+    {
+        HUDManager hud = HUDManager.Instance;
+        if (element == null || hud == null) return -1;
+
+        for (int slot = 0; slot < ElementCount; slot++)
+        {
+            if (ReferenceEquals(ElementAt(hud, slot), element)) return slot;
+        }
+        return -1;
+    }
+
+    private static HUDElement ElementAt(HUDManager hud, int slot) => slot switch
+    {
+        Hotbar => hud.Inventory,
+        Vitals => hud.PlayerInfo,
+        Clock => hud.Clock,
+        Compass => hud.Compass,
+        Chat => hud.Chat,
+        ControlTips => hud.Tooltips,
+        _ => null,
+    };
+
+    private static void ReadSettings()
+    {
+        // Read before anything changes, so the WasBlocked reset below only happens on the switch
+        // from inactive to active.
+        bool wasActive = Active;
+        bool enabled = HudIdleFadeSettings.Enabled?.Value == true;
+
+        _delay = HudIdleFadeSettings.DelaySeconds?.Value ?? 0f;
+        _resting = HudIdleFadeSettings.RestingOpacity?.Value ?? 0f;
+        // Only a chat set to Fade uses Chat Idle Opacity; Follow also resolves to Fade but rests
+        // at the shared resting opacity.
+        _chatResting = HudIdleFadeSettings.Chat?.Value == HudIdleMode.Fade
+            ? UiCoverageSettings.ChatIdleOpacity?.Value ?? 0f
+            : _resting;
+        _fadeSeconds = HudIdleFadeSettings.FadeSeconds?.Value ?? 0f;
+
+        Modes[Hotbar] = Resolve(HudIdleFadeSettings.Hotbar, enabled);
+        Modes[Vitals] = Resolve(HudIdleFadeSettings.Vitals, enabled);
+        // The clock has no setting of its own and fades whenever the master switch is on.
+        Modes[Clock] = enabled ? HudIdleMode.Fade : HudIdleMode.Never;
+        Modes[Compass] = Resolve(HudIdleFadeSettings.Compass, enabled);
+        Modes[Chat] = Resolve(HudIdleFadeSettings.Chat, enabled);
+        bool pinned = ControlTipsVisibility.Pinned;
+        // Pinned tips never fade; Effective holds them at full opacity instead.
+        Modes[ControlTips] = pinned ? HudIdleMode.Never : Resolve(HudIdleFadeSettings.ControlTips, enabled);
+
+        bool pinChanged = pinned != _pinned;
+        _pinned = pinned;
+        // The tips are rewritten on any pin change, since their value flips between 1 and the
+        // faded one.
+        if (pinChanged) MarkDirty(ControlTips);
+
+        bool any = false;
+        for (int slot = 0; slot < ElementCount; slot++)
+        {
+            if (Modes[slot] == HudIdleMode.Never) { Clear(slot); continue; }
+            any = true;
+            // A partly faded element is pushed again because its resting level may just have
+            // changed.
+            if (Weight[slot] > 0f) MarkDirty(slot);
         }
 
-        ModuleTickRegistry.RegisterTick(PluginGuid, TickOrder, "HudHideHolds", Tick);
+        // Push has not run while inactive, so WasBlocked holds an old frame's state; clearing it
+        // keeps that from reading as a thaw.
+        if ((any || pinChanged) && !wasActive) Array.Clear(WasBlocked, 0, ElementCount);
+
+        _any = any;
+    }
+
+    private static HudIdleMode Resolve(ConfigEntry<HudIdleMode> entry, bool enabled)
+    {
+        if (!enabled) return HudIdleMode.Never;
+        HudIdleMode raw = entry?.Value ?? HudIdleMode.Follow;
+        if (raw == HudIdleMode.Follow) return HudIdleMode.Fade;
+        // Any other mode, Minimal included, is treated as Never here.
+        return raw == HudIdleMode.Fade || raw == HudIdleMode.Hide ? raw : HudIdleMode.Never;
+    }
+
+    private static void Unpin()
+    {
+        if (!_pinned) return;
+        _pinned = false;
+        MarkDirty(ControlTips);
+    }
+
+    /// <summary>
+    /// Element-specific follow-up once a write lands. Only the clock needs one.
+    /// </summary>
+    private static void Landed(HUDManager hud, HUDElement element, float effective)
+    {
+        if (ReferenceEquals(element, hud.Clock))
+            ClockRenderer.OnClockAlphaSet(hud, effective);
+    }
+
+    private static void ResetDriver()
+    {
+        _clockHour = int.MinValue;
+        _shipLeaving = false;
+        _tipTexts = null;
+        _vitals.Reset();
+    }
+
+    // --------------------------------------------------------------- Driver
+
+    private static void Drive()
+    {
+        if (!Active) return;
+        Frame(HUDManager.Instance, GameplayUiVisibility.IsVisible, UnityEngine.Time.unscaledDeltaTime,
+            VanillaHudElementAlpha.RecordedTargets);
+    }
+
+    private static void OnVisibilityChanged(bool visible)
+    {
+        // An immediate zero-delta block frame clears elements as the HUD hides rather than a tick
+        // later.
+        if (!visible) Frame(HUDManager.Instance, false, 0f, VanillaHudElementAlpha.RecordedTargets);
+    }
+
+    /// <summary>
+    /// Wakes the clock when its displayed hour changes or the ship-leaving icon appears.
+    /// </summary>
+    internal static void ObserveClock(HUDManager hud)
+    {
+        if (!_any || hud == null) return;
+
+        int hour = DisplayedHour(hud);
+        bool leaving = hud.shipLeavingEarlyIcon != null && hud.shipLeavingEarlyIcon.enabled;
+        // The ship-leaving icon wakes the clock only when it appears, not for as long as it stays
+        // up.
+        if (hour != _clockHour || (leaving && !_shipLeaving)) Ping(hud.Clock);
+        _clockHour = hour;
+        _shipLeaving = leaving;
+    }
+
+    /// <summary>
+    /// Wakes the control tips when any of their lines changes text.
+    /// </summary>
+    internal static void ObserveControlTips(HUDManager hud)
+    {
+        if (!_any || hud == null) return;
+        TextMeshProUGUI[] lines = hud.controlTipLines;
+        if (lines == null) return;
+
+        // A fresh array is all null, so every non-null line reads as changed once and the tips
+        // wake a single time.
+        if (_tipTexts == null || _tipTexts.Length != lines.Length) _tipTexts = new string[lines.Length];
+
+        bool changed = false;
+        for (int line = 0; line < lines.Length; line++)
+        {
+            string text = lines[line] != null ? lines[line].text : null;
+            if (string.Equals(text, _tipTexts[line], StringComparison.Ordinal)) continue;
+            _tipTexts[line] = text;
+            changed = true;
+        }
+        if (changed) Ping(hud.Tooltips);
+    }
+
+    /// <summary>
+    /// Wakes the vitals element when the local player's vital inputs change between frames.
+    /// </summary>
+    internal static void ObserveVitals(PlayerControllerB player)
+    {
+        if (!_any || player == null) return;
+        GameNetworkManager network = GameNetworkManager.Instance;
+        // Only the living local player drives the vitals.
+        if (network == null || player != network.localPlayerController || player.isPlayerDead) return;
+        HUDManager hud = HUDManager.Instance;
+        if (hud == null) return;
+
+        // The held battery item reads back as its instance id; zero means nothing held.
+        GrabbableObject held = player.currentlyHeldObjectServer;
+        bool battery = held != null && held.itemProperties != null
+            && held.itemProperties.requiresBattery && held.insertedBattery != null;
+        int itemId = battery ? held.GetInstanceID() : 0;
+        int chargeStep = battery ? VitalsWake.ChargeStep(held.insertedBattery.charge) : 0;
+
+        // -1 stands for no reading; a change between a reading and none still wakes the vitals.
+        int oxygenPercent = -1;
+        int oxygenLit = -1;
+        OxygenMeterReader oxygen = OxygenMeterReader.Shared;
+        if (oxygen != null && oxygen.TryRead(out float percent))
+        {
+            oxygenPercent = VisorFrameHotbarBars.Percent(percent);
+            oxygenLit = VisorFrameHotbarBars.LitTicks(oxygenPercent);
+        }
+
+        if (_vitals.Step(player.health, player.sprintMeter, VitalsWake.Pounds(player.carryWeight), itemId, chargeStep, oxygenPercent, oxygenLit))
+            Ping(hud.PlayerInfo);
+    }
+
+    /// <summary>
+    /// Feeds the selected hotbar gauge into the hotbar wake.
+    /// </summary>
+    internal static void ObserveHotbar(int selectedSlot, in VisorHotbarGauge selected, bool throwShown, int throwCount, bool throwHeld)
+    {
+        if (!_any) return;
+
+        GameNetworkManager network = GameNetworkManager.Instance;
+        PlayerControllerB player = network != null ? network.localPlayerController : null;
+        if (player == null) return;
+
+        // A dead player carries nothing into the next comparison.
+        if (player.isPlayerDead)
+        {
+            ForgetHotbar();
+            return;
+        }
+
+        HUDManager hud = HUDManager.Instance;
+        if (hud == null) return;
+        // Charge gauges are compared as a percentage, the other kinds by rounds.
+        int number = selected.Kind == VisorHotbarGaugeKind.Charge
+            ? VisorFrameHotbarBars.Percent(selected.Charge) : selected.Rounds;
+        NoteHotbar(hud.Inventory, selectedSlot, WakeKind(selected.Kind), number, selected.Capacity, selected.Spare,
+            throwShown, throwCount, throwHeld);
+    }
+
+    private static int WakeKind(VisorHotbarGaugeKind kind) => kind switch
+    {
+        VisorHotbarGaugeKind.Charge => HotbarWake.Charge,
+        VisorHotbarGaugeKind.Ammo => HotbarWake.Ammo,
+        VisorHotbarGaugeKind.Pull => HotbarWake.Pull,
+        _ => HotbarWake.None,
+    };
+
+    /// <summary>
+    /// The hour the HUD last painted, read from HUDManager's private field; falls back to the
+    /// last observed hour when the field cannot be reached.
+    /// </summary>
+    private static int DisplayedHour(HUDManager hud)
+    {
+        if (!_previousHoursResolved)
+        {
+            // Resolved once; a failed lookup is not retried, and DisplayedHour then returns
+            // _clockHour, so only the ship-leaving icon can wake the clock.
+            _previousHoursResolved = true;
+            try
+            {
+                _previousHoursRef = AccessTools.FieldRefAccess<HUDManager, int>("previousHours");
+            }
+            catch (Exception e)
+            {
+                _previousHoursRef = null;
+                UiPlugin.Log?.LogWarning($"[SYVADEX] HUDManager.previousHours is unavailable; the idle clock wakes only on vanilla's own writes and the ship-leaving glyph: {e.Message}");
+            }
+        }
+        if (_previousHoursRef == null) return _clockHour;
+        return _previousHoursRef(hud);
+    }
+
+    internal static void Install(Harmony harmony)
+    {
+        if (_installed) return;
+        _installed = true;
+        // The teardown is registered before anything is hooked, so a partial install is still
+        // undone.
+        ModuleTickRegistry.RegisterTeardown("com.zenririx.ui", 450, nameof(HudIdleFade), Uninstall);
+
+        Initialize();
+        GameplayUiVisibility.VisibilityChanged += OnVisibilityChanged;
+
+        if (harmony != null)
+        {
+            // Each patch class has its own try, so one failing does not stop the other.
+            try { harmony.PatchAll(typeof(HudIdleFadeVitalsPatch)); }
+            catch (Exception e)
+            {
+                UiPlugin.Log?.LogWarning($"[SYVADEX] {nameof(HudIdleFadeVitalsPatch)} was not applied ({e.GetType().Name}: {e.Message}); the vitals wake only on vanilla's own writes.");
+            }
+            try { harmony.PatchAll(typeof(TerminalChatPingPatches)); }
+            catch (Exception e)
+            {
+                UiPlugin.Log?.LogWarning($"[SYVADEX] {nameof(TerminalChatPingPatches)} was not applied ({e.GetType().Name}: {e.Message}); leaving the terminal wakes the idle or Minimal chat.");
+            }
+        }
+
+        ModuleTickRegistry.RegisterTick("com.zenririx.ui", 400, nameof(HudIdleFade), Drive);
     }
 
     private static void Uninstall()
     {
-        if (!_installed)
-            return;
+        if (!_installed) return;
         _installed = false;
-        StationHudHideSignal.Changed -= OnStationHudHideChanged;
-        if (HudVisibilitySettings.HideHudDuringTransitAndReport != null)
-            HudVisibilitySettings.HideHudDuringTransitAndReport.SettingChanged -= OnTransitSettingChanged;
-        HudVisibilitySettings.UnbindHotkey();
-        TurretFocusSignal.Changed -= OnTurretFocusChanged;
-        // Disconnect must not leave manual or station intents alive across a game boundary.
-        ResetForSession();
-        ManualHold.Teardown();
-    }
-
-    /// <summary>
-    /// Scratch array shared across calls. TurnOn fills it and clears it, so it holds no transforms
-    /// between calls and TurnOn is not reentrant.
-    /// </summary>
-    private static readonly Transform[] ManualRoots = new Transform[3];
-
-    private static void Tick()
-    {
-        // The manual hide is pumped on every tick, before the early return below.
-        TickManualHide();
-        bool transit = TransitWindow.HidesGameplayLayers;
-        bool station = StationHudHideSignal.HideAtStations;
-        // A turret hold that is held or fading in is still observed after the station hide turns
-        // off, so it can finish releasing.
-        bool wantTurret = (station && TurretFocusSignal.IsFocused) || TurretHold.Held || TurretHold.FadingIn;
-        // With nothing held or wanted, the HUD lookup is skipped.
-        if (!transit && !wantTurret && !TerminalHold.Held && !station)
-            return;
-        var round = StartOfRound.Instance;
-        if (HUDManager.Instance == null || round == null)
-        {
-            // Session loss clears held timer and listener state rather than waiting for HUD absence.
-            if (transit || TerminalHold.Held || TurretHold.Held || TurretHold.FadingIn)
-                ResetForSession();
-            return;
-        }
-        ObserveTerminal();
-        if (wantTurret)
-            ObserveTurret();
-        if (!transit)
-            return;
-        // Ended is false here, so the landing can settle only on shipHasLanded. Until then the
-        // hide is reasserted on every tick.
-        if (TransitWindow.LandingStep(round.shipHasLanded, false, Seconds))
-            GameplayUiVisibility.SetShipTransit(false, true);
-        else
-            TransitWindow.Reassert(Seconds);
-    }
-
-    private static void ObserveTerminal()
-    {
-        // The hold is derived from the local player's own state, so a remote terminal use never
-        // drives another client's HUD.
-        var manager = GameNetworkManager.Instance;
-        // A missing manager or player counts as not being in the terminal.
-        var body = manager != null ? manager.localPlayerController : null;
-        TerminalHold.Observe(HUDManager.Instance, body != null && body.inTerminalMenu,
-            StationHudHideSignal.HideAtStations, Seconds);
-    }
-
-    /// The player may have just left the terminal: observe the truth again while a hold is up.
-    internal static void OnTerminalMaybeLeft()
-    {
-        if (TerminalHold.Held)
-            ObserveTerminal();
-    }
-
-    private static void TickManualHide()
-    {
-        var key = HudVisibilitySettings.HideHudKey;
-        if (key == Key.None && !ManualHold.On)
-        {
-            // With no key bound and no hide on, nothing can be busy.
-            _manualBusy = false;
-            ManualHold.Pump();
-            return;
-        }
-        // Last tick's busy flag is passed in.
-        var facts = HudManualHideKey.Read(key, _manualBusy);
-        // A replaced HUD object must not keep an intent that belonged to the old one.
-        facts.HudReplaced = ManualHold.Replaced(HUDManager.Instance);
-        _manualBusy = HudManualHide.Busy(facts);
-        switch (HudManualHide.Step(ManualHold.On, facts))
-        {
-            case HudManualHideStep.TurnOn: TurnManualHideOn(); break;
-            case HudManualHideStep.TurnOff:
-                // Turning off fades over ManualFadeSeconds, while Release drops the hide at once.
-                ManualHold.Release(ManualFadeSeconds);
-                GameplayUiVisibility.SetManualHide(false, false, true);
-                break;
-            case HudManualHideStep.Release: ReleaseManualHide(true); break;
-            case HudManualHideStep.Keep:
-                ManualHold.Reassert(QuotaGroup(), ManualFadeSeconds);
-                break;
-        }
-        ManualHold.Pump();
-    }
-
-    private static void TurnManualHideOn()
-    {
-        TurnOn(ManualHold, ManualFadeSeconds);
-        GameplayUiVisibility.SetManualHide(true, false, true);
-    }
-
-    /// Hands the hold the HUD's parts: the player screen texture, the HUD container, the scan
-    /// elements' container, the cursor icon's parent and the special graphics.
-    internal static void TurnOn(HudManualHideHold hold, float fadeSeconds)
-    {
-        // HUDManager.Instance must exist here, because its fields are read without a null check.
-        var hud = HUDManager.Instance;
-        var playerTexture = hud.playerScreenTexture != null ? hud.playerScreenTexture.transform : null;
-        var hudContainer = hud.HUDContainer != null ? hud.HUDContainer.transform : null;
-        var scan = hud.scanElements;
-        // The scan container is the first scan element's parent, or null when there are no scan
-        // elements.
-        ManualRoots[0] = scan != null && scan.Length > 0 && scan[0] != null
-            ? scan[0].parent : null;
-        var player = HudManualHideKey.LocalPlayer();
-        ManualRoots[1] = player != null && player.cursorIcon != null
-            ? player.cursorIcon.transform.parent : null;
-        ManualRoots[2] = hudContainer != null ? hudContainer.Find("SpecialHUDGraphics") : null;
-        hold.TurnOn(hud, QuotaGroup(), ManualRoots, playerTexture, hudContainer, fadeSeconds);
-        // Anything the hold keeps from the array must be copied before this clear.
-        System.Array.Clear(ManualRoots, 0, ManualRoots.Length);
-    }
-
-    /// The quota element's CanvasGroup on the gameplay HUD host. Resolved on demand and flushed
-    /// when the host identity changes.
-    internal static CanvasGroup QuotaGroup()
-    {
-        var host = GameplayHudHost.Instance;
-        if (host == null)
-        {
-            _quotaHost = null;
-            _quotaGroup = null;
-            return null;
-        }
-        // A null group is cached too, and it is not looked up again until the host object changes.
-        if (!ReferenceEquals(host, _quotaHost))
-        {
-            var quotaRoot = GameplayHudHost.PrefabParent(HudSurface.Quota);
-            _quotaGroup = quotaRoot != null ? quotaRoot.GetComponent<CanvasGroup>() : null;
-            _quotaHost = GameplayHudHost.Instance;
-        }
-        return _quotaGroup;
-    }
-
-    /// Only the local player's own death counts: it may release the manual hide and ends the
-    /// insanity HUD dropout.
-    internal static void OnPlayerKilled(PlayerControllerB player)
-    {
-        // Requires both the local player object and isPlayerDead, so a kill call on a living local
-        // player releases nothing.
-        var local = player != null && player == HudManualHideKey.LocalPlayer() && player.isPlayerDead;
-        if (HudManualHide.KillReleases(ManualHold.On, local, local))
-            ReleaseManualHide(true);
-        if (local)
-            HudDropout.End();
-    }
-
-    /// Takes the manual hide off the shared pass at once.
-    private static void ReleaseManualHide(bool publish)
-    {
-        // Zero seconds, so the hold drops without a fade.
-        if (ManualHold.On)
-            ManualHold.Release(NoTransitionWindow);
-        GameplayUiVisibility.SetManualHide(false, true, publish);
-    }
-
-    // ---- Turret focus ----
-
-    private static void ObserveTurret()
-    {
-        var host = GameplayHudHost.Instance;
-        TurretHold.Observe(HUDManager.Instance, TurretFocusSignal.IsFocused,
-            StationHudHideSignal.HideAtStations, FocusFadeSeconds, host != null ? host.transform : null);
-    }
-
-    private static void OnTurretFocusChanged(bool focused)
-    {
-        // A focus change re-evaluates at once instead of waiting for the next tick.
-        ObserveTurret();
-    }
-
-    /// While the turret hold drives an element's group, the hand-back alpha registered for it (or
-    /// the vanilla shown alpha); otherwise the group's current alpha.
-    internal static float MirroredStockAlpha(HUDElement element)
-    {
-        // When not driven by the turret hold, this is the group's current alpha, or 1 when the
-        // element or its group is missing.
-        if (!DrivenByTurret(element, out var panel))
-            return panel != null ? panel.alpha : 1f;
-        return HudSuppressionRegistry.TryGetHandBackAlpha(panel, out float alpha)
-            ? alpha
-            : VanillaHudElementAlpha.Shown(element, 1f);
-    }
-
-    private static bool DrivenByTurret(HUDElement element, out CanvasGroup group)
-    {
-        group = element?.canvasGroup;
-        return (TurretHold.Held || TurretHold.FadingIn) && TurretHold.Drives(group);
-    }
-
-    private const float NoTransitionWindow = 0f;
-    private const float ManualFadeSeconds = 0.15f;
-    private const float FocusFadeSeconds = 0.18f;
-
-    /// The ship began its landing line: the transit hide begins when the setting asks for it.
-    internal static void OnLandingCommitted()
-    {
-        // Without the transit patches no transit hide begins, whatever the setting says.
-        if (_transitHooked && TransitWindow.BeginLanding(HUDManager.Instance,
-                HudVisibilitySettings.HidesHudDuringTransitAndReport, Seconds))
-            GameplayUiVisibility.SetShipTransit(true, true);
-    }
-
-    /// Takeoff: the transit hide begins when the setting asks for it.
-    internal static void OnTakeoff()
-    {
-        if (_transitHooked && TransitWindow.BeginTakeoff(HUDManager.Instance,
-                HudVisibilitySettings.HidesHudDuringTransitAndReport, Seconds))
-            GameplayUiVisibility.SetShipTransit(true, true);
-    }
-
-    /// The quota text's visibility changed: the transit window may settle on it.
-    internal static void OnQuotaVisibleSet(bool visible)
-    {
-        if (TransitWindow.QuotaVisibleSet(visible, Seconds))
-            GameplayUiVisibility.SetShipTransit(false, true);
-    }
-
-    /// A step of the landing sequence: during a landing, the hold may settle once the ship has landed
-    /// or the sequence ended.
-    internal static void OnLandingSequenceStep(bool ended)
-    {
-        if (TransitWindow.Phase != HudShipTransitPhase.Landing)
-            return;
-        var round = StartOfRound.Instance;
-        if (TransitWindow.LandingStep(round != null && round.shipHasLanded, ended, Seconds))
-            GameplayUiVisibility.SetShipTransit(false, true);
-    }
-
-    /// Any ship launch: the manual hide releases, and the transit window hears of the orbit.
-    internal static void OnOrbit()
-    {
-        // Publishes nothing, and the transit settle below is unpublished as well.
-        ReleaseManualHide(false);
-        if (TransitWindow.Orbit(Seconds))
-            GameplayUiVisibility.SetShipTransit(false, false);
-    }
-
-    internal static void ResetTransit()
-    {
-        TransitWindow.Reset();
-        GameplayUiVisibility.SetShipTransit(false, false);
-        ReleaseManualHide(false);
-    }
-
-    /// A session boundary frees every hold outright, so none survives the round or connection
-    /// that owned it.
-    internal static void ResetForSession()
-    {
-        // ResetTransit also releases the manual hide, so a session reset clears all four holds.
-        TerminalHold.Reset();
-        TurretHold.Reset();
-        ResetTransit();
-    }
-
-    /// The hide-at-stations signal changed: re-evaluate both station holds at once.
-    private static void OnStationHudHideChanged(bool hide)
-    {
-        // The terminal is re-observed only while a HUD exists, and the turret only while focused
-        // or still held.
-        if (HUDManager.Instance != null)
-            ObserveTerminal();
-        if (TurretFocusSignal.IsFocused || TurretHold.Held)
-            ObserveTurret();
-    }
-
-    private static void OnTransitSettingChanged(object sender, System.EventArgs args)
-    {
-        // Turning the setting off parks the window; turning it back on shows nothing until the
-        // next ship transit.
-        if (!HudVisibilitySettings.HidesHudDuringTransitAndReport
-            && TransitWindow.Disable(Seconds))
-            GameplayUiVisibility.SetShipTransit(false, true);
-    }
-
-
-    // ---- Execution guard ----
-
-    /// True while the behaviour's RPC wrapper is in its Execute stage, and also when the guard
-    /// field could not be bound or no behaviour is given.
-    internal static bool IsRpcExecuting(NetworkBehaviour behaviour)
-    {
-        if (!_rpcStageResolved)
-            ResolveRpcStage();
-        // With the guard bound, a behaviour whose stage reads Execute returns true and any other
-        // stage returns false.
-        return _rpcStage == null || behaviour == null || _rpcStage(behaviour) == _rpcExecute;
-    }
-
-    private static void ResolveRpcStage()
-    {
-        _rpcStageResolved = true;
-        try
-        {
-            var field = AccessTools.Field(typeof(NetworkBehaviour), RpcStageFieldName);
-            var stageType = field != null ? field.FieldType : null;
-            // The int check matters because the FieldRef reads the field as an int, so any other
-            // underlying type would be misread.
-            if (stageType == null || !stageType.IsEnum || System.Enum.GetUnderlyingType(stageType) != typeof(int)
-                || !System.Enum.IsDefined(stageType, RpcExecuteMemberName))
-            {
-                UiPlugin.Log?.LogWarning("[SYVADEX] NetworkBehaviour." + RpcStageFieldName
-                    + " not found; the landing hold starts on every non-host landing call.");
-                return;
-            }
-
-            // The numeric value is taken from the enum by name rather than assumed from the
-            // enumerator's position.
-            _rpcExecute = System.Convert.ToInt32(System.Enum.Parse(stageType, RpcExecuteMemberName),
-                System.Globalization.CultureInfo.InvariantCulture);
-            _rpcStage = AccessTools.FieldRefAccess<NetworkBehaviour, int>(field);
-        }
-        catch (System.Exception error)
-        {
-            // A throw after _rpcExecute was set still leaves the guard null, so the check passes.
-            _rpcStage = null;
-            UiPlugin.Log?.LogWarning("[SYVADEX] Could not bind NetworkBehaviour." + RpcStageFieldName
-                + "; the landing hold starts on every non-host landing call. " + error.Message);
-        }
-    }
-
-    /// Applies one patch class; a failure is logged with what degrades and does not stop the others.
-    private static bool TryPatch(HarmonyLib.Harmony harmony, System.Type patch, string degraded)
-    {
-        try
-        {
-            // PatchAll with a type applies only that class's patches.
-            harmony.PatchAll(patch);
-            return true;
-        }
-        catch (System.Exception error)
-        {
-            UiPlugin.Log?.LogWarning("[SYVADEX] " + patch.Name + " was not applied (" + error.GetType().Name
-                + ": " + error.Message + "); " + degraded + ".");
-            return false;
-        }
+        GameplayUiVisibility.VisibilityChanged -= OnVisibilityChanged;
+        // Unpin and Clear(Chat) mark those elements dirty; chat is zeroed here because Block would
+        // only ease it.
+        Unpin();
+        Clear(Chat);
+        // Has to run before Shutdown, which clears _any and the dirty flags and would make this
+        // frame a no-op.
+        Frame(HUDManager.Instance, false, 0f, VanillaHudElementAlpha.RecordedTargets);
+        Shutdown();
     }
 }
 
-/// Next-frame checks for leaving the terminal: after a quit, and after a death (which also
-/// reaches the local player's death handling).
-[HarmonyLib.HarmonyPatch]
-internal static class HudTerminalHoldPatches
+/// <summary>
+/// The vitals plate's input record.
+/// </summary>
+internal struct VitalsWake
 {
-    [HarmonyLib.HarmonyPatch(typeof(Terminal), nameof(Terminal.QuitTerminal))]
-    [HarmonyLib.HarmonyPostfix]
-    private static void PostQuitTerminal()
+    /// <summary>
+    /// Carry weight above 1, scaled by 105 and clamped at 100 first: 1.2 gives 21, and anything at
+    /// or below 1 gives 0.
+    /// </summary>
+    internal static int Pounds(float carryWeight) =>
+        (int) Math.Round(Math.Clamp(carryWeight - 1f, 0f, 100f) * 105f);
+
+    /// <summary>
+    /// The battery charge in tenths.
+    /// </summary>
+    internal static int ChargeStep(float charge) => (int) Math.Floor(Math.Clamp(charge, 0f, 1f) * 10f);
+
+    private bool _primed;
+    private int _health;
+    private int _pounds;
+    private int _item;
+    private int _step;
+    private int _oxygenLit;
+
+    internal void Reset() => _primed = false;
+
+    /// <summary>
+    /// Steps the compare, returning true for a real change, while the sprint meter is below full
+    /// or while the oxygen reserve is low. The first read only primes.
+    /// </summary>
+    internal bool Step(int health, float sprintMeter, int pounds, int itemId, int chargeStep, int oxygenPercent, int oxygenLit)
     {
-        HudHideHolds.OnTerminalMaybeLeft();
+        // The first read after a reset only primes the comparison, but a draining sprint meter or
+        // low oxygen still wakes it.
+        bool changed = _primed
+            && (health != _health || pounds != _pounds || itemId != _item
+                || chargeStep != _step || oxygenLit != _oxygenLit);
+        _primed = true;
+        _health = health;
+        _pounds = pounds;
+        _item = itemId;
+        _step = chargeStep;
+        _oxygenLit = oxygenLit;
+        // A sprint meter below full or oxygen under 25 percent returns true every frame and keeps
+        // the vitals awake.
+        return changed || sprintMeter < 1f
+            || (oxygenPercent >= 0 && oxygenPercent < 25);
+    }
+}
+
+/// <summary>
+/// The hotbar's input record: wakes on a change to the selected slot's gauge kind, capacity,
+/// spare count, number or throw state. The first read only primes.
+/// </summary>
+internal struct HotbarWake
+{
+    internal const int None = 0;
+    internal const int Charge = 1;
+    internal const int Ammo = 2;
+    internal const int Pull = 3;
+    /// <summary>
+    /// Capacity that marks an ammo gauge read as a banded meter in NumberWakes.
+    /// </summary>
+    internal const int Meter = 100;
+
+    private bool _primed;
+    private bool _throwShown;
+    private bool _throwHeld;
+    private int _slot;
+    private int _kind;
+    private int _number;
+    private int _capacity;
+    private int _spare;
+    private int _throwCount;
+
+    internal void Reset() => _primed = false;
+
+    internal bool Step(int slot, int kind, int number, int capacity, int spare, bool throwShown, int throwCount, bool throwHeld)
+    {
+        // A change of selected slot never wakes; it only re-primes the record for the new slot.
+        bool changed = _primed && slot == _slot
+            && (kind != _kind || capacity != _capacity || spare != _spare
+                || NumberWakes(kind, capacity, number, _number)
+                || throwShown != _throwShown || throwCount != _throwCount || throwHeld != _throwHeld);
+        _primed = true;
+        _slot = slot;
+        _kind = kind;
+        _number = number;
+        _capacity = capacity;
+        _spare = spare;
+        _throwShown = throwShown;
+        _throwCount = throwCount;
+        _throwHeld = throwHeld;
+        return changed;
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(GameNetcodeStuff.PlayerControllerB),
-        nameof(GameNetcodeStuff.PlayerControllerB.KillPlayer))]
-    [HarmonyLib.HarmonyPostfix]
-    private static void PostKillPlayer(GameNetcodeStuff.PlayerControllerB __instance)
+    // A charge wakes only on dropping below 20; an ammo meter wakes on a change of its tens band.
+    private static bool NumberWakes(int kind, int capacity, int number, int was)
     {
-        HudHideHolds.OnTerminalMaybeLeft();
-        // OnPlayerKilled acts only for the local player once they are dead.
-        HudHideHolds.OnPlayerKilled(__instance);
+        // Wakes only on crossing below 20: 21 to 19 wakes, 19 to 15 or any rise does not.
+        if (kind == Charge) return number < 20 && was >= 20;
+        // On a meter, 15 to 11 stays in band 2 and does not wake, while 11 to 10 drops to band 1
+        // and does.
+        return number != was && (kind != Ammo || capacity != Meter || Band(number) != Band(was));
     }
+
+    /// <summary>
+    /// Bands 1 to 10 as 1 and 11 to 20 as 2; 0 is its own band.
+    /// </summary>
+    private static int Band(int number) => (number + 9) / 10;
+}
+
+/// <summary>
+/// Feeds the local player's vitals into the idle fade after each controller update.
+/// </summary>
+[HarmonyPatch(typeof(GameNetcodeStuff.PlayerControllerB), "LateUpdate")]
+internal static class HudIdleFadeVitalsPatch
+{
+    [HarmonyPostfix]
+    private static void Postfix(GameNetcodeStuff.PlayerControllerB __instance)
+        => HudIdleFade.ObserveVitals(__instance);
+}
+
+// Opening and leaving the terminal run inside a TerminalChatPing scope; the finalizers close it
+// even when the original throws.
+[HarmonyPatch]
+internal static class TerminalChatPingPatches
+{
+    [HarmonyPatch(typeof(Terminal), nameof(Terminal.BeginUsingTerminal))]
+    [HarmonyPrefix]
+    [HarmonyPriority(Priority.First)]
+    private static void PreBeginUsingTerminal() => TerminalChatPing.Enter();
+
+    [HarmonyPatch(typeof(Terminal), nameof(Terminal.BeginUsingTerminal))]
+    [HarmonyFinalizer]
+    private static void FinalizeBeginUsingTerminal() => TerminalChatPing.Exit();
+
+    [HarmonyPatch(typeof(Terminal), nameof(Terminal.QuitTerminal))]
+    [HarmonyPrefix]
+    [HarmonyPriority(Priority.First)]
+    private static void PreQuitTerminal() => TerminalChatPing.Enter();
+
+    [HarmonyPatch(typeof(Terminal), nameof(Terminal.QuitTerminal))]
+    [HarmonyFinalizer]
+    private static void FinalizeQuitTerminal() => TerminalChatPing.Exit();
 }

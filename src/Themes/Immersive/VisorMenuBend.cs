@@ -1,583 +1,1104 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using TMPro;
+using Unity.Profiling;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
-namespace SYVADEX.Themes.Immersive {
-    internal readonly struct VisorMenuBendMap {
-        internal const float RowStep = 32f;
-        internal const float UnbendSpan = 100f;
-        internal const float CutEpsilon = 0.001f;
-        internal const int MaxRows = 4096;
-        internal readonly float CentreX;
-        internal readonly float CentreY;
-        internal readonly float GainX;
-        internal readonly float GainY;
+namespace SYVADEX.Themes.Immersive;
 
-        private VisorMenuBendMap(float centreX, float centreY, float gainX, float gainY) {
-            CentreX = centreX;
-            CentreY = centreY;
-            GainX = gainX;
-            GainY = gainY;
-        }
+/// The only off-mesh writer in the feature, and the only one that knows where material lives. Everything beneath <see
+/// cref="_root"/> keeps its number: the laws done value and range, highlights, animations, container layouts, the submit
+/// model. A mask on a maskable graphic carries two effects – <see cref="CanvasRenderer.EnableRectClipping"/> and
+/// culling – and both are turned off while the menu is bent. <see cref="IVisorMenuBendHost.ReadMap"/> raises none of
+/// these flags, so every frame is idempotent.
+internal sealed class VisorMenuBend : IVisorMenuBendHost, IVisorMenuBendSettleHost
+{
+    private static readonly Vector3[] Corners = new Vector3[4];
+    private readonly List<RectMask2D> _masks = new List<RectMask2D>();
+    private readonly List<Rect> _maskRects = new List<Rect>();
 
-        /// <summary>
-        /// The gains divide in FrameX and FrameY, so they must be finite and above zero; the
-        /// negated test also rejects NaN. map stays default unless Good is returned.
-        /// </summary>
-        internal static VisorMenuBendMapKind Classify(bool available, float centreX, float centreY, float gainX, float gainY, out VisorMenuBendMap map) {
-            map = default;
-            if (!available) return VisorMenuBendMapKind.Unavailable;
-            if (!IsFinite(centreX) || !IsFinite(centreY) || !IsFinite(gainX) || !IsFinite(gainY)) return VisorMenuBendMapKind.Invalid;
-            if (!(gainX > 0) || !(gainY > 0)) return VisorMenuBendMapKind.Invalid;
-            map = new VisorMenuBendMap(centreX, centreY, gainX, gainY);
-            return VisorMenuBendMapKind.Good;
-        }
+    private bool _boundStale = true;
 
-        internal bool SameAs(in VisorMenuBendMap other) {
-            return CentreX == other.CentreX && CentreY == other.CentreY && GainX == other.GainX && GainY == other.GainY;
-        }
+    // The current clip rects in pixels, read while chaining a piece.
+    private static Rect[] _clipRects = new Rect[8];
+    private static readonly Func<float, bool> Gate = VisorMenuBendGate.Allows;
+    private static readonly List<RectMask2D> Masks = new List<RectMask2D>();
+    private static readonly List<GraphicRaycaster> Raycasters = new List<GraphicRaycaster>();
+    private static readonly List<ScrollRect> ScrollViews = new List<ScrollRect>();
+    private static readonly List<Scrollbar> Scrollbars = new List<Scrollbar>();
+    /// <summary>
+    /// Cull with this rect and a valid flag leaves a renderer unculled as long as the canvas lies
+    /// within 1e7 pixels of the origin.
+    /// </summary>
+    private static readonly Rect Everywhere = new Rect(-1e7f, -1e7f, 2e7f, 2e7f);
 
-        /// <summary>
-        /// Each Frame/Canvas pair is an exact inverse. The canvas centre maps to frame (1280,
-        /// 688.3), and the y axis flips. With CentreX 500 and GainX 2, x 700 gives 1380 and maps
-        /// back to 700.
-        /// </summary>
-        internal float FrameX(float x) { return 1280f + (x - CentreX) / GainX; }
-        internal float FrameY(float y) { return 688.3f + (CentreY - y) / GainY; }
-        internal float CanvasX(float frameX) { return CentreX + (frameX - 1280f) * GainX; }
-        internal float CanvasY(float frameY) { return CentreY - (frameY - 688.3f) * GainY; }
+    // The enabled masks above a piece being restored, collected before they are taken off.
+    private static readonly List<RectMask2D> Above = new List<RectMask2D>(4);
 
-        internal float BendY(float x, float y) { return CanvasY(VisorGlassBend.Y(FrameX(x), FrameY(y))); }
+    // Every mesh stand-in on the graphic, the removed ones included; only one that is not removed is reused.
+    private static readonly List<VisorMenuBendMesh> Effects = new List<VisorMenuBendMesh>(2);
+    private readonly Element _element;
 
-        /// <summary>
-        /// Inverts BendY approximately, one side of the eye line at a time. The distance from frame
-        /// y 720 is scaled by UnbendSpan over how far the bend moves a point UnbendSpan away in
-        /// this column. If the bend sends frame y 620 to 610, a point at 665 maps back to 720 − 55
-        /// × 100 / 110 = 670. This is exact only where the bend is linear over that span. A point
-        /// on 720 stays there.
-        /// </summary>
-        internal float UnbendY(float x, float y) {
-            const float eyeY = 720f;
-            float fx = FrameX(x), fy = FrameY(y);
-            float frameY = fy < eyeY
-                ? eyeY - (eyeY - fy) * UnbendSpan / (eyeY - VisorGlassBend.Y(fx, eyeY - UnbendSpan))
-                : eyeY + (fy - eyeY) * UnbendSpan / (VisorGlassBend.Y(fx, eyeY + UnbendSpan) - eyeY);
-            return CanvasY(frameY);
-        }
+    // Disabled masks kept disabled, without which an off-mesh reversal would raise them while they sit enabled-
+    // inactive and no later pass would turn them off.
+    private readonly List<RectMask2D> _ledger = new List<RectMask2D>();
+    private readonly List<VisorMenuBendRecord> _pending = new List<VisorMenuBendRecord>();
 
-        internal Vector2 Bend(Vector2 point) { return new Vector2(point.x, BendY(point.x, point.y)); }
-        internal Vector2 Unbend(Vector2 point) { return new Vector2(point.x, UnbendY(point.x, point.y)); }
+    // The id -> piece map.
+    private readonly VisorMenuBendSettle _settle = new VisorMenuBendSettle();
+    private readonly Canvas.WillRenderCanvases _deferredRestore;
 
-        internal float EyeLineY { get { return RowY(0); } }
+    // The central panel, or null before one exists.
+    private readonly RectTransform _panel;
+    private readonly RectTransform _root;
 
-        internal float ColumnX(int index) { return CanvasX(VisorFrameRim.SampleX(index)); }
-        /// <summary>
-        /// Row 0 is frame y 720, and each row is 32 frame units further down. Positive rows
-        /// therefore have smaller canvas y.
-        /// </summary>
-        internal float RowY(int row) { return CanvasY(720f + RowStep * row); }
+    private readonly Canvas _canvas;
+    private readonly VisorMenuBendCut _cut = new VisorMenuBendCut();
 
-        /// <summary>
-        /// Gives the column indices in 0..63 whose ColumnX lies inside (x0, x1) by more than
-        /// CutEpsilon, so no cut lands on an edge. If there are none, first ends above last; first
-        /// may reach 64 and last −1. The FrameX / 40 − 0.5 estimate only picks where the loops
-        /// start.
-        /// </summary>
-        internal void Columns(float x0, float x1, out int first, out int last) {
-            first = Index(Math.Floor(FrameX(x0) / 40f - 0.5), 63);
-            while (first <= 63 && ColumnX(first) <= x0 + CutEpsilon) first++;
-            last = Index(Math.Ceiling(FrameX(x1) / 40f - 0.5), 63);
-            while (last >= 0 && ColumnX(last) >= x1 - CutEpsilon) last--;
-        }
+    // Mask rects cached for the current pass may be read only while this is set.
+    private bool _masksFresh;
 
-        /// <summary>
-        /// y1 is the upper canvas edge and frame y grows downward, so y1 gives the lower row
-        /// number. The result is the rows whose RowY lies inside (y0, y1) by more than CutEpsilon.
-        /// If there are none, first ends above last.
-        /// </summary>
-        internal void Rows(float y0, float y1, out int first, out int last) {
-            const float eyeY = 720f;
-            double firstReal = (FrameY(y1) - eyeY) / RowStep, lastReal = (FrameY(y0) - eyeY) / RowStep;
-            // The negated tests also catch NaN. Capping the span at MaxRows and both ends at half
-            // of int.MaxValue keeps the casts and the stepping loops within int range.
-            if (!(lastReal - firstReal <= MaxRows) || !(Math.Abs(firstReal) <= int.MaxValue / 2) || !(Math.Abs(lastReal) <= int.MaxValue / 2)) {
-                throw new InvalidOperationException("menu bend: more than " + MaxRows + " cut rows in one span");
+    private readonly Transform _overlay;
+
+    private bool _placeMoved;
+    private readonly VisorMenuBendLife _life;
+    private IList<Graphic> _graphics;
+    private GraphicRaycaster _stock;
+    private VisorMenuBendRaycaster _caster;
+    private bool _deferredSubscribed;
+
+    // The confirmed reading and the frame it rests on.
+    private bool _probed;
+    private float _probeX;
+    private float _probeY;
+    private float _probeGainX;
+    private float _probeGainY;
+    private bool _hasDrawn;
+    private VisorMenuBendMap _drawn;
+    private Matrix4x4 _rootToPx;
+    private Rect _rootRect;
+    private float _scale;
+    private Rect _bound;
+
+    internal VisorMenuBend(RectTransform root, Canvas canvas, RectTransform panel)
+    {
+        _root = root;
+        _canvas = canvas;
+        _panel = panel;
+        // Without an Overlay child nothing is exempt.
+        _overlay = root.Find("Overlay");
+        _life = new VisorMenuBendLife(this, VisorMenuBendLatch.Shared, root.GetInstanceID(), Gate);
+        _element = new Element(this);
+        // Held once, so the same delegate instance can be removed from willRenderCanvases.
+        _deferredRestore = RunDeferredRestore;
+    }
+
+    internal VisorMenuBendLife Life => _life;
+
+    internal bool Bent => _life.Bent;
+
+    internal Canvas Canvas => _canvas;
+
+    /// Probe reader, on the main thread. How the gain below is decided is written at <see cref="VisorMenuBendMap"/>.
+    internal void Probed(bool available, float centreX, float centreY, float gainX, float gainY)
+    {
+        _probed = available;
+        _probeX = centreX;
+        _probeY = centreY;
+        _probeGainX = gainX;
+        _probeGainY = gainY;
+    }
+
+    /// A screen point routed back through the drawn map's native resolve – the resolve the action state steps with.
+    internal Vector2 Unbend(Vector2 screen) => _drawn.Unbend(screen);
+
+    internal VisorMenuBendMap Drawn => _drawn;
+
+    /// Root-local to native pixels as of the last tick.
+    internal Matrix4x4 ToPx(Transform transform) => _rootToPx * transform.localToWorldMatrix;
+
+    /// A piece changed its own bent output; every screen bound is stale.
+    internal void Drew() => _boundStale = true;
+
+    /// The clip a piece's renderer holds right now, chained from current masks. It consumes the same flags the stock
+    /// pass uses, so the renderer's record of an off-mesh piece stays what stock would have written.
+    internal VisorMenuClip ClipNow(VisorMenuBendRecord record)
+    {
+        Matrix4x4 map = ReadRootToPx(out var rootRect, out var scale);
+        var count = 0;
+        if (record.Maskable != null && record.Maskable.maskable)
+        {
+            for (var parent = record.Transform.parent; parent != null && parent != _root; parent = parent.parent)
+            {
+                // A mask this class turned off still sits in the ledger and still clips the bent
+                // piece, so it counts as if enabled.
+                if (parent.TryGetComponent(out RectMask2D mask) && (mask.enabled || _ledger.Contains(mask)))
+                {
+                    FitClipRects(count + 1);
+                    _clipRects[count++] = MaskRect(mask, map, scale);
+                }
             }
-            first = (int)Math.Floor(firstReal);
-            while (first <= (int)Math.Ceiling(lastReal) && RowY(first) >= y1 - CutEpsilon) first++;
-            last = (int)Math.Ceiling(lastReal);
-            while (last >= first && RowY(last) <= y0 + CutEpsilon) last--;
         }
 
-        /// <summary>
-        /// NaN and negatives clamp to 0; anything above top clamps to top.
-        /// </summary>
-        private static int Index(double value, int top) {
-            if (!(value >= 0)) return 0;
-            if (!(value <= top)) return top;
-            return (int)value;
-        }
-
-        private static bool IsFinite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
+        return VisorMenuClip.Chain(_clipRects, count, rootRect);
     }
 
-    internal readonly struct VisorMenuBendHit {
-        internal readonly Vector2 Pointer;
-        internal readonly Vector2 Cast;
-        internal readonly bool OnPanel;
-
-        internal VisorMenuBendHit(Vector2 pointer, Vector2 cast, bool onPanel) {
-            Pointer = pointer;
-            Cast = cast;
-            OnPanel = onPanel;
+    VisorMenuBendMapKind IVisorMenuBendHost.ReadMap()
+    {
+        using var mark = VisorMenuBendMarkers.Map.Auto();
+        var kind = VisorMenuBendMap.Classify(_probed, _probeX, _probeY, _probeGainX, _probeGainY, out var map);
+        if (kind != VisorMenuBendMapKind.Good)
+        {
+            return kind;
         }
 
-        /// <summary>
-        /// A point not under a panel is always kept. Under a panel, its unbent point must be on the
-        /// panel and inside the clip.
-        /// </summary>
-        internal bool Keeps(bool underPanel, in VisorMenuClip clip) { return !underPanel || (OnPanel && clip.Contains(Cast)); }
+        if (_root == null || _canvas == null)
+        {
+            return VisorMenuBendMapKind.Unavailable;
+        }
+
+        var rootToPx = ReadRootToPx(out var rootRect, out var scale);
+        // Only a changed map, root matrix or root rect starts a new map version and drops the
+        // bound; an identical reading leaves every cache as it was.
+        if (!_hasDrawn || !map.SameAs(in _drawn) || rootToPx != _rootToPx || rootRect != _rootRect)
+        {
+            _hasDrawn = true;
+            _drawn = map;
+            _rootToPx = rootToPx;
+            _rootRect = rootRect;
+            _scale = scale;
+            _settle.NewMap();
+            _boundStale = true;
+        }
+
+        return kind;
     }
 
-    internal static class VisorMenuBendPoint {
-        /// <summary>
-        /// Panel bounds are half-open, so xMax and yMax lie outside. Off the panel, Cast is the
-        /// pointer itself.
-        /// </summary>
-        internal static VisorMenuBendHit Decide(Vector2 pointer, in VisorMenuBendMap map, Rect bound) {
-            Vector2 cast = map.Unbend(pointer);
-            bool onPanel = cast.x >= bound.xMin && cast.x < bound.xMax && cast.y >= bound.yMin && cast.y < bound.yMax;
-            return new VisorMenuBendHit(pointer, onPanel ? cast : pointer, onPanel);
-        }
-
-        /// <summary>
-        /// Union of the two rects; e.g. (0,0,10,10) and (5,5,10,10) give (0,0,15,15).
-        /// </summary>
-        internal static Rect Grow(Rect bound, Rect target) {
-            float minX = Math.Min(bound.xMin, target.xMin), minY = Math.Min(bound.yMin, target.yMin);
-            return new Rect(minX, minY, Math.Max(bound.xMax, target.xMax) - minX, Math.Max(bound.yMax, target.yMax) - minY);
-        }
+    /// Root-local to native pixels and the canvas's own rect in the same space, for one tick.
+    private Matrix4x4 ReadRootToPx(out Rect rootRect, out float scale)
+    {
+        // World to root local, shifted so the rect's min corner is the origin, then scaled to
+        // pixels. Example: xMin -960, width 1920, scale 0.5 maps local -960 to 0 and local 960 to
+        // 960, with a 960-pixel-wide root rect.
+        var rect = _root.rect;
+        scale = _canvas.scaleFactor;
+        rootRect = new Rect(0f, 0f, rect.width * scale, rect.height * scale);
+        return Matrix4x4.Scale(new Vector3(scale, scale, 1f)) *
+               Matrix4x4.Translate(new Vector3(-rect.xMin, -rect.yMin, 0f)) * _root.worldToLocalMatrix;
     }
 
-    // The swap is behind the null and Bent tests so an unbent panel runs the original body untouched; the finalizer puts the saved position back.
-    internal struct VisorMenuBendPress {
-        internal bool Swapped;
-        internal Vector2 Saved;
+    private void Chain(VisorMenuBendRecord record)
+    {
+        // Cleared first, so a re-chain never appends to the old chain.
+        record.ClearMasks();
+        if (record.Maskable != null && record.Maskable.maskable)
+        {
+            for (var parent = record.Transform.parent; parent != null && parent != _root; parent = parent.parent)
+            {
+                if (!parent.TryGetComponent(out RectMask2D mask))
+                {
+                    continue;
+                }
 
-        /// <summary>
-        /// Saved and Swapped are set only after Position and Flat both return. A throw therefore
-        /// leaves Swapped false, and the finalizer writes nothing back. The exception is reported
-        /// to life and does not escape.
-        /// </summary>
-        internal static VisorMenuBendPress Prefix<TPointer>(VisorMenuBendLife life, ref TPointer pointer) where TPointer : struct, IVisorMenuBendPointer {
-            VisorMenuBendPress press = default;
-            if (life == null || !life.Bent) return press;
-            try {
-                Vector2 cast = pointer.Position;
-                Vector2 flat = pointer.Flat(cast);
-                press.Saved = cast;
-                press.Swapped = true;
-                pointer.Position = flat;
-            } catch (Exception exception) {
-                life.Fault("drag patch: " + exception.Message);
+                if (mask.enabled || _ledger.Contains(mask))
+                {
+                    record.AddMask(mask);
+                    Know(mask);
+                }
             }
-            return press;
         }
 
-        /// <summary>
-        /// Returns the exception unchanged, so Harmony lets it propagate after the position is put
-        /// back.
-        /// </summary>
-        internal static Exception Finalizer<TPointer>(VisorMenuBendPress press, ref TPointer pointer, Exception exception) where TPointer : struct, IVisorMenuBendPointer {
-            if (press.Swapped) pointer.Position = press.Saved;
-            return exception;
+        // False whenever there is no panel.
+        record.UnderPanel = _panel != null && record.Transform.IsChildOf(_panel);
+        record.ChainStale = false;
+    }
+
+    internal VisorMenuClip ClipOf(VisorMenuBendRecord record)
+    {
+        // A destroyed mask forces a rebuild of the chain instead of stopping the piece.
+        if (!record.ChainStale)
+        {
+            for (var i = 0; i < record.MaskCount; i++)
+            {
+                if (record.Mask(i) == null)
+                {
+                    record.ChainStale = true;
+                    break;
+                }
+            }
+        }
+
+        if (record.ChainStale)
+        {
+            Chain(record);
+        }
+
+        var count = record.MaskCount;
+        // With no masks the clip is None and no rect is read.
+        if (count == 0)
+        {
+            return VisorMenuClip.None;
+        }
+
+        FitClipRects(count);
+        for (var i = 0; i < count; i++)
+        {
+            _clipRects[i] = KnownMaskRect(record.Mask(i));
+        }
+
+        return VisorMenuClip.Chain(_clipRects, count, _rootRect);
+    }
+
+    private void Know(RectMask2D mask)
+    {
+        for (var i = 0; i < _masks.Count; i++)
+        {
+            // ReferenceEquals ignores Unity's null overload, so a destroyed mask still matches its
+            // own entry.
+            if (ReferenceEquals(_masks[i], mask))
+            {
+                return;
+            }
+        }
+
+        _masks.Add(mask);
+        // Measured with the matrix of the last tick, matching the rects AdvanceClipEpoch
+        // refreshes.
+        _maskRects.Add(MaskRect(mask, _rootToPx, _scale));
+    }
+
+    private Rect KnownMaskRect(RectMask2D mask)
+    {
+        // The cache is current only during Movers' chaining.
+        if (_masksFresh)
+        {
+            for (var i = 0; i < _masks.Count; i++)
+            {
+                if (ReferenceEquals(_masks[i], mask))
+                {
+                    return _maskRects[i];
+                }
+            }
+        }
+
+        return MaskRect(mask, _rootToPx, _scale);
+    }
+
+    private void AdvanceClipEpoch()
+    {
+        var changed = false;
+        // Backwards so RemoveAt keeps the unvisited indices; _masks and _maskRects always stay
+        // parallel.
+        for (var i = _masks.Count - 1; i >= 0; i--)
+        {
+            var mask = _masks[i];
+            if (mask == null)
+            {
+                _masks.RemoveAt(i);
+                _maskRects.RemoveAt(i);
+                changed = true;
+                continue;
+            }
+
+            var rect = MaskRect(mask, _rootToPx, _scale);
+            if (rect != _maskRects[i])
+            {
+                _maskRects[i] = rect;
+                changed = true;
+            }
+        }
+
+        // Only a destroyed or moved mask starts a new clip epoch.
+        if (!changed)
+        {
+            return;
+        }
+
+        _settle.NewClipEpoch();
+        _boundStale = true;
+    }
+
+    /// <summary>
+    /// Corners[0] and Corners[2] are the bottom-left and top-right world corners.
+    /// </summary>
+    private static Rect MaskRect(RectMask2D mask, Matrix4x4 rootToPx, float scale)
+    {
+        mask.rectTransform.GetWorldCorners(Corners);
+        var a = rootToPx.MultiplyPoint3x4(Corners[0]);
+        var c = rootToPx.MultiplyPoint3x4(Corners[2]);
+        var padding = mask.padding;
+        // Padding is left, bottom, right, top in canvas units, pulled inward in pixels: padding.x
+        // 10 at scale 1.5 moves the left edge 15 pixels right.
+        return Rect.MinMaxRect(a.x + padding.x * scale, a.y + padding.y * scale, c.x - padding.z * scale,
+            c.y - padding.w * scale);
+    }
+
+    private static void FitClipRects(int count)
+    {
+        if (_clipRects.Length < count)
+        {
+            // At least doubles: a length of 8 asked for 9 becomes 16.
+            Array.Resize(ref _clipRects, Math.Max(count, _clipRects.Length * 2));
         }
     }
 
     /// <summary>
-    /// Counters rather than flags, so nested scopes balance. Each Enter needs its Exit. A safe
-    /// point needs all three counters at zero and no registry rebuild.
+    /// Exact float comparison: any change in the clip counts as moved.
     /// </summary>
-    internal sealed class VisorMenuBendScopes {
-        private readonly IVisorMenuBendHost _host;
-        private int _direct;
-        private int _text;
-        private int _raycast;
+    private static bool SameClip(in VisorMenuClip a, in VisorMenuClip b) =>
+        a.Kind == b.Kind && a.XMin == b.XMin && a.YMin == b.YMin && a.XMax == b.XMax && a.YMax == b.YMax;
 
-        internal VisorMenuBendScopes(IVisorMenuBendHost host) { _host = host; }
+    internal void Raycast(VisorMenuBendRaycaster caster, PointerEventData eventData,
+        List<RaycastResult> results)
+    {
+        using var raycast = VisorMenuBendMarkers.Raycast.Auto();
+        var scopes = _life.Scopes;
+        scopes.EnterRaycast();
 
-        internal bool AtSafePoint { get { return _direct == 0 && _text == 0 && _raycast == 0 && !_host.RegistryRebuilding; } }
-        internal bool InRaycast { get { return _raycast > 0; } }
+        // Entries before this index come from other raycasters; only the ones added here are
+        // filtered.
+        var count = results.Count;
+        var position = eventData.position;
+        try
+        {
+            var hit = VisorMenuBendPoint.Decide(position, in _drawn, Bound());
 
-        internal void EnterDirect() { _direct++; }
-        internal void ExitDirect() { _direct--; }
-        internal void EnterText() { _text++; }
-        internal void ExitText() { _text--; }
-        internal void EnterRaycast() { _raycast++; }
-        internal void ExitRaycast() { _raycast--; }
-    }
+            // The data's position is the screen value for every raycaster base that computes a ray.
+            eventData.position = hit.Cast;
+            try
+            {
+                caster.StockRaycast(eventData, results);
+            }
+            finally
+            {
+                eventData.position = position;
+            }
 
-    /// <summary>
-    /// ChainStale true and ClipEpoch −1 make a new piece compare on its first pass. BentMap −1
-    /// differs from MapVersion, which counts up from 0, so the piece is remeshed at once. Flat
-    /// leaves BentMap as it was.
-    /// </summary>
-    internal abstract class VisorMenuBendPiece {
-        internal int Seen;
-        internal bool Active;
-        internal bool ChainStale = true;
-        internal int ClipEpoch = -1;
-
-        internal int BentMap { get; private set; } = -1;
-
-        protected VisorMenuBendPiece(int id, VisorMenuBendPieceKind kind) { Id = id; Kind = kind; }
-
-        internal int Id { get; }
-        internal VisorMenuBendPieceKind Kind { get; }
-        internal bool Bent { get; private set; }
-
-        internal void Stamp(int mapVersion) { BentMap = mapVersion; Bent = true; }
-        internal void Flat() { Bent = false; }
-    }
-
-    /// <summary>
-    /// _pieces is dense and unordered, _order mirrors the host's listing by position, and _byId
-    /// finds a piece by id.
-    /// </summary>
-    internal sealed class VisorMenuBendSettle {
-        private readonly Dictionary<int, VisorMenuBendPiece> _byId = new Dictionary<int, VisorMenuBendPiece>();
-        private VisorMenuBendPiece[] _pieces = new VisorMenuBendPiece[64];
-        private VisorMenuBendPiece[] _order = new VisorMenuBendPiece[64];
-        private int _walk;
-
-        internal bool ForceCompare;
-
-        internal int Count { get; private set; }
-        internal VisorMenuBendPiece this[int index] { get { return _pieces[index]; } }
-        internal int MapVersion { get; private set; }
-        internal int ClipEpoch { get; private set; }
-
-        internal bool TryGet(int id, out VisorMenuBendPiece piece) { return _byId.TryGetValue(id, out piece); }
-        internal void NewMap() { MapVersion++; }
-        internal void NewClipEpoch() { ClipEpoch++; }
-
-        /// <summary>
-        /// A cached entry is reused when the host confirms it is still at that position; otherwise
-        /// the piece is found by id or adopted. Every listed piece gets this walk's stamp, which
-        /// Activity relies on. Returns the number newly adopted.
-        /// </summary>
-        internal int Identity(IVisorMenuBendSettleHost host) {
-            int listed = host.ListGraphics();
-            if (_order.Length < listed) Array.Resize(ref _order, Math.Max(listed, _order.Length * 2));
-            _walk++;
-            int added = 0;
-            for (int position = 0; position < listed; position++) {
-                VisorMenuBendPiece cached = _order[position];
-                if (cached == null || !host.IsAt(position, cached)) {
-                    if (!_byId.TryGetValue(host.IdAt(position), out cached)) {
-                        cached = host.Adopt(position);
-                        Add(cached); added++;
-                    }
-                    _order[position] = cached;
+            // Backwards over the new entries only, so RemoveAt never shifts one not yet visited.
+            for (var i = results.Count - 1; i >= count; i--)
+            {
+                var result = results[i];
+                var owner = result.gameObject;
+                // Hits from other modules, on destroyed objects, or without a Graphic are left as
+                // they are.
+                if (!ReferenceEquals(result.module, caster) || owner == null ||
+                    !owner.TryGetComponent(out Graphic graphic))
+                {
+                    continue;
                 }
-                cached.Seen = _walk;
-            }
-            return added;
-        }
 
-        /// <summary>
-        /// Walks backwards because Drop moves the last piece into the dropped slot, and that piece
-        /// has already been visited. A piece missing from this walk turns inactive, but it is
-        /// dropped only once the host reports it destroyed.
-        /// </summary>
-        internal void Activity(IVisorMenuBendSettleHost host) {
-            for (int index = Count - 1; index >= 0; index--) {
-                VisorMenuBendPiece piece = _pieces[index];
-                bool seen = piece.Seen == _walk;
-                piece.Active = seen && host.ActiveAndEnabled(piece);
-                if (!seen && host.Destroyed(piece)) Drop(index);
-            }
-        }
+                bool underPanel;
+                VisorMenuClip clip;
+                // A graphic not yet adopted has no bent clip, and its panel membership is read
+                // live.
+                if (_settle.TryGet(graphic.GetInstanceID(), out var found))
+                {
+                    var record = (VisorMenuBendRecord)found;
+                    underPanel = record.UnderPanel;
+                    clip = record.BentClip;
+                }
+                else
+                {
+                    underPanel = _panel != null && graphic.transform.IsChildOf(_panel);
+                    clip = VisorMenuClip.None;
+                }
 
-        /// <summary>
-        /// Remeshes each active piece, other than Exempt and SubMesh, whose map version is old,
-        /// whose matrix moved or whose clip changed. MatrixMoved is asked only when the chain is
-        /// stale, ForceCompare is set or the piece moved. With no refresh, a chain that is not
-        /// stale and the same clip epoch, the piece is skipped without asking ClipMoved. When the
-        /// host is not Bending, at most one piece is remeshed per call.
-        /// </summary>
-        internal int Movers(IVisorMenuBendSettleHost host) {
-            int bent = 0;
-            for (int index = 0; index < Count; index++) {
-                VisorMenuBendPiece piece = _pieces[index];
-                if (piece.Active && piece.Kind != VisorMenuBendPieceKind.Exempt && piece.Kind != VisorMenuBendPieceKind.SubMesh) {
-                    bool changed;
-                    if (piece.BentMap != MapVersion) {
-                        changed = true;
-                    } else {
-                        bool refresh = (piece.ChainStale || ForceCompare || host.HasMoved(piece)) && host.MatrixMoved(piece);
-                        if (refresh) {
-                            piece.ChainStale = true;
-                        } else if (!piece.ChainStale && piece.ClipEpoch == ClipEpoch) {
-                            continue;
-                        }
-                        changed = refresh || host.ClipMoved(piece);
-                    }
-                    // Stamped before the change test so this clip epoch is not compared again for
-                    // the piece.
-                    piece.ClipEpoch = ClipEpoch;
-                    if (changed) {
-                        host.Remesh(piece);
-                        bent++;
-                        if (!host.Bending) break;
-                    }
+                if (!hit.Keeps(underPanel, in clip))
+                {
+                    results.RemoveAt(i);
                 }
             }
-            return bent;
+        }
+        catch (Exception exception)
+        {
+            // On failure, whatever this caster added is dropped and the stock answer is given at
+            // the original position, so the pointer keeps working while the life faults.
+            _life.Fault($"raycast: {exception.Message}");
+            _life.BeforeStockAnswer();
+            results.RemoveRange(count, results.Count - count);
+            caster.StockRaycast(eventData, results);
+        }
+        finally
+        {
+            scopes.ExitRaycast();
+        }
+    }
+
+    private Rect Bound()
+    {
+        // Stays cached until a new map, a new clip epoch, an adoption, a mover, a redraw or an
+        // unhook marks it stale.
+        if (!_boundStale)
+        {
+            return _bound;
         }
 
-        /// <summary>
-        /// SubMesh pieces count here, unlike in Movers. Returns false when any fix did not clear
-        /// the native state.
-        /// </summary>
-        internal bool Native(IVisorMenuBendSettleHost host) {
-            bool quiet = true;
-            for (int index = 0; index < Count; index++) {
-                VisorMenuBendPiece piece = _pieces[index];
-                if (!piece.Active || piece.Kind == VisorMenuBendPieceKind.Exempt) continue;
-                if (host.NativeSet(piece)) {
-                    host.NativeFix(piece);
-                    if (host.NativeSet(piece)) quiet = false;
+        _boundStale = false;
+        if (_panel == null)
+        {
+            // With no panel the bound is an empty default rect.
+            return _bound = default;
+        }
+
+        // Starts from the panel's own extent and grows by every raycastable graphic under it, each
+        // cut to its bent clip.
+        var bound = PxBounds(_panel);
+        var graphics = GraphicRegistry.GetRaycastableGraphicsForCanvas(_canvas);
+        for (var i = 0; i < graphics.Count; i++)
+        {
+            var graphic = graphics[i];
+            VisorMenuClip clip;
+            if (_settle.TryGet(graphic.GetInstanceID(), out var found))
+            {
+                var record = (VisorMenuBendRecord)found;
+                if (!record.UnderPanel)
+                {
+                    continue;
+                }
+
+                clip = record.BentClip;
+            }
+            else if (!graphic.transform.IsChildOf(_panel))
+            {
+                continue;
+            }
+            else
+            {
+                clip = VisorMenuClip.None;
+            }
+
+            // A graphic with an empty clip cannot be hit and adds nothing.
+            if (clip.Kind == VisorMenuClipKind.Empty)
+            {
+                continue;
+            }
+
+            var extent = PxBounds(graphic.rectTransform);
+            if (clip.Kind == VisorMenuClipKind.Rect)
+            {
+                extent = Rect.MinMaxRect(Math.Max(extent.xMin, clip.XMin), Math.Max(extent.yMin, clip.YMin),
+                    Math.Min(extent.xMax, clip.XMax), Math.Min(extent.yMax, clip.YMax));
+                // The negated tests also reject NaN sizes.
+                if (!(extent.width > 0f) || !(extent.height > 0f))
+                {
+                    continue;
                 }
             }
-            return quiet;
+
+            bound = VisorMenuBendPoint.Grow(bound, extent);
         }
 
-        /// <summary>
-        /// Versions and epochs are kept, so re-adopted pieces still see an old map version.
-        /// </summary>
-        internal void Clear() {
-            Array.Clear(_pieces, 0, Count);
-            Array.Clear(_order, 0, _order.Length);
-            _byId.Clear();
-            Count = 0;
-        }
-
-        private void Add(VisorMenuBendPiece piece) {
-            if (Count == _pieces.Length) Array.Resize(ref _pieces, Count * 2);
-            // Dictionary.Add throws on a duplicate id before the piece is stored, so Count stays
-            // unchanged.
-            _byId.Add(piece.Id, piece);
-            _pieces[Count++] = piece;
-        }
-
-        /// <summary>
-        /// Swap-remove runs in constant time but does not keep order.
-        /// </summary>
-        private void Drop(int index) {
-            _byId.Remove(_pieces[index].Id);
-            Count--;
-            _pieces[index] = _pieces[Count];
-            _pieces[Count] = null;
-        }
+        return _bound = bound;
     }
 
-    internal static class VisorMenuBendTextPlan {
-        internal static bool Live(int[] live, int meshes) {
-            for (int mesh = 0; mesh < meshes; mesh++) if (live[mesh] > 0) return true;
-            return false;
+    private Rect PxBounds(RectTransform rect)
+    {
+        rect.GetWorldCorners(Corners);
+        // The infinities are replaced by the first corner.
+        var minX = float.PositiveInfinity;
+        var minY = float.PositiveInfinity;
+        var maxX = float.NegativeInfinity;
+        var maxY = float.NegativeInfinity;
+        for (var i = 0; i < 4; i++)
+        {
+            var point = _rootToPx.MultiplyPoint3x4(Corners[i]);
+            minX = Math.Min(minX, point.x);
+            minY = Math.Min(minY, point.y);
+            maxX = Math.Max(maxX, point.x);
+            maxY = Math.Max(maxY, point.y);
         }
 
-        internal static bool Changed(int[] live, int liveMeshes, int[] flat, int flatMeshes) {
-            if (liveMeshes != flatMeshes) return true;
-            for (int mesh = 0; mesh < liveMeshes; mesh++) if (live[mesh] != flat[mesh]) return true;
-            return false;
-        }
-
-        /// <summary>
-        /// With no live vertices the plan is Stamp. Complete data with identical counts, e.g. live
-        /// {4, 0} against flat {4, 0}, copies back. {8, 0} against {4, 0} copies the flat mesh.
-        /// </summary>
-        internal static VisorMenuTextRebend Rebend(int[] live, int liveMeshes, int[] flat, int flatMeshes, bool complete) {
-            if (!Live(live, liveMeshes)) return VisorMenuTextRebend.Stamp;
-            return complete && !Changed(live, liveMeshes, flat, flatMeshes) ? VisorMenuTextRebend.CopyBack : VisorMenuTextRebend.CopyFlat;
-        }
-
-        /// <summary>
-        /// The order of the tests decides the result. Nothing to undo gives Nothing. An inactive
-        /// piece only gets MarkDirty, even when regeneration is needed. needsRegen wins next.
-        /// Meshes with no vertices need nothing. Upload needs a hook, complete data and unchanged
-        /// counts; anything else regenerates.
-        /// </summary>
-        internal static VisorMenuTextRestore Restore(bool bent, bool needsRegen, bool active, bool hooked, bool complete, int[] live, int liveMeshes, int[] flat, int flatMeshes) {
-            if (!bent && !needsRegen) return VisorMenuTextRestore.Nothing;
-            if (!active) return VisorMenuTextRestore.MarkDirty;
-            if (needsRegen) return VisorMenuTextRestore.Regenerate;
-            if (!Live(live, liveMeshes)) return VisorMenuTextRestore.Nothing;
-            return hooked && complete && !Changed(live, liveMeshes, flat, flatMeshes) ? VisorMenuTextRestore.Upload : VisorMenuTextRestore.Regenerate;
-        }
+        return Rect.MinMaxRect(minX, minY, maxX, maxY);
     }
 
-    // The two count lists behind the plan, grown on demand.
-    internal sealed class VisorMenuBendTextCounts {
-        private int[] _live = new int[1];
-        private int[] _flat = new int[1];
+    internal void Begin() => _life.Begin();
 
-        internal int FlatMeshes { get; private set; }
-        internal int Flat(int mesh) { return _flat[mesh]; }
-
-        internal void Reserve(int meshes) {
-            if (_live.Length >= meshes) return;
-            Array.Resize(ref _live, meshes);
-            Array.Resize(ref _flat, meshes);
-        }
-
-        /// <summary>
-        /// Snapshots the current counts as the flat baseline that Rebend and Restore compare
-        /// against.
-        /// </summary>
-        internal void TookFlat<TMeshes>(ref TMeshes meshes) where TMeshes : struct, IVisorMenuTextMeshes {
-            int count = Read(ref meshes);
-            Array.Copy(_live, _flat, count);
-            FlatMeshes = count;
-        }
-
-        internal VisorMenuTextRebend Rebend<TMeshes>(ref TMeshes meshes, bool complete) where TMeshes : struct, IVisorMenuTextMeshes {
-            int liveMeshes = Read(ref meshes);
-            return VisorMenuBendTextPlan.Rebend(_live, liveMeshes, _flat, FlatMeshes, complete);
-        }
-
-        internal VisorMenuTextRestore Restore<TMeshes>(ref TMeshes meshes, bool bent, bool needsRegen, bool active, bool hooked, bool complete) where TMeshes : struct, IVisorMenuTextMeshes {
-            bool preBent = bent, preNeedsRegen = needsRegen, preActive = active, preHooked = hooked, preComplete = complete;
-            int liveMeshes = Read(ref meshes);
-            return VisorMenuBendTextPlan.Restore(preBent, preNeedsRegen, preActive, preHooked, preComplete, _live, liveMeshes, _flat, FlatMeshes);
-        }
-
-        /// <summary>
-        /// Only the first count entries of _live are rewritten, and the plan never reads past the
-        /// count it is given.
-        /// </summary>
-        private int Read<TMeshes>(ref TMeshes meshes) where TMeshes : struct, IVisorMenuTextMeshes {
-            int count = meshes.MeshCount;
-            Reserve(count);
-            for (int mesh = 0; mesh < count; mesh++) _live[mesh] = meshes.VertexCount(mesh);
-            return count;
-        }
+    internal void Tick()
+    {
+        using var mark = VisorMenuBendMarkers.Tick.Auto();
+        _life.Tick();
     }
 
-    internal readonly struct VisorMenuClip {
-        internal readonly VisorMenuClipKind Kind;
-        internal readonly float XMin, YMin, XMax, YMax;
+    internal void Detach() => _life.Detach();
 
-        private VisorMenuClip(VisorMenuClipKind kind, float xMin, float yMin, float xMax, float yMax) {
-            Kind = kind;
-            XMin = xMin;
-            YMin = yMin;
-            XMax = xMax;
-            YMax = yMax;
-        }
+    int IVisorMenuBendHost.Frame => Time.frameCount;
 
-        internal static VisorMenuClip None { get { return default; } }
+    bool IVisorMenuBendHost.RegistryRebuilding =>
+        CanvasUpdateRegistry.IsRebuildingLayout() || CanvasUpdateRegistry.IsRebuildingGraphics();
 
-        /// <summary>
-        /// Intersects all mask rects. The root is only tested for overlap and is not cut into the
-        /// result. Masks (0,0,100,100) and (50,20,100,100) give x 50..100, y 20..100. No masks
-        /// returns the same value as None.
-        /// </summary>
-        internal static VisorMenuClip Chain(Rect[] masks, int count, Rect root) {
-            if (count <= 0) return default;
-            float xMin = float.NegativeInfinity, yMin = float.NegativeInfinity, xMax = float.PositiveInfinity, yMax = float.PositiveInfinity;
-            for (int index = 0; index < count; index++) {
-                Rect rect = masks[index];
-                if (!IsFinite(rect.xMin) || !IsFinite(rect.yMin) || !IsFinite(rect.xMax) || !IsFinite(rect.yMax)) throw new ArgumentException("menu bend: a mask rect is not finite");
-                if (xMin < rect.xMin) xMin = rect.xMin;
-                if (yMin < rect.yMin) yMin = rect.yMin;
-                if (xMax > rect.xMax) xMax = rect.xMax;
-                if (yMax > rect.yMax) yMax = rect.yMax;
+    float IVisorMenuBendHost.MenuScale => _panel != null ? _panel.localScale.x : 1f;
+
+    void IVisorMenuBendHost.Log(string line) => UiPlugin.Log?.LogWarning(line);
+
+    void IVisorMenuBendHost.RequestAttach()
+    {
+        _element.Inert = false;
+        CanvasUpdateRegistry.TryRegisterCanvasElementForLayoutRebuild(_element);
+    }
+
+    void IVisorMenuBendHost.EnsurePatches() => VisorMenuBendPatches.Ensure();
+
+    void IVisorMenuBendHost.SwapRaycasters()
+    {
+        // The stock is found once and kept across swaps; an exact type match keeps a derived
+        // raycaster from being taken, and with several the last one wins.
+        if (_stock == null)
+        {
+            _root.GetComponents(Raycasters);
+            for (var i = 0; i < Raycasters.Count; i++)
+            {
+                if (Raycasters[i].GetType() == typeof(GraphicRaycaster))
+                {
+                    _stock = Raycasters[i];
+                }
             }
-            // No area, or no overlap with the root, gives Empty, which Contains rejects
-            // everywhere.
-            if (!(xMax > xMin) || !(yMax > yMin) || !(root.xMax > xMin) || !(root.xMin < xMax) || !(root.yMax > yMin) || !(root.yMin < yMax)) return new VisorMenuClip(VisorMenuClipKind.Empty, 0, 0, 0, 0);
-            return new VisorMenuClip(VisorMenuClipKind.Rect, xMin, yMin, xMax, yMax);
+
+            Raycasters.Clear();
+            if (_stock == null)
+            {
+                // Bending needs a stock to hand back to, so without one the swap fails.
+                throw new InvalidOperationException("the menu canvas has no stock GraphicRaycaster");
+            }
         }
 
-        internal bool Contains(Vector2 point) {
-            return Kind == VisorMenuClipKind.None || (Kind == VisorMenuClipKind.Rect && point.x >= XMin && point.x < XMax && point.y >= YMin && point.y < YMax);
+        if (_caster == null)
+        {
+            _caster = _root.gameObject.AddComponent<VisorMenuBendRaycaster>();
         }
 
-        private static bool IsFinite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
+        // The replacement stays off while it copies the stock blocking settings, and the stock
+        // goes off before the replacement comes on, so the two never answer for the same graphics
+        // at once.
+        _caster.enabled = false;
+        _caster.Bend = this;
+        _caster.ignoreReversedGraphics = _stock.ignoreReversedGraphics;
+        _caster.blockingObjects = _stock.blockingObjects;
+        _caster.blockingMask = _stock.blockingMask;
+        _stock.enabled = false;
+
+        // Anything adopted between the fields existing and this switch meets the raycaster installed here.
+        _caster.enabled = true;
     }
 
-    internal struct VisorMenuFloat4 {
-        internal float X, Y, Z, W;
-        internal VisorMenuFloat4(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
+    void IVisorMenuBendHost.MasksOff()
+    {
+        // Every mask under the root, the enabled ones alone wired into the ledger.
+        _root.GetComponentsInChildren(true, Masks);
+        try
+        {
+            for (var i = 0; i < Masks.Count; i++)
+            {
+                // A mask the menu already had off stays out of the ledger, so MasksOn never turns
+                // it on.
+                if (Masks[i].enabled)
+                {
+                    LedgerOff(Masks[i]);
+                }
+            }
+        }
+        finally
+        {
+            Masks.Clear();
+        }
     }
 
-    internal struct VisorMenuVertex {
-        internal Vector3 Position;
-        internal Color32 Color;
-        internal VisorMenuFloat4 Uv0, Uv1, Uv2, Uv3;
-        internal Vector3 Normal;
-        internal VisorMenuFloat4 Tangent;
+    void IVisorMenuBendHost.EndInteractions()
+    {
+        if (_root == null)
+        {
+            return;
+        }
 
-        private const float PlaneTolerance = 1e-5f;
+        // A left-button event built only to close out drags and presses.
+        var quiet = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        _root.GetComponentsInChildren(true, ScrollViews);
+        try
+        {
+            for (var i = 0; i < ScrollViews.Count; i++)
+            {
+                // Ends a drag in flight and drops its inertia, so no scroll keeps running across
+                // the switch.
+                ScrollViews[i].OnEndDrag(quiet);
+                ScrollViews[i].StopMovement();
+            }
+        }
+        finally
+        {
+            ScrollViews.Clear();
+        }
+
+        _root.GetComponentsInChildren(true, Scrollbars);
+        try
+        {
+            for (var i = 0; i < Scrollbars.Count; i++)
+            {
+                // A handle still held at the switch would keep eating input after it.
+                Scrollbars[i].OnPointerUp(quiet);
+            }
+        }
+        finally
+        {
+            Scrollbars.Clear();
+        }
+    }
+
+    void IVisorMenuBendHost.MasksOn()
+    {
+        // PerformClipping of a wired mask writes every one of its children's renderers, so first they are all enabled.
+        // The reverse order would let an early one walk a chain holding a not-yet-enabled mask.
+        for (var i = 0; i < _ledger.Count; i++)
+        {
+            if (_ledger[i] != null)
+            {
+                _ledger[i].enabled = true;
+            }
+        }
+
+        for (var i = 0; i < _ledger.Count; i++)
+        {
+            // An inactive mask is enabled but not clipped; it clips when it becomes active.
+            if (_ledger[i] != null && _ledger[i].isActiveAndEnabled)
+            {
+                // A mask turned on after its children were last clipped – the native pass is not idempotent.
+                _ledger[i].PerformClipping();
+            }
+        }
+
+        // Emptied only after every ledger mask is back on and clipped.
+        _ledger.Clear();
+    }
+
+    void IVisorMenuBendHost.GraphicsFlat()
+    {
+        // Settled pieces and those queued by HooksOff are both flattened.
+        for (var i = 0; i < _settle.Count; i++)
+        {
+            Flatten((VisorMenuBendRecord)_settle[i]);
+        }
+
+        for (var i = 0; i < _pending.Count; i++)
+        {
+            Flatten(_pending[i]);
+        }
+    }
+
+    void IVisorMenuBendHost.TextsFlat()
+    {
+        for (var i = 0; i < _settle.Count; i++)
+        {
+            ((VisorMenuBendRecord)_settle[i]).Text?.Restore();
+        }
+
+        for (var i = 0; i < _pending.Count; i++)
+        {
+            _pending[i].Text?.Restore();
+        }
+
+        // Pending is emptied here, so this must run after GraphicsFlat, or bent graphics queued by
+        // HooksOff would never be flattened.
+        _pending.Clear();
+    }
+
+    void IVisorMenuBendHost.RaycastersBack()
+    {
+        if (_caster != null)
+        {
+            _caster.enabled = false;
+        }
+
+        if (_stock != null)
+        {
+            _stock.enabled = true;
+        }
+    }
+
+    void IVisorMenuBendHost.HooksOff()
+    {
+        // An inert element reports itself destroyed and never attaches.
+        _element.Inert = true;
+        for (var i = 0; i < _settle.Count; i++)
+        {
+            var record = (VisorMenuBendRecord)_settle[i];
+            record.Text?.Unhook();
+
+            // Unbinds the mesh; the flatten that follows redraws the held geometry.
+            if (record.Effect != null)
+            {
+                record.Effect.Unbind();
+            }
+
+            // Only bent records need their stock output back.
+            if (record.Bent)
+            {
+                _pending.Add(record);
+            }
+        }
+
+        _settle.Clear();
+
+        // The lists keep their registry's lifetime; a new pass reads a fresh one.
+        _graphics = null;
+        _boundStale = true;
+    }
+
+    void IVisorMenuBendHost.ScheduleDeferredRestore()
+    {
+        // One subscription at a time.
+        if (_deferredSubscribed)
+        {
+            return;
+        }
+
+        _deferredSubscribed = true;
+        Canvas.willRenderCanvases += _deferredRestore;
+    }
+
+    private void RunDeferredRestore()
+    {
+        // Unsubscribed before the restore runs, so it runs once; the flag is reset first so the
+        // restore can schedule again.
+        Canvas.willRenderCanvases -= _deferredRestore;
+        _deferredSubscribed = false;
+        _life.RunDeferredRestore();
+    }
+
+    private static void Flatten(VisorMenuBendRecord record)
+    {
+        // Texts are restored in TextsFlat, and an unbent piece has nothing to undo.
+        if (record.Kind != VisorMenuBendPieceKind.Graphic || !record.Bent)
+        {
+            return;
+        }
+
+        // The record flattens even when its graphic is already destroyed.
+        record.Flat();
+        if (record.Graphic == null)
+        {
+            return;
+        }
+
+        record.Graphic.SetVerticesDirty();
+        // Rebuilt at once instead of on the next canvas update.
+        record.Graphic.Rebuild(CanvasUpdate.PreRender);
+    }
+
+    private void LedgerOff(RectMask2D mask)
+    {
+        // The ledger holds each mask once, however often it is turned off.
+        if (!_ledger.Contains(mask))
+        {
+            _ledger.Add(mask);
+        }
+
+        mask.enabled = false;
+    }
+
+    internal void PlaceMoved()
+    {
+        _placeMoved = true;
+    }
+
+    internal VisorMenuBendCut Cutter => _cut;
+
+    internal VisorMenuBendScopes Scopes => _life.Scopes;
+
+    internal void Fault(string reason) => _life.Fault(reason);
+
+    internal void BeforeStockAnswer() => _life.BeforeStockAnswer();
+
+    internal int PieceCount => _settle.Count;
+
+    internal VisorMenuBendRecord PieceAt(int index) => (VisorMenuBendRecord)_settle[index];
+
+    internal int MapVersion => _settle.MapVersion;
+
+    /// The piece's matrix to native pixels, with the root matrix read live rather than taken from the last tick.
+    internal Matrix4x4 MatrixNow(VisorMenuBendRecord record)
+    {
+        // Read live rather than from the last tick.
+        Matrix4x4 map = ReadRootToPx(out _, out _);
+        return map * record.Transform.localToWorldMatrix;
+    }
+
+    void IVisorMenuBendHost.Adopt()
+    {
+        int adopted;
+        using (VisorMenuBendMarkers.Identity.Auto()) adopted = _settle.Identity(this);
+        using (VisorMenuBendMarkers.Active.Auto()) _settle.Activity(this);
+        // The bound only goes stale when something new was adopted.
+        if (adopted > 0)
+        {
+            _boundStale = true;
+        }
+    }
+
+    void IVisorMenuBendHost.Movers()
+    {
+        using var mark = VisorMenuBendMarkers.Movers.Auto();
+        AdvanceClipEpoch();
+        // A place move forces one full comparison, then is consumed.
+        _settle.ForceCompare = _placeMoved;
+        _placeMoved = false;
+        // Set only inside the try, so a throw in Movers cannot leave the cache readable.
+        _masksFresh = true;
+        try
+        {
+            if (_settle.Movers(this) > 0)
+            {
+                _boundStale = true;
+            }
+        }
+        finally
+        {
+            _masksFresh = false;
+        }
+    }
+
+    bool IVisorMenuBendHost.NativeClean()
+    {
+        using var native = VisorMenuBendMarkers.Native.Auto();
+        // With pieces settled the check goes through them; otherwise every graphic on the canvas
+        // is swept.
+        if (_settle.Count > 0)
+        {
+            return _settle.Native(this);
+        }
+
+        var graphics = GraphicRegistry.GetGraphicsForCanvas(_canvas);
+        var clean = true;
+        for (var i = 0; i < graphics.Count; i++)
+        {
+            var graphic = graphics[i];
+            // The overlay, graphics that are not maskable and renderers with nothing set are
+            // passed over.
+            if (graphic is not MaskableGraphic maskable || graphic.transform == _overlay ||
+                !NativeSet(graphic.canvasRenderer))
+            {
+                continue;
+            }
+
+            FixNative(maskable);
+
+            // Still set after the fix means the canvas is not clean this time.
+            if (NativeSet(graphic.canvasRenderer))
+            {
+                clean = false;
+            }
+        }
+
+        return clean;
+    }
+
+    int IVisorMenuBendSettleHost.ListGraphics()
+    {
+        // The list belongs to the registry and is read only for this pass.
+        _graphics = GraphicRegistry.GetGraphicsForCanvas(_canvas);
+        return _graphics.Count;
+    }
+
+    bool IVisorMenuBendSettleHost.IsAt(int index, VisorMenuBendPiece piece) =>
+        ReferenceEquals(_graphics[index], ((VisorMenuBendRecord)piece).Graphic);
+
+    int IVisorMenuBendSettleHost.IdAt(int index) => _graphics[index].GetInstanceID();
+
+    VisorMenuBendPiece IVisorMenuBendSettleHost.Adopt(int index)
+    {
+        using var mark = VisorMenuBendMarkers.Adopt.Auto();
+        return Adopt(_graphics[index]);
+    }
+
+    bool IVisorMenuBendSettleHost.Destroyed(VisorMenuBendPiece piece) =>
+        ((VisorMenuBendRecord)piece).Graphic == null;
+
+    bool IVisorMenuBendSettleHost.ActiveAndEnabled(VisorMenuBendPiece piece) =>
+        ((VisorMenuBendRecord)piece).Graphic.isActiveAndEnabled;
+
+    bool IVisorMenuBendSettleHost.HasMoved(VisorMenuBendPiece piece) =>
+        ((VisorMenuBendRecord)piece).Renderer.hasMoved;
+
+    bool IVisorMenuBendSettleHost.MatrixMoved(VisorMenuBendPiece piece)
+    {
+        var record = (VisorMenuBendRecord)piece;
+        return ToPx(record.Transform) != record.BentMatrix;
+    }
+
+    bool IVisorMenuBendSettleHost.ClipMoved(VisorMenuBendPiece piece)
+    {
+        var record = (VisorMenuBendRecord)piece;
+        var clip = ClipOf(record);
+        return !SameClip(in clip, record.BentClip);
+    }
+
+    void IVisorMenuBendSettleHost.Remesh(VisorMenuBendPiece piece)
+    {
+        var record = (VisorMenuBendRecord)piece;
+
+        // Text: the record's own flats are the card base vertices – a drifted one must not be read back as the draw
+        // base and stay baked into the composition. Every other piece: its marks off the held copy, as ever.
+        if (record.Text != null)
+        {
+            record.Text.Rebend();
+            return;
+        }
+
+        record.Graphic.SetVerticesDirty();
+        record.Graphic.Rebuild(CanvasUpdate.PreRender);
+    }
+
+    bool IVisorMenuBendSettleHost.NativeSet(VisorMenuBendPiece piece)
+    {
+        var record = (VisorMenuBendRecord)piece;
+        // A graphic that is not maskable never counts as natively set.
+        return record.Maskable != null && NativeSet(record.Renderer);
+    }
+
+    void IVisorMenuBendSettleHost.NativeFix(VisorMenuBendPiece piece) => FixNative(((VisorMenuBendRecord)piece).Maskable);
+
+    bool IVisorMenuBendSettleHost.Bending => _life.Bent;
+
+    private VisorMenuBendRecord Adopt(Graphic graphic)
+    {
+        var id = graphic.GetInstanceID();
+
+        // The overlay is exempt: it is neither bent nor re-based.
+        if (graphic.transform == _overlay)
+        {
+            return new VisorMenuBendRecord(id, VisorMenuBendPieceKind.Exempt, graphic);
+        }
+
+        var kind = graphic is TMP_SubMeshUI
+            ? VisorMenuBendPieceKind.SubMesh
+            : graphic is TMP_Text
+                ? VisorMenuBendPieceKind.Text
+                : VisorMenuBendPieceKind.Graphic;
+        var record = new VisorMenuBendRecord(id, kind, graphic);
+
+        // An adopted piece must carry no native clip or cull.
+        if (record.Maskable != null && NativeSet(record.Renderer))
+        {
+            FixNative(record.Maskable);
+            if (NativeSet(record.Renderer))
+            {
+                throw new InvalidOperationException("native clip or cull still set on a new piece");
+            }
+        }
+
+        Chain(record);
+        if (kind == VisorMenuBendPieceKind.Text)
+        {
+            record.Text = new VisorMenuBendText(this, record, (TMP_Text)graphic);
+        }
+        else if (kind == VisorMenuBendPieceKind.Graphic)
+        {
+            record.Effect = EffectOn(graphic, record);
+        }
+
+        return record;
+    }
+
+    /// The mesh stand-in an off-mesh draw comes out of. A live one is reused; a removed one stays removed and a new
+    /// one is added.
+    private VisorMenuBendMesh EffectOn(Graphic graphic, VisorMenuBendRecord record)
+    {
+        VisorMenuBendMesh mesh = null;
+        graphic.GetComponents(Effects);
+        for (var i = 0; i < Effects.Count && mesh == null; i++)
+        {
+            if (!Effects[i].Removed)
+            {
+                mesh = Effects[i];
+            }
+        }
+
+        Effects.Clear();
+        if (mesh == null)
+        {
+            mesh = graphic.gameObject.AddComponent<VisorMenuBendMesh>();
+        }
+
+        mesh.Bind(this, record);
+        return mesh;
+    }
+
+    private static bool NativeSet(CanvasRenderer renderer) => renderer.cull || renderer.hasRectClipping;
+
+    /// The stock restoration, with the enabled masks above the graphic taken off first and kept in the ledger.
+    private void FixNative(MaskableGraphic graphic)
+    {
+        // Masks up to but not including the root.
+        for (var parent = graphic.transform.parent; parent != null && parent != _root; parent = parent.parent)
+        {
+            if (parent.TryGetComponent(out RectMask2D mask) && mask.enabled)
+            {
+                Above.Add(mask);
+            }
+        }
+
+        var above = Above.Count;
+        try
+        {
+            for (var i = above - 1; i >= 0; i--)
+            {
+                LedgerOff(Above[i]);
+            }
+        }
+        finally
+        {
+            Above.Clear();
+        }
+
+        // Only when nothing above was turned off does the graphic recompute its clipping here.
+        if (above == 0)
+        {
+            graphic.RecalculateClipping();
+        }
+
+        // A graphic carrying its own disabled mask has rect clipping cleared and is culled against
+        // Everywhere, which leaves it unculled.
+        if (graphic.TryGetComponent(out RectMask2D selfOwn) && !selfOwn.enabled)
+        {
+            ((Graphic)graphic).canvasRenderer.DisableRectClipping();
+            graphic.Cull(Everywhere, true);
+        }
+    }
+
+    /// Attaches the life on the first post-layout pass after an attach is requested.
+    private sealed class Element : ICanvasElement
+    {
+        private readonly VisorMenuBend _bend;
+        internal bool Inert = true;
+
+        internal Element(VisorMenuBend bend) => _bend = bend;
+
+        public Transform transform => _bend._root;
+
+        public void Rebuild(CanvasUpdate executing)
+        {
+            // Acts only in the post-layout pass, and once per attach request.
+            if (executing != CanvasUpdate.PostLayout || Inert)
+            {
+                return;
+            }
+
+            // Made inert before attaching, so a throw in Attach does not attach again.
+            Inert = true;
+            _bend._life.Attach();
+        }
+
+        public void LayoutComplete()
+        {
+        }
+
+        public void GraphicUpdateComplete()
+        {
+        }
 
         /// <summary>
-        /// wb = wc = 0 gives a; wb 0.5 with wc 0 gives the midpoint of a and b.
+        /// Inert or rootless, the element reports destroyed to the update registry.
         /// </summary>
-        internal static VisorMenuVertex Mix(in VisorMenuVertex a, in VisorMenuVertex b, in VisorMenuVertex c, float wb, float wc) {
-            return new VisorMenuVertex {
-                Position = new Vector3(Mix(a.Position.x, b.Position.x, c.Position.x, wb, wc), Mix(a.Position.y, b.Position.y, c.Position.y, wb, wc), Mix(a.Position.z, b.Position.z, c.Position.z, wb, wc)),
-                Color = new Color32(Mix(a.Color.r, b.Color.r, c.Color.r, wb, wc), Mix(a.Color.g, b.Color.g, c.Color.g, wb, wc), Mix(a.Color.b, b.Color.b, c.Color.b, wb, wc), Mix(a.Color.a, b.Color.a, c.Color.a, wb, wc)),
-                Uv0 = Mix(a.Uv0, b.Uv0, c.Uv0, wb, wc), Uv1 = Mix(a.Uv1, b.Uv1, c.Uv1, wb, wc), Uv2 = Mix(a.Uv2, b.Uv2, c.Uv2, wb, wc), Uv3 = Mix(a.Uv3, b.Uv3, c.Uv3, wb, wc),
-                Normal = new Vector3(Mix(a.Normal.x, b.Normal.x, c.Normal.x, wb, wc), Mix(a.Normal.y, b.Normal.y, c.Normal.y, wb, wc), Mix(a.Normal.z, b.Normal.z, c.Normal.z, wb, wc)),
-                Tangent = Mix(a.Tangent, b.Tangent, c.Tangent, wb, wc)
-            };
-        }
-
-        internal static bool Same(in VisorMenuVertex a, in VisorMenuVertex b) {
-            return a.Position.x == b.Position.x && a.Position.y == b.Position.y && a.Position.z == b.Position.z
-                && a.Color.r == b.Color.r && a.Color.g == b.Color.g && a.Color.b == b.Color.b && a.Color.a == b.Color.a
-                && Same(a.Uv0, b.Uv0) && Same(a.Uv1, b.Uv1) && Same(a.Uv2, b.Uv2) && Same(a.Uv3, b.Uv3)
-                && a.Normal.x == b.Normal.x && a.Normal.y == b.Normal.y && a.Normal.z == b.Normal.z && Same(a.Tangent, b.Tangent);
-        }
-
-        /// <summary>
-        /// True when, for every attribute, a + c equals b + d within tolerance. The quad's values
-        /// then form a parallelogram, and either diagonal split interpolates them the same way. Of
-        /// the position only z is tested, and colour sums must match exactly. Example: 0, 1, 2, 1
-        /// passes.
-        /// </summary>
-        internal static bool Planar(in VisorMenuVertex a, in VisorMenuVertex b, in VisorMenuVertex c, in VisorMenuVertex d) {
-            return Planar(a.Position.z, b.Position.z, c.Position.z, d.Position.z)
-                && a.Color.r + c.Color.r == b.Color.r + d.Color.r && a.Color.g + c.Color.g == b.Color.g + d.Color.g && a.Color.b + c.Color.b == b.Color.b + d.Color.b && a.Color.a + c.Color.a == b.Color.a + d.Color.a
-                && Planar(a.Uv0, b.Uv0, c.Uv0, d.Uv0) && Planar(a.Uv1, b.Uv1, c.Uv1, d.Uv1) && Planar(a.Uv2, b.Uv2, c.Uv2, d.Uv2) && Planar(a.Uv3, b.Uv3, c.Uv3, d.Uv3)
-                && Planar(a.Normal.x, b.Normal.x, c.Normal.x, d.Normal.x) && Planar(a.Normal.y, b.Normal.y, c.Normal.y, d.Normal.y) && Planar(a.Normal.z, b.Normal.z, c.Normal.z, d.Normal.z) && Planar(a.Tangent, b.Tangent, c.Tangent, d.Tangent);
-        }
-
-        private static float Mix(float a, float b, float c, float wb, float wc) { return a + wb * (b - a) + wc * (c - a); }
-
-        /// <summary>
-        /// Clamped to 0..255, then rounded half up: 127.5 becomes 128.
-        /// </summary>
-        private static byte Mix(byte a, byte b, byte c, float wb, float wc) {
-            float value = a + wb * (b - a) + wc * (c - a);
-            if (value <= 0) return 0;
-            if (value >= 255) return 255;
-            return (byte)(value + 0.5f);
-        }
-
-        private static VisorMenuFloat4 Mix(in VisorMenuFloat4 a, in VisorMenuFloat4 b, in VisorMenuFloat4 c, float wb, float wc) {
-            return new VisorMenuFloat4(Mix(a.X, b.X, c.X, wb, wc), Mix(a.Y, b.Y, c.Y, wb, wc), Mix(a.Z, b.Z, c.Z, wb, wc), Mix(a.W, b.W, c.W, wb, wc));
-        }
-
-        private static bool Same(in VisorMenuFloat4 a, in VisorMenuFloat4 b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W; }
-
-        /// <summary>
-        /// The tolerance grows with the magnitudes. For values near 1000 the allowed gap is about
-        /// 1e-5 × 4001 ≈ 0.04.
-        /// </summary>
-        private static bool Planar(float a, float b, float c, float d) { return Math.Abs(a + c - b - d) <= PlaneTolerance * (1f + Math.Abs(a) + Math.Abs(b) + Math.Abs(c) + Math.Abs(d)); }
-        private static bool Planar(in VisorMenuFloat4 a, in VisorMenuFloat4 b, in VisorMenuFloat4 c, in VisorMenuFloat4 d) { return Planar(a.X, b.X, c.X, d.X) && Planar(a.Y, b.Y, c.Y, d.Y) && Planar(a.Z, b.Z, c.Z, d.Z) && Planar(a.W, b.W, c.W, d.W); }
+        public bool IsDestroyed() => Inert || _bend._root == null;
     }
 }
