@@ -40,7 +40,7 @@ namespace SYVADEX.Themes.Immersive
         private readonly List<TextSlot> _slots = new List<TextSlot>(24);
         private readonly List<TextSlot> _rulers = new List<TextSlot>(2);
         private string _ellipsis = "...";
-        private int _drawnVersion = -1;         // column version last drawn — repaint on its heartbeat (bug-010)
+        private int _drawnVersion = -1;         // column version last drawn — repaint on its heartbeat
 
         internal VisorFrameControlTipsAttachment(HairlineControlTipsRenderer hairline, VisorCrosshairReach reach)
             : base("VisorFrameControlTips")
@@ -288,7 +288,7 @@ namespace SYVADEX.Themes.Immersive
         }
 
         /// Catches the hairline stack the moment its Lines instance lands: the effect timeline reveals
-        /// the group once and never again, so the prime from settle time goes stale (bug-003).
+        /// the group once and never again, so the prime from settle time goes stale.
         private void HoldLines()
         {
             // Once released, the stack is never caught again.

@@ -48,7 +48,7 @@ namespace SYVADEX.Themes.Immersive
         internal VisorFrameDeskSaleAttachment() : base("VisorFrameDeskSale") { }
 
         /// Live field objects — False before Build and the overlay's object bin; the reset maps repeat
-        /// into one draw, and markup-bearing singletons do not take their full write (bug-008).
+        /// into one draw, and markup-bearing singletons do not take their full write.
         private bool Drawn { get { return Built && _total != null; } }
 
         public void SetReceipt(DeskSaleReceipt receipt)
@@ -65,7 +65,7 @@ namespace SYVADEX.Themes.Immersive
         {
             // Nothing to do when the model reports no change of visibility.
             if (!_model.SetVisible(visible)) return;
-            VisorHudLight.Follow();   // a reveal landing in the reveal window: its gate-time ink must caust now (bug-007)
+            VisorHudLight.Follow();   // a reveal landing in the reveal window: its gate-time ink must caust now
             SetGroupAlpha(_model.Alpha(Time.time));
         }
         public override float Play(HudMotionCue cue)
@@ -213,7 +213,7 @@ namespace SYVADEX.Themes.Immersive
             if (_light == null) return;
             // With no receipt, the cover shrinks to an empty box at the origin.
             if (!_model.HasReceipt) { _light.Cover(this, 0f, 0f, 0f, 0f, false); return; }   // an empty stock box catches nearly no light
-            // The wrap's left band visibly caustics the far-left lines (bug-019): the ellipse rim is the
+            // The wrap's left band visibly caustics the far-left lines: the ellipse rim is the
             // ambient's boundary there, so the pad reaches past its feather.
             _light.Cover(this, _model.BoxLeft - 14.5f, _model.BoxTop - 14.5f,
                 _model.BoxRight + 14.5f, _model.BoxBottom + 14.5f, false);

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace SYVADEX.Themes.Immersive
 {
-    /// The edge-detection mask's band formula, in status-sheet px (bug-014).
+    /// The edge-detection mask's band formula, in status-sheet px.
     internal static class VisorFrameEdge
     {
         internal const int IconCopies = 8;

@@ -50,7 +50,7 @@ namespace SYVADEX.Themes.Immersive
         protected override void ReleaseOtherStock() { Unsubscribe(); }   // the stock animator keeps running on the glass
         protected override void Build(RectTransform root)
         {
-            VisorFrameGlassBend.FreeOfRootGate(Group);   // the glass survives the stock's gate-off (bug-036/043)
+            VisorFrameGlassBend.FreeOfRootGate(Group);   // the glass survives the stock's gate-off
             _model.SetAdvance(_view.Build(root, Font()));
             root.gameObject.AddComponent<Driver>().Owner = this;   // late: past the stock animator's own final write
             _model.Catch(StockShown(), Time.unscaledTime);
@@ -75,7 +75,7 @@ namespace SYVADEX.Themes.Immersive
             SetGroupAlpha(current > 0f ? current * VisorFrameGlassBend.GateAlpha : 0f);
         }
 
-        /// Keyed to the stock panel like the quota banner (bug-013): shown while the stock is visible
+        /// Keyed to the stock panel like the quota banner: shown while the stock is visible
         /// and has height.
         private bool StockShown()
         {
@@ -100,7 +100,7 @@ namespace SYVADEX.Themes.Immersive
         private sealed class Driver : MonoBehaviour
         {
             internal VisorFrameFiredAttachment Owner;
-            private void LateUpdate() { Owner?.Tick(); }   // wakes the group off stock writes (bug-006)
+            private void LateUpdate() { Owner?.Tick(); }   // wakes the group off stock writes
         }
     }
 }
