@@ -318,13 +318,13 @@ namespace SYVADEX
                 // uv2 is read only when the mesh is readable; otherwise the content check receives
                 // null.
                 var readable = mesh.isReadable;
-                var uvChannels = mesh.HasVertexAttribute(UnityEngine.Rendering.VertexAttribute.Color)
+                var colourCount = mesh.HasVertexAttribute(UnityEngine.Rendering.VertexAttribute.Color)
                     ? mesh.vertexCount
                     : 0;
                 return ThemeMeshContent.Failure(
                     readable,
                     mesh.vertexCount,
-                    uvChannels,
+                    colourCount,
                     readable ? mesh.uv2 : null,
                     uv => uv.y);
             }
