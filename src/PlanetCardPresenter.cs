@@ -59,10 +59,10 @@ namespace SYVADEX
             return planetCard != null || !(vitals is Themes.Immersive.VisorFrameRenderer);
         }
 
-        // Shown when the player's setting allows it, and always under the Hairline theme.
+        // Shown when the player's setting allows it, and always outside the Hairline theme.
         internal static bool Shows(bool setting)
         {
-            return setting || HudThemePackages.Active?.Theme == HudTheme.Hairline;
+            return setting || HudThemePackages.Active?.Theme != HudTheme.Hairline;
         }
 
         internal void Tick(bool show)

@@ -206,6 +206,15 @@ namespace SYVADEX.Tests
                 Assert.Equal("ZENRIRIX_PlanetCardLayer", Hud.planetIntroAnimator.transform.parent.parent.name);
                 Assert.Contains(StartOfRound.Instance.currentLevel.PlanetName, Text("Systems/Canvas/ZENRIRIX_PlanetCardLayer/Prefabs/ZENRIRIX_PlanetCard/Header/Name"));
                 Land();
+                // The setting applies under Hairline: turned off, the next landing shows no card.
+                With("Elements", "Show Planet Information", "false", () =>
+                {
+                    StartOfRound.Instance.StartGame();
+                    EngineLoop.RunSeconds(3.3f);
+                    Assert.False(Hud.planetIntroAnimator.gameObject.activeInHierarchy);
+                    Assert.Null(Text("Systems/Canvas/ZENRIRIX_PlanetCardLayer/Prefabs/ZENRIRIX_PlanetCard/Header/Name"));
+                    Land();
+                });
             });
         }
 
