@@ -953,8 +953,9 @@ public sealed class VanillaUiThemePolish : MonoBehaviour
 
             if (ShouldThemeCanvas(canvas))
             {
-                ApplyPanelRoot(canvas.transform);
+                // The panel pass runs last, so a panel-like graphic keeps the panel colour.
                 ApplyPaletteFamiliesUnder(canvas.transform);
+                ApplyPanelRoot(canvas.transform);
             }
         }
     }

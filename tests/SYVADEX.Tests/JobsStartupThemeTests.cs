@@ -249,6 +249,11 @@ namespace SYVADEX.Tests
         {
             var texts = new TMPro.TMP_Text[] { _plugin.Hud.HUDQuotaNumerator, _plugin.Hud.planetInfoHeaderText };
             Color[] stock = Array.ConvertAll(texts, t => t.color);
+            // A panel on another HUD canvas whose stock orange is in the theme family takes the panel colour.
+            var canvas = new GameObject("ShipHUD", typeof(Canvas));
+            var panel = new GameObject("QuotaPanel", typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
+            panel.transform.SetParent(canvas.transform, false);
+            panel.color = new Color(0.9f, 0.4f, 0.1f, 1f);
             try
             {
                 UiTheme.CommitPreset(HudColorPreset.BlueAnalysis);
@@ -257,9 +262,11 @@ namespace SYVADEX.Tests
                 Assert.Equal(UiTheme.Accent, texts[0].color);
                 Assert.Equal(UiTheme.Accent, texts[1].color);
                 Assert.NotEqual(stock[0], texts[0].color);
+                Assert.Equal(new Color(UiTheme.Panel.r, UiTheme.Panel.g, UiTheme.Panel.b, 1f), panel.color);
             }
             finally
             {
+                UnityEngine.Object.DestroyImmediate(canvas);
                 UiTheme.CommitPreset(HudColorPreset.VanillaUi);
                 EngineLoop.RunFrames(2);
             }
