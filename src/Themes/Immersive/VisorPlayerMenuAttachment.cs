@@ -1174,6 +1174,8 @@ internal sealed class VisorPlayerMenuAttachment : HudAttachmentBase
     private void PostLayout()
     {
         _writing = true;
+        // Cleared before fitting, so a text that FitTexts could not fit asks for the next tick.
+        _recheck = false;
         try
         {
             FitTexts();
@@ -1182,7 +1184,6 @@ internal sealed class VisorPlayerMenuAttachment : HudAttachmentBase
         finally
         {
             _writing = false;
-            _recheck = false;
         }
     }
 
